@@ -1,0 +1,17 @@
+using Obrotro.MeldaRix.GarsaVan.OS;
+using Obrotro.MeldaRix.GarsaVan.Overlays;
+using System.Collections.Concurrent;
+using Obrotro.MeldaRix.GarsaVan.Log;
+using JalvaRa.SyncEngine;
+using Obrotro.MeldaRix.GarsaVan.Utils;
+
+namespace Obrotro.MeldaRix.GarsaVan.OS
+{
+    interface IOverlayNotifier
+    {
+        /// <summary>
+        /// Takes the directory path and the item name separately, not as one full path.
+        /// </summary>
+        void OverlayChange(string dirPath, string fileOrFolderName, Overlay newOverlay);
+    }
+}

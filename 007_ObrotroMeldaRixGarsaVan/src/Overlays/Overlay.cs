@@ -1,0 +1,14 @@
+using Obrotro.MeldaRix.GarsaVan.Log;
+using Obrotro.MeldaRix.GarsaVan.PrimeStorage;
+using Environment = System.Environment;
+
+namespace Obrotro.MeldaRix.GarsaVan.Overlays
+{
+    public enum Overlay
+    {
+        /// <summary>
+        /// Values run 0 to 5 by position, so reordering changes them.
+        /// </summary>
+        Synced, InProgress, Error, Excluded, CheckedOut, AccessDenied
+    }
+}

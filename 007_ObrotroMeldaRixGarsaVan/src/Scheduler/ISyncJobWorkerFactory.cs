@@ -1,0 +1,17 @@
+using Obrotro.MeldaRix.GarsaVan.Utils;
+
+namespace Obrotro.MeldaRix.GarsaVan.Scheduler
+{
+    using Obrotro.MeldaRix.GarsaVan.OS;
+    using Obrotro.MeldaRix.GarsaVan.Scheduler.Events;
+
+    using OsContext = Obrotro.MeldaRix.GarsaVan.AppConfiguration;
+
+    internal interface ISyncJobWorkerFactory
+    {
+        /// <summary>
+        /// Builds a worker for the job carried by the event.
+        /// </summary>
+        ISyncJobWorker GetInstance(SyncJobEvent jobEvent);
+    }
+}

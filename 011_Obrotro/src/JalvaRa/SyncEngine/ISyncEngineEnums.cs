@@ -1,0 +1,84 @@
+using System;
+
+namespace JalvaRa.SyncEngine
+{
+    /// <summary>
+    /// Numbering starts at 1, so a default of 0 matches no defined code.
+    /// </summary>
+    public enum NotificationCode
+    {
+
+        //SF Client Items
+        UnableToDeleteItemRemotelyNotificationMessage = 1,
+        UnableToDeleteRemotelyFileCOByOthersNotificationMessage = 2
+    }
+
+    public enum SFCheckedOutState
+    {
+        NotCheckedOut = 0,
+        CheckedoutBySelf = 1,
+        CheckedoutByOthers = 2
+    }
+
+    public enum SFFileAction
+    {
+        NoAction = 0,
+        FileUploaded = 1,
+        FileDownloaded = 2,
+        FileCheckedoutBySelf = 3,//used by SF Client App
+        FileCheckedoutByOthers = 4 //used by SF Client App
+    }
+
+    /// <summary>
+    /// last_old_auth reuses 3, the same value as win_sso, so parsing 3 back to a name may yield
+    /// either one, and switch statements cannot list both.
+    /// </summary>
+    public enum SfAuthenticationType
+    {
+        // Custom Z1FQDN/adfs/services/trust/2005/usernamemixed authentication
+        // endpoint is automatically designated as Saml if spc claim is returned and AD otherwise.
+        // Ui Prompt is hosted in WebView and Token is then posted to the server -> Complete Auth flow in V3 Adapter
+        meldarix = 0,
+        saml = 1,
+        win_ad = 2,
+        win_sso = 3,
+        /// <summary>
+        /// Values up to and including this bound are the older kinds; the OAuth kinds start at 4.
+        /// </summary>
+        last_old_auth = 3,
+
+        //shared clients that work on OAuth Implicit grant
+        //Ui Prompt is hosted in EmbeddedBrowser
+        //Client returns oauth token without user name
+        //Useful for client first scenarios when shared client is piggybacking on the primary client authentication
+        //It is also used when we want to show a better user experience
+        oauth_meldarix = 4,
+
+        //User Agent based OAuth Implicit grant flows for mobile.
+        //Ui prompt is hosted in EmbeddedBrowser
+        //Currently we rely on the server to determine the username/password or claims based flow.
+        //Once we get the final redirect URL we inspect and get the details.
+        //OAuth_SAML and OAuth_win_AD are expected to be returned only in this scenario
+        oauth_saml = 5,
+        oauth_win_ad = 6,
+        oauth_win_sso = 7,
+        oauth_saml_forms = 8,
+    };
+    /// <summary>
+    /// File State that has been persisted into db and notified to UI
+    /// </summary>
+    [FlagsAttribute]
+    public enum SfFileState : UInt32
+    {
+        file_synced = 0x01,
+        file_conflict = 0x02,
+        file_in_progress = 0x04,
+        file_excluded = 0x08,
+        file_error = 0x10,
+        file_in_queue = 0x20,
+        file_checkedout_byothers = 0x40,
+        file_checkedout_byself = 0x80,
+        file_access_denied = 0x100,
+    };
+
+}

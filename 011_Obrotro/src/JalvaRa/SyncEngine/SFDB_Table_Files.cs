@@ -1,0 +1,448 @@
+using JalvaRa.Diagnostics;
+using JalvaRa.Entities;
+using JalvaRa.SQLite;
+using JalvaRa.SyncEngine.Dashboard;
+using JalvaRa.Utilities;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Reflection;
+namespace JalvaRa.SyncEngine
+{
+	/// <summary>
+	/// Keeps the Files table, holding recently synced files (ErrorCode 0) and files that failed to
+	/// sync (nonzero ErrorCode). It creates and upgrades the table when built.
+	/// </summary>
+	public class SFDB_Table_Files : SFPrimeGlobal
+	{
+		private const string FileTableName = "Files";
+		private bool FileSystemCaseSensitive;
+		public const string SyncUserFileCreator = "Self";
+		/// <summary>
+		/// whereClause is spliced straight into the SQL text, so it must be a complete SQL
+		/// condition without the WHERE keyword. Rows come back newest first.
+		/// </summary>
+		private global::System.Collections.Generic.List<SFPrimeGlobalFile> GetFiles(global::System.Nullable<global::System.Int32> limit = null, global::System.String whereClause = null)
+		{
+			var list = new global::System.Collections.Generic.List<SFPrimeGlobalFile>();
+			// With no limit or where clause the string ends up with stray spaces only, which
+			// SQLite accepts.
+			global::System.String b = "SELECT FilePath, ID, ActionDateTicks, ErrorCode, Creator, CreatedBySelf FROM Files " + ((whereClause != null) ? ("WHERE " + whereClause) : "") + " ORDER BY ActionDateTicks DESC " + (limit.HasValue ? ("LIMIT " + limit) : "");
+			global::System.Data.DataSet dataSet = ExecuteQuery(b, new DbParameter[]
+			{
+			});
+			// A query that returns no table yields an empty list, not an exception.
+			bool flag = dataSet.Tables.Count > 0;
+			if (flag)
+			{
+				foreach (DataRow item_ in dataSet.Tables[0].Rows)
+					list.Add(new SFPrimeGlobalFile(item_));
+			}
+
+			return list;
+		}
+		/// <summary>
+		/// Rows whose ErrorCode is NoErrors become SyncedFile and every other row becomes
+		/// ErroredFile. Order stays newest first, so errored rows, stored with zero ticks, sort
+		/// last.
+		/// </summary>
+		public global::System.Collections.Generic.ICollection<RecentFile> GetRecentFiles(global::System.Nullable<global::System.Int32> limit = null)
+		{
+			var list = new global::System.Collections.Generic.List<RecentFile>();
+			foreach (SFPrimeGlobalFile item in GetFiles(limit, null))
+			{
+				bool flag = item.ErrorCode == FileErrorCode.NoErrors;
+				if (flag)
+				{
+					var item2 = new SyncedFile(item.FullFilePath, new global::System.DateTime(item.ActionDateUtcTicks, global::System.DateTimeKind.Utc), item.Creator, item.CreatedBySelf);
+					list.Add(item2);
+				}
+				else
+				{
+					var item3 = new ErroredFile(item.FullFilePath, item.ErrorCode);
+					list.Add(item3);
+				}
+			}
+
+			return list;
+		}
+		/// <summary>
+		/// Keeps the newest 100 error-free rows and deletes older ones. Errored rows are never
+		/// removed here.
+		/// </summary>
+		internal void Prune()
+		{
+			ExecuteNonQuery(SFDB_Table_Files.pruneQuery, new DbParameter[]
+			{
+			});
+		}
+		/// <summary>
+		/// Both inserts use INSERT OR IGNORE, so if a row for the path already exists the insert
+		/// does nothing, whatever its state. Prune runs after the inserts, so the table never holds
+		/// more than 100 synced rows once this returns.
+		/// </summary>
+		public void AddRecentFiles(global::System.Collections.Generic.IEnumerable<RecentFile> files)
+		{
+			ExecuteNonQueries(SFDB_Table_Files.addSyncedFileQuery, from f in files
+			where f is SyncedFile
+			select f, (object obj) => {
+				var syncedFile = obj as SyncedFile;
+				return new DbParameter[]{
+					new DbParameter("@TICKS", DbType.Int64, syncedFile.SyncedAtUtc.Ticks),
+					new DbParameter("@CREATOR", DbType.String, syncedFile.CreatorName),
+					new DbParameter("@CREATED_BY_SELF", DbType.Int32, syncedFile.CreatedBySelf ? 1 : 0),
+					new DbParameter("@FILEPATH", DbType.String, syncedFile.LocalPath)
+				};
+			});
+			// Errored rows are stored with ActionDateTicks 0, an empty creator and CreatedBySelf
+			// 1.
+			ExecuteNonQueries(SFDB_Table_Files.addErroredFileQuery, from f in files
+			where f is ErroredFile
+			select f, (object obj) => {
+				var erroredFile = obj as ErroredFile;
+				return new DbParameter[]{
+					new DbParameter("@CODE", DbType.Int32, (int)erroredFile.ErrorCode),
+					new DbParameter("@FILEPATH", DbType.String, erroredFile.LocalPath)
+				};
+			});
+			Prune();
+		}
+		/// <summary>
+		/// Deletes only rows with ErrorCode 0, so passing an ErroredFile removes nothing.
+		/// </summary>
+		public void RemoveRecentFiles(global::System.Collections.Generic.IEnumerable<RecentFile> files)
+		{
+			ExecuteNonQueries(SFDB_Table_Files.removeSyncedFileQuery, files, delegate(object obj)
+			{
+				RecentFile recentFile = obj as RecentFile;
+				return new DbParameter[]
+				{
+					new DbParameter("@FILEPATH", DbType.String, recentFile.LocalPath)
+				};
+			});
+		}
+		/// <summary>
+		/// Removes every errored row and keeps the synced history. The database is opened first if
+		/// the connection is not already open.
+		/// </summary>
+		public void CleanFailedFiles()
+		{
+			bool flag = base.SqlDb == null;
+			if (flag)
+			{
+				throw new global::System.Exception("Failed to initialize SFPrimeGlobal database");
+			}
+
+			bool flag2 = base.SqlDb.Connection.State != ConnectionState.Open;
+			if (flag2)
+			{
+				base.OpenDatabase();
+			}
+
+			string text = "delete from Files where ErrorCode <> " + 0;
+			base.ExecuteNonQuery(text, null);
+		}
+		/// <summary>
+		/// When the table is missing it is created with the newest schema. Otherwise, during an
+		/// upgrade, each step runs for every on-disk version below its threshold, so an old
+		/// database goes through all later steps in order. For example, version 2 runs the &lt;3,
+		/// &lt;4, &lt;5 and &lt;6 steps.
+		/// </summary>
+		public SFDB_Table_Files(bool fileSystemCaseSensitive = false)
+		{
+			global::JalvaRa.Diagnostics.FunctionTrace functionTrace = global::JalvaRa.Diagnostics.FunctionTrace.Enter(System.Reflection.MethodBase.GetCurrentMethod(), global::JalvaRa.Diagnostics.FunctionTraceLevel.Everything);
+			this.FileSystemCaseSensitive = fileSystemCaseSensitive;
+			bool flag = base.SqlDb != null && !base.SqlDb.TableExists("Files");
+			if (flag)
+			{
+				this.CreateEmptyTable();
+			}
+			else
+			{
+				bool flag2 = this.isUpgradingDb;
+				if (flag2)
+				{
+					// Version 1 stored check-out state inside FileAction, with 3 and 4 as its
+					// values. These rows move to CheckedOut 1 and 2 and FileAction is reset to 0.
+					// CheckedOut must exist before these updates run.
+					bool flag3 = this.SFDB_VersionInDisk == 1;
+					if (flag3)
+					{
+						bool flag4 = !base.SqlDb.ColumnExists("Files", "CheckedOut");
+						if (flag4)
+						{
+							base.SqlDb.ExecuteNonQuery("alter table [Files] add [CheckedOut] INTEGER", new DbParameter[]
+							{
+							});
+						}
+						else
+						{
+							functionTrace.Error("Unexpected column 'CheckedOut'", new object[]
+							{
+							});
+						}
+
+						string text = "CREATE INDEX IF NOT EXISTS FileActionIndex ON Files (FileAction DESC)";
+						base.SqlDb.ExecuteNonQuery(text, new DbParameter[]
+						{
+						});
+						string text2 = "CREATE INDEX IF NOT EXISTS Error_Index ON Files (Error DESC)";
+						base.SqlDb.ExecuteNonQuery(text2, new DbParameter[]
+						{
+						});
+						base.SqlDb.ExecuteNonQuery(string.Concat(new object[]
+						{
+							"update Files set CheckedOut = ",
+							1,
+							", FileAction = ",
+							0,
+							" where FileAction = ",
+							3
+						}), new DbParameter[]
+						{
+						});
+						base.SqlDb.ExecuteNonQuery(string.Concat(new object[]
+						{
+							"update Files set CheckedOut = ",
+							2,
+							", FileAction = ",
+							0,
+							" where FileAction = ",
+							4
+						}), new DbParameter[]
+						{
+						});
+					}
+
+					// Every existing row is marked error-free, because older schemas had no code
+					// to carry over.
+					bool flag5 = this.SFDB_VersionInDisk < 3;
+					if (flag5)
+					{
+						bool flag6 = !base.SqlDb.ColumnExists("Files", "ErrorCode");
+						if (flag6)
+						{
+							base.SqlDb.ExecuteNonQuery("alter table [Files] add [ErrorCode] INTEGER", new DbParameter[]
+							{
+							});
+						}
+						else
+						{
+							functionTrace.Error("Unexpected column 'ErrorCode'", new object[]
+							{
+							});
+						}
+
+						string text3 = "CREATE INDEX IF NOT EXISTS ErrorCode_Index ON Files (ErrorCode DESC)";
+						base.SqlDb.ExecuteNonQuery(text3, new DbParameter[]
+						{
+						});
+						base.SqlDb.ExecuteNonQuery("update Files set ErrorCode = " + 0, new DbParameter[]
+						{
+						});
+					}
+
+					// Rows with FileAction 1 are credited to the sync user ("Self"). The <5 step
+					// below relies on this value.
+					bool flag7 = this.SFDB_VersionInDisk < 4;
+					if (flag7)
+					{
+						bool flag8 = !base.SqlDb.ColumnExists("Files", "Creator");
+						if (flag8)
+						{
+							base.SqlDb.ExecuteNonQuery("alter table [Files] add [Creator] TEXT", new DbParameter[]
+							{
+							});
+						}
+						else
+						{
+							functionTrace.Error("Unexpected column 'Creator'", new object[]
+							{
+							});
+						}
+
+						// The literal must match SyncUserFileCreator.
+						base.SqlDb.ExecuteNonQuery("update Files set Creator = 'Self' where FileAction = " + 1, new DbParameter[]
+						{
+						});
+						bool flag9 = !base.SqlDb.ColumnExists("Files", "COExpirationDateTicks");
+						if (flag9)
+						{
+							base.SqlDb.ExecuteNonQuery("alter table [Files] add [COExpirationDateTicks] INTEGER", new DbParameter[]
+							{
+							});
+						}
+						else
+						{
+							functionTrace.Error("Unexpected column 'COExpirationDateTicks'", new object[]
+							{
+							});
+						}
+					}
+					// FileAction 1 or Creator 'Self' gives CreatedBySelf 1. Any other row gets 0,
+					// including rows with a NULL Creator.
+					bool flag10 = this.SFDB_VersionInDisk < 5;
+					if (flag10)
+					{
+						bool flag12 = !base.SqlDb.ColumnExists("Files", "CreatedBySelf");
+						if (flag12)
+						{
+							base.SqlDb.ExecuteNonQuery("alter table [Files] add [CreatedBySelf] INTEGER", new DbParameter[]
+							{
+							});
+						}
+						else
+						{
+							functionTrace.Error("Unexpected column 'CreatedBySelf'", new object[]
+							{
+							});
+						}
+
+						base.SqlDb.ExecuteNonQuery(string.Concat(new object[]
+						{
+							"UPDATE Files SET CreatedBySelf = CASE ",
+							" WHEN FileAction = ",
+							1,
+							" THEN ",
+							1,
+							" WHEN Creator = 'Self' THEN ",
+							1,
+							" ELSE ",
+							0,
+							" END"
+						}), new DbParameter[]
+						{
+						});
+					}
+
+					// Check-out data is copied to its own table last, after every column it reads
+					// (CheckedOut, COExpirationDateTicks) has been added by earlier steps.
+					bool flag11 = this.SFDB_VersionInDisk < 6;
+					if (flag11)
+					{
+						this.MigrateCICO();
+					}
+				}
+			}
+
+			functionTrace.Exit();
+		}
+		/// <summary>
+		/// FilePath is the primary key with ON CONFLICT REPLACE. On a case-insensitive file system
+		/// the text columns use NOCASE, so paths that differ only in letter case map to the same
+		/// row. A fresh table has no CheckedOut or COExpirationDateTicks columns.
+		/// </summary>
+		private void CreateEmptyTable()
+		{
+			bool flag = base.SqlDb != null;
+			if (flag)
+			{
+				string sql = "";
+				bool fileSystemCaseSensitive = this.FileSystemCaseSensitive;
+				if (fileSystemCaseSensitive)
+				{
+					sql = "CREATE TABLE IF NOT EXISTS [Files] ([FilePath] TEXT PRIMARY KEY ON CONFLICT REPLACE, [ID] TEXT, [FileAction] INTEGER, [ActionDateTicks] INTEGER, [Error] TEXT, [ErrorCode] INTEGER, [Creator] TEXT, [CreatedBySelf] INTEGER)";
+				}
+				else
+				{
+					sql = "CREATE TABLE IF NOT EXISTS [Files] ([FilePath] TEXT COLLATE NOCASE PRIMARY KEY ON CONFLICT REPLACE, [ID] TEXT COLLATE NOCASE, [FileAction] INTEGER, [ActionDateTicks] INTEGER, [Error] TEXT COLLATE NOCASE, [ErrorCode] INTEGER, [Creator] TEXT COLLATE NOCASE, [CreatedBySelf] INTEGER)";
+				}
+
+				base.SqlDb.ExecuteNonQuery(sql, new DbParameter[]
+				{
+				});
+				string text = "CREATE INDEX IF NOT EXISTS FileActionIndex ON Files (FileAction DESC)";
+				string text2 = "CREATE INDEX IF NOT EXISTS Error_Index ON Files (Error DESC)";
+				string text3 = "CREATE INDEX IF NOT EXISTS ErrorCode_Index ON Files (ErrorCode DESC)";
+				base.SqlDb.ExecuteNonQuery(text, new DbParameter[]
+				{
+				});
+				base.SqlDb.ExecuteNonQuery(text2, new DbParameter[]
+				{
+				});
+				base.SqlDb.ExecuteNonQuery(text3, new DbParameter[]
+				{
+				});
+			}
+		}
+		/// <summary>
+		/// Copies rows that have a path, a check-out state other than NotCheckedOut and an
+		/// expiration into the check-out table. Rows that fail to convert are skipped one by one,
+		/// so a single bad row does not stop the migration.
+		/// </summary>
+		private void MigrateCICO()
+		{
+			var list = new global::System.Collections.Generic.List<CheckedOutFile>();
+			global::System.Data.DataSet dataSet = ExecuteQuery(SFDB_Table_Files.selectCICOQuery, new DbParameter[]
+			{
+			});
+			bool flag = dataSet.Tables.Count > 0;
+			if (flag)
+			{
+				foreach (DataRow row in dataSet.Tables[0].Rows)
+				{
+					try
+					{
+						// Column order follows selectCICOQuery: path, expiration ticks, state,
+						// then a fourth column.
+						global::System.String text = (row[0] is global::System.DBNull) ? "" : row[0].ToString();
+						global::System.Nullable<global::System.DateTime> value = (!(row[1] is global::System.DBNull)) ? new global::System.Nullable<global::System.DateTime>(new global::System.DateTime(global::System.Convert.ToInt64(row[1]), global::System.DateTimeKind.Utc)) : null;
+						global::System.Nullable<SFCheckedOutState> value2 = (!(row[2] is global::System.DBNull)) ? new global::System.Nullable<SFCheckedOutState>((SFCheckedOutState)global::System.Convert.ToInt32(row[2])) : null;
+						global::System.String text2 = (row[3] is global::System.DBNull) ? "" : row[3].ToString();
+						if (!global::System.String.IsNullOrEmpty(text) && value2.HasValue && value2 != SFCheckedOutState.NotCheckedOut && value != null)
+						{
+							var item = new CheckedOutFile(text, value.Value, value2 == SFCheckedOutState.CheckedoutBySelf, text2);
+							list.Add(item);
+						}
+					}
+					catch
+					{
+					}
+				}
+			}
+
+			using (var sFDB_Table_CICO = new SFDB_Table_CICO(FileSystemCaseSensitive))
+			{
+				sFDB_Table_CICO.Add(list);
+			}
+		}
+		/// <summary>
+		/// Renames one row. If newPath already has a row, the primary key's ON CONFLICT REPLACE
+		/// replaces that row.
+		/// </summary>
+		public void ChangeFilePath(global::System.String oldPath, global::System.String newPath)
+		{
+			global::System.String sql = "update Files set FilePath=@newPath where FilePath=@oldPath";
+			ExecuteNonQuery(sql, new DbParameter[]{
+						new DbParameter( "@newPath",  DbType.String, newPath),
+						new DbParameter( "@oldPath",  DbType.String, oldPath)
+				});
+		}
+		private static string pruneQuery = "DELETE FROM Files WHERE FilePath NOT IN (SELECT FilePath FROM Files WHERE ErrorCode = " + 0 + " ORDER BY ActionDateTicks DESC LIMIT 100) AND ErrorCode = " + 0;
+		private static string addSyncedFileQuery = string.Concat(new string[]
+		{
+			"INSERT OR IGNORE INTO Files (",
+			"FilePath, ",
+			"ActionDateTicks, ",
+			"Creator, ",
+			"CreatedBySelf, ",
+			"ErrorCode) ",
+			"VALUES ( ",
+			"@FILEPATH, @TICKS, @CREATOR, @CREATED_BY_SELF, " + 0 + ")"
+		});
+		private static string addErroredFileQuery = string.Concat(new string[]
+		{
+			"INSERT OR IGNORE INTO Files (",
+			"FilePath, ",
+			"ActionDateTicks, ",
+			"Creator, ",
+			"CreatedBySelf, ",
+			"ErrorCode) ",
+			"VALUES ( ",
+			"@FILEPATH, 0, '', 1, @CODE)"
+		});
+		private static string removeSyncedFileQuery = "DELETE FROM Files WHERE FilePath = @FILEPATH AND ErrorCode = " + 0;
+		private static string selectCICOQuery = "SELECT FilePath, COExpirationDateTicks, CheckedOut FROM Files";
+	}
+}

@@ -1,0 +1,12 @@
+using Obrotro.MeldaRix.GarsaVan.Events.Models.Items.Interfaces;
+
+namespace Obrotro.MeldaRix.GarsaVan.Events.Models.Items.File
+{
+    /// <summary>
+    /// Path is a settable string with no check, so it may be null.
+    /// </summary>
+    public class FileSyncedEvent : IFileSyncEvent
+    {
+        public string Path { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using Obrotro.MeldaRix.GarsaVan.Events.Models.Interfaces;
+
+namespace Obrotro.MeldaRix.GarsaVan.Events.Models.State.Account
+{
+    /// <summary>
+    /// Marker event with no payload; its type alone signals the account was linked.
+    /// </summary>
+    public class MeldaRixAccountLinkedEvent : ISyncStateChangeEvent
+    {
+    }
+}

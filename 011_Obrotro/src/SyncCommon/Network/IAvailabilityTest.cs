@@ -1,0 +1,14 @@
+using System;
+using System.Threading.Tasks;
+
+namespace SyncCommon.Network
+{
+    //abstract out ping functionality
+    interface IAvailabilityTest : IDisposable
+    {
+        /// <summary>
+        /// Asynchronous, so a slow probe does not block the caller.
+        /// </summary>
+        Task<bool> CheckNetworkUp();
+    }
+}
