@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Obrotro.Sync.Service.Authentication;
 using MeldaRix.Api.Client.Requests;
-using SyncCommon.Settings.Settings;
+using static SyncCommon.Settings.Settings;
 using SyncCommon.SyncEngine.ENS;
 
 namespace Obrotro.Sync.Service.Authentication

@@ -7,7 +7,7 @@ using SimpleInjector;
 using JalvaRa.Diagnostics;
 using JalvaRa.Network;
 using JalvaRa.Utils;
-using SyncCommon.Settings.Settings;
+using static SyncCommon.Settings.Settings;
 
 namespace Obrotro.Sync.Service.Authentication
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using MonoMac.CoreFoundation;
 
 namespace JalvaRa.Interop.Mono.Mac.CoreFoundation
 {

@@ -6,6 +6,7 @@ using System.Text;
 using JalvaRa.Diagnostics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using MonoMac.CoreFoundation;
 
 namespace JalvaRa.Interop.Mono.Mac.Keychain
 {

@@ -1,3 +1,5 @@
+using MonoMac.CoreFoundation;
+
 namespace JalvaRa.Interop.Mono.Mac.Keychain
 {
     /// <summary>
