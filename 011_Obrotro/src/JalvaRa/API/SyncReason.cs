@@ -15,6 +15,11 @@ namespace JalvaRa.API
         FailsafeTimerSync,
         FilesystemTriggeredSync,
         CapabilitiesCheck,
-        UnitTest
+        UnitTest,
+        WipeCheck,
+        ClientApiCheckWipe,
+
+        // The name the engine uses for the reason above.
+        SyncUserCapabilitiesManager = CapabilitiesCheck
     }
 }

@@ -29,6 +29,10 @@ namespace JalvaRa.FileSystem
 	/// <summary>
 	/// Reads and writes the time attributes of files.
 	/// </summary>
+	/// <remarks>
+	/// Times travel as long values, not DateTime, so both sides must agree on the same tick or
+	/// epoch unit.
+	/// </remarks>
 	public interface IAttributeManager
 	{
 		/// <summary>

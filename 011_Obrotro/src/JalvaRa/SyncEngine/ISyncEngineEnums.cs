@@ -10,14 +10,27 @@ namespace JalvaRa.SyncEngine
 
         //SF Client Items
         UnableToDeleteItemRemotelyNotificationMessage = 1,
-        UnableToDeleteRemotelyFileCOByOthersNotificationMessage = 2
+        UnableToDeleteRemotelyFileCOByOthersNotificationMessage = 2,
+
+        // The names the engine uses for the codes above.
+        DeletedByOwner = UnableToDeleteItemRemotelyNotificationMessage,
+        CheckedOutByOthers = UnableToDeleteRemotelyFileCOByOthersNotificationMessage
     }
 
     public enum SFCheckedOutState
     {
         NotCheckedOut = 0,
         CheckedoutBySelf = 1,
-        CheckedoutByOthers = 2
+        CheckedoutByOthers = 2,
+
+        // The names the engine uses for the states above.
+        CheckedOutBySelf = CheckedoutBySelf,
+        CheckedOutByOthers = CheckedoutByOthers,
+        CICO_NONE = NotCheckedOut,
+        CICO_USER = CheckedoutBySelf,
+        CICO_OTHERUSER = CheckedoutByOthers,
+        Local = NotCheckedOut,
+        LocalOnline = CheckedoutBySelf
     }
 
     public enum SFFileAction
@@ -26,7 +39,12 @@ namespace JalvaRa.SyncEngine
         FileUploaded = 1,
         FileDownloaded = 2,
         FileCheckedoutBySelf = 3,//used by SF Client App
-        FileCheckedoutByOthers = 4 //used by SF Client App
+        FileCheckedoutByOthers = 4, //used by SF Client App
+
+        // The names the engine uses for the actions above.
+        ClientCreate = FileUploaded,
+        SFACT_UPLOAD = FileUploaded,
+        SFACT_DOWNLOAD = FileDownloaded
     }
 
     /// <summary>
@@ -63,6 +81,19 @@ namespace JalvaRa.SyncEngine
         oauth_win_ad = 6,
         oauth_win_sso = 7,
         oauth_saml_forms = 8,
+
+        // The names the sign-in code uses for the kinds above; the last two have none.
+        Forms = meldarix,
+        UsernamePassword = meldarix,
+        MeldaRixSaml = saml,
+        ADFS = win_ad,
+        AD_FS = win_ad,
+        MeldaRixSsoWindows = win_sso,
+        SamlIntegrated = win_sso,
+        OAuth = oauth_meldarix,
+        PassiveAuth = oauth_saml,
+        Obrotro = 9,
+        MeldaRixSsoSAuth = 10,
     };
     /// <summary>
     /// File State that has been persisted into db and notified to UI
@@ -79,6 +110,34 @@ namespace JalvaRa.SyncEngine
         file_checkedout_byothers = 0x40,
         file_checkedout_byself = 0x80,
         file_access_denied = 0x100,
+        file_network_error = 0x200,
+
+        // The names the engine uses for the states above.
+        Normal = file_synced,
+        Synced = file_synced,
+        OK = file_synced,
+        Online = file_synced,
+        OutDuplicate = file_conflict,
+        InProgress = file_in_progress,
+        TransferInProgress = file_in_progress,
+        Uploading = file_in_progress,
+        Excluded = file_excluded,
+        Error = file_error,
+        ErrorDownloadFailed = file_error,
+        ErrorFileMissingInCloudStorage = file_error,
+        ErrorRestrictedOrViewOnlyFile = file_error,
+        Pending = file_in_queue,
+        Local = file_in_queue,
+        Locked = file_checkedout_byothers,
+        CheckedOutToOther = file_checkedout_byothers,
+        // A file checked out by another user is kept read-only.
+        SFS_FROZEN = file_checkedout_byothers,
+        CheckedOut = file_checkedout_byself,
+        CheckedOutToMe = file_checkedout_byself,
+        DownloadCheckedOutOnline = file_checkedout_byself,
+        DownloadCheckedOutOffline = file_checkedout_byself,
+        AccessDenied = file_access_denied,
+        NetworkError = file_network_error,
     };
 
 }

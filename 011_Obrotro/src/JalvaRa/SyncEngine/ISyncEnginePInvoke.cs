@@ -105,6 +105,118 @@ namespace JalvaRa.SyncEngine
         /// </summary>
         SFError_WindowsPipeEnded = 0xA0F00000 + 0x100000 + 0x6D,
         // IPC errors - end
+
+        // Windows errors from the IPC and file calls, offset as above.
+        IpcInProgress = SFError_WindowsBase + 0x3E5, // ERROR_IO_PENDING
+        Error_SharingViolation = SFError_WindowsBase + 0x20, // ERROR_SHARING_VIOLATION
+        WIN32_ERROR_LOCK = SFError_WindowsBase + 0x21, // ERROR_LOCK_VIOLATION
+
+        // The names the engine, the screens and the IPC use for the codes above.
+        Success = SfSuccess,
+        Ok = SfSuccess,
+        OK = SfSuccess,
+        sfOK = SfSuccess,
+        Common_Success = SfSuccess,
+        NoError = SfSuccess,
+        SUCCESS = SfSuccess,
+        success = SfSuccess,
+        sf_result_ok = SfSuccess,
+        SF_S_OK = SfSuccess,
+        SF_ERROR_SUCCESS = SfSuccess,
+        E_NONE = SfSuccess,
+        OfflineIpcSuccess = SfSuccess,
+        NoMemory = SfError_NoMemory,
+        InvalidArg = SfError_BadArgument,
+        Common_ArgError = SfError_BadArgument,
+        E_SFCONFLICT_BAD_PARAM = SfError_BadArgument,
+        FileNotFound = SfError_FileNotFound,
+        Error_FileNotFound = SfError_FileNotFound,
+        FailDownloadNotFound = SfError_FileNotFound,
+        IpcOssCancelled = SfError_IpcCancelled,
+        IpcDisconnected = SfError_IpcEnded,
+        Common_Unimplemented = SfError_UnknownCommand,
+        LoginFail = SfError_LogonFailure,
+        E_AUTHCREDNOTDECRYPTABLE = SfError_LogonFailure,
+        sfUserHomeNotFound = SfError_HomeFolderNotFound,
+        E_APICALLFAILED = SfError_WebServiceFailure,
+        ERR_MELDARIX_SERVER_ERROR = SfError_WebServiceFailure,
+        LocalIOError = SfError_FileIOFailure,
+        FailFileSystemError = SfError_FileIOFailure,
+        E_SFCONFLICT_ALGORITHM = SfError_FileConflictResolutionFailure,
+        JobAlreadyExists = SfError_JobAlreadyExists,
+        NetworkFailed = SfError_NetworkFailed,
+        HRESULT_WININET_CANNOT_CONNECT = SfError_NetworkFailed,
+        DatabaseFail = SfError_DatabaseError,
+        PrimeDatabaseFail = SfError_DatabaseError,
+        E_DB_FAILURE = SfError_DatabaseError,
+        AccessDenied = SfError_AccessDenied,
+        Error_AccessDenied = SfError_AccessDenied,
+        ERR_FILE_ACCESS_DENIED = SfError_AccessDenied,
+        SyncNotEnabled = SfError_SyncNotEnabled,
+        E_STATUS_PERMISSION_DENIED_USER_BLOCKED = SfError_SyncNotEnabled,
+        ZoneLoginFailed = SfError_ZoneLogonFailure,
+        E_AUTHCREDNOTDECRYPTABLE_GLOBAL = SfError_ZoneLogonFailure,
+        IsNotAllowed = SfError_NotAllowed,
+        Forbidden = SfError_NotAllowed,
+        NetworkUnavailable = SfError_NetworkUnavailable,
+        CICOConflict = SfError_CICOConflict,
+        RemoteWipePending = SfError_RemoteWipeInitiated,
+        FailFileTooLarge = SfError_FileTooLarge,
+        OperationCancelled = SfError_OperationCancelled,
+        OperationCanceled = SfError_OperationCancelled,
+        FailOperationCancelled = SfError_OperationCancelled,
+        CancelledByUser = SfError_OperationCancelled,
+        garsaVanNotReady = SfError_StillInitializing,
+        ERR_INVALID_FILE_TYPE = SfError_FileFormatInvalid,
+        RetryTransfer = SfError_TransferRetry,
+        ExternalFileLocked = SfError_FileLocked,
+        NoCreateAccess = SfError_UploadPermission,
+        MaxFileSizeExceeded = SfError_FileExceedsMaxSize,
+        IpcBrokenPipe = SFError_WindowsPipeEnded,
+
+        // Results that no code above stands for, each with a code of its own.
+        APIFessFail = 0xA0000050,
+        CloudResolutionFailure = 0xA0000051,
+        ComponentNotAvailable = 0xA0000052,
+        Conflict = 0xA0000053,
+        Disconnected = 0xA0000054,
+        E_FAIL = 0xA0000055,
+        ERR_INSUFFICIENT_DISK_SPACE = 0xA0000056,
+        ERR_INTEGRITY_CHECK_FAILED = 0xA0000057,
+        ERR_INVALID_FILE_NAME = 0xA0000058,
+        Error_PermissionDeniedByUser = 0xA0000059,
+        Error_ReadOnly = 0xA000005A,
+        Error_StreamIntegrityFlagCorrupted = 0xA000005B,
+        FailDownloadCreateFile = 0xA000005C,
+        FailDownloadedFileDeleted = 0xA000005D,
+        FailFileDownloadDeletedInCloud = 0xA000005E,
+        FailFileDownloadRestricted = 0xA000005F,
+        FailFileSize = 0xA0000060,
+        FailFileTimeStamps = 0xA0000061,
+        FailStorageCredentialsMissingOrCorrupted = 0xA0000062,
+        Failure = 0xA0000063,
+        GetFolderLinkFail = 0xA0000064,
+        GetFolderSupportsVersionsFail = 0xA0000065,
+        GetLinkFail = 0xA0000066,
+        GetOwnerFail = 0xA0000067,
+        HandShakeFail = 0xA0000068,
+        Ignore = 0xA0000069,
+        InvalidError = 0xA000006A,
+        InvalidHandle = 0xA000006B,
+        JobCreationError = 0xA000006C,
+        JobStopSyncingIsOn = 0xA000006D,
+        ListenerStartFailed = 0xA000006E,
+        LogoutFail = 0xA000006F,
+        MoveToMeldaRixFail = 0xA0000070,
+        NewShareFail = 0xA0000071,
+        OperationEndBecauseDisconnect = 0xA0000072,
+        OperationFailed = 0xA0000073,
+        ParentMissing = 0xA0000074,
+        SetCicoStateFail = 0xA0000075,
+        StorageError = 0xA0000076,
+        Sync_NotConfigured = 0xA0000077,
+        UnknownError = 0xA0000078,
+        UploadVerificationFailed = 0xA0000079,
     };
 
     /// <summary>
@@ -118,12 +230,22 @@ namespace JalvaRa.SyncEngine
         job_queued,
         job_error,
         job_deleted,
-        job_dummy
+        job_dummy,
+
+        // The names the engine uses for the states above.
+        Running = job_running,
+        Active = job_running,
+        Paused = job_paused,
+        Stopped = job_paused
     }
 
     public enum GarsaVanQueueState
     {
         queue_idle = 0,
-        queue_running
+        queue_running,
+
+        // The names the engine uses for the states above.
+        Idle = queue_idle,
+        Syncing = queue_running
     }
 }

@@ -1,8 +1,6 @@
 using JalvaRa.Diagnostics;
-using JalvaRa.Entities;
 using JalvaRa.SQLite;
 using JalvaRa.SyncEngine.Dashboard;
-using JalvaRa.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -5,7 +5,6 @@ using System.Reflection;
 using JalvaRa.Diagnostics;
 using JalvaRa.SQLite;
 using JalvaRa.SyncEngine.Dashboard;
-using JalvaRa.Utilities;
 
 namespace JalvaRa.SyncEngine
 {

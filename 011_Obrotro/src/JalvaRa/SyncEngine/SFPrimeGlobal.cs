@@ -6,7 +6,6 @@ using System.Reflection;
 using JalvaRa.Diagnostics;
 using JalvaRa.FileSystem;
 using JalvaRa.SQLite;
-using JalvaRa.MeldaRix;
 using SyncCommon.Settings;
 
 namespace JalvaRa.SyncEngine

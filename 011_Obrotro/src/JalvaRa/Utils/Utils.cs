@@ -1,8 +1,6 @@
 using SyncCommon.Settings;
 using JalvaRa;
 using JalvaRa.Diagnostics;
-using JalvaRa.Enums;
-using MeldaRix.Api.Models;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -16,8 +14,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
-using MeldaRix.Api.Client.Security.Authentication;
-using JalvaRa.Utils.Extensions;
 using JalvaRa.Utils;
 using JalvaRa.API;
 using JalvaRa.MacDefaults;

@@ -7,7 +7,7 @@ namespace SyncCommon.Network
     /// <summary>
     /// A receiver of network notifications that uses the .NET <see cref="NetworkChange"/> static object to receive notifications.
     /// </summary>
-    internal class FrameworkEventReceiver : IDisposable
+    internal class FrameworkEventReceiver : IFrameworkEventReceiver
     {
         private bool _disposed;
 

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace SyncCommon.Network
 {
     //abstract out ping functionality
-    interface IAvailabilityTest : IDisposable
+    public interface IAvailabilityTest : IDisposable
     {
         /// <summary>
         /// Asynchronous, so a slow probe does not block the caller.

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using JalvaRa.Diagnostics;
-using JalvaRa.MeldaRix;
 using JalvaRa.SyncEngine.DeltaCollections;
 
 namespace JalvaRa.SyncEngine.Dashboard

@@ -23,7 +23,7 @@ namespace JalvaRa.SyncEngine.Dashboard
 			// the clear and the refill.
 			lock (_listLock)
 			{
-				using (var filesTable = new SFDB_Table_Files(throwExceptions: false))
+				using (var filesTable = new SFDB_Table_Files(false))
 				{
 					_filesList.Clear();
 					foreach (var file in filesTable.GetRecentFiles())

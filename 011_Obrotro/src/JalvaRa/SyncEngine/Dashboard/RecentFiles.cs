@@ -69,7 +69,7 @@ namespace JalvaRa.SyncEngine.Dashboard
 			{
 				// Removed entries are written before added ones, and a table call is skipped when
 				// its set is empty.
-				using (var filesTable = new SFDB_Table_Files(throwExceptions: false))
+				using (var filesTable = new SFDB_Table_Files(false))
 				{
 					IEnumerable<RecentFile> addedFiles, removedFiles;
 					_filesList.Checkpoint(out addedFiles, out removedFiles);
@@ -205,7 +205,7 @@ namespace JalvaRa.SyncEngine.Dashboard
 		{
 			lock (_listLock)
 			{
-				using (var filesTable = new SFDB_Table_Files(throwExceptions: false))
+				using (var filesTable = new SFDB_Table_Files(false))
 				{
 					_filesList.Clear();
 					foreach (var file in filesTable.GetRecentFiles())

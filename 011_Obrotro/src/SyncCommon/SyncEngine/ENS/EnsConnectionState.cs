@@ -7,5 +7,9 @@ namespace SyncCommon.SyncEngine.ENS
     {
         EnsConnected,
         EnsNotConnected,
+
+        // The names the ENS client uses for the states above.
+        Connected = EnsConnected,
+        Disconnected = EnsNotConnected,
     }
 }

@@ -18,6 +18,14 @@ namespace SyncCommon.SyncEngine.ENS
         Create,
         Update,
         Delete,
-        Other
+        Other,
+        Move,
+
+        // The names the API calls and the ENS client use. A rename is tracked as an update, so an
+        // expected rename matches the one received.
+        Modify = Update,
+        Rename = Update,
+        RENAME = Update,
+        NoAction = Other
     }
 }

@@ -10,6 +10,11 @@ namespace SyncCommon.Events.Models.Telemetry
         FileDownloadThreaded,
         BulkDownload,
         FileUpload,
-        FileUploadThreaded
+        FileUploadThreaded,
+
+        // The engine reports the mode of a transfer, whichever its direction.
+        Normal = 5,
+        Threaded = 6,
+        ReadToEnd = BulkDownload
     }
 }

@@ -20,8 +20,9 @@ namespace Obrotro.MeldaRix.GarsaVan.Events.Services
         /// </summary>
         public void StartCoordinating()
         {
-            // The loop runs on a thread pool task for the life of the queue.
-            Task.Factory.StartNew(() => HandleTasks());
+            // The loop runs for the life of the queue, so it gets a thread of its own rather than
+            // holding a pool thread.
+            Task.Factory.StartNew(() => HandleTasks(), TaskCreationOptions.LongRunning);
         }
 
         private void HandleTasks()
