@@ -7,6 +7,7 @@ using JalvaRa.Utils;
 using SyncCommon.Settings.Interfaces;
 using SyncCommon.Settings.Models;
 using SyncCommon.Settings.PersistStorage;
+using SyncCommon.Utils;
 
 namespace SyncCommon.Settings
 {
@@ -60,6 +61,13 @@ namespace SyncCommon.Settings
         public static OptionsSettings Options { get; } = new OptionsSettings();
 
         public static ProxyConfigSettings ProxyConfig { get; } = new ProxyConfigSettings();
+
+        /// <summary>
+        /// The login chosen per restricted zone host; the Mac client keeps none.
+        /// </summary>
+        public static IZoneCredentialStore Zones { get; } = CommonUtils.IsMono
+            ? (IZoneCredentialStore)new MacZoneCredentialStore()
+            : new ZoneCredentialStore(new WinZoneZoneKeyValueStore(), new CryptoSecureString());
 
         /// <summary>
         /// Removes the account of the user (after a remote wipe); folders and device stay.
