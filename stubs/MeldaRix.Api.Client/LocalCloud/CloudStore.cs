@@ -1,0 +1,778 @@
+// Part of the cloud SDK stand-in: the local cloud store that answers every query in-process.
+//
+// The store is a folder: $MELDARIX_CLOUD, else ~/.meldarix-cloud. To set one up, write
+// account.json there, e.g. {"Subdomain":"acme","UserName":"ann@acme.test","CompanyName":"Acme"}
+// (fields of AccountRecord; ControlPlane defaults to "meldarix.test"), or call CloudStore.Create.
+// The store then holds that account, its user and the user's home folder; the sign-in stand-in
+// (IssueToken) approves that account. Programs that share the folder see each other's changes.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using MeldaRix.Api.Client.Exceptions;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Api.Client.Security.Authentication.OAuth2;
+using MeldaRix.Api.Client.Security.Cryptography;
+using Newtonsoft.Json;
+using File = MeldaRix.Api.Client.Models.File;
+
+namespace MeldaRix.Api.Client.LocalCloud
+{
+    public partial class CloudStore
+    {
+        public const string FolderVariable = "MELDARIX_CLOUD";
+
+        private static readonly object ProcessLock = new object();
+        private static readonly string[] HomeAliases = { "home", "root", "top", "myfolders" };
+
+        private CloudStore(string folder)
+        {
+            Folder = folder;
+        }
+
+        public string Folder { get; }
+
+        private string IndexFile => Path.Combine(Folder, "index.json");
+
+        private string FilesFolder => Path.Combine(Folder, "files");
+
+        public static string DefaultFolder
+        {
+            get
+            {
+                var folder = Environment.GetEnvironmentVariable(FolderVariable);
+                return string.IsNullOrEmpty(folder)
+                    ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".meldarix-cloud")
+                    : folder;
+            }
+        }
+
+        /// <summary>
+        /// The store in folder (default: DefaultFolder), set up from its account.json on first use.
+        /// </summary>
+        public static CloudStore Open(string folder = null)
+        {
+            var store = new CloudStore(folder ?? DefaultFolder);
+            var accountFile = Path.Combine(store.Folder, "account.json");
+            if (!System.IO.File.Exists(store.IndexFile) && System.IO.File.Exists(accountFile))
+            {
+                store.SetUp(JsonConvert.DeserializeObject<AccountRecord>(System.IO.File.ReadAllText(accountFile)));
+            }
+
+            return store;
+        }
+
+        /// <summary>
+        /// Makes a new store in folder holding this account, its user and the user's home folder.
+        /// </summary>
+        public static CloudStore Create(string folder, AccountRecord account)
+        {
+            var store = new CloudStore(folder);
+            store.SetUp(account);
+            return store;
+        }
+
+        private void SetUp(AccountRecord account)
+        {
+            Directory.CreateDirectory(FilesFolder);
+            account.Id = account.Id ?? NewId("a");
+            account.UserId = account.UserId ?? NewId("us");
+            account.CompanyName = account.CompanyName ?? account.Subdomain;
+            var now = DateTime.UtcNow;
+            var home = new ItemRecord
+            {
+                Id = account.HomeFolderId ?? NewId("fo"),
+                IsFolder = true,
+                Name = "Personal Folders",
+                FileName = "Personal Folders",
+                CreationDate = now,
+                ProgenyEditDate = now
+            };
+            account.HomeFolderId = home.Id;
+            Access(index =>
+            {
+                index.Account = account;
+                index.Items.Add(home);
+                return true;
+            });
+        }
+
+        public AccountRecord Account => Read(index => index.Account);
+
+        /// <summary>
+        /// The sign-in stand-in: a new token for the store's user when subdomain is its account's.
+        /// </summary>
+        public OAuthToken IssueToken(string subdomain)
+        {
+            return Access(index =>
+            {
+                if (!string.Equals(subdomain, index.Account.Subdomain, StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new ODataException(HttpStatusCode.BadRequest, "Unknown account: " + subdomain);
+                }
+
+                return NewToken(index);
+            });
+        }
+
+        /// <summary>
+        /// Asks the store's account for a remote wipe of this device.
+        /// </summary>
+        public void RequestWipe(string deviceId)
+        {
+            Access(index => FindDevice(index, deviceId).WipeToken = NewId("wt"));
+        }
+
+        internal void CheckOAuthClient(string clientId, string clientSecret, Uri address)
+        {
+            if (string.IsNullOrEmpty(clientId) || string.IsNullOrEmpty(clientSecret))
+            {
+                throw new WebAuthenticationException(address);
+            }
+        }
+
+        internal OAuthToken RefreshToken(string refreshToken, Uri address)
+        {
+            return Access(index =>
+            {
+                var old = index.Tokens.FirstOrDefault(t => t.RefreshToken == refreshToken);
+                if (old == null)
+                {
+                    throw new ODataException(HttpStatusCode.BadRequest, "invalid_grant");
+                }
+
+                index.Tokens.Remove(old);
+                return NewToken(index);
+            });
+        }
+
+        private static OAuthToken NewToken(CloudIndex index)
+        {
+            var record = new TokenRecord
+            {
+                AccessToken = NewId("at"),
+                RefreshToken = NewId("rt"),
+                ExpiresAt = DateTime.UtcNow.AddMinutes(index.Account.TokenLifetimeMinutes)
+            };
+            index.Tokens.RemoveAll(t => t.ExpiresAt < DateTime.UtcNow.AddDays(-30));
+            index.Tokens.Add(record);
+            return new OAuthToken
+            {
+                AccessToken = record.AccessToken,
+                RefreshToken = record.RefreshToken,
+                Subdomain = index.Account.Subdomain,
+                ApiControlPlane = index.Account.ControlPlane,
+                ApplicationControlPlane = index.Account.ControlPlane,
+                ExpirationDate = new DateTimeOffset(record.ExpiresAt, TimeSpan.Zero)
+            };
+        }
+
+        /// <summary>
+        /// The session of the request's AuthId, or a new one for a valid access token.
+        /// </summary>
+        internal Session GetSession(Request request)
+        {
+            return Access(index =>
+            {
+                var authId = request.Client.AuthenticationId;
+                if (string.IsNullOrEmpty(authId) || index.Sessions.All(s => s.AuthId != authId))
+                {
+                    CheckAccessToken(index, request);
+                    authId = NewId("au");
+                    index.Sessions.Add(new SessionRecord { AuthId = authId, Created = DateTime.UtcNow });
+                }
+
+                return new Session { Id = authId, Principal = ToUser(index) };
+            });
+        }
+
+        private static void CheckAccessToken(CloudIndex index, Request request)
+        {
+            var token = request.Client.AccessToken;
+            if (string.IsNullOrEmpty(token) || !index.Tokens.Any(t => t.AccessToken == token && t.ExpiresAt > DateTime.UtcNow))
+            {
+                throw new WebAuthenticationException(request.Address);
+            }
+        }
+
+        /// <summary>
+        /// Refuses a request that carries neither a known AuthId nor a valid access token.
+        /// </summary>
+        private static void Authenticate(CloudIndex index, Request request)
+        {
+            var authId = request.Client.AuthenticationId;
+            if (string.IsNullOrEmpty(authId) || index.Sessions.All(s => s.AuthId != authId))
+            {
+                CheckAccessToken(index, request);
+            }
+        }
+
+        internal User GetUser(Request request, string id)
+        {
+            return Read(request, index =>
+            {
+                if (!string.IsNullOrEmpty(id) && id != index.Account.UserId)
+                {
+                    throw NotFound("User " + id);
+                }
+
+                return (User)ToUser(index);
+            });
+        }
+
+        private static AccountUser ToUser(CloudIndex index)
+        {
+            var account = index.Account;
+            return new AccountUser
+            {
+                Id = account.UserId,
+                Username = account.UserName,
+                FirstName = account.FirstName,
+                LastName = account.LastName,
+                FullName = (account.FirstName + " " + account.LastName).Trim(),
+                IsAdministrator = account.IsAdministrator,
+                Roles = new[] { UserRole.Employee },
+                HomeFolder = new Folder { Id = account.HomeFolderId },
+                Account = new Account { Id = account.Id, CompanyName = account.CompanyName, PlanName = account.PlanName }
+            };
+        }
+
+        internal Account GetBranding(Request request)
+        {
+            var account = Account;
+            return new Account { Id = account.Id, CompanyName = account.CompanyName };
+        }
+
+        internal SSOInfo GetSsoInfo(Request request, string subdomain)
+        {
+            var account = AccountOf(subdomain);
+            return new SSOInfo
+            {
+                ApiControlPlane = account.ControlPlane,
+                AppControlPlane = account.ControlPlane,
+                Info = new[] { new SSOInfoEntry { Key = "MeldarixForms", Value = "https://" + account.Subdomain + "." + account.ControlPlane + "/login" } }
+            };
+        }
+
+        internal RequireWebPopResult RequireWebPop(Request request, string subdomain)
+        {
+            return new RequireWebPopResult { RequireWebPop = AccountOf(subdomain).RequireWebPop };
+        }
+
+        private AccountRecord AccountOf(string subdomain)
+        {
+            var account = Account;
+            if (!string.Equals(subdomain, account.Subdomain, StringComparison.OrdinalIgnoreCase))
+            {
+                throw NotFound("Account " + subdomain);
+            }
+
+            return account;
+        }
+
+        internal OutlookInformation GetOutlookInformation(Request request)
+        {
+            return Read(request, index =>
+            {
+                if (index.Account.OutlookLinkExpiration == null)
+                {
+                    throw NotFound("Outlook settings");
+                }
+
+                return new OutlookInformation { LinkExpiration = new LinkExpiration { Value = index.Account.OutlookLinkExpiration } };
+            });
+        }
+
+        internal ODataFeed<Capability> GetCapabilities(Request request)
+        {
+            return Read(request, index => new ODataFeed<Capability>
+            {
+                Feed = index.Account.Capabilities.Select(name => new Capability { Name = new SafeEnum<CapabilityName> { Value = name } }).ToList()
+            });
+        }
+
+        internal PowerTools GetPowerTools(Request request)
+        {
+            return Read(request, index => new PowerTools { SyncOverrideKey = index.Account.SyncOverrideKey });
+        }
+
+        internal EnsSubscriberConfiguration GetEnsConfiguration(Request request)
+        {
+            return Read(request, index => new EnsSubscriberConfiguration
+            {
+                RecommendedPollingSyncInterval = TimeSpan.FromSeconds(index.Account.EnsPollingIntervalSeconds),
+                FailSafePollingCount = index.Account.EnsFailSafePollingCount
+            });
+        }
+
+        internal DeviceUser RegisterDevice(Request request, DeviceUser deviceUser)
+        {
+            return Write(request, index =>
+            {
+                var device = index.Devices.FirstOrDefault(d => d.Id == deviceUser.Device.Id);
+                if (device == null)
+                {
+                    device = new DeviceRecord { Id = deviceUser.Device.Id };
+                    index.Devices.Add(device);
+                }
+
+                device.FriendlyName = deviceUser.FriendlyName;
+                device.ToolVersion = deviceUser.Device.ToolVersion;
+                return new DeviceUser { Id = device.Id, FriendlyName = device.FriendlyName, DeviceType = deviceUser.DeviceType, Device = new Device { Id = device.Id } };
+            });
+        }
+
+        internal DeviceStatus GetDeviceStatus(Request request, string deviceId)
+        {
+            return Read(request, index =>
+            {
+                var device = FindDevice(index, deviceId);
+                return new DeviceStatus
+                {
+                    UsersToWipe = device.WipeToken == null
+                        ? new List<DeviceUserWipe>()
+                        : new List<DeviceUserWipe> { new DeviceUserWipe { Id = index.Account.UserId, WipeToken = device.WipeToken } }
+                };
+            });
+        }
+
+        internal void ReportWipeDone(Request request, string deviceId)
+        {
+            Write(request, index => FindDevice(index, deviceId).WipeToken = null);
+        }
+
+        private static DeviceRecord FindDevice(CloudIndex index, string deviceId)
+        {
+            var device = index.Devices.FirstOrDefault(d => d.Id == deviceId);
+            if (device == null)
+            {
+                throw NotFound("Device " + deviceId);
+            }
+
+            return device;
+        }
+
+        internal Share CreateShare(Request request, Share share)
+        {
+            return Write(request, index =>
+            {
+                var record = new ShareRecord
+                {
+                    Id = NewId("s"),
+                    Title = share.Title,
+                    ItemIds = share.Items.Select(item => FindItem(index, IdOf(item.url)).Id).ToList(),
+                    ExpirationDate = share.ExpirationDate
+                };
+                index.Shares.Add(record);
+                return new Share { Id = record.Id, Title = record.Title, ExpirationDate = record.ExpirationDate };
+            });
+        }
+
+        private static string IdOf(Uri itemUrl)
+        {
+            var path = Uri.UnescapeDataString(itemUrl.AbsolutePath);
+            var start = path.LastIndexOf('(');
+            return start < 0 ? string.Empty : path.Substring(start + 1).TrimEnd(')');
+        }
+
+        #region Items
+
+        internal Item GetItem(Request request, string idOrAlias)
+        {
+            return Read(request, index => ToModel(index, FindItem(index, idOrAlias)));
+        }
+
+        internal Item GetItemByPath(Request request, string path)
+        {
+            return Read(request, index =>
+            {
+                var item = FindItem(index, index.Account.HomeFolderId);
+                foreach (var name in (path ?? string.Empty).Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    item = Children(index, item.Id).FirstOrDefault(child => string.Equals(child.FileName, name, StringComparison.OrdinalIgnoreCase));
+                    if (item == null)
+                    {
+                        throw NotFound("Path " + path);
+                    }
+                }
+
+                return ToModel(index, item);
+            });
+        }
+
+        internal ODataFeed<Item> GetChildren(Request request, string folderId)
+        {
+            return Read(request, index =>
+            {
+                var folder = FindItem(index, folderId);
+                var children = Children(index, folder.Id).Select(child => ToModel(index, child));
+                if (request.TypeFilter != null)
+                {
+                    children = children.Where(request.TypeFilter.Admits);
+                }
+
+                return new ODataFeed<Item> { Feed = children.ToList() };
+            });
+        }
+
+        /// <summary>
+        /// The folders above the item, from the top of the user's tree down to its parent.
+        /// </summary>
+        internal ODataFeed<Item> GetBreadcrumbs(Request request, string itemId)
+        {
+            return Read(request, index =>
+            {
+                var crumbs = new List<Item>();
+                for (var item = FindItem(index, itemId); item.ParentId != null; )
+                {
+                    item = FindItem(index, item.ParentId);
+                    crumbs.Insert(0, ToModel(index, item));
+                }
+
+                return new ODataFeed<Item> { Feed = crumbs };
+            });
+        }
+
+        /// <summary>
+        /// Every version of the stream that the id (a stream id or one version's id) belongs to.
+        /// </summary>
+        internal ODataFeed<Item> GetStream(Request request, string id)
+        {
+            return Read(request, index =>
+            {
+                var streamId = FindItem(index, id).StreamId;
+                return new ODataFeed<Item>
+                {
+                    Feed = index.Items.Where(i => i.StreamId == streamId && !i.IsDeleted).Select(i => ToModel(index, i)).ToList()
+                };
+            });
+        }
+
+        /// <summary>
+        /// Moves the item when the update carries another parent and renames it (every version of
+        /// a file) when it carries a name.
+        /// </summary>
+        internal Item UpdateItem(Request request, string id, Item update)
+        {
+            return Write(request, index =>
+            {
+                var item = FindItem(index, id);
+                if (update.Parent != null && update.Parent.Id != item.ParentId)
+                {
+                    Move(index, request, item, update.Parent.Id);
+                }
+
+                if (!string.IsNullOrEmpty(update.FileName ?? update.Name))
+                {
+                    foreach (var version in Versions(index, item))
+                    {
+                        version.FileName = update.FileName ?? update.Name;
+                        version.Name = update.Name ?? update.FileName;
+                    }
+
+                    Changed(index, request, "ItemRenamed", item, item.ParentId);
+                }
+
+                return ToModel(index, item);
+            });
+        }
+
+        private static IEnumerable<ItemRecord> Versions(CloudIndex index, ItemRecord item)
+        {
+            return item.StreamId == null ? new[] { item } : index.Items.Where(i => i.StreamId == item.StreamId).ToArray();
+        }
+
+        private static IEnumerable<ItemRecord> Children(CloudIndex index, string folderId)
+        {
+            return index.Items.Where(i => i.ParentId == folderId && i.IsCurrent && !i.IsDeleted);
+        }
+
+        /// <summary>
+        /// The item with this id, the current version of this stream id, or the home folder for
+        /// its aliases; a missing item is a 404.
+        /// </summary>
+        private static ItemRecord FindItem(CloudIndex index, string idOrAlias)
+        {
+            var id = HomeAliases.Contains((idOrAlias ?? string.Empty).ToLowerInvariant()) ? index.Account.HomeFolderId : idOrAlias;
+            var item = index.Items.FirstOrDefault(i => i.Id == id && !i.IsDeleted)
+                ?? index.Items.FirstOrDefault(i => i.StreamId == id && i.IsCurrent && !i.IsDeleted);
+            if (item == null)
+            {
+                throw NotFound("Item " + idOrAlias);
+            }
+
+            return item;
+        }
+
+        /// <summary>
+        /// Records a change in the journal and marks the folders above it as changed.
+        /// </summary>
+        private static void Changed(CloudIndex index, Request request, string eventType, ItemRecord item, string parentId)
+        {
+            var now = DateTime.UtcNow;
+            item.ProgenyEditDate = now;
+            for (var folder = index.Items.FirstOrDefault(i => i.Id == parentId); folder != null; folder = index.Items.FirstOrDefault(i => i.Id == folder.ParentId))
+            {
+                folder.ProgenyEditDate = now;
+            }
+
+            index.Journal.Add(new JournalEntry
+            {
+                Sequence = index.Journal.Count == 0 ? 1 : index.Journal[index.Journal.Count - 1].Sequence + 1,
+                Time = now,
+                EventType = eventType,
+                ItemId = item.Id,
+                ParentId = parentId,
+                DeviceId = request.DeviceId
+            });
+        }
+
+        private Item ToModel(CloudIndex index, ItemRecord record)
+        {
+            var account = index.Account;
+            Item item;
+            if (record.IsFolder)
+            {
+                item = new Folder
+                {
+                    FileCount = Children(index, record.Id).Count(i => !i.IsFolder),
+                    HasRemoteChildren = false,
+                    Info = new ItemInfo { CanDownload = true, CanDeleteCurrentItem = true, CanUpload = true, CanView = true }
+                };
+            }
+            else
+            {
+                var fileLock = index.Locks.FirstOrDefault(l => l.StreamId == record.StreamId);
+                item = new File
+                {
+                    Hash = record.Hash,
+                    Info = new ItemInfo { CanDownload = true, CanDeleteCurrentItem = true },
+                    LockedBy = fileLock == null ? null : ToUser(index),
+                    FileLockInfo = fileLock == null ? null : ToLock(index, fileLock)
+                };
+            }
+
+            item.Id = record.Id;
+            item.Name = record.Name;
+            item.FileName = record.FileName;
+            item.StreamID = record.StreamId;
+            item.FileSizeBytes = record.IsFolder ? (long?)null : record.Size;
+            item.CreationDate = record.CreationDate;
+            item.ProgenyEditDate = record.ProgenyEditDate;
+            item.ClientCreatedDate = record.ClientCreatedDate;
+            item.ClientModifiedDate = record.ClientModifiedDate;
+            item.Parent = record.ParentId == null ? null : new Folder { Id = record.ParentId };
+            item.Creator = new Principal { Id = account.UserId, Username = account.UserName };
+            item.CreatorFirstName = account.FirstName;
+            item.CreatorLastName = account.LastName;
+            item.CreatorNameShort = account.FirstName;
+            item.Zone = new Zone { Id = "zo-local", Name = "Local cloud", ZoneType = ZoneType.MeldaRixWithTransferMeldaRix, ZoneServices = ZoneService.Storage, Version = "5.0" };
+            return item;
+        }
+
+        #endregion
+
+        #region Locks
+
+        internal FileLock CreateLock(Request request, string itemId)
+        {
+            return Write(request, index =>
+            {
+                var item = FindItem(index, itemId);
+                var existing = index.Locks.FirstOrDefault(l => l.StreamId == item.StreamId);
+                if (existing != null)
+                {
+                    throw new ODataException(HttpStatusCode.Conflict, "The file is locked");
+                }
+
+                var fileLock = new LockRecord { StreamId = item.StreamId, LockId = NewId("lk"), ExpirationTimeInMinutes = 60 };
+                index.Locks.Add(fileLock);
+                return ToLock(index, fileLock);
+            });
+        }
+
+        internal FileLock GetLock(Request request, string itemId)
+        {
+            return Read(request, index =>
+            {
+                var item = FindItem(index, itemId);
+                var fileLock = index.Locks.FirstOrDefault(l => l.StreamId == item.StreamId);
+                if (fileLock == null)
+                {
+                    throw NotFound("Lock of " + itemId);
+                }
+
+                return ToLock(index, fileLock);
+            });
+        }
+
+        internal void DeleteLock(Request request, string itemId, string lockId)
+        {
+            Write(request, index =>
+            {
+                var item = FindItem(index, itemId);
+                if (index.Locks.RemoveAll(l => l.StreamId == item.StreamId && l.LockId == lockId) == 0)
+                {
+                    throw NotFound("Lock " + lockId);
+                }
+
+                return true;
+            });
+        }
+
+        private static FileLock ToLock(CloudIndex index, LockRecord fileLock)
+        {
+            return new FileLock
+            {
+                LockId = fileLock.LockId,
+                LockType = LockType.Exclusive,
+                Owner = new Principal { Id = index.Account.UserId, Username = index.Account.UserName },
+                ExpirationTimeInMinutes = fileLock.ExpirationTimeInMinutes
+            };
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Answers a query built outside the SDK (new Query&lt;T&gt;(client).Uri(..).Action(..)).
+        /// </summary>
+        internal object Dispatch(Request request)
+        {
+            if (request.Query.ActionName == "Subscribe")
+            {
+                return Read(request, index => new EnsSubscriptionToken { Id = NewId("es"), EntityId = FindItem(index, request.AddressId).Id });
+            }
+
+            throw new ODataException(HttpStatusCode.NotFound, "No such action: " + request.Query.ActionName);
+        }
+
+        /// <summary>
+        /// The journal's last entry, where a new change notification subscriber starts.
+        /// </summary>
+        internal long LastChange(Request request)
+        {
+            return Read(request, index => index.Journal.Count == 0 ? 0 : index.Journal[index.Journal.Count - 1].Sequence);
+        }
+
+        /// <summary>
+        /// The journal entries after sequence, each with the folders its item was in when it
+        /// changed (its parent first) and its path there.
+        /// </summary>
+        internal List<ChangeNotice> ChangesAfter(Request request, long sequence)
+        {
+            return Read(request, index => index.Journal.Where(entry => entry.Sequence > sequence).Select(entry =>
+            {
+                var notice = new ChangeNotice { Entry = entry, Path = "/" + index.Items.First(i => i.Id == entry.ItemId).FileName };
+                for (var folder = index.Items.FirstOrDefault(i => i.Id == entry.ParentId); folder != null; folder = index.Items.FirstOrDefault(i => i.Id == folder.ParentId))
+                {
+                    notice.Folders.Add(folder.Id);
+                    if (folder.ParentId != null)
+                    {
+                        notice.Path = "/" + folder.FileName + notice.Path;
+                    }
+                }
+
+                return notice;
+            }).ToList());
+        }
+
+        internal static string HashOf(Stream content)
+        {
+            var hash = MD5HashProviderFactory.GetHashProvider().CreateHash();
+            var buffer = new byte[81920];
+            int read;
+            while ((read = content.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                hash.Append(buffer, 0, read);
+            }
+
+            hash.Finalize(buffer, 0, 0);
+            return hash.GetComputedHashAsString();
+        }
+
+        /// <summary>
+        /// Ids of 36 characters: a prefix ("fo" folder, "fi" file, "st" stream, ...) and the rest
+        /// of a Guid.
+        /// </summary>
+        internal static string NewId(string prefix)
+        {
+            return prefix + Guid.NewGuid().ToString().Substring(prefix.Length);
+        }
+
+        private static ODataException NotFound(string what)
+        {
+            return new ODataException(HttpStatusCode.NotFound, what + " was not found");
+        }
+
+        private T Read<T>(Request request, Func<CloudIndex, T> operation)
+        {
+            return Access(index =>
+            {
+                Authenticate(index, request);
+                return operation(index);
+            }, false);
+        }
+
+        private T Read<T>(Func<CloudIndex, T> operation)
+        {
+            return Access(operation, false);
+        }
+
+        private T Write<T>(Request request, Func<CloudIndex, T> operation)
+        {
+            return Access(index =>
+            {
+                Authenticate(index, request);
+                return operation(index);
+            });
+        }
+
+        /// <summary>
+        /// Runs operation on the index under a lock that other processes respect, and saves the
+        /// index afterwards when save is set.
+        /// </summary>
+        private T Access<T>(Func<CloudIndex, T> operation, bool save = true)
+        {
+            lock (ProcessLock)
+            {
+                Directory.CreateDirectory(Folder);
+                using (LockFolder())
+                {
+                    var index = System.IO.File.Exists(IndexFile)
+                        ? JsonConvert.DeserializeObject<CloudIndex>(System.IO.File.ReadAllText(IndexFile))
+                        : new CloudIndex();
+                    if (index.Account == null && save == false)
+                    {
+                        throw new InvalidOperationException("No cloud account is set up in " + Folder);
+                    }
+
+                    var result = operation(index);
+                    if (save)
+                    {
+                        System.IO.File.WriteAllText(IndexFile, JsonConvert.SerializeObject(index, Formatting.Indented));
+                    }
+
+                    return result;
+                }
+            }
+        }
+
+        private FileStream LockFolder()
+        {
+            var lockFile = Path.Combine(Folder, ".lock");
+            for (var attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    return new FileStream(lockFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                }
+                catch (IOException) when (attempt < 1500)
+                {
+                    Thread.Sleep(20);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,95 @@
+// Stand-in for the maker's cloud SDK: OAuth2 sign-in. The sign-in service behind it is the local
+// cloud store, which approves the account it holds (LocalCloud/CloudStore.cs).
+using System;
+using MeldaRix.Api.Client.Requests;
+using Newtonsoft.Json;
+
+namespace MeldaRix.Api.Client.Security.Authentication.OAuth2
+{
+    public interface IOAuthResponse
+    {
+    }
+
+    public class OAuthToken : IOAuthResponse
+    {
+        [JsonProperty("access_token")]
+        public string AccessToken { get; set; }
+
+        [JsonProperty("refresh_token")]
+        public string RefreshToken { get; set; }
+
+        [JsonProperty("apicp")]
+        public string ApiControlPlane { get; set; }
+
+        [JsonProperty("appcp")]
+        public string ApplicationControlPlane { get; set; }
+
+        [JsonProperty("subdomain")]
+        public string Subdomain { get; set; }
+
+        [JsonIgnore]
+        public DateTimeOffset ExpirationDate { get; set; }
+    }
+
+    public class OAuthAuthorizationCode : IOAuthResponse
+    {
+        public string Code { get; set; }
+        public string Subdomain { get; set; }
+        public string ApplicationControlPlane { get; set; }
+    }
+
+    public class OAuthError : IOAuthResponse
+    {
+        public string Error { get; set; }
+        public string ErrorDescription { get; set; }
+    }
+
+    public interface IOAuthService
+    {
+        IQuery<OAuthToken> GetAuthorizationCodeForTokenQuery(OAuthAuthorizationCode code);
+        IQuery<OAuthToken> GetRefreshOAuthTokenQuery(OAuthToken token);
+        IQuery<OAuthToken> GetExchangeSamlAssertionForOAuthTokenQuery(string samlAssertion, string subdomain, string applicationControlPlane, string provider);
+    }
+
+    /// <summary>
+    /// Token requests of one OAuth client (id and secret), sent through the given client.
+    /// </summary>
+    public class OAuthService : IOAuthService
+    {
+        private readonly IMeldaRixClient _client;
+        private readonly string _clientId;
+        private readonly string _clientSecret;
+
+        public OAuthService(IMeldaRixClient client, string clientId, string clientSecret)
+        {
+            _client = client ?? new MeldaRixClient("https://secure.localhost/sf/v3");
+            _clientId = clientId;
+            _clientSecret = clientSecret;
+        }
+
+        public IQuery<OAuthToken> GetAuthorizationCodeForTokenQuery(OAuthAuthorizationCode code)
+        {
+            return TokenQuery(request => request.Store.IssueToken(code.Subdomain));
+        }
+
+        public IQuery<OAuthToken> GetRefreshOAuthTokenQuery(OAuthToken token)
+        {
+            return TokenQuery(request => request.Store.RefreshToken(token.RefreshToken, request.Address));
+        }
+
+        public IQuery<OAuthToken> GetExchangeSamlAssertionForOAuthTokenQuery(string samlAssertion, string subdomain, string applicationControlPlane, string provider)
+        {
+            return TokenQuery(request => request.Store.IssueToken(subdomain));
+        }
+
+        private IQuery<OAuthToken> TokenQuery(Func<LocalCloud.Request, OAuthToken> operation)
+        {
+            var address = new Uri(_client.BaseUri, "/oauth/token");
+            return new Query<OAuthToken>(_client, address, request =>
+            {
+                request.Store.CheckOAuthClient(_clientId, _clientSecret, address);
+                return operation(request);
+            });
+        }
+    }
+}
