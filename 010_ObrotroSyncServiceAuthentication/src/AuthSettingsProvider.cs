@@ -104,6 +104,11 @@ namespace Obrotro.Sync.Service.Authentication
         /// A SAML provider is returned only when the policy requires integrated SAML; otherwise the
         /// result is empty.
         /// </summary>
+        public string GetPreconfiguredApiControlPlane()
+        {
+            return !string.IsNullOrEmpty(ApiControlPlaneOverride) ? ApiControlPlaneOverride : GetPreconfiguredAppControlPlane();
+        }
+
         public string GetPreconfiguredSamlProvider()
         {
             return _syncSettingsWrapper.GetAuthType() != PolicySettings.AuthType.SamlIntegrated

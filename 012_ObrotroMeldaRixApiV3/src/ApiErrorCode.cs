@@ -54,6 +54,24 @@ namespace Obrotro.MeldaRix.ApiV3
         /// Fallback value to use when existing codes don't apply.
         /// This way, we can use exhaustive matching.
         /// </summary>
-        Unknown = 19
+        Unknown = 19,
+
+        InvalidOperation = 20,
+
+        // Other names of the codes above, as callers use them.
+        AuthEpNeeded = AuthFailed,
+        WebAuthenticationError = AuthFailed,
+        OAuthNeeded = ZoneAuthFailed,
+        LogonFailed = ZoneAuthFailed,
+        Internal = PlatformError,
+        NotAllowed = MethodNotAllowed,
+        ServerBusy = ServiceUnavailable,
+        TargetNotFound = notfound,
+        EntityNotFound = notfound,
+        CICOConflict = Conflict,
+        Maintenance = AccountMaintenance,
+        Cancelled = CancellationRequested,
+        Network = NetworkError,
+        TransferSizeExceeded = FileExceedsMaxSize
     }
 }

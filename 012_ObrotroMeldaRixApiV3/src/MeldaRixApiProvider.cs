@@ -8,9 +8,9 @@ namespace Obrotro.MeldaRix.ApiV3
     /// </summary>
     public class MeldaRixApiProvider : IMeldaRixApiProvider
     {
-        private readonly Sync.Service.Authentication.IMeldaRixClientProvider _sfClientProvider;
+        private readonly Obrotro.Sync.Service.Authentication.IMeldaRixClientProvider _sfClientProvider;
         private readonly SelfInducedEventDetector _ensEventDetector;
-        public MeldaRixApiProvider(Sync.Service.Authentication.IMeldaRixClientProvider sfClientProvider, SelfInducedEventDetector ensEventDetector)
+        public MeldaRixApiProvider(Obrotro.Sync.Service.Authentication.IMeldaRixClientProvider sfClientProvider, SelfInducedEventDetector ensEventDetector)
         {
             _sfClientProvider = sfClientProvider;
             _ensEventDetector = ensEventDetector;

@@ -1,6 +1,7 @@
 using Obrotro.MeldaRix.ApiV3.ApiCalls;
+using Obrotro.MeldaRix.ApiV3.ApiCalls.Anonymous;
 using Obrotro.MeldaRix.Services;
-using MeldaRix.Api.Client.Api;
+using MeldaRix.Api.Client;
 using JalvaRa.API;
 using SyncCommon.Settings;
 using JalvaRa.Diagnostics;

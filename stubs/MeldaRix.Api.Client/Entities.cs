@@ -190,6 +190,19 @@ namespace MeldaRix.Api.Client.Entities
             return Build(EntityUri("webpop"), request => request.Store.RequireWebPop(request, subdomain));
         }
 
+        /// <summary>
+        /// Whether the account asks for sign-in in the browser, for a user name if given.
+        /// </summary>
+        public IQuery<RequireWebPopResult> RequireWebPop(string subdomain, string username, bool checkAllControlPlanes)
+        {
+            return RequireWebPop(subdomain);
+        }
+
+        public IQuery<AccountPreferences> GetPreferences()
+        {
+            return Build(EntityUri("preferences"), request => request.Store.GetPreferences(request));
+        }
+
         public IQuery<OutlookInformation> GetOutlookInformation()
         {
             return Build(EntityUri("outlook"), request => request.Store.GetOutlookInformation(request));

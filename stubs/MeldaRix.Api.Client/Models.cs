@@ -63,6 +63,7 @@ namespace MeldaRix.Api.Client.Models
         public bool? CanDeleteCurrentItem { get; set; }
         public bool? CanUpload { get; set; }
         public bool? CanView { get; set; }
+        public bool? IsVersioningEnabled { get; set; }
     }
 
     public class Principal : ODataObject
@@ -166,6 +167,20 @@ namespace MeldaRix.Api.Client.Models
     public enum ShareType
     {
         Send
+    }
+
+    /// <summary>
+    /// What the account allows its Sync clients.
+    /// </summary>
+    public class AccountPreferences
+    {
+        public bool? EnableSync { get; set; }
+        public bool? EnableFileLocking { get; set; }
+        public bool? EnableAutoUpdate { get; set; }
+        public string CanaryMaxVersion { get; set; }
+        public string MacCanaryMaxVersion { get; set; }
+        public int? ConcurrentTransferLimit { get; set; }
+        public bool? RequireLoginOnDownload { get; set; }
     }
 
     public class PowerTools : ODataObject

@@ -1,8 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Obrotro.MeldaRix.Services.APIWrapper;
+using static Obrotro.MeldaRix.Services.APIWrapper;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Extensions;
 using MeldaRix.Api.Client.Extensions.Tasks;

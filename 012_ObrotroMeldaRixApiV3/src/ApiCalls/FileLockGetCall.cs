@@ -1,11 +1,6 @@
-using Obrotro.MeldaRix.Api;
-using Obrotro.MeldaRix.Api.Consts;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Requests;
 using MeldaRix.Api.Client.Models;
-using Obrotro.MeldaRix.Api.Models;
-using Obrotro.MeldaRix.Api.Utilities;
-using Obrotro.MeldaRix.Api.Consts.Attributes;
 using System;
 using MeldaRix.Api.Client.Extensions;
 

@@ -1,11 +1,5 @@
 using System;
 using System.Linq;
-using Obrotro.MeldaRix.Api;
-using Obrotro.MeldaRix.Api.Consts;
-using Obrotro.MeldaRix.Api.Consts.Attributes;
-using Obrotro.MeldaRix.Api.Models;
-using Obrotro.MeldaRix.Api.Utilities;
-using Obrotro.MeldaRix.Logging;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Exceptions;
 using MeldaRix.Api.Client.Extensions;

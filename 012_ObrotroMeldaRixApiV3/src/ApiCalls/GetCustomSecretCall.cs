@@ -3,7 +3,6 @@ using MeldaRix.Api.Client.Events;
 using MeldaRix.Api.Client.Extensions;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Client.Requests;
-using JalvaRa.Ecrypt;
 
 namespace Obrotro.MeldaRix.ApiV3.ApiCalls
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Obrotro.MeldaRix.ApiV3.ApiCalls.GeneralExtensions;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Client.Requests;

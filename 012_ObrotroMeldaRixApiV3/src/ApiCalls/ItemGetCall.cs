@@ -1,5 +1,4 @@
 using System;
-using Obrotro.MeldaRix.ApiV3.Interop;
 using Obrotro.MeldaRix.Services;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Models;

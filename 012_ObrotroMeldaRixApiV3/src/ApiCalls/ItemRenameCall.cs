@@ -1,9 +1,9 @@
 using System;
-using Obrotro.MeldaRix.ApiV3.Interop;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Client.Requests;
 using SyncCommon.SyncEngine.ENS;
+using EnsEventType = SyncCommon.SyncEngine.ENS.EnsEventType;
 
 namespace Obrotro.MeldaRix.ApiV3.ApiCalls
 {

@@ -1,5 +1,7 @@
 using MeldaRix.Api.Client;
+using MeldaRix.Api.Client.Extensions;
 using MeldaRix.Api.Client.Models;
+using MeldaRix.Api.Client.Requests;
 
 namespace Obrotro.MeldaRix.ApiV3.ApiCalls
 {
@@ -8,6 +10,20 @@ namespace Obrotro.MeldaRix.ApiV3.ApiCalls
     /// </summary>
     public class SyncCapabilitiesGetCall : IApiCall<SyncCapabilitiesGetResponse, SyncCapabilitiesGetResponse>
     {
+        public IQuery<SyncCapabilitiesGetResponse> Query(IInternalMeldaRixClient api)
+        {
+            return api.Accounts.GetPreferences().Project(preferences => new SyncCapabilitiesGetResponse
+            {
+                EnableAutoUpdate = preferences.EnableAutoUpdate,
+                CanaryMaxVersion = preferences.CanaryMaxVersion,
+                EnableSync = preferences.EnableSync,
+                EnableFileLocking = preferences.EnableFileLocking,
+                MacCanaryMaxVersion = preferences.MacCanaryMaxVersion,
+                ConcurrentTransferLimit = preferences.ConcurrentTransferLimit,
+                RequireLoginOnDownload = preferences.RequireLoginOnDownload
+            });
+        }
+
         public SyncCapabilitiesGetResponse Result(SyncCapabilitiesGetResponse result)
         {
             return result; 

@@ -15,5 +15,9 @@ namespace Obrotro.MeldaRix.ApiV3.ApiCalls
         /// Values are implicit, so reordering these entries changes their numbers.
         /// </summary>
         Unknown,
+
+        // Other names of Client: a user who may not sync.
+        Sync = Client,
+        Http = Client,
     }
 }

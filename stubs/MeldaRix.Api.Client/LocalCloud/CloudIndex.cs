@@ -37,6 +37,14 @@ namespace MeldaRix.Api.Client.LocalCloud
         public string SyncOverrideKey { get; set; }
         public string OutlookLinkExpiration { get; set; }
         public List<string> Capabilities { get; set; } = new List<string>();
+        public bool EnableSync { get; set; } = true;
+        public bool EnableFileLocking { get; set; } = true;
+        public bool EnableAutoUpdate { get; set; } = true;
+        public string CanaryMaxVersion { get; set; }
+        public string MacCanaryMaxVersion { get; set; }
+        public int? ConcurrentTransferLimit { get; set; }
+        public bool RequireLoginOnDownload { get; set; }
+        public bool FileVersioning { get; set; } = true;
         public int TokenLifetimeMinutes { get; set; } = 480;
         public int EnsPollingIntervalSeconds { get; set; } = 30;
         public int EnsFailSafePollingCount { get; set; } = 4;

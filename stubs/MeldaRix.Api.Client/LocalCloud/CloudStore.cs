@@ -293,6 +293,20 @@ namespace MeldaRix.Api.Client.LocalCloud
             });
         }
 
+        internal AccountPreferences GetPreferences(Request request)
+        {
+            return Read(request, index => new AccountPreferences
+            {
+                EnableSync = index.Account.EnableSync,
+                EnableFileLocking = index.Account.EnableFileLocking,
+                EnableAutoUpdate = index.Account.EnableAutoUpdate,
+                CanaryMaxVersion = index.Account.CanaryMaxVersion,
+                MacCanaryMaxVersion = index.Account.MacCanaryMaxVersion,
+                ConcurrentTransferLimit = index.Account.ConcurrentTransferLimit,
+                RequireLoginOnDownload = index.Account.RequireLoginOnDownload
+            });
+        }
+
         internal PowerTools GetPowerTools(Request request)
         {
             return Read(request, index => new PowerTools { SyncOverrideKey = index.Account.SyncOverrideKey });
@@ -539,7 +553,7 @@ namespace MeldaRix.Api.Client.LocalCloud
                 {
                     FileCount = Children(index, record.Id).Count(i => !i.IsFolder),
                     HasRemoteChildren = false,
-                    Info = new ItemInfo { CanDownload = true, CanDeleteCurrentItem = true, CanUpload = true, CanView = true }
+                    Info = new ItemInfo { CanDownload = true, CanDeleteCurrentItem = true, CanUpload = true, CanView = true, IsVersioningEnabled = account.FileVersioning }
                 };
             }
             else
