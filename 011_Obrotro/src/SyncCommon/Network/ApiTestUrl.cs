@@ -1,6 +1,7 @@
 using System;
-using System.Net;
 using System.Threading.Tasks;
+using MeldaRix.Api.Client;
+using MeldaRix.Api.Client.Exceptions;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Network;
 using Obrotro.MeldaRix.GarsaVan.Events.Services.Interfaces;
 using Obrotro.MeldaRix.GarsaVan.Events.Utilities;
@@ -9,14 +10,12 @@ using SyncCommon.Events.Models.State.Authentication;
 namespace SyncCommon.Network
 {
     /// <summary>
-    /// The availability test: asks the API root of the configured account. Any HTTP answer, an
-    /// error status included, means the network is up. With no account configured there is nothing
-    /// to ask, and the test passes.
+    /// The availability test: asks the API of the configured account for its sign-in information.
+    /// Any answer of the API, an error included, means the network is up. With no account
+    /// configured there is nothing to ask, and the test passes.
     /// </summary>
     public class ApiTestUrl : IAvailabilityTest
     {
-        private const int TimeoutMs = 10000;
-
         private readonly ISyncEventService _eventService;
         private Uri _url;
 
@@ -36,25 +35,25 @@ namespace SyncCommon.Network
                 return Task.FromResult(true);
             }
 
-            // The timeout holds only for the blocking call, so it runs on a pool thread.
+            // The request blocks, so it runs on a pool thread.
             return Task.Run(() =>
             {
-                var request = WebRequest.CreateHttp(url);
-                request.Method = "HEAD";
-                request.Timeout = TimeoutMs;
                 try
                 {
-                    using (request.GetResponse())
-                    {
-                        return true;
-                    }
+                    new MeldaRixClient(url.AbsoluteUri).Accounts.GetSSOInfo(Settings.Settings.User.Subdomain).Execute();
+                    return true;
                 }
-                catch (WebException e)
+                catch (ODataException)
                 {
-                    using (e.Response)
-                    {
-                        return e.Response != null;
-                    }
+                    return true;
+                }
+                catch (WebAuthenticationException)
+                {
+                    return true;
+                }
+                catch (Exception)
+                {
+                    return false;
                 }
             });
         }

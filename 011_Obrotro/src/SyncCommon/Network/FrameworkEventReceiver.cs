@@ -137,7 +137,16 @@ namespace SyncCommon.Network
                 case OperationalStatus.Unknown:
                     return null;
                 case OperationalStatus.Up:
-                    var stats = ni.GetIPStatistics();
+                    IPInterfaceStatistics stats;
+                    try
+                    {
+                        stats = ni.GetIPStatistics();
+                    }
+                    catch (NotImplementedException)
+                    {
+                        // Mono on Linux keeps no traffic counters; there Up alone decides.
+                        return true;
+                    }
 
                     // An Up interface that has not both sent and received bytes is not treated as
                     // usable.
