@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using MeldaRix.Api.Client.LocalCloud;
 using SyncCommon.Network;
 using Xunit;
 
@@ -21,17 +22,18 @@ namespace SyncTests
         }
 
         [Fact]
-        public void TheNetworkIsAvailableWhileTheAccountsCloudAnswers()
+        public void TheNetworkIsAvailableOnlyWhileTheAccountsCloudAnswers()
         {
             using (var cloud = new SignedInCloud())
             using (var monitor = new AvailabilityMonitor(new ApiTestUrl(cloud.Events)))
             {
+                Environment.SetEnvironmentVariable(CloudStore.FolderVariable, Path.Combine(cloud.Home.Root, "no cloud"));
                 monitor.CheckNetwork();
-                Assert.True(Eventually(() => monitor.NetworkAvailable));
+                Assert.True(Eventually(() => !monitor.NetworkAvailable), "down");
 
-                Directory.Delete(cloud.Store.Folder, true);
+                Environment.SetEnvironmentVariable(CloudStore.FolderVariable, cloud.Store.Folder);
                 monitor.CheckNetwork();
-                Assert.True(Eventually(() => !monitor.NetworkAvailable));
+                Assert.True(Eventually(() => monitor.NetworkAvailable), "up");
             }
         }
     }

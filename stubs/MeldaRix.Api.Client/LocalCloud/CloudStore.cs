@@ -744,8 +744,8 @@ namespace MeldaRix.Api.Client.LocalCloud
         }
 
         /// <summary>
-        /// Runs operation on the index under a lock that other processes respect, and saves the
-        /// index afterwards when save is set.
+        /// Runs operation on the index under a lock that other processes respect (waiting while
+        /// another holds it), and saves the index afterwards when save is set.
         /// </summary>
         private T Access<T>(Func<CloudIndex, T> operation, bool save = true)
         {
@@ -782,7 +782,7 @@ namespace MeldaRix.Api.Client.LocalCloud
                 {
                     return new FileStream(lockFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                 }
-                catch (IOException) when (attempt < 1500)
+                catch (IOException e) when (!(e is DirectoryNotFoundException) && attempt < 1500)
                 {
                     Thread.Sleep(20);
                 }
