@@ -93,8 +93,13 @@ namespace MeldaRix.Api.Client.LocalCloud
             account.HomeFolderId = home.Id;
             Access(index =>
             {
-                index.Account = account;
-                index.Items.Add(home);
+                // Another program sharing the folder may have set the account up first.
+                if (index.Account == null)
+                {
+                    index.Account = account;
+                    index.Items.Add(home);
+                }
+
                 return true;
             });
         }

@@ -89,4 +89,32 @@ namespace JalvaRa.Utils
             new NamedEnumValue<LinkAcessExpiration>(LinkAcessExpiration.OneYear, "365d", "1 year"),
             new NamedEnumValue<LinkAcessExpiration>(LinkAcessExpiration.Never, "never", "Never"));
     }
+
+    public static class FileExpiration
+    {
+        /// <summary>
+        /// When a link made now stops working; a link that never expires gets the last date there is.
+        /// </summary>
+        public static DateTime GetExpirationDate(LinkAcessExpiration expiration)
+        {
+            var now = DateTime.Now;
+            switch (expiration)
+            {
+                case LinkAcessExpiration.OneDay:
+                    return now.AddDays(1);
+                case LinkAcessExpiration.OneWeek:
+                    return now.AddDays(7);
+                case LinkAcessExpiration.OneMonth:
+                    return now.AddMonths(1);
+                case LinkAcessExpiration.ThreeMonths:
+                    return now.AddMonths(3);
+                case LinkAcessExpiration.SixMonths:
+                    return now.AddMonths(6);
+                case LinkAcessExpiration.OneYear:
+                    return now.AddYears(1);
+                default:
+                    return DateTime.MaxValue;
+            }
+        }
+    }
 }
