@@ -27,11 +27,16 @@ namespace MeldaRix.Api.Client.Entities
         public string Entity { get; }
 
         /// <summary>
+        /// The address "{BaseUri}/{Entity}".
+        /// </summary>
+        protected Uri EntitySetUri => new Uri(Client.BaseUri.AbsoluteUri.TrimEnd('/') + "/" + Entity);
+
+        /// <summary>
         /// The address "{BaseUri}/{Entity}({id})".
         /// </summary>
         protected Uri EntityUri(string id)
         {
-            return new Uri(Client.BaseUri.AbsoluteUri.TrimEnd('/') + "/" + Entity + "(" + id + ")");
+            return new Uri(EntitySetUri.AbsoluteUri + "(" + id + ")");
         }
 
         internal Query<T> Build<T>(Uri address, Func<Request, T> operation) where T : class
@@ -102,7 +107,7 @@ namespace MeldaRix.Api.Client.Entities
 
         public IQuery<Item> ByPath(string path)
         {
-            return Build(new Uri(Client.BaseUri.AbsoluteUri.TrimEnd('/') + "/Items/ByPath"), request => request.Store.GetItemByPath(request, path));
+            return Build(new Uri(EntitySetUri.AbsoluteUri + "/ByPath"), request => request.Store.GetItemByPath(request, path));
         }
 
         public IQuery<Item> ByPath(Uri baseUri, string path)
@@ -222,7 +227,7 @@ namespace MeldaRix.Api.Client.Entities
 
         public IQuery<ODataFeed<Capability>> Get()
         {
-            return Build(new Uri(Client.BaseUri.AbsoluteUri.TrimEnd('/') + "/" + Entity), request => request.Store.GetCapabilities(request));
+            return Build(EntitySetUri, request => request.Store.GetCapabilities(request));
         }
     }
 
@@ -256,7 +261,7 @@ namespace MeldaRix.Api.Client.Entities
 
         public IQuery<Session> Get()
         {
-            return Build(new Uri(Client.BaseUri.AbsoluteUri.TrimEnd('/') + "/" + Entity), request => request.Store.GetSession(request));
+            return Build(EntitySetUri, request => request.Store.GetSession(request));
         }
     }
 
@@ -268,7 +273,7 @@ namespace MeldaRix.Api.Client.Entities
 
         public IQuery<Share> Create(Share share, bool notify)
         {
-            return Build(new Uri(Client.BaseUri.AbsoluteUri.TrimEnd('/') + "/" + Entity), request => request.Store.CreateShare(request, share));
+            return Build(EntitySetUri, request => request.Store.CreateShare(request, share));
         }
     }
 
@@ -302,7 +307,7 @@ namespace MeldaRix.Api.Client.Entities
 
         public IQuery<PowerTools> Get()
         {
-            return Build(new Uri(Client.BaseUri.AbsoluteUri.TrimEnd('/') + "/" + Entity), request => request.Store.GetPowerTools(request));
+            return Build(EntitySetUri, request => request.Store.GetPowerTools(request));
         }
     }
 }

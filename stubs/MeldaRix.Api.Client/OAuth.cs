@@ -95,7 +95,7 @@ namespace MeldaRix.Api.Client.Security.Authentication.OAuth2
 
         public IQuery<OAuthToken> GetRefreshOAuthTokenQuery(OAuthToken token)
         {
-            return TokenQuery(request => request.Store.RefreshToken(token.RefreshToken, request.Address));
+            return TokenQuery(request => request.Store.RefreshToken(token.RefreshToken));
         }
 
         public IQuery<OAuthToken> GetExchangeSamlAssertionForOAuthTokenQuery(string samlAssertion, string subdomain, string applicationControlPlane, string provider)

@@ -42,6 +42,7 @@ namespace SyncTests
             Events.Subscribe(new SyncEventHandler<MeldaRixTokenIsSetEvent>(e => TokensSet.Add(e)));
             ClientProvider = new MeldaRixClientProvider(new ApiCallHeaders());
             Authentication = SyncAuthenticationService.Create(Events, ClientProvider);
+            ApiProvider = new MeldaRixApiProvider(ClientProvider, new SelfInducedEventDetector());
         }
 
         public TestHome Home { get; }
@@ -50,19 +51,20 @@ namespace SyncTests
         public Obrotro.MeldaRix.GarsaVan.Events.Services.SyncEventService Events { get; }
         public MeldaRixClientProvider ClientProvider { get; }
         public SyncAuthenticationService Authentication { get; }
+        public MeldaRixApiProvider ApiProvider { get; }
         public BlockingCollection<MeldaRixTokenIsSetEvent> TokensSet { get; } = new BlockingCollection<MeldaRixTokenIsSetEvent>();
 
         public string HomeFolderId => Store.Account.HomeFolderId;
 
         public RestV3Wrapper Wrapper()
         {
-            return new RestV3Wrapper(new MeldaRixApiProvider(ClientProvider, new SelfInducedEventDetector()), string.Empty, ApiUsage.UI);
+            return new RestV3Wrapper(ApiProvider, string.Empty, ApiUsage.UI);
         }
 
         public MeldaRixApi Api()
         {
             MeldaRixApi api;
-            new MeldaRixApiProvider(ClientProvider, new SelfInducedEventDetector()).TryGet(ApiUsage.UI, out api);
+            ApiProvider.TryGet(ApiUsage.UI, out api);
             return api;
         }
 

@@ -156,7 +156,7 @@ namespace MeldaRix.Ens.Client
                 _callbacks.EventNotificationCallback?.Invoke(new EnsSubscriptionEvent
                 {
                     EventType = eventType,
-                    Instance = _client.BaseUri.AbsoluteUri.TrimEnd('/') + "/Items(" + notice.Entry.ItemId + ")",
+                    Instance = _client.Items.GetAlias(notice.Entry.ItemId).AbsoluteUri,
                     Path = notice.Path,
                     OriginatorDeviceId = notice.Entry.DeviceId,
                     SubscriptionId = subscription.Token.Id,

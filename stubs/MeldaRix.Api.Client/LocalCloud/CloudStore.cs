@@ -138,7 +138,7 @@ namespace MeldaRix.Api.Client.LocalCloud
             }
         }
 
-        internal OAuthToken RefreshToken(string refreshToken, Uri address)
+        internal OAuthToken RefreshToken(string refreshToken)
         {
             return Access(index =>
             {
@@ -381,19 +381,12 @@ namespace MeldaRix.Api.Client.LocalCloud
                 {
                     Id = NewId("s"),
                     Title = share.Title,
-                    ItemIds = share.Items.Select(item => FindItem(index, IdOf(item.url)).Id).ToList(),
+                    ItemIds = share.Items.Select(item => FindItem(index, Request.IdOf(item.url)).Id).ToList(),
                     ExpirationDate = share.ExpirationDate
                 };
                 index.Shares.Add(record);
                 return new Share { Id = record.Id, Title = record.Title, ExpirationDate = record.ExpirationDate };
             });
-        }
-
-        private static string IdOf(Uri itemUrl)
-        {
-            var path = Uri.UnescapeDataString(itemUrl.AbsolutePath);
-            var start = path.LastIndexOf('(');
-            return start < 0 ? string.Empty : path.Substring(start + 1).TrimEnd(')');
         }
 
         #region Items

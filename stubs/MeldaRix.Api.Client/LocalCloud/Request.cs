@@ -30,13 +30,12 @@ namespace MeldaRix.Api.Client.LocalCloud
         /// <summary>
         /// The id in the address, e.g. "fo12…" of ".../Items(fo12…)".
         /// </summary>
-        internal string AddressId
+        internal string AddressId => IdOf(Address);
+
+        internal static string IdOf(Uri address)
         {
-            get
-            {
-                var match = EntityId.Match(Uri.UnescapeDataString(Address.AbsolutePath));
-                return match.Success ? match.Groups[1].Value : string.Empty;
-            }
+            var match = EntityId.Match(Uri.UnescapeDataString(address.AbsolutePath));
+            return match.Success ? match.Groups[1].Value : string.Empty;
         }
 
         internal string DeviceId
