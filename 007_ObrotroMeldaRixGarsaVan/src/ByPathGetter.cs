@@ -135,7 +135,7 @@ namespace Obrotro.MeldaRix.GarsaVan
             IEnumerable<DirectoryEntry4> children = childrenOut = null;
             api.Invoke(() =>
             {
-                children = api.API.GetDirectory(parentID, queryAllItemsInFolder: false)
+                children = api.API.GetDirectory(parentID, false, false)
                     .Skip(1); // skip the parent
             });
             childrenOut = children;

@@ -63,7 +63,7 @@ namespace Obrotro.MeldaRix.GarsaVan
                     SfResult sentBytes = LibSfIpc.SfIpcSend(_connectionHandle, responseBytes);
                     // The client gets a small NoMemory result instead of the oversized response,
                     // so it is not left waiting.
-                    if (SFSUtils.IsMono && (int)SfResult.NoMemory == (int)sentBytes)
+                    if (SFSUtils.IsMono && SfResult.NoMemory == sentBytes)
                     {
                         // needed to extend on mono/OS X because IPC responses are limited to 16K and some
                         // responses coming back from backend, such as a client app id collection, can exceed that limit

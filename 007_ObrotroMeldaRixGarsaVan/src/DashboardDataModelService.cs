@@ -5,7 +5,6 @@ using JalvaRa.SyncEngine.Dashboard;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Obrotro.MeldaRix.GarsaVan.Threading.Tasks;
 using System.Collections.Generic;
 using System.Reflection;
 

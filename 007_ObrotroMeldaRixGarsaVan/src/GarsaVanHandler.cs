@@ -1,5 +1,3 @@
-using Obrotro.MeldaRix.GarsaVan.Exceptions;
-using Obrotro.MeldaRix.GarsaVan.Secure;
 using JalvaRa;
 using JalvaRa.Diagnostics;
 using JalvaRa.SyncEngine;
@@ -12,7 +10,6 @@ using System.Runtime.Serialization.Json;
 using Obrotro.MeldaRix.GarsaVan.Overlays;
 using LitJson;
 using Obrotro.MeldaRix.GarsaVan.IPC;
-using JalvaRa.Extensions;
 using Obrotro.MeldaRix.Api.Authentication;
 
 namespace Obrotro.MeldaRix.GarsaVan

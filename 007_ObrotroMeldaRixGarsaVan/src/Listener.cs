@@ -206,7 +206,7 @@ namespace Obrotro.MeldaRix.GarsaVan
                 hr = LibSfIpc.SfIpcAccept(_listenerHandle, out connectionHandle);
                 // These codes mean the listening handle was destroyed during shutdown, so the loop
                 // ends rather than retrying.
-                if ((int)hr == (int)SfResult.IpcOssCancelled || (int)hr == (int)SfResult.IpcInProgress)
+                if (hr == SfResult.IpcOssCancelled || hr == SfResult.IpcInProgress)
                 {
                     // called SfIpcAccept after SfIpcDestroy (about to be shut down)
                     ft.Log("IPC Listener has been cancelled");

@@ -45,7 +45,8 @@ namespace Obrotro.MeldaRix.GarsaVan
         }
 
         /// <summary>
-        /// Only these six overlays have a file state. Any other value throws ArgumentException.
+        /// Only these six overlays have a file state, and None has none (0). Any other value throws
+        /// ArgumentException.
         /// </summary>
         public static SfFileState ToFileState(this Overlay overlay)
         {
@@ -81,6 +82,11 @@ namespace Obrotro.MeldaRix.GarsaVan
                         return SfFileState.Synced;
                     }
 
+                case Overlay.None:
+                    {
+                        return 0;
+                    }
+
                 default:
                     {
                         throw new ArgumentException("overlay");
@@ -103,6 +109,7 @@ namespace Obrotro.MeldaRix.GarsaVan
                     }
 
                 case SfFileState.Error:
+                case SfFileState.NetworkError:
                 case SfFileState.OutDuplicate:
                     {
                         return Overlay.Error;

@@ -79,7 +79,7 @@ namespace Obrotro.MeldaRix.GarsaVan
                         {
                             CurrentUserId = userId,
                             DeviceId = defaultDeviceId,
-                            DeviceName = Utils.GetUserFriendlyMachineName(),
+                            DeviceName = JalvaRa.Utils.Utils.GetUserFriendlyMachineName(),
                             SyncVersion = Tool.GetToolId()
                         });
 

@@ -12,11 +12,9 @@ using JalvaRa.SyncEngine.Dashboard;
 using JalvaRa.FileSystem;
 using Obrotro.MeldaRix.Services;
 
-using SyncCommon.Events.Publish;
 using Obrotro.MeldaRix.GarsaVan.Migration;
 using Obrotro.MeldaRix.GarsaVan.Utils;
 using Obrotro.MeldaRix.GarsaVan.Extensions;
-using Obrotro.MeldaRix.GarsaVan.Notifications;
 using Obrotro.MeldaRix.GarsaVan.OS;
 using Obrotro.MeldaRix.GarsaVan.OS.Windows;
 using Obrotro.MeldaRix.GarsaVan.Merge;
@@ -25,7 +23,6 @@ using Obrotro.MeldaRix.GarsaVan.PrimeStorage;
 using Obrotro.MeldaRix.GarsaVan.Overlays;
 using Obrotro.MeldaRix.GarsaVan.FileTransfer.Transfers;
 using Obrotro.MeldaRix.GarsaVan.Properties;
-using Obrotro.MeldaRix.GarsaVan.MeldaRixAPIHelpers;
 
 using JalvaRa.SyncEngine;
 using SyncCommon.Settings;
@@ -34,7 +31,6 @@ using SyncCommon.FileSystem;
 
 using FileSystemObjectType = Obrotro.MeldaRix.GarsaVan.Utils.FileSystemObjectType;
 using Obrotro.MeldaRix.GarsaVan.FileTransfer;
-using Obrotro.MeldaRix.GarsaVan.Events.Publish;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Actions;
 using Obrotro.MeldaRix.GarsaVan.Events.Services.Interfaces;
 

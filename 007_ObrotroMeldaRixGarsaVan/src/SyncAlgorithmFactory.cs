@@ -1,6 +1,3 @@
-using Obrotro.Common;
-using Obrotro.Common.Commands.Telemetry;
-using Obrotro.Common.Commands.Telemetry.Monitor;
 using Obrotro.MeldaRix.ApiV3;
 using Obrotro.MeldaRix.GarsaVan;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Actions;

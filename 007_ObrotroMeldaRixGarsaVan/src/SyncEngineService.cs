@@ -20,7 +20,6 @@ namespace Obrotro.MeldaRix.GarsaVan
     using Obrotro.MeldaRix.GarsaVan.FileTransfer;
     using Obrotro.MeldaRix.GarsaVan.ENS;
     using Obrotro.MeldaRix.GarsaVan.Migration;
-    using Obrotro.MeldaRix.GarsaVan.Network;
     using Obrotro.MeldaRix.GarsaVan.OS;
     using Obrotro.MeldaRix.GarsaVan.Overlays;
     using Obrotro.MeldaRix.GarsaVan.PrimeStorage;
@@ -50,7 +49,6 @@ namespace Obrotro.MeldaRix.GarsaVan
     using JalvaRa.Network;
     using JalvaRa.SyncEngine;
     using JalvaRa.SyncEngine.Dashboard;
-    using JalvaRa.SyncEngine.Interfaces;
     using JalvaRa.Utils;
 
     using SyncCommon.Events.Models.Actions;
@@ -59,11 +57,13 @@ namespace Obrotro.MeldaRix.GarsaVan
     using SyncCommon.Settings;
     using SyncCommon.SyncEngine.ENS;
 
-    using MeldaRix.Api.Client.Models;
-    using MeldaRix.Ens.Client;
+    using global::MeldaRix.Api.Client.Models;
+    using global::MeldaRix.Ens.Client;
+    using EnsEvent = global::MeldaRix.Ens.Client.EnsEvent;
+    using File = System.IO.File;
 
     using UINotifications;
-    using MeldaRix.Client.Core.Extensions;
+    using static Obrotro.MeldaRix.Sync.Authentication.Extensions;
 
     public class SyncEngineService
     {
@@ -3788,7 +3788,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 
                 trace.Log(FunctionTraceLevel.Debug, "Opening global prime db");
 
-                using (SFPrimeDatabase globalPrimeDb = new SFPrimeDatabase(logErrors: false))
+                using (SFPrimeDatabase globalPrimeDb = new SFPrimeDatabase(false))
                 {
                     trace.Log(FunctionTraceLevel.Debug, "Writing job prime data");
 

@@ -27,10 +27,9 @@ namespace SyncEngineDirectAPI
         public List<SyncJobModel> GetSyncJobs()
         {
             List<SyncJob> syncJobs;
-            // checkOutOfDate is passed as true on every lookup here, so the engine may refresh
-            // stale job data before answering. Every other non-OK result is turned into a
-            // SyncEngineException carrying the numeric SfResult.
-            var res = _syncEngineService.GetAllJobs(out syncJobs, checkOutOfDate: true);
+            // Every lookup here asks for copies of the engine's jobs (bFromDirectAPI). Every other
+            // non-OK result is turned into a SyncEngineException carrying the numeric SfResult.
+            var res = _syncEngineService.GetAllJobs(out syncJobs, bFromDirectAPI: true);
             if (res != SfResult.sfOK)
             {
                 // An engine that reports sfUserHomeNotFound yields an empty job list instead of an
@@ -52,7 +51,7 @@ namespace SyncEngineDirectAPI
         public SyncJobModel GetSyncJob(uint jobId)
         {
             SyncJob syncJob;
-            var res = _syncEngineService.GetJobById((int)jobId, out syncJob, checkOutOfDate: true);
+            var res = _syncEngineService.GetJobById((int)jobId, out syncJob, bFromDirectAPI: true);
             if (res != SfResult.sfOK)
             {
                 throw new SyncEngineException((uint)res);
@@ -64,9 +63,8 @@ namespace SyncEngineDirectAPI
         public SyncJobModel GetSyncJobForPath(string localPath)
         {
             SyncJob syncJob;
-            // validate is false and ignoreInternalError is true, so this lookup tolerates
-            // engine-side internal errors. Any result other than sfOK still throws.
-            var res = _syncEngineService.GetJobForPath(localPath, out syncJob, validate: false, checkOutOfDate: true, ignoreInternalError: true);
+            // Any result other than sfOK throws.
+            var res = _syncEngineService.GetJobForPath(localPath, out syncJob, bFromDirectAPI: true);
             if (res != SfResult.sfOK)
             {
                 throw new SyncEngineException((uint)res);
@@ -77,7 +75,7 @@ namespace SyncEngineDirectAPI
         public SyncJobModel GetHomeOrFirstSyncJob()
         {
             SyncJob syncJob;
-            var res = _syncEngineService.GetHomeOrFirstJob(out syncJob, suppress: false, checkOutOfDate: true);
+            var res = _syncEngineService.GetHomeOrFirstJob(out syncJob, bFromDirectAPI: true);
             if (res != SfResult.sfOK)
             {
                 throw new SyncEngineException((uint)res);
@@ -324,10 +322,8 @@ namespace SyncEngineDirectAPI
 
         public SFCheckedOutState GetCicoState(string localPath)
         {
-            // The state is created here and filled in by the engine through ref, so the engine
-            // never receives an uninitialized value.
-            SFCheckedOutState state = new SFCheckedOutState();
-            var res = _syncEngineService.GetCicoState(localPath, ref state);
+            SFCheckedOutState state;
+            var res = _syncEngineService.GetCicoState(localPath, out state);
             if (res != SfResult.sfOK)
             {
                 throw new SyncEngineException((uint)res);

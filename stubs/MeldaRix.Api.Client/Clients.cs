@@ -38,6 +38,7 @@ namespace MeldaRix.Api.Client
         void AddChangeDomainHandler(Func<HttpRequestMessage, Redirection, EventHandlerResponse> handler);
         void AddOAuthCredentials(Security.Authentication.OAuth2.OAuthToken token);
         void AddAuthenticationId(Uri host, string authenticationId, string path = "", string cookieName = "SFAPI_AuthId");
+        void ClearCredentialsAndCookies();
         void SetCachedCapabilities(Uri uri, IEnumerable<Capability> capabilities);
         FileDownloader GetFileDownloader(DownloadSpecification specification, DownloaderConfig config = null);
     }
@@ -111,6 +112,12 @@ namespace MeldaRix.Api.Client
         public void AddAuthenticationId(Uri host, string authenticationId, string path = "", string cookieName = "SFAPI_AuthId")
         {
             AuthenticationId = authenticationId;
+        }
+
+        public void ClearCredentialsAndCookies()
+        {
+            AccessToken = null;
+            AuthenticationId = null;
         }
 
         /// <summary>

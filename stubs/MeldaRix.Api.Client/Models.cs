@@ -4,6 +4,15 @@ using System.Collections.Generic;
 
 namespace MeldaRix.Api.Client.Models
 {
+    /// <summary>
+    /// The client applications the API knows.
+    /// </summary>
+    public enum AppCodes
+    {
+        GarsaVan,
+        GarsaVanForMac
+    }
+
     public class ODataObject
     {
         public string Id { get; set; }

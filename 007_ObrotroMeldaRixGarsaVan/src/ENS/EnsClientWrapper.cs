@@ -11,12 +11,12 @@ using MeldaRix.Api.Client.Models;
 using MeldaRix.Ens.Client;
 using JalvaRa;
 using JalvaRa.Diagnostics;
-using SyncCommon.Models;
 using SyncCommon.Network;
 using SyncCommon.Settings;
 using SyncCommon.SyncEngine.ENS;
 using SyncCommon.Utils;
 using ApiEnsEventType = MeldaRix.Api.Client.Models.EnsEventType;
+using EnsEvent = MeldaRix.Ens.Client.EnsEvent;
 
 namespace Obrotro.MeldaRix.GarsaVan.ENS
 {

@@ -1,8 +1,6 @@
 using Obrotro.MeldaRix.ApiV3;
-using Obrotro.MeldaRix.GarsaVan.API;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Actions;
 using Obrotro.MeldaRix.GarsaVan.Events.Services.Interfaces;
-using Obrotro.MeldaRix.GarsaVan.Exceptions;
 using Obrotro.MeldaRix.GarsaVan.Extensions;
 using Obrotro.MeldaRix.GarsaVan.FileTransfer.Capacity;
 using Obrotro.MeldaRix.GarsaVan.FileTransfer.Collections;

@@ -1,11 +1,6 @@
 using System;
-using Obrotro.MeldaRix.GarsaVan.Events.Activities.Metadata.Structs;
-using Obrotro.MeldaRix.GarsaVan.Events.Models.Errors.Metadata;
-using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Life.Engine;
 using Obrotro.MeldaRix.GarsaVan.PrimeStorage;
-using Obrotro.MeldaRix.GarsaVan.PrimeStorage.Tables.Metadata;
 using JalvaRa.API;
-using JalvaRa.DeviceInfo;
 using JalvaRa.Diagnostics;
 using JalvaRa.FileSystem;
 using JalvaRa.Utils;

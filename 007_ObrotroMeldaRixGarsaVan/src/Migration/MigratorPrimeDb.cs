@@ -41,7 +41,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Migration
             {
                 using (SFPrimeDatabase primeDB = new SFPrimeDatabase(false))
                 {
-                    List<SFPrimeFolder> primeFolders = primeDB.SelectJobRootFolders();
+                    IList<SFPrimeFolder> primeFolders = primeDB.SelectJobRootFolders();
 
                     foreach (SFPrimeFolder primeFolder in primeFolders)
                     {
@@ -87,7 +87,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Migration
             {
                 using (SFDB_Table_Files filesTable = new SFDB_Table_Files(false))
                 {
-                    List<RecentFile> recentFiles = filesTable.GetRecentFiles(null);
+                    ICollection<RecentFile> recentFiles = filesTable.GetRecentFiles(null);
 
                     foreach (RecentFile recentFile in recentFiles)
                     {
@@ -155,9 +155,9 @@ namespace Obrotro.MeldaRix.GarsaVan.Migration
             {
                 using (SFDB_Table_Notifications sfdb = new SFDB_Table_Notifications())
                 {
-                    List<Notification> notifications = sfdb.GetNotifications();
+                    IEnumerable<JalvaRa.SyncEngine.Dashboard.Notification> notifications = sfdb.GetNotifications();
 
-                    foreach (Notification notification in notifications)
+                    foreach (JalvaRa.SyncEngine.Dashboard.Notification notification in notifications)
                     {
                         string oldPath = notification.LocalPath;
                         string newPath;

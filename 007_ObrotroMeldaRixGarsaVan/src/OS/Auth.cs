@@ -1,5 +1,3 @@
-using SfApiV3;
-using Obrotro.MeldaRix.GarsaVan.Log;
 using Obrotro.MeldaRix.GarsaVan.Interop;
 using Obrotro.MeldaRix.GarsaVan.Interop.Mono;
 

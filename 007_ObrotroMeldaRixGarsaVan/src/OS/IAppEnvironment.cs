@@ -1,5 +1,4 @@
 using SyncCommon;
-using SyncCommon.Utils.OS;
 using System.Security;
 
 using Settings = SyncCommon.Settings.Settings;

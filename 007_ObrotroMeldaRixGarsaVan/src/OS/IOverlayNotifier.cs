@@ -1,7 +1,6 @@
 using Obrotro.MeldaRix.GarsaVan.OS;
 using Obrotro.MeldaRix.GarsaVan.Overlays;
 using System.Collections.Concurrent;
-using Obrotro.MeldaRix.GarsaVan.Log;
 using JalvaRa.SyncEngine;
 using Obrotro.MeldaRix.GarsaVan.Utils;
 

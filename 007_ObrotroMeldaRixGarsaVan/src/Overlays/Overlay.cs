@@ -1,4 +1,3 @@
-using Obrotro.MeldaRix.GarsaVan.Log;
 using Obrotro.MeldaRix.GarsaVan.PrimeStorage;
 using Environment = System.Environment;
 
@@ -9,6 +8,11 @@ namespace Obrotro.MeldaRix.GarsaVan.Overlays
         /// <summary>
         /// Values run 0 to 5 by position, so reordering changes them.
         /// </summary>
-        Synced, InProgress, Error, Excluded, CheckedOut, AccessDenied
+        Synced, InProgress, Error, Excluded, CheckedOut, AccessDenied,
+
+        /// <summary>
+        /// No overlay: what a cleared or unknown path reports.
+        /// </summary>
+        None
     }
 }

@@ -6,7 +6,6 @@ namespace Obrotro.MeldaRix.GarsaVan.Scheduler
     using Obrotro.MeldaRix.GarsaVan.Utils;
     using System.Threading.Tasks;
 
-    using OsContext = Obrotro.MeldaRix.GarsaVan.AppConfiguration;
     using SyncEngine = JalvaRa.SyncEngine;
 
     /// <summary>

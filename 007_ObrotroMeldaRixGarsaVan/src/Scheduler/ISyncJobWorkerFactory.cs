@@ -5,7 +5,6 @@ namespace Obrotro.MeldaRix.GarsaVan.Scheduler
     using Obrotro.MeldaRix.GarsaVan.OS;
     using Obrotro.MeldaRix.GarsaVan.Scheduler.Events;
 
-    using OsContext = Obrotro.MeldaRix.GarsaVan.AppConfiguration;
 
     internal interface ISyncJobWorkerFactory
     {

@@ -5,7 +5,6 @@ using System.Reflection;
 using JalvaRa.Diagnostics;
 using SyncCommon.Settings;
 using Obrotro.MeldaRix.GarsaVan.OS;
-using Obrotro.MeldaRix.GarsaVan.State;
 
 namespace Obrotro.MeldaRix.GarsaVan.Utils
 {

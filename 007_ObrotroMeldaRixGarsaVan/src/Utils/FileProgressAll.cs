@@ -1,5 +1,4 @@
 using JalvaRa.Diagnostics;
-using JalvaRa.SyncEngine.Utils;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -7,7 +6,6 @@ using System.Threading;
 using Obrotro.MeldaRix.GarsaVan.Events.Services.Interfaces;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Actions;
 using JalvaRa.Utils;
-using SyncEngine;
 using JalvaRa.SyncEngine.Dashboard;
 
 namespace Obrotro.MeldaRix.GarsaVan.Utils

@@ -1,4 +1,3 @@
-using SyncCommon.Utils.OS;
 using System.IO;
 using SyncEngine = JalvaRa.SyncEngine;
 

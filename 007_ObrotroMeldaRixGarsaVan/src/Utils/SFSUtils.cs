@@ -20,6 +20,7 @@ using JalvaRa.Interop.Windows;
 using JalvaRa.SyncEngine;
 using JalvaRa.SyncEngine.Dashboard;
 using JalvaRa.Utils;
+using SyncCommon;
 
 using Crypt32     = JalvaRa.Interop.Windows.Crypt32;
 using FileSystem  = JalvaRa.Interop.Windows.FileSystem;
@@ -214,7 +215,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// </summary>
         /// <param name="test"></param>
         /// <returns></returns>
-        internal static bool IsSFGuid(string test)
+        internal static bool IsSFGuid(this string test)
         {
             try
             {
@@ -266,7 +267,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// </summary>
         /// <param name="filename">filename</param>
         /// <returns>whether the path should be included in the sync engine</returns>
-        internal static bool IsValidFilenameForSync(string filename)
+        internal static bool IsValidFilenameForSync(this string filename)
         {
             bool isValid = true;
             // The extension and suffix checks are case-sensitive (ignoreCase is false) and
@@ -321,7 +322,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// </summary>
         /// <param name="file"></param>
         /// <returns></returns>
-        internal static bool IsHidden(FileSystemInfo file)
+        internal static bool IsHidden(this FileSystemInfo file)
         {
             bool isHidden = false;
             try
@@ -347,7 +348,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// </summary>
         /// <param name="localFullPath">the path</param>
         /// <returns>whether the path should be included in the sync engine</returns>
-        internal static bool IsValidForSync(string localFullPath)
+        internal static bool IsValidForSync(this string localFullPath)
         {
             return (IsValidFilenameForSync(Path.GetFileName(localFullPath)) && !IsHidden(localFullPath));
         }
@@ -574,7 +575,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// Delete all prime db files within a folder and its subfolders.
         /// </summary> 
         /// <param name="filePath">The folder whose prime db files we are deleting.</param>
-        internal static bool DeleteAllPrimeDbFiles(string filePath)
+        internal static bool DeleteAllPrimeDbFiles(this string filePath)
         {
             FunctionTrace funcTrace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
 
@@ -606,7 +607,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// <param name="original">The string that is to be normalized.</param>
         /// <returns>The normalized string. On non-Mac platforms always the original input string is 
         /// returned.</returns>
-        internal static string NormalizeStringToComposed(string original)
+        internal static string NormalizeStringToComposed(this string original)
         {
             if (IsMono)
             {
@@ -638,7 +639,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// <param name="filename">Is the name is being decorated</param>
         /// <param name="newFilename">The new filename generated including decorations</param>
         /// <returns>Success or failure.</returns>
-        internal static SfResult DecorateAndVerifyUniqueFilename(string fullpath, string filename, out string newFilename)
+        internal static SfResult DecorateAndVerifyUniqueFilename(this string fullpath, string filename, out string newFilename)
         {
             FunctionTrace funcTrace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
 
@@ -716,7 +717,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// </summary>
         /// <param name="dirEnt"></param>
         /// <returns></returns>
-        internal static DateTime GetModifiedDate(DirectoryEntry4 dirEnt)
+        internal static DateTime GetModifiedDate(this DirectoryEntry4 dirEnt)
         {
             // Precedence is client modified, then client created, then uploaded time; a value of 0
             // or less means unset. The DateTime is built from raw ticks, so its Kind is
@@ -745,7 +746,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// </summary>
         /// <param name="dirEnt"></param>
         /// <returns></returns>
-        internal static DateTime GetCreatedDate(DirectoryEntry4 dirEnt)
+        internal static DateTime GetCreatedDate(this DirectoryEntry4 dirEnt)
         {
             // Same fallback as GetModifiedDate, but modified time is never used.
             if (dirEnt.ClientCreatedDateUtcTicks > 0)
@@ -765,7 +766,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// <para>Clears ReadOnly attribute of the given File, if it is there.</para>
         /// </summary>
         /// <param name="file">The file from which to remove ReadOnly flag.</param>
-        public static void TryRemoveReadOnly(FileInfo file)
+        public static void TryRemoveReadOnly(this FileInfo file)
         {
             FunctionTrace funcTrace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Verbose);
 
@@ -791,7 +792,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// <para>Sets ReadOnly attribute of the given File, if it is not already in this state.</para>
         /// </summary>
         /// <param name="file">The file to make read only.</param>
-        public static void TrySetReadOnly(FileInfo file)
+        public static void TrySetReadOnly(this FileInfo file)
         {
             FunctionTrace funcTrace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Verbose);
 
@@ -819,7 +820,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// <param name="sfItemId1"></param>
         /// <param name="sfItemId2"></param>
         /// <returns></returns>
-        internal static bool MeldaRixIdsEqual(string sfItemId1, string sfItemId2)
+        internal static bool MeldaRixIdsEqual(this string sfItemId1, string sfItemId2)
         {
             return string.Equals(sfItemId1, sfItemId2, StringComparison.OrdinalIgnoreCase);
         }
@@ -829,7 +830,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// </summary>
         /// <param name="file">the file to mark as an error.</param>
         /// <param name="error">the error</param>
-        internal static SfResult AddErrorToGlobalPrime(SyncEngineService syncEngineService, StorageFile file, FileErrorCode error)
+        internal static SfResult AddErrorToGlobalPrime(this SyncEngineService syncEngineService, StorageFile file, FileErrorCode error)
         {
             // Folders get a trailing separator, e.g. "C:\Sync\Docs\", so a folder entry and a file
             // of the same name stay distinct keys.
@@ -841,7 +842,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// </summary>
         /// <param name="localPath">the path to mark as an error.</param>
         /// <param name="error">the error</param>
-        internal static SfResult AddErrorToGlobalPrime(SyncEngineService syncEngineService, string localPath, FileErrorCode error)
+        internal static SfResult AddErrorToGlobalPrime(this SyncEngineService syncEngineService, string localPath, FileErrorCode error)
         {
             FunctionTrace funcTrace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Verbose);
 
@@ -917,7 +918,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// <param name="fileId">fileId of the file the notification is for.</param>
         /// <param name="notificationCode">enum for the notification.</param>
         /// <returns></returns>
-        internal static SfResult AddNotificationToGlobalPrime(SyncEngineService syncEngineService, string localPath, string fileId, NotificationCode notificationCode)
+        internal static SfResult AddNotificationToGlobalPrime(this SyncEngineService syncEngineService, string localPath, string fileId, NotificationCode notificationCode)
         {
             FunctionTrace funcTrace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Verbose);
 
@@ -949,7 +950,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// </summary>
         /// <param name="localPath">localPath of the file the notification is for.</param>
         /// <returns></returns>
-        public static SfResult RemoveNotificationsForItemFromGlobalPrime(SyncEngineService syncEngineService, string localPath)
+        public static SfResult RemoveNotificationsForItemFromGlobalPrime(this SyncEngineService syncEngineService, string localPath)
         {
             FunctionTrace funcTrace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Verbose);
 
@@ -1004,7 +1005,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// <param name="path1">The first path.</param>
         /// <param name="path2">The second pat.</param>
         /// <returns>true if the filesystem strings are equal, false otherwise.</returns>
-        internal static bool LocalPathsEqual(string path1, string path2)
+        internal static bool LocalPathsEqual(this string path1, string path2)
         {
             // Relative paths are resolved against the process's current directory before
             // comparison.
@@ -1042,7 +1043,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// <param name="filename1">The first path.</param>
         /// <param name="filename2">The second pat.</param>
         /// <returns>true if the filenames are equal, false otherwise.</returns>
-        internal static bool LocalFileNamesEqual(string filename1, string filename2)
+        internal static bool LocalFileNamesEqual(this string filename1, string filename2)
         {
             return LocalFileSystemStringsEqual(filename1, filename2);
         }
@@ -1058,7 +1059,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
         /// </summary>
         /// <param name="source">Original Source String</param>
         /// <returns>The Copied Success</returns>
-        public static string SafeStringCopy(string source)
+        public static string SafeStringCopy(this string source)
         {
             if (source != null)
             {
@@ -1270,7 +1271,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
             }
         }
 
-        public static bool UtcTicksEqual(long utcTicks1, long utcTicks2)
+        public static bool UtcTicksEqual(this long utcTicks1, long utcTicks2)
         {
             if (CommonUtils.IsMono)
             {
@@ -1291,7 +1292,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
             return false;
         }
 
-        public static bool TickDifferenceIsMinor(long tickDifference)
+        public static bool TickDifferenceIsMinor(this long tickDifference)
         {
             if (CommonUtils.IsMono)
             {

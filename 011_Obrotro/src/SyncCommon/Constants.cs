@@ -10,5 +10,10 @@ namespace SyncCommon
         public const string CloseSyncEngineEventName = @"Global\SyncEngineCloseRequest2";
         public const string CloseSyncEventName = @"Global\SyncCloseRequest";
         public static readonly string ArgListenerPipeName = @"MeldaRix-Sync-Server";                 
+
+        // Gestalt selectors of the macOS version parts: 'sys1', 'sys2' and 'sys3'.
+        public const int gestaltSystemVersionMajor = 0x73797331;
+        public const int gestaltSystemVersionMinor = 0x73797332;
+        public const int gestaltSystemVersionBugFix = 0x73797333;
     }
 }

@@ -4,12 +4,11 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using Obrotro.MeldaRix.Services.APIWrapper;
+using static Obrotro.MeldaRix.Services.APIWrapper;
 using Obrotro.MeldaRix.GarsaVan.PrimeStorage;
 using Obrotro.MeldaRix.GarsaVan.Utils;
 using JalvaRa.Diagnostics;
 using JalvaRa.SyncEngine;
-using JalvaRa.SyncEngine.MeldaRixApi;
 using JalvaRa.Utils;
 using SyncCommon.Events.Models.Telemetry;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Obrotro.MeldaRix.GarsaVan.Queue;
 
 namespace Obrotro.MeldaRix.GarsaVan.FileTransfer.Transfers
 {

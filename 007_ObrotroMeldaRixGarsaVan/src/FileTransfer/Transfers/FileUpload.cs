@@ -7,19 +7,16 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 
 using Obrotro.MeldaRix.Services;
-using Obrotro.MeldaRix.Services.APIWrapper;
+using static Obrotro.MeldaRix.Services.APIWrapper;
 
 using Obrotro.MeldaRix.GarsaVan.Extensions;
 using Obrotro.MeldaRix.GarsaVan.FileTransfer.Collections;
 using Obrotro.MeldaRix.GarsaVan.PrimeStorage;
-using Obrotro.MeldaRix.GarsaVan.Queue;
 using Obrotro.MeldaRix.GarsaVan.Utils;
 using JalvaRa.Diagnostics;
 using JalvaRa.FileSystem;
-using JalvaRa.Sync;
 using JalvaRa.SyncEngine;
 using JalvaRa.Utils;
-using SyncCommon.Api;
 using SyncCommon.Events.Models.Telemetry;
 using SyncCommon.FileSystem;
 
@@ -560,7 +557,7 @@ namespace Obrotro.MeldaRix.GarsaVan.FileTransfer.Transfers
 
         private bool IsUploadNeeded()
         {
-            SFPrimeFile sfPrimeFile = GetJob().PrimeStorage.Select(LocalPath);
+            SFPrimeFile sfPrimeFile = GetJob().PrimeStorage.Select<SFPrimeFile>(LocalPath);
 
             // With no prime record the file has never been synced, so it must be uploaded.
             if (sfPrimeFile == null) return true;
@@ -609,7 +606,7 @@ namespace Obrotro.MeldaRix.GarsaVan.FileTransfer.Transfers
             }
         }
 
-        protected override JalvaRa.Sync.SyncJob GetJob()
+        protected override SyncJob GetJob()
         {
             return Transfer.GetJob(Queue.GetSyncEngineService(), LocalPath);
         }

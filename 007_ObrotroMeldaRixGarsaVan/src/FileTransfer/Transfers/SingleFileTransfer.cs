@@ -5,10 +5,8 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Obrotro.MeldaRix.GarsaVan.FileTransfer.Collections;
 using JalvaRa.Diagnostics;
-using JalvaRa.Sync;
 using JalvaRa.SyncEngine;
 using JalvaRa.Utils;
-using SyncCommon.Common;
 using SyncCommon.Events.Models.Telemetry;
 
 namespace Obrotro.MeldaRix.GarsaVan.FileTransfer.Transfers

@@ -5,6 +5,7 @@ using Obrotro.MeldaRix.GarsaVan.Utils;
 using Obrotro.MeldaRix.Services;
 using JalvaRa.Diagnostics;
 using JalvaRa.SyncEngine;
+using Dashboard = JalvaRa.SyncEngine.Dashboard;
 using SyncCommon.Events.Models;
 using SyncCommon.Events.Models.Telemetry;
 using SyncCommon.Settings;
@@ -242,9 +243,9 @@ namespace Obrotro.MeldaRix.GarsaVan.FileTransfer.Transfers
             {
                 GetDashboardData(syncEngineService).RecentFiles.Add(
                     localPath: fileOrFolderLocalPath,
-                    time: DateTime.UtcNow,
-                    username: sfFile.CreatorDisplayName,
-                    current: (action == SFFileAction.SFACT_UPLOAD) || IsCurrentMeldaRixUser(sfFile.CreatorID));
+                    syncedAtUtc: DateTime.UtcNow,
+                    creatorName: sfFile.CreatorDisplayName,
+                    createdBySelf: (action == SFFileAction.SFACT_UPLOAD) || IsCurrentMeldaRixUser(sfFile.CreatorID));
             }
             catch (Exception exception)
             {

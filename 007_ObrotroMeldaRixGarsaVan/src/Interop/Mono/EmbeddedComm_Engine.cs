@@ -4,20 +4,13 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using Obrotro.MeldaRix.ExternGarsaVan;
-using Obrotro.MeldaRix.GarsaVan.ProtocolHandler.Utils;
-using Obrotro.MeldaRix.GarsaVan.Diagnostics;
-using Obrotro.MeldaRix.GarsaVan.Settings;
 using Obrotro.MeldaRix.GarsaVan.Utils;
 using Obrotro.MeldaRix.GarsaVan.Events.Utilities.Factories;
-using Obrotro.MeldaRix.GarsaVan.Network;
 using Obrotro.Sync.Service.Authentication;
-using JalvaRa.Utils.Services;
 using JalvaRa.Utils;
 using JalvaRa.Diagnostics;
-using SyncCommon.DB;
 using SyncCommon.SyncEngine.ENS;
 using SyncCommon.Network;
-using MeldaRix.ENS.Client;
 
 namespace Obrotro.MeldaRix.GarsaVan.Interop.Mono
 {

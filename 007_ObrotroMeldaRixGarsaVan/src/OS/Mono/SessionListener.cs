@@ -1,7 +1,6 @@
 using JalvaRa.Diagnostics;
 using Obrotro.MeldaRix.GarsaVan.Interop;
 using SyncCommon.Settings;
-using JalvaRa.Logging;
 using JalvaRa.SyncEngine;
 
 namespace Obrotro.MeldaRix.GarsaVan.OS.Mono

@@ -1,7 +1,6 @@
 using System.Reflection;
 using JalvaRa.SyncEngine;
 using System.IO;
-using JalvaRa.Logging;
 using Obrotro.MeldaRix.GarsaVan.Interop;
 using Obrotro.MeldaRix.GarsaVan.Interop.Mono;
 using JalvaRa.Diagnostics;

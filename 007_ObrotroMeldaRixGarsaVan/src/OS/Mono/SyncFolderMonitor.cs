@@ -1,8 +1,5 @@
 using System;
-using Obrotro.MeldaRix.SfApiClient.Models;
-using SyncCommon.Models;
 using JalvaRa.Diagnostics;
-using SyncCommon.Models.SyncEventFeedback;
 
 namespace Obrotro.MeldaRix.GarsaVan.OS.Mono
 {

@@ -1,7 +1,6 @@
 using System;
 using Obrotro.MeldaRix.GarsaVan.OS;
 using Obrotro.MeldaRix.GarsaVan.Utils;
-using Obrotro.MeldaRix.GarsaVan.Log;
 using Settings = SyncCommon.Settings.Settings;
 
 namespace SyncService.OS

@@ -48,6 +48,22 @@ namespace JalvaRa.SyncEngine
     }
 
     /// <summary>
+    /// What happened to a file in the shell's activity list.
+    /// </summary>
+    public enum SFFileActivityAction
+    {
+        Synced
+    }
+
+    /// <summary>
+    /// The error code of a file in the shell's activity list.
+    /// </summary>
+    public enum SfErrorCode
+    {
+        ERR_SUCCESS
+    }
+
+    /// <summary>
     /// last_old_auth reuses 3, the same value as win_sso, so parsing 3 back to a name may yield
     /// either one, and switch statements cannot list both.
     /// </summary>

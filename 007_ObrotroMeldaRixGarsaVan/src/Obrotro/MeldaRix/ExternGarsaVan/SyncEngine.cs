@@ -12,9 +12,7 @@ using Obrotro.MeldaRix.GarsaVan;              // Listener
 using JalvaRa.Utils;                // SecureEventWaitHandle
 using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Life;
 using LogLevel = JalvaRa.Diagnostics.FunctionTraceLevel;
-using SyncCommon.Common;
 using System.Runtime.Serialization;
-using JalvaRa.Common;
 using SyncCommon.Network;
 using static SyncCommon.Network.AvailabilityMonitor;
 using Obrotro.MeldaRix.ApiV3;

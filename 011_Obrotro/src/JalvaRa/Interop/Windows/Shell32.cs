@@ -56,5 +56,15 @@ namespace JalvaRa.Interop.Windows
 
         [DllImport("shell32.dll")]
         public static extern int SHLoadNonloadedIconOverlayIdentifiers();
+
+        // SHChangeNotify events and flags.
+        public const int SHCNE_RENAMEFOLDER = 0x00020000;
+        public const int SHCNE_UPDATEITEM = 0x00002000;
+        public const int SHCNE_DELETE = 0x00000004;
+        public const uint SHCNF_PATHW = 0x0005;
+        public const uint SHCNF_FLUSHNOWAIT = 0x3000;
+
+        [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+        public static extern void SHChangeNotify(int wEventId, uint uFlags, string dwItem1, string dwItem2);
     }
 }

@@ -21,10 +21,10 @@ namespace Obrotro.MeldaRix.Services
         /// </summary>
         public static int HttpTimeoutMs { get; set; }
 
-        public bool Success { get; protected set; }
-        public string ErrorCode { get; protected set; }
-        public string ErrorMessage { get; protected set; }
-        public Exception InnerException { get; protected set; }
+        public bool Success { get; set; }
+        public string ErrorCode { get; set; }
+        public string ErrorMessage { get; set; }
+        public Exception InnerException { get; set; }
 
         public abstract FileInfo BulkDownload(string folderId, List<string> fileIds, long totalSize, string tempFilePath, StatusHandler statusHandler, CancellationToken cancellationToken);
         public abstract bool CheckInFile(string itemIDOrPath, string lockId);

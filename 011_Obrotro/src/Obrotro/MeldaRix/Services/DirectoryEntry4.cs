@@ -18,6 +18,7 @@ namespace Obrotro.MeldaRix.Services
         public string CreatorID { get; set; }
         public string CreatorFirstName { get; set; }
         public string CreatorLastName { get; set; }
+        public string CreatorDisplayName => $"{CreatorFirstName} {CreatorLastName}".Trim();
         public long SizeBytes { get; set; }
         public string Hash { get; set; }
         public int FileCount { get; set; }

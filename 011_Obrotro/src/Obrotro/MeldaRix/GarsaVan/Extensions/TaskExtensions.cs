@@ -7,7 +7,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Extensions
 {
     public static class TaskExtensions
     {
-        public static void IgnoreExceptions(this Task t, FunctionTrace trace)
+        public static void IgnoreExceptions(this Task t, FunctionTrace trace = null)
         {
             // The continuation runs only when the task faults, and it observes the exception so it
             // is not left unobserved.
