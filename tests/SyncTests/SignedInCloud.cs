@@ -24,11 +24,14 @@ namespace SyncTests
     {
         private readonly string _previousHome = Environment.GetEnvironmentVariable("HOME");
         private readonly string _previousCloud = Environment.GetEnvironmentVariable(CloudStore.FolderVariable);
+        private readonly string _previousConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
         public SignedInCloud(int tokenMinutesLeft = 120)
         {
             Home = new TestHome();
             Environment.SetEnvironmentVariable("HOME", Home.Root);
+            // Mono reads the home folder once per process, but %APPDATA% from this each time.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home.AppData);
             Environment.SetEnvironmentVariable(CloudStore.FolderVariable, Path.Combine(Home.Root, "cloud"));
             Store = CloudStore.Create(Path.Combine(Home.Root, "cloud"),
                 new AccountRecord { Subdomain = "acme", ControlPlane = "meldarix.test", UserName = "ann@acme.test", FirstName = "Ann", LastName = "Lee" });
@@ -107,6 +110,7 @@ namespace SyncTests
         {
             Environment.SetEnvironmentVariable("HOME", _previousHome);
             Environment.SetEnvironmentVariable(CloudStore.FolderVariable, _previousCloud);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _previousConfig);
             Home.Dispose();
         }
     }

@@ -100,6 +100,11 @@ namespace Obrotro.MeldaRix.GarsaVan.ENS
                         signaled = signal.Wait();
                     }
 
+                    if (disposed)
+                    {
+                        break;
+                    }
+
                     ReportConnectionState();
 
                     // Connection state is reported on every pass, even when the current client is
@@ -663,9 +668,13 @@ namespace Obrotro.MeldaRix.GarsaVan.ENS
 
             disposed = true;
             networkAvailabilityMonitor.NetworkAvailabilityChanged -= OnNetworkAvailabilityChanged;
-            // Wakes the verify loop so it checks disposed and ends. The active client is not
-            // disposed here.
+            // Wakes the verify loop so it checks disposed and ends, and ends the active client.
             signal.Set();
+            lock (locker)
+            {
+                ensClient?.Dispose();
+                ensClient = null;
+            }
         }
     }
 }

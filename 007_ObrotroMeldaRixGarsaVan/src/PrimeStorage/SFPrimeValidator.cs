@@ -4,7 +4,7 @@ namespace Obrotro.MeldaRix.GarsaVan.PrimeStorage
 {
     /// <summary>
     /// Compares an entry with the row read back after writing it, and throws naming the first
-    /// field that differs.
+    /// field that differs. The id the database gives a new entry is not compared.
     /// </summary>
     class SFPrimeValidator
     {
@@ -26,9 +26,12 @@ namespace Obrotro.MeldaRix.GarsaVan.PrimeStorage
 
         private static void ValidateEntriesMatch(SfPrimeFileSystemEntry original, SfPrimeFileSystemEntry dbEntry)
         {
-            Check("Uid", original.Uid, dbEntry.Uid);
-            Check("ID", original.ID ?? "", dbEntry.ID ?? "");
+            if (original.Uid.HasValue)
+            {
+                Check("Uid", original.Uid, dbEntry.Uid);
+            }
             Check("ParentUniqueId", original.ParentUniqueId, dbEntry.ParentUniqueId);
+            Check("ID", original.ID ?? "", dbEntry.ID ?? "");
             Check("FileName", original.FileName, dbEntry.FileName);
         }
 

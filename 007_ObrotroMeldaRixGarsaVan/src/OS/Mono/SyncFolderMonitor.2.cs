@@ -191,22 +191,24 @@ namespace Obrotro.MeldaRix.GarsaVan.OS.Mono
             trace.Log("OnFileChange_mono: CUSTOM GetDirectoryName path [ {0} ]", folderPath);
 
             // A rename becomes one Renamed event carrying both paths. Every other reason goes
-            // through OnChange.
+            // through OnChange. Event args join their folder and names, so the folder is the root
+            // and the names are relative to it.
+            string root = RootFolder.TrimEnd(Path.DirectorySeparatorChar);
             if (reason == SfFileNotificationReason.sf_notify_reason_ren)
             {
                 RenamedEventArgs eventArg = new RenamedEventArgs(
                             WatcherChangeTypes.Renamed,
-                            folderPath,
-                            pathNew,
-                            pathOriginal);
+                            root,
+                            pathNew.Substring(root.Length + 1),
+                            pathOriginal.Substring(root.Length + 1));
                 OnRename (this, eventArg);
             }
             else
             {
                 FileSystemEventArgs eventArg = new FileSystemEventArgs(
                             MapFileNotifReasonToWatcherChangeType(reason),
-                            folderPath,
-                            pathOriginal);
+                            root,
+                            pathOriginal.Substring(root.Length + 1));
                 OnChange(this, eventArg);
             }
             trace.Exit();
