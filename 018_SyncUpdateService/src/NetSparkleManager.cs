@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Reflection;
 using AppLimit.NetSparkle;
-using Obrotro.MeldaRix.GarsaVan.IPC.Contract;
 using Obrotro.MeldaRix.GarsaVan.IPC.NamedPipe;
 using SyncCommon;
 using JalvaRa.Diagnostics;
@@ -495,9 +494,10 @@ namespace SyncUpdateService
 
         protected static string GetReferenceAssemblyPath()
         {
-            // The reference assembly is expected beside the running executable. Its version is
-            // what gets compared against the feed.
-            return System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + System.IO.Path.DirectorySeparatorChar + _referenceAssemblyFileName;
+            // The reference assembly is expected beside the service's executable. Its version is
+            // what gets compared against the feed. (Under Mono the process's main module is the
+            // runtime, not the service.)
+            return System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + System.IO.Path.DirectorySeparatorChar + _referenceAssemblyFileName;
         }
     }
 }

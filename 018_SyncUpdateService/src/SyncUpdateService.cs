@@ -8,6 +8,7 @@ using System.Management;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Threading;
+using Settings = SyncUpdateService.Properties.Settings;
 
 namespace SyncUpdateService
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Settings = SyncUpdateService.Properties.Settings;
 
 namespace SyncUpdateService
 {

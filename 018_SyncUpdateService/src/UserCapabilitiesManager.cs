@@ -2,19 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.ServiceProcess;
 using System.Timers;
-using JalvaRa.Logging;
-using SyncCommon.Flow;
 using System.Security.Principal;
 using JalvaRa.Diagnostics;
 using System.Reflection;
-using AppLimit.NetSparkle.Net35;
-using SyncCommon.LogUploadFlow;
 using SyncCommon.Settings;
-using SyncCommon.ScheduledEvents;
 using SyncCommon;
 using System.Linq;
 using System.Management;
-using JalvaRa.Extensions;
 
 namespace SyncUpdateService
 {
