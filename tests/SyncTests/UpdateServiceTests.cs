@@ -108,7 +108,7 @@ namespace SyncTests
                     Thread.Sleep(100);
                 }
 
-                // mono-service answers signals only once OnStart has returned.
+                // mono-service sets up its signal handlers only after OnStart has returned.
                 Thread.Sleep(1000);
                 Process.Start("kill", "-TERM " + service.Id).WaitForExit();
                 Assert.True(service.WaitForExit(30000));
