@@ -10,7 +10,7 @@ namespace Obrotro.MeldaRix.ApiV3
     {
         private readonly Obrotro.Sync.Service.Authentication.IMeldaRixClientProvider _sfClientProvider;
         private readonly SelfInducedEventDetector _ensEventDetector;
-        public MeldaRixApiProvider(Obrotro.Sync.Service.Authentication.IMeldaRixClientProvider sfClientProvider, SelfInducedEventDetector ensEventDetector)
+        public MeldaRixApiProvider(Obrotro.Sync.Service.Authentication.IMeldaRixClientProvider sfClientProvider, SelfInducedEventDetector ensEventDetector = null)
         {
             _sfClientProvider = sfClientProvider;
             _ensEventDetector = ensEventDetector;

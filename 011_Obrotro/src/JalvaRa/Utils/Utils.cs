@@ -25,7 +25,10 @@ namespace JalvaRa.Utils
 	{
 		public enum MeldaRixFolderIcon
 		{
-			Root = 2, Favorite = 3, Shared = 4, Personal = 5
+			Root = 2, Favorite = 3, Shared = 4, Personal = 5,
+
+			// The names the screens use for the icon of the home folder's job.
+			PersonalFolders = Personal, Sync = Personal
 		}
 
 		public const int UserFriendlyMachineNameMaxLength = 80;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Obrotro.MeldaRixSync.Monitor.ConfigUI;
 using JalvaRa.Diagnostics;
-using JalvaRa.Logging;
 using JalvaRa.SyncEngine;
 using SyncCommon;
 using SyncCommon.SyncEngine;

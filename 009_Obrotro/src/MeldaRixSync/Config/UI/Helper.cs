@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Obrotro.MeldaRix.ApiV3.ApiCalls;
 using Obrotro.MeldaRix.ExternGarsaVan;
-using Obrotro.MeldaRix.RegistryKeys;
 using Obrotro.MeldaRixSync.Config.UI.Properties;
 using Obrotro.MeldaRixSync.Config.UI.Utils;
 using JalvaRa.Diagnostics;
@@ -18,8 +17,6 @@ using JalvaRa.Utils;
 using JalvaRa.WindowsRegistry;
 using SyncCommon.Settings;
 using SyncEngineDirectAPI;
-using SyncEnums;
-using SyncLogger;
 
 namespace Obrotro.MeldaRixSync.Config.UI {
     public static class Helper {
@@ -133,7 +130,7 @@ namespace Obrotro.MeldaRixSync.Config.UI {
                 } catch (SyncEngineException ex) {
                     result = ResultCodes.WipePartial;
                     // only log the exception and continues in other cases
-                    if (ex.Error != (uint)EGLErrorCodes.SyncEng_JobNotFound) {
+                    if (ex.Error != (uint)JalvaRa.SyncEngine.SfResult.SfError_JobNotFound) {
                         trace.Exit("SyncEngine Exception while performing remotewipe");
                         throw;
                     }
