@@ -1346,6 +1346,12 @@ namespace Obrotro.MeldaRixSync.Monitor.Properties {
             }
         }
         
+        internal static string WhatsNewWebPage {
+            get {
+                return ResourceManager.GetString("WhatsNewWebPage", resourceCulture);
+            }
+        }
+        
         internal static System.Drawing.Bitmap wizard_step1 {
             get {
                 object obj = ResourceManager.GetObject("wizard_step1", resourceCulture);

@@ -1,6 +1,6 @@
 using System.Drawing;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Upgrade;
-using Obrotro.MeldarixSync.Dashboard.ViewModels.Interfaces.Utilities;
+using Obrotro.MeldaRixSync.Dashboard.ViewModels.Interfaces.Utilities;
 using Obrotro.MeldaRixSync.Monitor.Properties;
 using Hardcodet.Wpf.TaskbarNotification;
 

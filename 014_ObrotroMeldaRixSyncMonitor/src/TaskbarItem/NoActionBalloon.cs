@@ -1,5 +1,5 @@
 using System.Drawing;
-using Obrotro.MeldarixSync.Dashboard.ViewModels.Interfaces.Utilities;
+using Obrotro.MeldaRixSync.Dashboard.ViewModels.Interfaces.Utilities;
 using Hardcodet.Wpf.TaskbarNotification;
 
 namespace Obrotro.MeldaRixSync.Monitor.TaskbarItem

@@ -1,5 +1,4 @@
 using Obrotro.MeldaRixSync.Dashboard.ViewModels.Interfaces.Utilities;
-using MeldaRix.Api.Models;
 using MeldaRix.Client.Survey;
 using System;
 
