@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
 using System.Threading;
 using JalvaRa.SQLite;
 using SyncCommon.Settings;
@@ -37,8 +36,6 @@ namespace SyncTests
                 var start = new ProcessStartInfo("mono", "\"" + TrayExe + "\"")
                 {
                     UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
                     WorkingDirectory = Path.GetDirectoryName(TrayExe)
                 };
                 foreach (var variable in new[] { "HOME", "XDG_CONFIG_HOME", "MELDARIX_CLOUD" })
@@ -48,13 +45,8 @@ namespace SyncTests
 
                 start.EnvironmentVariables["TMPDIR"] = Path.Combine(cloud.Home.Root, "tmp");
                 start.EnvironmentVariables["MONO_IOMAP"] = "all";
-                var output = new StringBuilder();
                 using (var tray = Process.Start(start))
                 {
-                    tray.OutputDataReceived += (sender, e) => output.AppendLine(e.Data);
-                    tray.ErrorDataReceived += (sender, e) => output.AppendLine(e.Data);
-                    tray.BeginOutputReadLine();
-                    tray.BeginErrorReadLine();
                     var deadline = DateTime.UtcNow.AddSeconds(60);
                     while (!Directory.Exists(Path.Combine(jobPath, "Reports")) && !tray.HasExited && DateTime.UtcNow < deadline)
                     {
@@ -62,13 +54,14 @@ namespace SyncTests
                     }
 
                     var synced = Directory.Exists(Path.Combine(jobPath, "Reports"));
-                    if (!tray.HasExited)
+                    var exited = tray.HasExited;
+                    if (!exited)
                     {
                         tray.Kill();
                     }
 
                     tray.WaitForExit(10000);
-                    Assert.True(synced, "Not synced; the tray program wrote:\n" + output);
+                    Assert.True(synced, exited ? "The tray program ended with code " + tray.ExitCode : "Not synced in time");
                 }
             }
         }
