@@ -300,7 +300,7 @@ namespace Obrotro.MeldaRix.GarsaVan
                 SyncJob job;
                 // job is dereferenced only after a success check, so a failed lookup never reaches
                 // job.StopSyncing.
-                var res = _syncEngineService.GetJobById(jobId, out job, true);
+                var res = _syncEngineService.GetJobById(jobId, out job);
 
                 if (res != SfResult.Common_Success)
                     return ResponseSerializer.FromResult(res);

@@ -121,6 +121,11 @@ namespace Obrotro.MeldaRix.GarsaVan
         private readonly object _lockSyncStatus = new object();
 
         /// <summary>
+        /// The stop lock
+        /// </summary>
+        private readonly object _stopLock = new object();
+
+        /// <summary>
         /// The prime DB flush cancellation source
         /// </summary>
         private CancellationTokenSource _primeDbFlushCancellationSource;
@@ -2823,9 +2828,21 @@ namespace Obrotro.MeldaRix.GarsaVan
         }
 
         /// <summary>
-        /// Stops synchronization background tasks and releases resources.
+        /// Under Mono SyncEngine.Start stops the service after the close request, and the host
+        /// stops the engine too: a later call waits for the first one and leaves it at that.
         /// </summary>
         internal SfResult Stop()
+        {
+            lock (this._stopLock)
+            {
+                return this._disposed ? SfResult.Ok : this.StopOnce();
+            }
+        }
+
+        /// <summary>
+        /// Stops synchronization background tasks and releases resources.
+        /// </summary>
+        private SfResult StopOnce()
         {
             FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
 

@@ -34,7 +34,11 @@ namespace SyncTests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home.AppData);
             Environment.SetEnvironmentVariable(CloudStore.FolderVariable, Path.Combine(Home.Root, "cloud"));
             Store = CloudStore.Create(Path.Combine(Home.Root, "cloud"),
-                new AccountRecord { Subdomain = "acme", ControlPlane = "meldarix.test", UserName = "ann@acme.test", FirstName = "Ann", LastName = "Lee" });
+                new AccountRecord
+                {
+                    Subdomain = "acme", ControlPlane = "meldarix.test", UserName = "ann@acme.test", FirstName = "Ann", LastName = "Lee",
+                    OtherUsers = { new UserRecord { UserName = "bob@acme.test", FirstName = "Bob", LastName = "Ray" } }
+                });
 
             Settings.User.Subdomain = "acme";
             Settings.User.Tld = "meldarix.test";

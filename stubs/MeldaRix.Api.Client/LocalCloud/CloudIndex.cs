@@ -33,6 +33,10 @@ namespace MeldaRix.Api.Client.LocalCloud
         public string LastName { get; set; }
         public bool IsAdministrator { get; set; }
         public string HomeFolderId { get; set; }
+        /// <summary>
+        /// The account's other users (Id is given on set-up when missing).
+        /// </summary>
+        public List<UserRecord> OtherUsers { get; set; } = new List<UserRecord>();
         public bool RequireWebPop { get; set; }
         public string SyncOverrideKey { get; set; }
         public string OutlookLinkExpiration { get; set; }
@@ -48,6 +52,14 @@ namespace MeldaRix.Api.Client.LocalCloud
         public int TokenLifetimeMinutes { get; set; } = 480;
         public int EnsPollingIntervalSeconds { get; set; } = 30;
         public int EnsFailSafePollingCount { get; set; } = 4;
+    }
+
+    public class UserRecord
+    {
+        public string Id { get; set; }
+        public string UserName { get; set; }
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
     }
 
     internal class ItemRecord
@@ -73,12 +85,14 @@ namespace MeldaRix.Api.Client.LocalCloud
         public string AccessToken { get; set; }
         public string RefreshToken { get; set; }
         public DateTime ExpiresAt { get; set; }
+        public string UserId { get; set; }
     }
 
     internal class SessionRecord
     {
         public string AuthId { get; set; }
         public DateTime Created { get; set; }
+        public string UserId { get; set; }
     }
 
     internal class DeviceRecord
@@ -94,6 +108,7 @@ namespace MeldaRix.Api.Client.LocalCloud
         public string StreamId { get; set; }
         public string LockId { get; set; }
         public int ExpirationTimeInMinutes { get; set; }
+        public string OwnerId { get; set; }
     }
 
     internal class ShareRecord

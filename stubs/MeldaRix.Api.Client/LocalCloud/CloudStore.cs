@@ -3,8 +3,8 @@
 // The store is a folder: $MELDARIX_CLOUD, else ~/.meldarix-cloud. To set one up, write
 // account.json there, e.g. {"Subdomain":"acme","UserName":"ann@acme.test","CompanyName":"Acme"}
 // (fields of AccountRecord; ControlPlane defaults to "meldarix.test"), or call CloudStore.Create.
-// The store then holds that account, its user and the user's home folder; the sign-in stand-in
-// (IssueToken) approves that account. Programs that share the folder see each other's changes.
+// The store then holds that account, its user and the user's home folder, and the account's other
+// users (OtherUsers); the sign-in stand-in (IssueToken) approves that account's users. Programs that share the folder see each other's changes.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -79,6 +79,7 @@ namespace MeldaRix.Api.Client.LocalCloud
             Directory.CreateDirectory(FilesFolder);
             account.Id = account.Id ?? NewId("a");
             account.UserId = account.UserId ?? NewId("us");
+            account.OtherUsers.ForEach(user => user.Id = user.Id ?? NewId("us"));
             account.CompanyName = account.CompanyName ?? account.Subdomain;
             var now = DateTime.UtcNow;
             var home = new ItemRecord
@@ -107,9 +108,10 @@ namespace MeldaRix.Api.Client.LocalCloud
         public AccountRecord Account => Read(index => index.Account);
 
         /// <summary>
-        /// The sign-in stand-in: a new token for the store's user when subdomain is its account's.
+        /// The sign-in stand-in: a new token for the store's user when subdomain is its account's,
+        /// or for another user of the account by user name.
         /// </summary>
-        public OAuthToken IssueToken(string subdomain)
+        public OAuthToken IssueToken(string subdomain, string userName = null)
         {
             return Access(index =>
             {
@@ -118,7 +120,13 @@ namespace MeldaRix.Api.Client.LocalCloud
                     throw new ODataException(HttpStatusCode.BadRequest, "Unknown account: " + subdomain);
                 }
 
-                return NewToken(index);
+                var user = index.Account.OtherUsers.FirstOrDefault(u => string.Equals(u.UserName, userName, StringComparison.OrdinalIgnoreCase));
+                if (userName != null && user == null)
+                {
+                    throw new ODataException(HttpStatusCode.BadRequest, "Unknown user: " + userName);
+                }
+
+                return NewToken(index, user?.Id);
             });
         }
 
@@ -149,14 +157,15 @@ namespace MeldaRix.Api.Client.LocalCloud
                 }
 
                 index.Tokens.Remove(old);
-                return NewToken(index);
+                return NewToken(index, old.UserId);
             });
         }
 
-        private static OAuthToken NewToken(CloudIndex index)
+        private static OAuthToken NewToken(CloudIndex index, string userId)
         {
             var record = new TokenRecord
             {
+                UserId = userId,
                 AccessToken = NewId("at"),
                 RefreshToken = NewId("rt"),
                 ExpiresAt = DateTime.UtcNow.AddMinutes(index.Account.TokenLifetimeMinutes)
@@ -186,10 +195,10 @@ namespace MeldaRix.Api.Client.LocalCloud
                 {
                     CheckAccessToken(index, request);
                     authId = NewId("au");
-                    index.Sessions.Add(new SessionRecord { AuthId = authId, Created = DateTime.UtcNow });
+                    index.Sessions.Add(new SessionRecord { AuthId = authId, Created = DateTime.UtcNow, UserId = UserIdOf(index, request) });
                 }
 
-                return new Session { Id = authId, Principal = ToUser(index) };
+                return new Session { Id = authId, Principal = ToUser(index, index.Sessions.First(s => s.AuthId == authId).UserId) };
             });
         }
 
@@ -214,32 +223,48 @@ namespace MeldaRix.Api.Client.LocalCloud
             }
         }
 
+        /// <summary>
+        /// The user of id, or without an id the user who asks.
+        /// </summary>
         internal User GetUser(Request request, string id)
         {
             return Read(request, index =>
             {
-                if (!string.IsNullOrEmpty(id) && id != index.Account.UserId)
+                if (!string.IsNullOrEmpty(id) && id != index.Account.UserId && index.Account.OtherUsers.All(u => u.Id != id))
                 {
                     throw NotFound("User " + id);
                 }
 
-                return (User)ToUser(index);
+                return (User)ToUser(index, string.IsNullOrEmpty(id) ? UserIdOf(index, request) : id);
             });
         }
 
-        private static AccountUser ToUser(CloudIndex index)
+        /// <summary>
+        /// The user of the request's session or access token: null for the account's own user.
+        /// </summary>
+        private static string UserIdOf(CloudIndex index, Request request)
+        {
+            var session = index.Sessions.FirstOrDefault(s => s.AuthId == request.Client.AuthenticationId);
+            return session != null ? session.UserId : index.Tokens.FirstOrDefault(t => t.AccessToken == request.Client.AccessToken)?.UserId;
+        }
+
+        /// <summary>
+        /// The account's own user (userId null or its id), else the other user of that id.
+        /// </summary>
+        private static AccountUser ToUser(CloudIndex index, string userId = null)
         {
             var account = index.Account;
+            var other = account.OtherUsers.FirstOrDefault(u => u.Id == userId);
             return new AccountUser
             {
-                Id = account.UserId,
-                Username = account.UserName,
-                FirstName = account.FirstName,
-                LastName = account.LastName,
-                FullName = (account.FirstName + " " + account.LastName).Trim(),
-                IsAdministrator = account.IsAdministrator,
+                Id = other?.Id ?? account.UserId,
+                Username = other?.UserName ?? account.UserName,
+                FirstName = other == null ? account.FirstName : other.FirstName,
+                LastName = other == null ? account.LastName : other.LastName,
+                FullName = (other == null ? account.FirstName + " " + account.LastName : other.FirstName + " " + other.LastName).Trim(),
+                IsAdministrator = other == null && account.IsAdministrator,
                 Roles = new[] { UserRole.Employee },
-                HomeFolder = new Folder { Id = account.HomeFolderId },
+                HomeFolder = other == null ? new Folder { Id = account.HomeFolderId } : null,
                 Account = new Account { Id = account.Id, CompanyName = account.CompanyName, PlanName = account.PlanName }
             };
         }
@@ -561,7 +586,7 @@ namespace MeldaRix.Api.Client.LocalCloud
                 {
                     Hash = record.Hash,
                     Info = new ItemInfo { CanDownload = true, CanDeleteCurrentItem = true },
-                    LockedBy = fileLock == null ? null : ToUser(index),
+                    LockedBy = fileLock == null ? null : ToUser(index, fileLock.OwnerId),
                     FileLockInfo = fileLock == null ? null : ToLock(index, fileLock)
                 };
             }
@@ -599,7 +624,7 @@ namespace MeldaRix.Api.Client.LocalCloud
                     throw new ODataException(HttpStatusCode.Conflict, "The file is locked");
                 }
 
-                var fileLock = new LockRecord { StreamId = item.StreamId, LockId = NewId("lk"), ExpirationTimeInMinutes = 60 };
+                var fileLock = new LockRecord { StreamId = item.StreamId, LockId = NewId("lk"), ExpirationTimeInMinutes = 60, OwnerId = UserIdOf(index, request) };
                 index.Locks.Add(fileLock);
                 return ToLock(index, fileLock);
             });
@@ -636,11 +661,12 @@ namespace MeldaRix.Api.Client.LocalCloud
 
         private static FileLock ToLock(CloudIndex index, LockRecord fileLock)
         {
+            var owner = ToUser(index, fileLock.OwnerId);
             return new FileLock
             {
                 LockId = fileLock.LockId,
                 LockType = LockType.Exclusive,
-                Owner = new Principal { Id = index.Account.UserId, Username = index.Account.UserName },
+                Owner = new Principal { Id = owner.Id, Username = owner.Username },
                 ExpirationTimeInMinutes = fileLock.ExpirationTimeInMinutes
             };
         }
