@@ -145,34 +145,43 @@ unsigned int SfIpcCreate(int *handle)
     return new_handle(-1, handle);
 }
 
+/* The address of name and the handle, held, for a bind (which makes the folder) or a connect. */
+static unsigned int unused_handle(int handle, const unsigned char *name, int binding, struct sockaddr_un *address, Handle **h)
+{
+    unsigned int result = endpoint(name, address, binding);
+    if (result != SF_OK)
+        return result;
+    if (!(*h = acquire(handle)))
+        return SF_INVALID_HANDLE;
+    if ((*h)->fd >= 0) {
+        release(*h);
+        return SF_FAILURE;
+    }
+    return SF_OK;
+}
+
 unsigned int SfIpcBind3(int handle, const unsigned char *ipc_name, unsigned char ipc_name_decoration, const unsigned char *sd_sddl)
 {
     (void)ipc_name_decoration;
     (void)sd_sddl;
     struct sockaddr_un address;
-    unsigned int result = endpoint(ipc_name, &address, 1);
+    Handle *h;
+    unsigned int result = unused_handle(handle, ipc_name, 1, &address, &h);
     if (result != SF_OK)
         return result;
-    Handle *h = acquire(handle);
-    if (!h)
-        return SF_INVALID_HANDLE;
-    if (h->fd >= 0) {
-        release(h);
-        return SF_FAILURE;
-    }
     int fd = socket(AF_UNIX, SOCK_STREAM | SOCK_CLOEXEC, 0);
     /* A socket file left by an ended server is replaced. */
     unlink(address.sun_path);
     if (fd < 0 || bind(fd, (struct sockaddr *)&address, sizeof address) || chmod(address.sun_path, 0600)) {
         if (fd >= 0)
             close(fd);
-        release(h);
-        return SF_FAILURE;
+        result = SF_FAILURE;
+    } else {
+        h->fd = fd;
+        h->path = strdup(address.sun_path);
     }
-    h->fd = fd;
-    h->path = strdup(address.sun_path);
     release(h);
-    return SF_OK;
+    return result;
 }
 
 unsigned int SfIpcBind2(int handle, const unsigned char *ipc_name, unsigned char ipc_name_decoration)
@@ -220,16 +229,10 @@ unsigned int SfIpcAccept(int server_handle, int *client_handle)
 unsigned int SfIpcConnect(int handle, const unsigned char *ipc_name)
 {
     struct sockaddr_un address;
-    unsigned int result = endpoint(ipc_name, &address, 0);
+    Handle *h;
+    unsigned int result = unused_handle(handle, ipc_name, 0, &address, &h);
     if (result != SF_OK)
         return result;
-    Handle *h = acquire(handle);
-    if (!h)
-        return SF_INVALID_HANDLE;
-    if (h->fd >= 0) {
-        release(h);
-        return SF_FAILURE;
-    }
     int fd = socket(AF_UNIX, SOCK_STREAM | SOCK_CLOEXEC, 0);
     if (fd < 0) {
         result = SF_FAILURE;
