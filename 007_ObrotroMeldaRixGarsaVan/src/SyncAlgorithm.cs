@@ -3432,12 +3432,24 @@ namespace Obrotro.MeldaRix.GarsaVan
 							{
 								streamId = serverEntry.StreamId;
 							}
-							_apiHelper.Invoke(() =>
+							// A move into another folder is made in the cloud too, before the rename.
+							bool moved = true;
+							string newParentPath = Path.GetDirectoryName(newPath);
+							if (!newParentPath.LocalPathsEqual(Path.GetDirectoryName(oldPath)))
 							{
-								serverEntry.FileName = _apiHelper.API.RenameFile(fileId, streamId, Path.GetFileName(newPath));
-							}, true);
+								string newParentId = newParentPath.LocalPathsEqual(_job.LocalFolderPath) ? _job.FolderId : _prime.Select<SFPrimeFolder>(newParentPath)?.ID;
+								_apiHelper.Invoke(() => { moved = newParentId != null && _apiHelper.API.MoveFile(fileId, newParentId); }, true);
+							}
 
-							if (!_apiHelper.Success)
+							if (moved)
+							{
+								_apiHelper.Invoke(() =>
+								{
+									serverEntry.FileName = _apiHelper.API.RenameFile(fileId, streamId, Path.GetFileName(newPath));
+								}, true);
+							}
+
+							if (!moved || !_apiHelper.Success)
 							{
 								trace.Error("RenameFile '{0}': API.RenameFile() to '{1}' failed with code {2}. {3}",
 									        oldPath, newPath, _apiHelper.ErrorCode, _apiHelper.ErrorMessage);

@@ -20,7 +20,7 @@ namespace SyncTests
                 var byId = api.GetItemInfo(folderId);
                 Assert.Equal("Folder", byId.Type);
                 Assert.Equal("Reports", byId.FileName);
-                Assert.Equal(folderId, api.GetItemInfo(@"\Reports").ID);
+                Assert.Equal(folderId, api.GetItemInfo(@"\Personal Folders\Reports").ID);
                 var file = api.GetItemInfoByID(upload.Id);
                 Assert.Equal(folderId, file.ParentID);
                 Assert.Equal(13, file.SizeBytes);
@@ -30,7 +30,7 @@ namespace SyncTests
                 Assert.Empty(api.GetDirectory(folderId, false, true).Skip(1));
 
                 Assert.Equal("q1-final.txt", api.RenameFile(upload.Id, null, "q1-final.txt"));
-                Assert.Equal("q1-final.txt", api.GetItemInfo(@"\Reports\q1-final.txt").FileName);
+                Assert.Equal("q1-final.txt", api.GetItemInfo(@"\Personal Folders\Reports\q1-final.txt").FileName);
                 Assert.True(api.Success);
             }
         }

@@ -143,6 +143,8 @@ namespace MeldaRix.Api.Client.LocalCloud
                 query["name"] = parameters.FileName;
                 query["created"] = parameters.ClientCreatedDate?.ToUniversalTime().ToString("o");
                 query["modified"] = parameters.ClientModifiedDate?.ToUniversalTime().ToString("o");
+                // The parts carry no headers: the upload's device is the one that began it.
+                query["device"] = request.DeviceId;
                 return new UploadSpecification { ChunkUri = new Uri(request.Address.AbsoluteUri + "/Upload2?" + query) };
             });
         }
@@ -170,6 +172,11 @@ namespace MeldaRix.Api.Client.LocalCloud
         {
             var query = HttpUtility.ParseQueryString(specification.ChunkUri.Query);
             var name = query["name"];
+            if (request.DeviceId == null && query["device"] != null)
+            {
+                request.Headers[Request.DeviceIdHeader] = query["device"];
+            }
+
             var upload = UploadFile(specification);
             Directory.CreateDirectory(UploadsFolder);
             using (var content = new FileStream(upload, FileMode.OpenOrCreate, FileAccess.ReadWrite))

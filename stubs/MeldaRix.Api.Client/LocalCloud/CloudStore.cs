@@ -400,8 +400,15 @@ namespace MeldaRix.Api.Client.LocalCloud
         {
             return Read(request, index =>
             {
+                // A path starts at the account's root, above the home folder: "/Personal Folders/Docs".
                 var item = FindItem(index, index.Account.HomeFolderId);
-                foreach (var name in (path ?? string.Empty).Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries))
+                var names = (path ?? string.Empty).Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
+                if (names.Length > 0 && !string.Equals(item.FileName, names[0], StringComparison.OrdinalIgnoreCase))
+                {
+                    throw NotFound("Path " + path);
+                }
+
+                foreach (var name in names.Skip(1))
                 {
                     item = Children(index, item.Id).FirstOrDefault(child => string.Equals(child.FileName, name, StringComparison.OrdinalIgnoreCase));
                     if (item == null)
@@ -676,14 +683,12 @@ namespace MeldaRix.Api.Client.LocalCloud
         {
             return Read(request, index => index.Journal.Where(entry => entry.Sequence > sequence).Select(entry =>
             {
-                var notice = new ChangeNotice { Entry = entry, Path = "/" + index.Items.First(i => i.Id == entry.ItemId).FileName };
+                // The path is the ids of the folders above the item and the item's, from the top.
+                var notice = new ChangeNotice { Entry = entry, Path = "/" + entry.ItemId };
                 for (var folder = index.Items.FirstOrDefault(i => i.Id == entry.ParentId); folder != null; folder = index.Items.FirstOrDefault(i => i.Id == folder.ParentId))
                 {
                     notice.Folders.Add(folder.Id);
-                    if (folder.ParentId != null)
-                    {
-                        notice.Path = "/" + folder.FileName + notice.Path;
-                    }
+                    notice.Path = "/" + folder.Id + notice.Path;
                 }
 
                 return notice;

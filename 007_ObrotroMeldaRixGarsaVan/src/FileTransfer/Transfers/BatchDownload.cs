@@ -264,15 +264,16 @@ namespace Obrotro.MeldaRix.GarsaVan.FileTransfer.Transfers
 
                     var createdTime = SFSUtils.GetCreatedDate(download.RemoteSourceFile);
                     var replacedTime = SFSUtils.GetModifiedDate(download.RemoteSourceFile);
-                    // Both times come from the remote file, so the local copy matches the server.
+                    // Both times come from the remote file; they are set only under the
+                    // PersistFileTimestamp policy.
                     // A failure here fails the file even though its content is already in place.
                     if (SFSUtils.SetFileTimeStamps(download.LocalTargetFilePath, replacedTime.Ticks, createdTime.Ticks))
                     {
                         trace.Log($"{this} extract succeeded {download.LocalTargetFilePath}");
                         extractedFile = new FileInfo(download.LocalTargetFilePath);
                         // The local record is updated only after the content and times are both
-                        // set.
-                        download.UpdateFolderAndGlobalPrimeDatabases(download.LocalTargetFilePath, replacedTime.Ticks);
+                        // set, with the file's write time as it then stands.
+                        download.UpdateFolderAndGlobalPrimeDatabases(download.LocalTargetFilePath, extractedFile.LastWriteTimeUtc.Ticks);
                         return SfResult.Ok;
                     }
                     else

@@ -387,13 +387,13 @@ namespace Obrotro.MeldaRix.GarsaVan.FileTransfer.Transfers
 					var createdDate = SFSUtils.GetCreatedDate(RemoteSourceFile);
 					var modifiedDate = SFSUtils.GetModifiedDate(RemoteSourceFile);
 
-					// Database records are updated only after timestamps are set, using the same
-					// modified ticks that were written to the file.
+					// Database records are updated only after timestamps are set, with the file's
+					// write time as it then stands (the cloud's only when the policy sets it).
 					if (SFSUtils.SetFileTimeStamps(LocalTargetFilePath, modifiedDate.Ticks, createdDate.Ticks))
 					{
 						downloadedFile = new FileInfo(LocalTargetFilePath);
 						// update folder and global PrimeDb
-						UpdateFolderAndGlobalPrimeDatabases(LocalTargetFilePath, modifiedDate.Ticks);
+						UpdateFolderAndGlobalPrimeDatabases(LocalTargetFilePath, downloadedFile.LastWriteTimeUtc.Ticks);
 
 						// return success response
 						return SfResult.Success;
