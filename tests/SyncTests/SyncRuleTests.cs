@@ -103,15 +103,14 @@ namespace SyncTests
                 sync.Other.Move(sync.CloudFile("Reports", "q2.txt").ID, archive);
                 sync.Other.Rename(plans, "Plans 2027");
                 Assert.True(Eventually(() => sync.Local("Reports/q1-final.txt") == "first quarter"
-                    && sync.Local("Archive/q2.txt") == "second quarter" && sync.Local("Plans 2027/p.txt") == "plan"));
+                    && sync.Local("Archive/q2.txt") == "second quarter" && sync.Local("Plans 2027/p.txt") == "plan" && sync.Transfers == 4));
                 Assert.False(File.Exists(sync.LocalPath("Reports/q1.txt")));
                 Assert.False(File.Exists(sync.LocalPath("Reports/q2.txt")));
                 Assert.False(Directory.Exists(sync.LocalPath("Plans")));
-                Assert.Equal(4, sync.Transfers);
 
-                // Disk to cloud: a file renamed, a file moved, a folder moved and renamed; the cloud items keep
-                // their ids. Directory.Move renames as a file manager does (File.Move under Mono
-                // links the new name and unlinks the old).
+                // Disk to cloud: a file renamed, a file moved, a folder moved and renamed; the cloud
+                // items keep their ids. Directory.Move renames as a file manager does (File.Move
+                // under Mono links the new name and unlinks the old).
                 var q2 = sync.CloudFile("Archive", "q2.txt").ID;
                 Directory.Move(sync.LocalPath("Reports/q1-final.txt"), sync.LocalPath("Reports/q1-2026.txt"));
                 Directory.Move(sync.LocalPath("Archive/q2.txt"), sync.LocalPath("Reports/q2.txt"));
@@ -151,29 +150,51 @@ namespace SyncTests
         }
 
         [Fact]
-        public void AFileChangedOnBothSidesKeepsBothEdits()
+        public void AFileChangedOnBothSidesWithoutFileVersionsLeavesTheirEditAsAConflictCopy()
         {
             using (var sync = new SyncedHome())
             {
-                // An account without file versions.
                 var index = Path.Combine(sync.Cloud.Home.Root, "cloud", "index.json");
                 var json = JObject.Parse(File.ReadAllText(index));
                 json["Account"]["FileVersioning"] = false;
                 File.WriteAllText(index, json.ToString());
-                var shared = sync.Other.Upload(sync.Cloud.HomeFolderId, "plan.txt", "original");
-                sync.Start();
-                Assert.True(Eventually(() => sync.Local("plan.txt") == "original"));
-
-                sync.Engine.Api.PauseAllSyncJobs(true);
-                sync.Other.Upload(sync.Cloud.HomeFolderId, "plan.txt", "their edit");
-                sync.WriteLocal("plan.txt", "my edit");
-                sync.Engine.Api.ResumeAllSyncJobs(true);
+                ChangeOnBothSides(sync);
 
                 Assert.True(Eventually(() => sync.Local("plan - Conflict.txt") == "their edit"
                     && string.Equals(sync.CloudFile(null, "plan.txt")?.Hash, Hash("my edit"), StringComparison.OrdinalIgnoreCase)));
                 Assert.Equal("my edit", sync.Local("plan.txt"));
                 Assert.Equal(Hash("their edit"), sync.CloudFile(null, "plan - Conflict.txt").Hash, StringComparer.OrdinalIgnoreCase);
             }
+        }
+
+        [Fact]
+        public void AFileChangedOnBothSidesWithFileVersionsKeepsTheirEditAsAnOlderVersion()
+        {
+            using (var sync = new SyncedHome())
+            {
+                ChangeOnBothSides(sync);
+
+                Assert.True(Eventually(() => string.Equals(sync.CloudFile(null, "plan.txt")?.Hash, Hash("my edit"), StringComparison.OrdinalIgnoreCase)));
+                var versions = sync.Cloud.Wrapper().GetFileVersions(sync.CloudFile(null, "plan.txt").StreamId);
+                Assert.Equal(new[] { Hash("my edit"), Hash("their edit"), Hash("original") }, versions.Select(v => v.Hash.ToLowerInvariant()));
+                Assert.Equal("my edit", sync.Local("plan.txt"));
+                Assert.Single(Directory.GetFiles(sync.JobPath));
+            }
+        }
+
+        /// <summary>
+        /// A synced file that the other device and this one both change while sync is paused.
+        /// </summary>
+        private static void ChangeOnBothSides(SyncedHome sync)
+        {
+            sync.Other.Upload(sync.Cloud.HomeFolderId, "plan.txt", "original");
+            sync.Start();
+            Assert.True(Eventually(() => sync.Local("plan.txt") == "original"));
+
+            sync.Engine.Api.PauseAllSyncJobs(true);
+            sync.Other.Upload(sync.Cloud.HomeFolderId, "plan.txt", "their edit");
+            sync.WriteLocal("plan.txt", "my edit");
+            sync.Engine.Api.ResumeAllSyncJobs(true);
         }
 
         [Fact]
