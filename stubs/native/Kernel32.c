@@ -15,6 +15,8 @@
 #include <sys/time.h>
 #include <unistd.h>
 
+/* ==== MoveFileEx: the engine's downloads (SFSUtils.MoveFileReplaceIfExists) ==== */
+
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_PATH_NOT_FOUND 3
 #define ERROR_ACCESS_DENIED 5
@@ -25,7 +27,7 @@
 #define ERROR_ALREADY_EXISTS 183
 
 /* A UTF-16 string as UTF-8, with '\' as '/' (Windows takes both as separators). */
-static char *utf8_path(const uint16_t *text)
+static char *path_from_utf16(const uint16_t *text)
 {
     size_t length = 0;
     while (text[length])
@@ -57,7 +59,7 @@ static char *utf8_path(const uint16_t *text)
     return path;
 }
 
-static int win32_error(int error)
+static int win32_error_from_errno(int error)
 {
     switch (error) {
     case ENOENT:
@@ -83,8 +85,6 @@ static int win32_error(int error)
         return ERROR_GEN_FAILURE;
     }
 }
-
-/* ---- MoveFileEx: the engine's downloads (SFSUtils.MoveFileReplaceIfExists) ---- */
 
 #define MOVEFILE_REPLACE_EXISTING 0x1
 #define MOVEFILE_COPY_ALLOWED 0x2
@@ -137,7 +137,7 @@ static int copy_and_delete(const char *from, const char *to, const struct stat *
  */
 int MoveFileExW(const uint16_t *existing_file_name, const uint16_t *new_file_name, unsigned int flags)
 {
-    char *from = utf8_path(existing_file_name), *to = utf8_path(new_file_name);
+    char *from = path_from_utf16(existing_file_name), *to = path_from_utf16(new_file_name);
     struct stat source, target;
     int error = 0;
     if (lstat(from, &source)) {
@@ -155,6 +155,8 @@ int MoveFileExW(const uint16_t *existing_file_name, const uint16_t *new_file_nam
     }
     free(from);
     free(to);
-    errno = error ? win32_error(error) : 0;
+    errno = error ? win32_error_from_errno(error) : 0;
     return !error;
 }
+
+/* ==== end of MoveFileEx ==== */

@@ -48,14 +48,15 @@ namespace SyncTests
 
                 sync.Start();
 
-                Assert.True(Eventually(() => sync.Transfers == 3 && sync.Local("Docs/Deep/c.txt") == "gamma"));
+                Assert.True(Eventually(() => sync.Local("Docs/Deep/c.txt") == "gamma"));
                 Assert.Equal("alpha", sync.Local("a.txt"));
                 Assert.Equal("beta", sync.Local("Docs/b.txt"));
                 Assert.True(Directory.Exists(sync.LocalPath("Empty")));
                 Assert.Equal(Yesterday, File.GetLastWriteTimeUtc(sync.LocalPath("Docs/Deep/c.txt")));
 
+                var transfers = sync.SettledTransfers();
                 sync.RunAndWait();
-                Assert.Equal(3, sync.Transfers);
+                Assert.Equal(transfers, sync.Transfers);
                 Assert.Equal(new[] { "a.txt", "Docs", "Empty" }, sync.Cloud.Wrapper().GetDirectory(sync.Cloud.HomeFolderId, false, false).Skip(1).Select(e => e.FileName).OrderBy(n => n));
             }
         }
@@ -94,7 +95,8 @@ namespace SyncTests
                 var plans = sync.Other.CreateFolder(sync.Cloud.HomeFolderId, "Plans");
                 sync.Other.Upload(plans, "p.txt", "plan");
                 sync.Start();
-                Assert.True(Eventually(() => sync.Transfers == 3));
+                Assert.True(Eventually(() => sync.Local("Plans/p.txt") == "plan" && sync.Local("Reports/q1.txt") != null && sync.Local("Reports/q2.txt") != null));
+                var transfers = sync.SettledTransfers();
 
                 // Cloud to disk: a file renamed, a folder renamed, a file moved. The code has no rule
                 // for a move between cloud folders: the file comes down in its new folder and the
@@ -103,7 +105,7 @@ namespace SyncTests
                 sync.Other.Move(sync.CloudFile("Reports", "q2.txt").ID, archive);
                 sync.Other.Rename(plans, "Plans 2027");
                 Assert.True(Eventually(() => sync.Local("Reports/q1-final.txt") == "first quarter"
-                    && sync.Local("Archive/q2.txt") == "second quarter" && sync.Local("Plans 2027/p.txt") == "plan" && sync.Transfers == 4));
+                    && sync.Local("Archive/q2.txt") == "second quarter" && sync.Local("Plans 2027/p.txt") == "plan" && sync.Transfers == transfers + 1));
                 Assert.False(File.Exists(sync.LocalPath("Reports/q1.txt")));
                 Assert.False(File.Exists(sync.LocalPath("Reports/q2.txt")));
                 Assert.False(Directory.Exists(sync.LocalPath("Plans")));
@@ -120,7 +122,7 @@ namespace SyncTests
                 Assert.Null(sync.CloudFile("Archive", "q2.txt"));
                 Assert.Null(sync.CloudFile(null, "Plans 2027"));
                 Assert.Single(sync.Cloud.Wrapper().GetDirectory(plans, false, false).Skip(1));
-                Assert.Equal(4, sync.Transfers);
+                Assert.Equal(transfers + 1, sync.Transfers);
             }
         }
 
@@ -134,7 +136,7 @@ namespace SyncTests
                 var gone = sync.Other.Upload(sync.Cloud.HomeFolderId, "gone.txt", "gone");
                 var kept = sync.Other.Upload(sync.Cloud.HomeFolderId, "kept.txt", "kept");
                 sync.Start();
-                Assert.True(Eventually(() => sync.Transfers == 3));
+                Assert.True(Eventually(() => sync.Local("Old/o.txt") != null && sync.Local("gone.txt") != null && sync.Local("kept.txt") != null));
 
                 // The engine subscribes to no delete events: a cloud delete comes with the next sync.
                 sync.Other.Delete(gone);
@@ -206,7 +208,7 @@ namespace SyncTests
                 sync.Other.Upload(big, "one.bin", "one");
                 sync.Other.Upload(sync.Cloud.HomeFolderId, "small.txt", "small");
                 sync.Start();
-                Assert.True(Eventually(() => sync.Transfers == 2));
+                Assert.True(Eventually(() => sync.Local("Big/one.bin") != null && sync.Local("small.txt") != null));
 
                 sync.Engine.Api.AddExcludedFolderForJob(sync.JobId, big, sync.LocalPath("Big"));
                 Assert.False(Directory.Exists(sync.LocalPath("Big")));
@@ -253,8 +255,7 @@ namespace SyncTests
                 var passes = sync.Passes;
 
                 sync.Other.Upload(sync.Cloud.HomeFolderId, "from-b.txt", "b");
-                Assert.True(Eventually(() => sync.Local("from-b.txt") == "b"));
-                Assert.True(sync.Passes > passes);
+                Assert.True(Eventually(() => sync.Local("from-b.txt") == "b" && sync.Passes > passes));
 
                 sync.WriteLocal("mine.txt", "mine");
                 Assert.True(Eventually(() => sync.CloudFile(null, "mine.txt") != null));
@@ -290,12 +291,15 @@ namespace SyncTests
                 sync.Other.Upload(sync.Cloud.HomeFolderId, "a.txt", "alpha");
                 sync.Start();
                 sync.WriteLocal("b.txt", "beta");
-                Assert.True(Eventually(() => sync.Transfers == 2 && sync.Local("a.txt") == "alpha"));
+                Assert.True(Eventually(() => sync.Local("a.txt") == "alpha" && sync.CloudFile(null, "b.txt") != null));
+                var transfers = sync.SettledTransfers();
 
+                var passes = sync.Passes;
                 sync.Restart();
-                Assert.True(Eventually(() => sync.Passes >= 2));
+                // The startup sync: a cloud pass and a local pass.
+                Assert.True(Eventually(() => sync.Passes >= passes + 2));
                 sync.RunAndWait();
-                Assert.Equal(2, sync.Transfers);
+                Assert.Equal(transfers, sync.Transfers);
                 Assert.Single(sync.Engine.Api.GetSyncJobs());
             }
         }
@@ -378,6 +382,26 @@ namespace SyncTests
             {
                 Engine.Dispose();
                 Engine = new RunningEngine(Cloud);
+            }
+
+            /// <summary>
+            /// The count of transfers once it has not changed for a second (several downloads
+            /// into one folder may go as one batch).
+            /// </summary>
+            public int SettledTransfers()
+            {
+                var transfers = Transfers;
+                for (var stable = 0; stable < 5; stable++)
+                {
+                    Thread.Sleep(200);
+                    if (Transfers != transfers)
+                    {
+                        transfers = Transfers;
+                        stable = -1;
+                    }
+                }
+
+                return transfers;
             }
 
             /// <summary>
