@@ -29,7 +29,7 @@ namespace SyncTests
         {
             using (var cloud = new SignedInCloud())
             {
-                var jobPath = Path.Combine(cloud.Home.Root, "MeldaRix", "My Files");
+                var jobPath = Path.Combine(cloud.Home.Root, "MeldaRix", "Personal Folders");
                 SyncJobModel job;
                 using (var engine = new RunningEngine(cloud))
                 {

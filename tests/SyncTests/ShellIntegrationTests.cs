@@ -89,7 +89,7 @@ namespace SyncTests
         /// </summary>
         private static string SyncedFile(RunningEngine engine, ShellConnection shell, out SyncJobModel job)
         {
-            var jobPath = Path.Combine(engine.RootLocation, "My Files");
+            var jobPath = Path.Combine(engine.RootLocation, "Personal Folders");
             job = engine.Api.AddSyncJob(new SyncJobModel { FolderId = engine.Cloud.HomeFolderId, FolderType = RootFolderType.Personal, LocalFolderPath = jobPath });
             var file = Path.Combine(jobPath, "Docs", "plan.txt");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
@@ -109,7 +109,7 @@ namespace SyncTests
                 var file = SyncedFile(engine, shell, out job);
                 var docs = Path.GetDirectoryName(file);
                 var api = cloud.Wrapper();
-                var fileId = api.GetItemInfo("/Docs/plan.txt").ID;
+                var fileId = api.GetItemInfo("/Personal Folders/Docs/plan.txt").ID;
 
                 var jobAnswer = shell.Ask("GetJobForPath", file);
                 Assert.Equal(SfResult.Success, Result(jobAnswer));
@@ -167,7 +167,7 @@ namespace SyncTests
                 var file = SyncedFile(engine, shell, out job);
                 var bob = new InternalMeldaRixClient("https://acme.meldarix.test/sf/v3");
                 bob.AddOAuthCredentials(cloud.Store.IssueToken("acme", "bob@acme.test"));
-                bob.FileLock.CreateByItem(bob.Items.GetAlias(cloud.Wrapper().GetItemInfo("/Docs/plan.txt").ID), new FileLock()).Execute();
+                bob.FileLock.CreateByItem(bob.Items.GetAlias(cloud.Wrapper().GetItemInfo("/Personal Folders/Docs/plan.txt").ID), new FileLock()).Execute();
 
                 engine.Api.SyncAllSyncJobs();
                 WaitUntil(() => (int)shell.Ask("GetCicoState", file)["cicoState"] == (int)SFCheckedOutState.CICO_OTHERUSER);
