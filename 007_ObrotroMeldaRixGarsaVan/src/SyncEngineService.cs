@@ -2867,6 +2867,10 @@ namespace Obrotro.MeldaRix.GarsaVan
                 trace.Log("{0} did not stop after {1}, proceeding with shutdown", "SyncJobScheduler", stopTimeout);
             }
 
+            trace.Log("Stopping the local file monitors");
+
+            this.GetJobsSnapshot().ForEach(this.EndSyncJobMonitoring);
+
             trace.Log("Stopping the {0}", "EnsClientWrapper");
 
             this._ensClientWrapper.EventReceived -= this.EnsClientWrapper_EventReceived;
@@ -2886,6 +2890,9 @@ namespace Obrotro.MeldaRix.GarsaVan
 
             // Do not wait SYNC-649: Reverting this for now by  SFSYN-3077: Stop orphaned Sync process in IA for some external reason.
             this._transferQueue.CancelAllInProgressTransfers();          
+
+            // The queue's scheduler ends once the cancelled transfers are done, without Stop waiting for them.
+            Task.Run(() => this._transferQueue.Dispose());
             
             this._disposed = true;
 

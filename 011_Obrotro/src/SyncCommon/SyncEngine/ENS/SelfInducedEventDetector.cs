@@ -66,8 +66,9 @@ namespace SyncCommon.SyncEngine.ENS
             _receivedEvents = new EnsEventCollection<ReceivedEnsEvent>(receivedEventTimeout);
             _connectionStateHistory = new EnsConnectionStateHistory(connectionStateTimeout);
 
-            // Start the asynchronous loop.
-            Task.Run(() => MatchLoop());
+            // Start the asynchronous loop, on a thread of its own: it never ends, and a pool
+            // thread held by it is one the pool lacks.
+            Task.Factory.StartNew(MatchLoop, TaskCreationOptions.LongRunning);
         }       
 
         /// <summary>
