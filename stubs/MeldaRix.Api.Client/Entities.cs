@@ -332,7 +332,7 @@ namespace MeldaRix.Api.Client.Entities.Extensions
 
         public static IQuery WipeDone(this DevicesEntity devices, Uri deviceUrl, DeviceWipeReport report)
         {
-            return devices.Build(deviceUrl, request => request.Store.ReportWipeDone(request, request.AddressId));
+            return devices.Build(deviceUrl, request => request.Store.ReportWipeDone(request, request.AddressId, report));
         }
 
         public static IQuery<EnsSubscriberConfiguration> GetEnsSubscriberConfiguration(this AccountsEntity accounts)

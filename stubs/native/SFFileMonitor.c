@@ -10,6 +10,7 @@
  * - Trash moves the item to the freedesktop trash of the user ($XDG_DATA_HOME or
  *   $HOME/.local/share, Trash/files and Trash/info); where it cannot be moved there (another
  *   file system), it is deleted.
+ * - Delete removes a file, or a folder with all it holds, for good (not into the trash).
  * - Finder's file-state notifications have no receiver here: posting succeeds.
  * - Hidden means a name that starts with '.'.
  * Results are 0 for success, as the callers compare them with SfResult's success value.
@@ -363,6 +364,16 @@ int SfFileMonitorTrashFile(const char *path_to_trash)
     if (S_ISDIR(st.st_mode))
         return nftw(path_to_trash, remove_entry, 16, FTW_DEPTH | FTW_PHYS) ? (int)SF_FAILURE : 0;
     return unlink(path_to_trash) ? (int)SF_FAILURE : 0;
+}
+
+int SfFileMonitorDeleteFile(const char *full_file_name)
+{
+    struct stat st;
+    if (lstat(full_file_name, &st))
+        return (int)SF_FAILURE;
+    if (S_ISDIR(st.st_mode))
+        return nftw(full_file_name, remove_entry, 16, FTW_DEPTH | FTW_PHYS) ? (int)SF_FAILURE : 0;
+    return unlink(full_file_name) ? (int)SF_FAILURE : 0;
 }
 
 unsigned int SfPostFileStateChangeToDistributedNotificationCenter(const char *filename, int newState)

@@ -38,6 +38,7 @@ namespace SyncTests
 
             Settings.User.Subdomain = "acme";
             Settings.User.Tld = "meldarix.test";
+            Settings.User.UserId = Store.Account.UserId;
             InitialToken = TokenJson(Store.IssueToken("acme"), DateTimeOffset.UtcNow.AddMinutes(tokenMinutesLeft));
             Settings.User.Token = InitialToken;
 

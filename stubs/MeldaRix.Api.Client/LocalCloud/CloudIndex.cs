@@ -48,6 +48,9 @@ namespace MeldaRix.Api.Client.LocalCloud
         public int TokenLifetimeMinutes { get; set; } = 480;
         public int EnsPollingIntervalSeconds { get; set; } = 30;
         public int EnsFailSafePollingCount { get; set; } = 4;
+        public string NpsSurveyUrl { get; set; }
+        public string NpsSurveyTaken { get; set; }
+        public bool NpsOptOut { get; set; }
     }
 
     internal class ItemRecord
@@ -81,12 +84,13 @@ namespace MeldaRix.Api.Client.LocalCloud
         public DateTime Created { get; set; }
     }
 
-    internal class DeviceRecord
+    public class DeviceRecord
     {
         public string Id { get; set; }
         public string FriendlyName { get; set; }
         public string ToolVersion { get; set; }
         public string WipeToken { get; set; }
+        public DateTime? WipeDone { get; set; }
     }
 
     internal class LockRecord

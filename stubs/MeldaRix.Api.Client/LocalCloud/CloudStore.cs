@@ -15,6 +15,7 @@ using MeldaRix.Api.Client.Exceptions;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Client.Security.Authentication.OAuth2;
 using MeldaRix.Api.Client.Security.Cryptography;
+using MeldaRix.Client.Survey;
 using Newtonsoft.Json;
 using File = MeldaRix.Api.Client.Models.File;
 
@@ -101,7 +102,7 @@ namespace MeldaRix.Api.Client.LocalCloud
                 }
 
                 return true;
-            });
+            }, setUp: true);
         }
 
         public AccountRecord Account => Read(index => index.Account);
@@ -119,6 +120,18 @@ namespace MeldaRix.Api.Client.LocalCloud
                 }
 
                 return NewToken(index);
+            });
+        }
+
+        /// <summary>
+        /// Changes the account's settings, as its administrator does on the web site.
+        /// </summary>
+        public void ChangeAccount(Action<AccountRecord> change)
+        {
+            Access(index =>
+            {
+                change(index.Account);
+                return true;
             });
         }
 
@@ -343,9 +356,13 @@ namespace MeldaRix.Api.Client.LocalCloud
             });
         }
 
+        /// <summary>
+        /// The wipes asked for the device. The device's id is enough: the check is made without
+        /// signing in (RestV3Wrapper.CheckWipe uses a client of its own), also after a failed sign-in.
+        /// </summary>
         internal DeviceStatus GetDeviceStatus(Request request, string deviceId)
         {
-            return Read(request, index =>
+            return Read(index =>
             {
                 var device = FindDevice(index, deviceId);
                 return new DeviceStatus
@@ -357,9 +374,32 @@ namespace MeldaRix.Api.Client.LocalCloud
             });
         }
 
-        internal void ReportWipeDone(Request request, string deviceId)
+        /// <summary>
+        /// Records that the device finished its wipe. The report comes without signing in (the
+        /// user's settings are gone by then): its wipe token must be the one the wipe was asked with.
+        /// </summary>
+        internal void ReportWipeDone(Request request, string deviceId, DeviceWipeReport report)
         {
-            Write(request, index => FindDevice(index, deviceId).WipeToken = null);
+            Access(index =>
+            {
+                var device = FindDevice(index, deviceId);
+                if (device.WipeToken == null || report?.WipeResults == null || report.WipeResults.All(result => result.WipeToken != device.WipeToken))
+                {
+                    throw new ODataException(HttpStatusCode.Forbidden, "No wipe of device " + deviceId + " was asked with this token");
+                }
+
+                device.WipeToken = null;
+                device.WipeDone = DateTime.UtcNow;
+                return true;
+            });
+        }
+
+        /// <summary>
+        /// The device as the account knows it, e.g. whether its wipe was reported done.
+        /// </summary>
+        public DeviceRecord Device(string deviceId)
+        {
+            return Read(index => FindDevice(index, deviceId));
         }
 
         private static DeviceRecord FindDevice(CloudIndex index, string deviceId)
@@ -371,6 +411,31 @@ namespace MeldaRix.Api.Client.LocalCloud
             }
 
             return device;
+        }
+
+        /// <summary>
+        /// The NPS survey the account offers its user (NpsSurveyUrl), unless the user took that
+        /// survey or opted out of surveys.
+        /// </summary>
+        internal ToolSurvey GetSurvey(Request request)
+        {
+            return Read(request, index =>
+            {
+                var account = index.Account;
+                return string.IsNullOrEmpty(account.NpsSurveyUrl) || account.NpsSurveyUrl == account.NpsSurveyTaken || account.NpsOptOut
+                    ? null
+                    : new ToolSurvey { SurveyURL = account.NpsSurveyUrl };
+            });
+        }
+
+        internal void CompleteSurvey(Request request, string surveyUrl)
+        {
+            Write(request, index => index.Account.NpsSurveyTaken = surveyUrl);
+        }
+
+        internal void SetSurveyOptOut(Request request, bool optOut)
+        {
+            Write(request, index => index.Account.NpsOptOut = optOut);
         }
 
         internal Share CreateShare(Request request, Share share)
@@ -743,23 +808,24 @@ namespace MeldaRix.Api.Client.LocalCloud
 
         /// <summary>
         /// Runs operation on the index under a lock that other processes respect (waiting while
-        /// another holds it), and saves the index afterwards when save is set.
+        /// another holds it), and saves the index afterwards when save is set. Where no store is
+        /// set up, no cloud answers: the request fails as one to a server that cannot be reached.
         /// </summary>
-        private T Access<T>(Func<CloudIndex, T> operation, bool save = true)
+        private T Access<T>(Func<CloudIndex, T> operation, bool save = true, bool setUp = false)
         {
             lock (ProcessLock)
             {
+                if (!setUp && !System.IO.File.Exists(IndexFile))
+                {
+                    throw new WebException("Unable to connect to the remote server: no cloud store in " + Folder, WebExceptionStatus.ConnectFailure);
+                }
+
                 Directory.CreateDirectory(Folder);
                 using (LockFolder())
                 {
                     var index = System.IO.File.Exists(IndexFile)
                         ? JsonConvert.DeserializeObject<CloudIndex>(System.IO.File.ReadAllText(IndexFile))
                         : new CloudIndex();
-                    if (index.Account == null && save == false)
-                    {
-                        throw new InvalidOperationException("No cloud account is set up in " + Folder);
-                    }
-
                     var result = operation(index);
                     if (save)
                     {
