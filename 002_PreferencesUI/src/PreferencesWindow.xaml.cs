@@ -4,7 +4,6 @@ using System.Threading;
 using JalvaRa;
 using SyncCommon.Settings;
 using PreferencesUI.ViewModel;
-using DevExpress.Xpf.Core;
 using WPFCustomMessageBox;
 using System.Windows.Controls;
 using DevExpress.Mvvm;

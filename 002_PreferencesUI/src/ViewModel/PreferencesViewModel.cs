@@ -29,7 +29,6 @@ using JalvaRa.Diagnostics;
 using JalvaRa.FileSystem;
 using JalvaRa.SyncEngine;
 using JalvaRa.Utils;
-using JalvaRa.Utils.Security;
 
 using Obrotro.MeldaRixSync.PasswordConfig;
 

@@ -1,6 +1,5 @@
 using PreferencesUI.DataModel;
 using JalvaRa.Diagnostics;
-using SyncCommon.Wrappers;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using System.Windows.Markup;
-using Obrotro.Sync.Monitor.ViewModel;
 
 namespace Obrotro.MeldaRixSync.Dashboard.Views.Controls
 {

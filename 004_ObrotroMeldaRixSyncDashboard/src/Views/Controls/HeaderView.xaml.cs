@@ -1,7 +1,6 @@
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Markup;
-using Obrotro.Sync.Monitor.ViewModel;
 
 namespace Obrotro.MeldaRixSync.Dashboard.Views.Controls
 {

@@ -22,11 +22,27 @@ namespace JalvaRa.Network
         public NetworkCredential ProxyCredentials { get; set; }
 
         /// <summary>
-        /// Takes the stored choice of the system's proxy settings.
+        /// Takes the stored choices: the system's proxy settings or a proxy server of the user's.
         /// </summary>
         public void LoadFromPolicy()
         {
             UseIESettings = Settings.ProxyConfig.UseIESettings(UseIESettings);
+            UseProxyServer = Settings.ProxyConfig.UseProxyServer;
+            ProxyServerAddress = Settings.ProxyConfig.ProxyServerAddress;
+            BypassProxyOnLocalAddresses = Settings.ProxyConfig.BypassProxyOnLocalAddresses;
+            UseCurrentUser = Settings.ProxyConfig.UseCurrentUser;
+        }
+
+        /// <summary>
+        /// Stores the choices that LoadFromPolicy takes.
+        /// </summary>
+        public void Save()
+        {
+            Settings.ProxyConfig.SetUseIESettings(UseIESettings);
+            Settings.ProxyConfig.UseProxyServer = UseProxyServer;
+            Settings.ProxyConfig.ProxyServerAddress = ProxyServerAddress;
+            Settings.ProxyConfig.BypassProxyOnLocalAddresses = BypassProxyOnLocalAddresses;
+            Settings.ProxyConfig.UseCurrentUser = UseCurrentUser;
         }
 
         /// <summary>

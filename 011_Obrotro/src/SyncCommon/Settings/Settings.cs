@@ -622,6 +622,43 @@ namespace SyncCommon.Settings
             {
                 return ProxyConfigStore.GetValueOrDefault(UseIESettingsKey, useIESettings);
             }
+
+            private static readonly PersistKey<bool> UseProxyServerKey = new PersistKey<bool>("UseProxyServer");
+            private static readonly PersistKey<string> ProxyServerUrlKey = new PersistKey<string>("ProxyServerUrl");
+            private static readonly PersistKey<bool> LocalAddressBypassKey = new PersistKey<bool>("LocalAddressBypass");
+            private static readonly PersistKey<bool> UseCurrentLoggedInUserKey = new PersistKey<bool>("UseCurrentLoggedInUser");
+
+            /// <summary>
+            /// The user's choice in the proxy settings dialog.
+            /// </summary>
+            public void SetUseIESettings(bool useIESettings)
+            {
+                ProxyConfigStore.SetValue(UseIESettingsKey, useIESettings);
+            }
+
+            public bool UseProxyServer
+            {
+                get => ProxyConfigStore.GetValueOrDefault(UseProxyServerKey, false);
+                set => ProxyConfigStore.SetValue(UseProxyServerKey, value);
+            }
+
+            public string ProxyServerAddress
+            {
+                get => ProxyConfigStore.GetValueOrDefault(ProxyServerUrlKey, null);
+                set => ProxyConfigStore.SetValue(ProxyServerUrlKey, value);
+            }
+
+            public bool BypassProxyOnLocalAddresses
+            {
+                get => ProxyConfigStore.GetValueOrDefault(LocalAddressBypassKey, false);
+                set => ProxyConfigStore.SetValue(LocalAddressBypassKey, value);
+            }
+
+            public bool UseCurrentUser
+            {
+                get => ProxyConfigStore.GetValueOrDefault(UseCurrentLoggedInUserKey, false);
+                set => ProxyConfigStore.SetValue(UseCurrentLoggedInUserKey, value);
+            }
         }
     }
 }
