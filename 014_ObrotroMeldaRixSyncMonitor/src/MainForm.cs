@@ -13,6 +13,7 @@ using Obrotro.MeldaRix.ExternGarsaVan;
 using Obrotro.MeldaRix.GarsaVan.Events.Models;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Actions;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Nps;
+using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Authentication;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Life;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Status;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Upgrade;
@@ -23,7 +24,10 @@ using Obrotro.MeldaRix.GarsaVan.Status.System.Statuses;
 using Obrotro.MeldaRix.GarsaVan.Status.System.Statuses.Abstractions;
 using Obrotro.MeldaRix.GarsaVan.Status.System.Statuses.Errors;
 using Obrotro.MeldaRix.GarsaVan.Utils;
+using Obrotro.MeldaRixSync.Config.UI;
 using Obrotro.MeldaRixSync.Dashboard.ViewModels.Interfaces.Utilities;
+using Obrotro.MeldaRixSync.Dashboard.Views.Dialogs.Password;
+using Obrotro.MeldaRixSync.Dashboard.Views.Dialogs.Preferences;
 using Obrotro.MeldaRixSync.Monitor.Properties;
 using Obrotro.MeldaRixSync.Monitor.TaskbarItem;
 using Obrotro.MeldaRixSync.Monitor.Utils;
@@ -60,6 +64,8 @@ namespace Obrotro.MeldaRixSync.Monitor
         private readonly ToolStripMenuItem _pauseMenuItem;
         private readonly ShutdownBlocker _shutdownBlocker;
         private readonly Timer _sessionIdleTimer;
+        private readonly IPreferencesForm _preferencesForm;
+        private readonly PasswordConfigurationForm _passwordConfigurationForm;
         private SystemStatus _systemStatus;
         private IBalloon _balloon;
 
@@ -73,6 +79,9 @@ namespace Obrotro.MeldaRixSync.Monitor
             _directApi = directApi;
             _eventService = eventService;
             _exceptionTranslator = new SyncEngineExceptionToStateEventTranslator(eventService);
+            _preferencesForm = new PreferencesForm(new ProgramCallback(), authService, eventService, clientProvider, directApi);
+            // Made at once, as it follows the removal of a restricted zone's last job.
+            _passwordConfigurationForm = new PasswordConfigurationForm(eventService, directApi);
 
             Text = Resources.ProductName;
             ShowInTaskbar = false;
@@ -111,7 +120,9 @@ namespace Obrotro.MeldaRixSync.Monitor
                 InvokerOnUiThread.WrapActionInCurrentContext<DisplaySyncConfiguredBalloonEvent>(e => ShowBalloon(new NoActionBalloon(Resources.SyncConfigured))),
                 InvokerOnUiThread.WrapActionInCurrentContext<NpsSurveyAvailableEvent>(e => ShowBalloon(new SurveyAvailableBalloon(e.SurveyUrl))),
                 InvokerOnUiThread.WrapActionInCurrentContext<DisplayPreferencesEvent>(e => LaunchPreferences()),
-                InvokerOnUiThread.WrapActionInCurrentContext<DisplayPasswordResetEvent>(e => LaunchPasswordReset())
+                InvokerOnUiThread.WrapActionInCurrentContext<DisplayPasswordResetEvent>(e => LaunchPasswordReset()),
+                // The engine reports so when a restricted zone's proxy refuses the request.
+                InvokerOnUiThread.WrapActionInCurrentContext<RestrictedZoneAuthenticationFailureEvent>(HandleRestrictedZoneAuthenticationFailure)
             });
             // Subscribed first, so a change made meanwhile still arrives after this one.
             ShowSystemStatus(systemStatusTransitionManager.CurrentTopLevelSystemStatus);
@@ -145,14 +156,22 @@ namespace Obrotro.MeldaRixSync.Monitor
         }
 
         /// <summary>
-        /// Opens the preferences through 004's PreferencesForm, which is not in the build yet;
-        /// until it is, this is only logged.
+        /// Opens the preferences window (WPF), or asks for the setup of an account that is not
+        /// configured. Where WPF is missing (Mono) the window cannot be loaded; that is logged.
         /// </summary>
         public void LaunchPreferences()
         {
-            var trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.General);
-            trace.Log("Preferences asked for (PreferencesForm)");
-            trace.Exit();
+            try
+            {
+                _preferencesForm.LaunchPreferences();
+            }
+            catch (Exception e)
+            {
+                var trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.General);
+                trace.Error("The preferences could not be opened");
+                trace.Except(e);
+                trace.Exit();
+            }
         }
 
         /// <summary>
@@ -224,6 +243,25 @@ namespace Obrotro.MeldaRixSync.Monitor
         {
             var trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.General);
             trace.Log("Password reset asked for (PasswordResetForm)");
+            trace.Exit();
+        }
+
+        /// <summary>
+        /// Asks for the password of the zone whose proxy refused the request, once per zone.
+        /// </summary>
+        private void HandleRestrictedZoneAuthenticationFailure(RestrictedZoneAuthenticationFailureEvent e)
+        {
+            var trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.General);
+            try
+            {
+                _passwordConfigurationForm.HandleRZFailure(new Uri(e.SyncStateChangeDetails).Host);
+            }
+            catch (Exception exception)
+            {
+                trace.Error("Invalid Uri: {0}", e.SyncStateChangeDetails);
+                trace.Except(exception);
+            }
+
             trace.Exit();
         }
 

@@ -51,6 +51,7 @@ namespace MeldaRix.Api.Client
     {
         private readonly List<Func<HttpRequestMessage, Redirection, EventHandlerResponse>> _changeDomainHandlers =
             new List<Func<HttpRequestMessage, Redirection, EventHandlerResponse>>();
+        private readonly Dictionary<string, ICredentials> _credentials = new Dictionary<string, ICredentials>(StringComparer.OrdinalIgnoreCase);
 
         public MeldaRixClient(string baseUri, Configuration config = null)
         {
@@ -80,10 +81,18 @@ namespace MeldaRix.Api.Client
         }
 
         /// <summary>
-        /// Windows credentials for redirected hosts; the local store asks for none.
+        /// Windows credentials for a redirected host, which the store asks for on the requests to
+        /// a restricted zone's proxy.
         /// </summary>
         public void AddCredentials(Uri uri, string authenticationType, ICredentials credentials)
         {
+            _credentials[uri.Host] = credentials;
+        }
+
+        internal NetworkCredential CredentialsFor(Uri uri)
+        {
+            ICredentials credentials;
+            return _credentials.TryGetValue(uri.Host, out credentials) ? credentials.GetCredential(uri, "Basic") : null;
         }
 
         public void AddChangeDomainHandler(Func<HttpRequestMessage, Redirection, EventHandlerResponse> handler)

@@ -121,11 +121,11 @@ namespace MeldaRix.Api.Client.Entities
         }
 
         /// <summary>
-        /// Items of the local store live in its own zone, so nothing is redirected.
+        /// The proxy of the restricted zone that holds the folder; other items are not redirected.
         /// </summary>
         public IQuery<Redirection> GetRedirection(Uri url)
         {
-            return Build(url, request => new Redirection { Available = false });
+            return Build(url, request => request.Store.GetRedirection(request, request.AddressId));
         }
 
         /// <summary>

@@ -1417,7 +1417,7 @@ namespace PreferencesUI.ViewModel
             {
                 string strMessage = Resources.SelectedFolderPathTooLong;
                 string strCaption = Resources.ProductName;
-                MessageBox.Show(strMessage, strCaption, MessageBoxButton.OK, MessageBoxImage.Hand);
+                ShowMessageBox(strMessage, strCaption, true);
 
 
                 folder.SetIsChecked(false, false, true, true);
@@ -2224,7 +2224,7 @@ namespace PreferencesUI.ViewModel
                     alternativeName = string.Format("{0} ({1})", jobPath, extra++);
                 } while (Directory.Exists(alternativeName));
 
-                MessageBox.Show(string.Format(Resources.SharedFolderRootRenamed, alternativeName), Resources.ProductName, MessageBoxButton.OK, MessageBoxImage.Information);
+                ShowMessageBox(string.Format(Resources.SharedFolderRootRenamed, alternativeName), Resources.ProductName, false);
 
                 jobPath = alternativeName;
             }
@@ -2418,10 +2418,10 @@ namespace PreferencesUI.ViewModel
 
                 trace.Log("Launching PasswordConfig dialog for Zone: ", ZKProxyUri);
 
-                MessageBoxResult mr = LaunchPasswordConfig(firstTry, ZKProxyUri);
+                bool saved = ZonePasswordSaved(firstTry, ZKProxyUri);
 
                 firstTry = false;
-                if (mr == MessageBoxResult.OK)
+                if (saved)
                 {
                     sfApi.AddCredentialsForRedirection(zoneuri);
                     trace.Log("Executing API call: ", call.ParametersToString());
@@ -2877,6 +2877,20 @@ namespace PreferencesUI.ViewModel
             {
                 return MessageBoxResult.Cancel;
             }
+        }
+
+        /// <summary>
+        /// Whether the password was saved. This and ShowMessageBox keep WPF's types out of the
+        /// model's other methods, which run where WPF is missing (Mono) as long as no box is shown.
+        /// </summary>
+        private bool ZonePasswordSaved(bool firstTry, string ZKProxyUri)
+        {
+            return LaunchPasswordConfig(firstTry, ZKProxyUri) == MessageBoxResult.OK;
+        }
+
+        private static void ShowMessageBox(string message, string caption, bool error)
+        {
+            MessageBox.Show(message, caption, MessageBoxButton.OK, error ? MessageBoxImage.Hand : MessageBoxImage.Information);
         }
 
         public ICommand ConfigureProxyCommand { get; set; }

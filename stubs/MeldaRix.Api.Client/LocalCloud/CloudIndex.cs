@@ -52,9 +52,23 @@ namespace MeldaRix.Api.Client.LocalCloud
         public int TokenLifetimeMinutes { get; set; } = 480;
         public int EnsPollingIntervalSeconds { get; set; } = 30;
         public int EnsFailSafePollingCount { get; set; } = 4;
+        public List<string> FavoriteFolderIds { get; set; } = new List<string>();
+        public List<RestrictedZoneRecord> RestrictedZones { get; set; } = new List<RestrictedZoneRecord>();
         public string NpsSurveyUrl { get; set; }
         public string NpsSurveyTaken { get; set; }
         public bool NpsOptOut { get; set; }
+    }
+
+    /// <summary>
+    /// A restricted zone: the account keeps the folder's content on a server of its own, reached
+    /// through that server's proxy (Host), which asks each request to sign in as this user.
+    /// </summary>
+    public class RestrictedZoneRecord
+    {
+        public string Host { get; set; }
+        public string FolderId { get; set; }
+        public string UserName { get; set; }
+        public string Password { get; set; }
     }
 
     public class UserRecord
@@ -81,6 +95,16 @@ namespace MeldaRix.Api.Client.LocalCloud
         public DateTime ProgenyEditDate { get; set; }
         public DateTime? ClientCreatedDate { get; set; }
         public DateTime? ClientModifiedDate { get; set; }
+
+        /// <summary>
+        /// The user who made the item: null for the account's own user.
+        /// </summary>
+        public string OwnerId { get; set; }
+
+        /// <summary>
+        /// The users a folder is shared with (the account's own user by its id).
+        /// </summary>
+        public List<string> SharedWith { get; set; }
     }
 
     internal class TokenRecord

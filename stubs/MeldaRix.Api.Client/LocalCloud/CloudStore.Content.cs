@@ -25,7 +25,7 @@ namespace MeldaRix.Api.Client.LocalCloud
                 if (folder == null)
                 {
                     var now = DateTime.UtcNow;
-                    folder = new ItemRecord { Id = NewId("fo"), IsFolder = true, ParentId = parent.Id, Name = name, FileName = name, CreationDate = now };
+                    folder = new ItemRecord { Id = NewId("fo"), IsFolder = true, ParentId = parent.Id, Name = name, FileName = name, CreationDate = now, OwnerId = UserIdOf(index, request) };
                     index.Items.Add(folder);
                     Changed(index, request, "ItemCreated", folder, parent.Id);
                 }
@@ -206,7 +206,8 @@ namespace MeldaRix.Api.Client.LocalCloud
                     Hash = hash,
                     CreationDate = now,
                     ClientCreatedDate = ParseDate(query["created"]) ?? previous?.ClientCreatedDate,
-                    ClientModifiedDate = ParseDate(query["modified"])
+                    ClientModifiedDate = ParseDate(query["modified"]),
+                    OwnerId = UserIdOf(index, request)
                 };
                 if (previous != null)
                 {

@@ -26,7 +26,16 @@ namespace MeldaRix.Api.Client.LocalCloud
         public const string FolderVariable = "MELDARIX_CLOUD";
 
         private static readonly object ProcessLock = new object();
-        private static readonly string[] HomeAliases = { "home", "root", "top", "myfolders" };
+        private static readonly string[] HomeAliases = { "home", "root", "myfolders" };
+
+        /// <summary>
+        /// The folders above the user's own: the top of the tree, which holds the home folder and
+        /// the two below, the folders that other users share with the user, and the user's
+        /// favourite folders.
+        /// </summary>
+        private const string TopFolderId = "top";
+        private const string SharedFolderId = "allshared";
+        private const string FavoritesFolderId = "favorites";
 
         private CloudStore(string folder)
         {
@@ -85,7 +94,7 @@ namespace MeldaRix.Api.Client.LocalCloud
             var now = DateTime.UtcNow;
             var home = new ItemRecord
             {
-                Id = account.HomeFolderId ?? NewId("fo"),
+                Id = account.HomeFolderId ?? NewId("foh"),
                 IsFolder = true,
                 Name = "Personal Folders",
                 FileName = "Personal Folders",
@@ -141,6 +150,34 @@ namespace MeldaRix.Api.Client.LocalCloud
                 change(index.Account);
                 return true;
             });
+        }
+
+        /// <summary>
+        /// A folder that another user of the account makes at the top of their tree and shares
+        /// with the account's user; it is listed in the user's shared folders.
+        /// </summary>
+        public string CreateSharedFolder(string ownerUserName, string name)
+        {
+            return Access(index =>
+            {
+                var owner = index.Account.OtherUsers.First(u => string.Equals(u.UserName, ownerUserName, StringComparison.OrdinalIgnoreCase));
+                var now = DateTime.UtcNow;
+                var folder = new ItemRecord
+                {
+                    Id = NewId("fo"), IsFolder = true, Name = name, FileName = name, CreationDate = now, ProgenyEditDate = now,
+                    OwnerId = owner.Id, SharedWith = new List<string> { index.Account.UserId }
+                };
+                index.Items.Add(folder);
+                return folder.Id;
+            });
+        }
+
+        /// <summary>
+        /// The folder's owner stops sharing it with the account's user.
+        /// </summary>
+        public void Unshare(string folderId)
+        {
+            Access(index => FindItem(index, folderId).SharedWith.Remove(index.Account.UserId));
         }
 
         /// <summary>
@@ -229,6 +266,15 @@ namespace MeldaRix.Api.Client.LocalCloud
         /// </summary>
         private static void Authenticate(CloudIndex index, Request request)
         {
+            // A restricted zone's proxy asks for its own sign-in, the credentials the client
+            // keeps for its host.
+            var zone = index.Account.RestrictedZones.FirstOrDefault(z => string.Equals(z.Host, request.Address.Host, StringComparison.OrdinalIgnoreCase));
+            var credential = zone == null ? null : request.Client.CredentialsFor(request.Address);
+            if (zone != null && (credential == null || credential.UserName != zone.UserName || credential.Password != zone.Password))
+            {
+                throw new WebAuthenticationException(request.Address);
+            }
+
             var authId = request.Client.AuthenticationId;
             if (string.IsNullOrEmpty(authId) || index.Sessions.All(s => s.AuthId != authId))
             {
@@ -483,7 +529,7 @@ namespace MeldaRix.Api.Client.LocalCloud
 
         internal Item GetItem(Request request, string idOrAlias)
         {
-            return Read(request, index => ToModel(index, FindItem(index, idOrAlias)));
+            return Read(request, index => IsVirtualFolder(idOrAlias) ? VirtualFolder(index, idOrAlias) : ToModel(index, FindItem(index, idOrAlias)));
         }
 
         internal Item GetItemByPath(Request request, string path)
@@ -515,8 +561,9 @@ namespace MeldaRix.Api.Client.LocalCloud
         {
             return Read(request, index =>
             {
-                var folder = FindItem(index, folderId);
-                var children = Children(index, folder.Id).Select(child => ToModel(index, child));
+                var children = IsVirtualFolder(folderId)
+                    ? VirtualChildren(index, request, folderId)
+                    : Children(index, FindItem(index, folderId).Id).Select(child => ToModel(index, child));
                 if (request.TypeFilter != null)
                 {
                     children = children.Where(request.TypeFilter.Admits);
@@ -527,21 +574,89 @@ namespace MeldaRix.Api.Client.LocalCloud
         }
 
         /// <summary>
-        /// The folders above the item, from the top of the user's tree down to its parent.
+        /// The folders above the item, from the top of the user's tree down to its parent: the
+        /// top, then the home folder, or the shared folders and the shared folder that holds it.
         /// </summary>
         internal ODataFeed<Item> GetBreadcrumbs(Request request, string itemId)
         {
             return Read(request, index =>
             {
+                var userId = UserIdOf(index, request) ?? index.Account.UserId;
                 var crumbs = new List<Item>();
-                for (var item = FindItem(index, itemId); item.ParentId != null; )
+                var item = FindItem(index, itemId);
+                while (item.ParentId != null && !IsSharedWith(item, userId))
                 {
                     item = FindItem(index, item.ParentId);
                     crumbs.Insert(0, ToModel(index, item));
                 }
 
+                if (IsSharedWith(item, userId))
+                {
+                    crumbs.Insert(0, VirtualFolder(index, SharedFolderId));
+                }
+
+                crumbs.Insert(0, VirtualFolder(index, TopFolderId));
                 return new ODataFeed<Item> { Feed = crumbs };
             });
+        }
+
+        /// <summary>
+        /// A restricted zone's folder is reached through the zone's proxy.
+        /// </summary>
+        internal Redirection GetRedirection(Request request, string id)
+        {
+            return Read(request, index =>
+            {
+                var folderId = FindItem(index, id).Id;
+                var zone = index.Account.RestrictedZones.FirstOrDefault(z => z.FolderId == folderId);
+                return zone == null
+                    ? new Redirection { Available = false }
+                    : new Redirection { Available = true, Uri = new Uri("https://" + zone.Host + "/sf/v3/Items(" + folderId + ")") };
+            });
+        }
+
+        private static bool IsVirtualFolder(string id)
+        {
+            return id == TopFolderId || id == SharedFolderId || id == FavoritesFolderId;
+        }
+
+        private static bool IsSharedWith(ItemRecord item, string userId)
+        {
+            return item.SharedWith != null && item.SharedWith.Contains(userId);
+        }
+
+        private static Folder VirtualFolder(CloudIndex index, string id)
+        {
+            var name = id == SharedFolderId ? "Shared Folders" : id == FavoritesFolderId ? "Favorites" : string.Empty;
+            return new Folder
+            {
+                Id = id, Name = name, FileName = name,
+                Info = new ItemInfo { CanDownload = true, CanView = true },
+                Creator = new Principal { Id = index.Account.UserId, Username = index.Account.UserName }
+            };
+        }
+
+        private IEnumerable<Item> VirtualChildren(CloudIndex index, Request request, string id)
+        {
+            var userId = UserIdOf(index, request) ?? index.Account.UserId;
+            switch (id)
+            {
+                case TopFolderId:
+                    return new[] { ToModel(index, FindItem(index, index.Account.HomeFolderId)), VirtualFolder(index, SharedFolderId), VirtualFolder(index, FavoritesFolderId) };
+                case SharedFolderId:
+                    return index.Items.Where(i => i.IsFolder && i.IsCurrent && !i.IsDeleted && IsSharedWith(i, userId)).Select(i => ToModel(index, i)).ToList();
+                default:
+                    return index.Account.FavoriteFolderIds.Select(favorite => index.Items.FirstOrDefault(i => i.Id == favorite && !i.IsDeleted))
+                        .Where(i => i != null).Select(i => ToModel(index, i)).ToList();
+            }
+        }
+
+        /// <summary>
+        /// The size of the current files in the folder and below.
+        /// </summary>
+        private static long FolderSize(CloudIndex index, string folderId)
+        {
+            return Children(index, folderId).Sum(child => child.IsFolder ? FolderSize(index, child.Id) : child.Size);
         }
 
         /// <summary>
@@ -647,7 +762,7 @@ namespace MeldaRix.Api.Client.LocalCloud
                 item = new Folder
                 {
                     FileCount = Children(index, record.Id).Count(i => !i.IsFolder),
-                    HasRemoteChildren = false,
+                    HasRemoteChildren = account.RestrictedZones.Any(z => z.FolderId == record.Id),
                     Info = new ItemInfo { CanDownload = true, CanDeleteCurrentItem = true, CanUpload = true, CanView = true, IsVersioningEnabled = account.FileVersioning }
                 };
             }
@@ -667,16 +782,17 @@ namespace MeldaRix.Api.Client.LocalCloud
             item.Name = record.Name;
             item.FileName = record.FileName;
             item.StreamID = record.StreamId;
-            item.FileSizeBytes = record.IsFolder ? (long?)null : record.Size;
+            item.FileSizeBytes = record.IsFolder ? FolderSize(index, record.Id) : record.Size;
             item.CreationDate = record.CreationDate;
             item.ProgenyEditDate = record.ProgenyEditDate;
             item.ClientCreatedDate = record.ClientCreatedDate;
             item.ClientModifiedDate = record.ClientModifiedDate;
             item.Parent = record.ParentId == null ? null : new Folder { Id = record.ParentId };
-            item.Creator = new Principal { Id = account.UserId, Username = account.UserName };
-            item.CreatorFirstName = account.FirstName;
-            item.CreatorLastName = account.LastName;
-            item.CreatorNameShort = account.FirstName;
+            var creator = ToUser(index, record.OwnerId);
+            item.Creator = new Principal { Id = creator.Id, Username = creator.Username };
+            item.CreatorFirstName = creator.FirstName;
+            item.CreatorLastName = creator.LastName;
+            item.CreatorNameShort = creator.FirstName;
             item.Zone = new Zone { Id = "zo-local", Name = "Local cloud", ZoneType = ZoneType.MeldaRixWithTransferMeldaRix, ZoneServices = ZoneService.Storage, Version = "5.0" };
             return item;
         }
