@@ -13,6 +13,7 @@ using Obrotro.MeldaRix.ExternGarsaVan;
 using Obrotro.MeldaRix.GarsaVan.Events.Models;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Actions;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Nps;
+using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Authentication;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Life;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Status;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Upgrade;
@@ -24,6 +25,7 @@ using Obrotro.MeldaRix.GarsaVan.Status.System.Statuses.Abstractions;
 using Obrotro.MeldaRix.GarsaVan.Status.System.Statuses.Errors;
 using Obrotro.MeldaRix.GarsaVan.Utils;
 using Obrotro.MeldaRixSync.Dashboard.ViewModels.Interfaces.Utilities;
+using Obrotro.MeldaRixSync.Dashboard.Views.Dialogs.Password;
 using Obrotro.MeldaRixSync.Monitor.Properties;
 using Obrotro.MeldaRixSync.Monitor.TaskbarItem;
 using Obrotro.MeldaRixSync.Monitor.Utils;
@@ -60,6 +62,7 @@ namespace Obrotro.MeldaRixSync.Monitor
         private readonly ToolStripMenuItem _pauseMenuItem;
         private readonly ShutdownBlocker _shutdownBlocker;
         private readonly Timer _sessionIdleTimer;
+        private readonly IPasswordResetForm _passwordResetForm;
         private SystemStatus _systemStatus;
         private IBalloon _balloon;
 
@@ -73,6 +76,7 @@ namespace Obrotro.MeldaRixSync.Monitor
             _directApi = directApi;
             _eventService = eventService;
             _exceptionTranslator = new SyncEngineExceptionToStateEventTranslator(eventService);
+            _passwordResetForm = new PasswordResetForm(eventService);
 
             Text = Resources.ProductName;
             ShowInTaskbar = false;
@@ -111,7 +115,9 @@ namespace Obrotro.MeldaRixSync.Monitor
                 InvokerOnUiThread.WrapActionInCurrentContext<DisplaySyncConfiguredBalloonEvent>(e => ShowBalloon(new NoActionBalloon(Resources.SyncConfigured))),
                 InvokerOnUiThread.WrapActionInCurrentContext<NpsSurveyAvailableEvent>(e => ShowBalloon(new SurveyAvailableBalloon(e.SurveyUrl))),
                 InvokerOnUiThread.WrapActionInCurrentContext<DisplayPreferencesEvent>(e => LaunchPreferences()),
-                InvokerOnUiThread.WrapActionInCurrentContext<DisplayPasswordResetEvent>(e => LaunchPasswordReset())
+                InvokerOnUiThread.WrapActionInCurrentContext<DisplayPasswordResetEvent>(e => LaunchPasswordReset()),
+                // The engine reports so when the account's token can no longer be refreshed.
+                InvokerOnUiThread.WrapActionInCurrentContext<MeldaRixUserAuthenticationFailureEvent>(e => LaunchPasswordReset())
             });
             // Subscribed first, so a change made meanwhile still arrives after this one.
             ShowSystemStatus(systemStatusTransitionManager.CurrentTopLevelSystemStatus);
@@ -217,14 +223,11 @@ namespace Obrotro.MeldaRixSync.Monitor
         }
 
         /// <summary>
-        /// Opens the password reset through 004's PasswordResetForm, which is not in the build
-        /// yet; until it is, this is only logged.
+        /// Opens the dialog that signs the user in again.
         /// </summary>
         private void LaunchPasswordReset()
         {
-            var trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.General);
-            trace.Log("Password reset asked for (PasswordResetForm)");
-            trace.Exit();
+            _passwordResetForm.LaunchPasswordReset(_authService, _clientProvider, false);
         }
 
         private void ShowSystemStatus(SystemStatus systemStatus)

@@ -90,7 +90,7 @@ namespace MeldaRix.Api.Client.Security.Authentication.OAuth2
 
         public IQuery<OAuthToken> GetAuthorizationCodeForTokenQuery(OAuthAuthorizationCode code)
         {
-            return TokenQuery(request => request.Store.IssueToken(code.Subdomain));
+            return TokenQuery(request => request.Store.ExchangeGrant(code.Code, false));
         }
 
         public IQuery<OAuthToken> GetRefreshOAuthTokenQuery(OAuthToken token)
@@ -100,7 +100,7 @@ namespace MeldaRix.Api.Client.Security.Authentication.OAuth2
 
         public IQuery<OAuthToken> GetExchangeSamlAssertionForOAuthTokenQuery(string samlAssertion, string subdomain, string applicationControlPlane, string provider)
         {
-            return TokenQuery(request => request.Store.IssueToken(subdomain));
+            return TokenQuery(request => request.Store.ExchangeGrant(samlAssertion, true));
         }
 
         private IQuery<OAuthToken> TokenQuery(Func<LocalCloud.Request, OAuthToken> operation)

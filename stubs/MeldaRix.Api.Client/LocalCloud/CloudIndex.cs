@@ -10,6 +10,7 @@ namespace MeldaRix.Api.Client.LocalCloud
         public AccountRecord Account { get; set; }
         public List<ItemRecord> Items { get; set; } = new List<ItemRecord>();
         public List<TokenRecord> Tokens { get; set; } = new List<TokenRecord>();
+        public List<GrantRecord> Grants { get; set; } = new List<GrantRecord>();
         public List<SessionRecord> Sessions { get; set; } = new List<SessionRecord>();
         public List<DeviceRecord> Devices { get; set; } = new List<DeviceRecord>();
         public List<LockRecord> Locks { get; set; } = new List<LockRecord>();
@@ -88,6 +89,16 @@ namespace MeldaRix.Api.Client.LocalCloud
         public string AccessToken { get; set; }
         public string RefreshToken { get; set; }
         public DateTime ExpiresAt { get; set; }
+        public string UserId { get; set; }
+    }
+
+    /// <summary>
+    /// An authorization code or a SAML assertion not yet exchanged for a token.
+    /// </summary>
+    internal class GrantRecord
+    {
+        public string Grant { get; set; }
+        public bool IsSamlAssertion { get; set; }
         public string UserId { get; set; }
     }
 

@@ -114,20 +114,73 @@ namespace MeldaRix.Api.Client.LocalCloud
         /// </summary>
         public OAuthToken IssueToken(string subdomain, string userName = null)
         {
+            return Access(index => NewToken(index, SignIn(index, subdomain, userName)));
+        }
+
+        /// <summary>
+        /// What the sign-in pages give when the user signs in to the store's account (or another
+        /// user of it, by user name): a code that one token request exchanges.
+        /// </summary>
+        public OAuthAuthorizationCode IssueAuthorizationCode(string subdomain, string userName = null)
+        {
+            return Access(index => new OAuthAuthorizationCode
+            {
+                Code = NewGrant(index, SignIn(index, subdomain, userName), false),
+                Subdomain = index.Account.Subdomain,
+                ApplicationControlPlane = index.Account.ControlPlane
+            });
+        }
+
+        /// <summary>
+        /// What the account's identity provider gives when the user signs in with integrated
+        /// SAML: an assertion that one token request exchanges.
+        /// </summary>
+        public string IssueSamlAssertion(string subdomain, string userName = null)
+        {
+            return Access(index => NewGrant(index, SignIn(index, subdomain, userName), true));
+        }
+
+        /// <summary>
+        /// The user id (null for the account's own user) of a sign-in to the store's account.
+        /// </summary>
+        private static string SignIn(CloudIndex index, string subdomain, string userName)
+        {
+            if (!string.Equals(subdomain, index.Account.Subdomain, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new ODataException(HttpStatusCode.BadRequest, "Unknown account: " + subdomain);
+            }
+
+            var user = index.Account.OtherUsers.FirstOrDefault(u => string.Equals(u.UserName, userName, StringComparison.OrdinalIgnoreCase));
+            if (userName != null && user == null)
+            {
+                throw new ODataException(HttpStatusCode.BadRequest, "Unknown user: " + userName);
+            }
+
+            return user?.Id;
+        }
+
+        private static string NewGrant(CloudIndex index, string userId, bool saml)
+        {
+            var grant = new GrantRecord { Grant = NewId(saml ? "sa" : "cd"), UserId = userId, IsSamlAssertion = saml };
+            index.Grants.Add(grant);
+            return grant.Grant;
+        }
+
+        /// <summary>
+        /// A token for a code or an assertion the store issued, each good for one exchange.
+        /// </summary>
+        internal OAuthToken ExchangeGrant(string grant, bool saml)
+        {
             return Access(index =>
             {
-                if (!string.Equals(subdomain, index.Account.Subdomain, StringComparison.OrdinalIgnoreCase))
+                var record = index.Grants.FirstOrDefault(g => g.Grant == grant && g.IsSamlAssertion == saml);
+                if (record == null)
                 {
-                    throw new ODataException(HttpStatusCode.BadRequest, "Unknown account: " + subdomain);
+                    throw new ODataException(HttpStatusCode.BadRequest, "invalid_grant");
                 }
 
-                var user = index.Account.OtherUsers.FirstOrDefault(u => string.Equals(u.UserName, userName, StringComparison.OrdinalIgnoreCase));
-                if (userName != null && user == null)
-                {
-                    throw new ODataException(HttpStatusCode.BadRequest, "Unknown user: " + userName);
-                }
-
-                return NewToken(index, user?.Id);
+                index.Grants.Remove(record);
+                return NewToken(index, record.UserId);
             });
         }
 
