@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
+using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Authentication;
 using Obrotro.MeldaRixSync.Dashboard.Views.Dialogs.Password;
 using Obrotro.MeldaRixSync.Monitor.ConfigUI;
 using SyncCommon.Settings;
@@ -20,55 +21,46 @@ namespace SyncTests
     public class ReSignInTests
     {
         /// <summary>
-        /// Runs the dialog on a UI thread of its own, signs in as userName through the web sign-in
+        /// Runs the dialog on the UI thread, signs in as userName through the web sign-in
         /// and returns the dialog's state once it has closed or shows its status.
         /// </summary>
-        private static string SignInThroughTheDialog(SignedInCloud cloud, string userName, out bool closed)
+        private static string SignInThroughTheDialog(SignedInCloud cloud, string userName, out bool closed, Action whileOpen = null)
         {
-            Control ui = null;
-            var ready = new ManualResetEventSlim();
-            var thread = new Thread(() =>
-            {
-                ui = new Control();
-                ui.CreateControl();
-                ready.Set();
-                Application.Run();
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            ready.Wait();
-
             PasswordReset dialog = null;
             try
             {
-                ui.Invoke((Action)(() => new PasswordResetForm(cloud.Events).LaunchPasswordReset(cloud.Authentication, cloud.ClientProvider, false)));
-                dialog = (PasswordReset)ui.Invoke((Func<PasswordReset>)(() => Application.OpenForms.OfType<PasswordReset>().Single()));
+                UiThread.Invoke(() => new PasswordResetForm(cloud.Events).LaunchPasswordReset(cloud.Authentication, cloud.ClientProvider, false));
+                dialog = UiThread.Invoke(() => Application.OpenForms.OfType<PasswordReset>().Single());
                 var browser = (WebBrowser)typeof(PasswordReset).GetField("webpopBrowser", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
                 // The status line is the one label the dialog does not name.
                 var status = dialog.Controls.OfType<Label>().First(l => l.Name == string.Empty);
-                Assert.True(WaitUntil(() => (bool)ui.Invoke((Func<bool>)(() => browser.Visible))), "the dialog did not start the web sign-in");
+                Assert.True(WaitUntil(() => UiThread.Invoke(() => browser.Visible)), "the dialog did not start the web sign-in");
 
                 var code = cloud.Store.IssueAuthorizationCode("acme", userName);
                 var finish = new Uri(string.Format("https://secure.{0}/oauth/oauthcomplete.aspx?code={1}&subdomain={2}&appcp={0}",
                     code.ApplicationControlPlane, code.Code, code.Subdomain));
                 var onNavigated = typeof(WebBrowser).GetMethod("OnNavigated", BindingFlags.NonPublic | BindingFlags.Instance);
-                ui.Invoke((Action)(() => onNavigated.Invoke(browser, new object[] { new WebBrowserNavigatedEventArgs(finish) })));
+                UiThread.Invoke(() => onNavigated.Invoke(browser, new object[] { new WebBrowserNavigatedEventArgs(finish) }));
 
-                WaitUntil(() => (bool)ui.Invoke((Func<bool>)(() => dialog.IsDisposed || status.Text != Obrotro.MeldaRixSync.Config.UI.Properties.Resources.AuthPage_WebpopLoginInProgress)));
-                closed = (bool)ui.Invoke((Func<bool>)(() => dialog.IsDisposed));
-                return (string)ui.Invoke((Func<string>)(() => status.Text));
+                WaitUntil(() => UiThread.Invoke(() => dialog.IsDisposed || status.Text != Obrotro.MeldaRixSync.Config.UI.Properties.Resources.AuthPage_WebpopLoginInProgress));
+                var text = UiThread.Invoke(() => status.Text);
+                if (whileOpen != null)
+                {
+                    whileOpen();
+                    WaitUntil(() => UiThread.Invoke(() => dialog.IsDisposed));
+                }
+                closed = UiThread.Invoke(() => dialog.IsDisposed);
+                return text;
             }
             finally
             {
-                ui.Invoke((Action)(() =>
+                UiThread.Invoke(() =>
                 {
                     if (dialog != null && !dialog.IsDisposed)
                     {
                         dialog.Close();
                     }
-                    Application.ExitThread();
-                }));
-                thread.Join(10000);
+                });
             }
         }
 
@@ -107,6 +99,9 @@ namespace SyncTests
             }
         }
 
+        /// <summary>
+        /// The dialog stays open with its failure until the user is signed in some other way.
+        /// </summary>
         [Fact]
         public void ASignInOfAnotherUserIsRefusedAndLeavesTheConfiguredUser()
         {
@@ -116,9 +111,10 @@ namespace SyncTests
                 Settings.User.AccountId = cloud.Store.Account.Id;
 
                 bool closed;
-                var status = SignInThroughTheDialog(cloud, "bob@acme.test", out closed);
+                var status = SignInThroughTheDialog(cloud, "bob@acme.test", out closed,
+                    () => cloud.Events.Publish(new MeldaRixUserAuthenticatedEvent()));
 
-                Assert.False(closed);
+                Assert.True(closed);
                 Assert.Equal(Obrotro.MeldaRixSync.Config.UI.Properties.Resources.AuthPage_LoginFailed, status);
                 Assert.Equal("ann@acme.test", Settings.User.UserName);
                 Assert.Equal(cloud.Store.Account.UserId, Settings.User.UserId);

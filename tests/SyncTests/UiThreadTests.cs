@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using SyncCommon.Events.Utilities.Wpf;
 using Xunit;
 
@@ -11,27 +10,16 @@ namespace SyncTests
         [Fact]
         public void ActionsFromOtherThreadsRunInTheUiThreadsMessageLoop()
         {
-            int uiThread = 0, ranOn = 0;
-            var ui = new Thread(() =>
+            var uiThread = UiThread.Invoke(() => Thread.CurrentThread.ManagedThreadId);
+            int ranOn = 0;
+            var ran = new ManualResetEventSlim();
+            Task.Run(() => DispatcherHelper.CheckBeginInvokeOnUI(() =>
             {
-                DispatcherHelper.Initialize();
-                uiThread = Thread.CurrentThread.ManagedThreadId;
-                using (var timeout = new System.Windows.Forms.Timer { Interval = 10000 })
-                {
-                    timeout.Tick += (sender, e) => Application.ExitThread();
-                    timeout.Start();
-                    Task.Run(() => DispatcherHelper.CheckBeginInvokeOnUI(() =>
-                    {
-                        ranOn = Thread.CurrentThread.ManagedThreadId;
-                        Application.ExitThread();
-                    }));
-                    Application.Run();
-                }
-            });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
+                ranOn = Thread.CurrentThread.ManagedThreadId;
+                ran.Set();
+            }));
 
-            Assert.True(ui.Join(20000));
+            Assert.True(ran.Wait(10000));
             Assert.Equal(uiThread, ranOn);
         }
     }
