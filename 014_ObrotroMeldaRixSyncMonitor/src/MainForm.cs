@@ -64,8 +64,9 @@ namespace Obrotro.MeldaRixSync.Monitor
         private readonly ToolStripMenuItem _pauseMenuItem;
         private readonly ShutdownBlocker _shutdownBlocker;
         private readonly Timer _sessionIdleTimer;
-        private readonly IPreferencesForm _preferencesForm;
+        private IPreferencesForm _preferencesForm;
         private readonly PasswordConfigurationForm _passwordConfigurationForm;
+        private readonly IPasswordResetForm _passwordResetForm;
         private SystemStatus _systemStatus;
         private IBalloon _balloon;
 
@@ -79,9 +80,9 @@ namespace Obrotro.MeldaRixSync.Monitor
             _directApi = directApi;
             _eventService = eventService;
             _exceptionTranslator = new SyncEngineExceptionToStateEventTranslator(eventService);
-            _preferencesForm = new PreferencesForm(new ProgramCallback(), authService, eventService, clientProvider, directApi);
             // Made at once, as it follows the removal of a restricted zone's last job.
             _passwordConfigurationForm = new PasswordConfigurationForm(eventService, directApi);
+            _passwordResetForm = new PasswordResetForm(eventService);
 
             Text = Resources.ProductName;
             ShowInTaskbar = false;
@@ -122,7 +123,9 @@ namespace Obrotro.MeldaRixSync.Monitor
                 InvokerOnUiThread.WrapActionInCurrentContext<DisplayPreferencesEvent>(e => LaunchPreferences()),
                 InvokerOnUiThread.WrapActionInCurrentContext<DisplayPasswordResetEvent>(e => LaunchPasswordReset()),
                 // The engine reports so when a restricted zone's proxy refuses the request.
-                InvokerOnUiThread.WrapActionInCurrentContext<RestrictedZoneAuthenticationFailureEvent>(HandleRestrictedZoneAuthenticationFailure)
+                InvokerOnUiThread.WrapActionInCurrentContext<RestrictedZoneAuthenticationFailureEvent>(HandleRestrictedZoneAuthenticationFailure),
+                // The engine reports so when the account's token can no longer be refreshed.
+                InvokerOnUiThread.WrapActionInCurrentContext<MeldaRixUserAuthenticationFailureEvent>(e => LaunchPasswordReset())
             });
             // Subscribed first, so a change made meanwhile still arrives after this one.
             ShowSystemStatus(systemStatusTransitionManager.CurrentTopLevelSystemStatus);
@@ -163,7 +166,7 @@ namespace Obrotro.MeldaRixSync.Monitor
         {
             try
             {
-                _preferencesForm.LaunchPreferences();
+                (_preferencesForm ?? (_preferencesForm = CreatePreferencesForm())).LaunchPreferences();
             }
             catch (Exception e)
             {
@@ -236,14 +239,20 @@ namespace Obrotro.MeldaRixSync.Monitor
         }
 
         /// <summary>
-        /// Opens the password reset through 004's PasswordResetForm, which is not in the build
-        /// yet; until it is, this is only logged.
+        /// Opens the dialog that signs the user in again.
         /// </summary>
         private void LaunchPasswordReset()
         {
-            var trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.General);
-            trace.Log("Password reset asked for (PasswordResetForm)");
-            trace.Exit();
+            _passwordResetForm.LaunchPasswordReset(_authService, _clientProvider, false);
+        }
+
+        /// <summary>
+        /// Made at the first use, in a method of its own: where WPF is missing, the form's class,
+        /// which holds the WPF window, does not load, and that is caught as the window's failure.
+        /// </summary>
+        private IPreferencesForm CreatePreferencesForm()
+        {
+            return new PreferencesForm(new ProgramCallback(), _authService, _eventService, _clientProvider, _directApi);
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using MeldaRix.Api.Client.Entities;
@@ -86,31 +87,47 @@ namespace MeldaRix.Api.Client
         /// </summary>
         public void AddCredentials(Uri uri, string authenticationType, ICredentials credentials)
         {
-            _credentials[uri.Host] = credentials;
+            lock (_credentials)
+            {
+                _credentials[uri.Host] = credentials;
+            }
         }
 
         internal NetworkCredential CredentialsFor(Uri uri)
         {
             ICredentials credentials;
-            return _credentials.TryGetValue(uri.Host, out credentials) ? credentials.GetCredential(uri, "Basic") : null;
+            lock (_credentials)
+            {
+                return _credentials.TryGetValue(uri.Host, out credentials) ? credentials.GetCredential(uri, "Basic") : null;
+            }
         }
 
         public void AddChangeDomainHandler(Func<HttpRequestMessage, Redirection, EventHandlerResponse> handler)
         {
-            _changeDomainHandlers.Add(handler);
+            lock (_changeDomainHandlers)
+            {
+                _changeDomainHandlers.Add(handler);
+            }
         }
 
         /// <summary>
-        /// Moves the client to the redirection's host, after the registered handlers have seen it.
+        /// Tells the registered handlers of a redirection (they add the credentials of its host).
+        /// The client stays on its own host: every job and service shares it, and the requests to
+        /// a redirected folder name the proxy's address themselves.
         /// </summary>
         public void OnChangeDomain(HttpRequestMessage requestMessage, Redirection redirection)
         {
-            foreach (var handler in _changeDomainHandlers)
+            List<Func<HttpRequestMessage, Redirection, EventHandlerResponse>> handlers;
+            // Jobs on other threads add handlers meanwhile.
+            lock (_changeDomainHandlers)
+            {
+                handlers = _changeDomainHandlers.ToList();
+            }
+
+            foreach (var handler in handlers)
             {
                 handler(requestMessage, redirection);
             }
-
-            BaseUri = new UriBuilder(BaseUri) { Host = redirection.Uri.Host, Port = redirection.Uri.Port }.Uri;
         }
 
         public void AddOAuthCredentials(Security.Authentication.OAuth2.OAuthToken token)

@@ -1,24 +1,57 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using JalvaRa.API;
 using JalvaRa.MacDefaults;
 using JalvaRa.SyncEngine;
+using MeldaRix.Api.Client.LocalCloud;
+using Obrotro.MeldaRix.GarsaVan.Events.Models.Actions;
+using Obrotro.MeldaRix.GarsaVan.Events.Models.Interfaces;
+using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Authentication;
+using Obrotro.MeldaRix.GarsaVan.Events.Models.Status;
+using Obrotro.MeldaRix.GarsaVan.Events.Utilities;
+using Obrotro.MeldaRix.GarsaVan.Events.Utilities.Factories;
+using Obrotro.MeldaRix.GarsaVan.Status.System.Statuses;
+using Obrotro.MeldaRix.GarsaVan.Status.System.Statuses.Abstractions;
+using Obrotro.MeldaRix.GarsaVan.Status.System.Statuses.Errors;
+using Obrotro.MeldaRix.GarsaVan.Status.System.Statuses.Errors.Account;
+using Obrotro.MeldaRix.GarsaVan.Status.System.Statuses.Errors.Authentication;
+using Obrotro.MeldaRix.GarsaVan.Status.System.Statuses.Errors.Network;
+using Obrotro.MeldaRix.GarsaVan.Status.System.Utilities;
 using Obrotro.MeldaRixSync.Config.UI;
+using Obrotro.MeldaRixSync.Dashboard.ViewModels.Controls;
+using Obrotro.MeldaRixSync.Dashboard.Views.Dialogs.Password;
+using Obrotro.MeldaRixSync.PasswordConfig;
 using PreferencesUI.DataModel;
 using PreferencesUI.ViewModel;
+using SyncCommon.Network;
 using SyncCommon.Settings;
 using SyncEngineDirectAPI;
 using Xunit;
+using DashboardResources = Obrotro.MeldaRixSync.Dashboard.Properties.Resources;
 using PreferencesResources = PreferencesUI.Properties.Resources;
 
 namespace SyncTests
 {
     public class ScreensTests
     {
+        /// <summary>
+        /// The network is up for the error panel's status manager; only the test's events move it.
+        /// </summary>
+        private class PassingTest : IAvailabilityTest
+        {
+            public System.Threading.Tasks.Task<bool> CheckNetworkUp() => System.Threading.Tasks.Task.FromResult(true);
+
+            public void Dispose()
+            {
+            }
+        }
+
         /// <summary>
         /// What the folder tree's check box does (CommonTreeControl.CheckBox_Click) once the
         /// node's IsChecked setter has taken the change; the setter itself first asks with a WPF
@@ -134,6 +167,132 @@ namespace SyncTests
                     WaitFor(() => File.Exists(Path.Combine(teamJob.LocalFolderPath, "t.txt")), "Team not synced");
                     WaitFor(() => File.Exists(Path.Combine(Settings.Folders.Shared, "Policies", "rules.txt")), "Policies not synced");
                 }
+            }
+        }
+
+        [Fact]
+        public void TheModelRefusesATreeWithNoFolderLeftChecked()
+        {
+            using (var cloud = new SignedInCloud())
+            {
+                cloud.Wrapper().CreateFolderIfNecessary(cloud.HomeFolderId, "Docs");
+                // The folder picker of the setup: no jobs yet, the root chosen by the user.
+                var model = new PreferencesViewModel(new ProgramCallback(), cloud.Authentication, cloud.Events, cloud.ClientProvider, null, true)
+                {
+                    SyncFolderRoot = Path.Combine(cloud.Home.Root, "MeldaRix")
+                };
+                model.LoadAndInitializeAllData();
+                var home = model.TreeRoot.TopNodes.Single(n => n.NodeFolderType == FolderType.Home);
+                Assert.True(home.IsChecked);
+                Assert.True(model.ValidateFolderTree());
+
+                Click(model, home, false, 0);
+
+                Assert.False(model.ValidateFolderTree());
+                // What the window then shows.
+                Assert.Equal("Select at least one folder to sync.", PreferencesResources.PreferencesError_NoFolders);
+            }
+        }
+
+        [Fact]
+        public void AZoneThatRefusesTheEnginesRequestsAsksForItsPasswordAndSavingItResumesTheEngine()
+        {
+            using (var cloud = new SignedInCloud())
+            {
+                var vault = cloud.Store.CreateSharedFolder("bob@acme.test", "Vault");
+                cloud.Store.ChangeAccount(account => account.RestrictedZones.Add(new RestrictedZoneRecord { Host = "zone.acme.test", FolderId = vault, UserName = "ann", Password = "secret" }));
+                var published = new BlockingCollection<ISyncEvent>();
+                cloud.Events.Subscribe(new List<Obrotro.MeldaRix.GarsaVan.Events.Utilities.Interfaces.ISyncEventHandler>
+                {
+                    new SyncEventHandler<RestrictedZoneAuthenticationFailureEvent>(published.Add),
+                    new SyncEventHandler<MeldaRixRestrictedZoneAuthenticatedEvent>(published.Add),
+                    new SyncEventHandler<RestrictedZoneAuthenticatedEvent>(published.Add),
+                    new SyncEventHandler<UnpauseEngineNeededEvent>(published.Add)
+                });
+
+                using (var engine = new RunningEngine(cloud))
+                {
+                    engine.Api.AddSyncJob(new SyncJobModel { FolderId = vault, FolderType = RootFolderType.Shared, LocalFolderPath = Path.Combine(engine.RootLocation, "Shared Folders", "Vault") });
+                    ISyncEvent failure;
+                    Assert.True(published.TryTake(out failure, TimeSpan.FromSeconds(60)), "no zone sign-in failure");
+                    var zoneUri = new Uri(((RestrictedZoneAuthenticationFailureEvent)failure).SyncStateChangeDetails);
+                    Assert.Equal("zone.acme.test", zoneUri.Host);
+
+                    // What the tray form does with the failure, on its UI thread; the dialog's
+                    // Save is pressed once it shows.
+                    UiThread.Post(() => new PasswordConfigurationForm(cloud.Events, engine.Api).HandleRZFailure(zoneUri.Host));
+                    PasswordSettings dialog = null;
+                    WaitFor(() => (dialog = UiThread.Invoke(() => Application.OpenForms.OfType<PasswordSettings>().FirstOrDefault(f => f.Visible))) != null, "the dialog did not open");
+                    var shownFor = UiThread.Invoke(() => dialog.Controls[0].Controls[0].Text);
+                    UiThread.Invoke(() => dialog.AcceptButton.PerformClick());
+                    WaitFor(() => UiThread.Invoke(() => !dialog.Visible), "the dialog did not close");
+
+                    Assert.Contains("zone.acme.test", shownFor);
+                    var next = new List<ISyncEvent>();
+                    ISyncEvent e2;
+                    while (next.Count < 3 && published.TryTake(out e2, TimeSpan.FromSeconds(10)))
+                    {
+                        if (!(e2 is RestrictedZoneAuthenticationFailureEvent))
+                        {
+                            next.Add(e2);
+                        }
+                    }
+
+                    Assert.Equal(new[] { typeof(MeldaRixRestrictedZoneAuthenticatedEvent), typeof(RestrictedZoneAuthenticatedEvent), typeof(UnpauseEngineNeededEvent) }, next.Select(e => e.GetType()));
+                    Assert.Equal("https://zone.acme.test", ((RestrictedZoneAuthenticatedEvent)next[1]).SyncStateChangeDetails);
+                }
+            }
+        }
+
+        [Fact]
+        public void TheErrorPanelShowsEachErrorStatusWithItsTextsAndAction()
+        {
+            var events = SyncEventServiceFactory.Create();
+            var published = new BlockingCollection<ISyncEvent>();
+            events.Subscribe(new List<Obrotro.MeldaRix.GarsaVan.Events.Utilities.Interfaces.ISyncEventHandler>
+            {
+                new SyncEventHandler<DisplayPreferencesEvent>(published.Add),
+                new SyncEventHandler<DisplayPasswordResetEvent>(published.Add),
+                new SyncEventHandler<RestartSyncClickedEvent>(published.Add)
+            });
+            using (var monitor = new AvailabilityMonitor(new PassingTest()))
+            {
+                var manager = SystemStatusTransitionManagerFactory.Create(events, monitor);
+                // Made while the status is still Initializing, which the panel's converter does
+                // not know.
+                var panel = UiThread.Invoke(() => new ErrorStatePanelViewModel(manager, events, null));
+                // Each status in turn, as the status manager announces it; then the panel's
+                // button is pressed.
+                var statuses = new SystemStatus[]
+                {
+                    new Unconfigured(), new MeldaRixUserAuthenticationFailing(), new NetworkFailing(),
+                    new Idle(), new MeldaRixAccountInMaintenanceMode { StatusDetails = "Back at noon." }, new SyncUnrecoverableErrorState()
+                };
+                var expected = new[]
+                {
+                    DashboardResources.Error_Header_NotConfigured + "|" + DashboardResources.Error_Text_NotConfigured + "|" + DashboardResources.Error_Action_Configure + "|True|True",
+                    DashboardResources.Error_Header_PasswordReset + "|" + DashboardResources.Error_Text_PasswordReset + "|" + DashboardResources.Error_Action_SignIn + "|True|True",
+                    // No action of its own: the button keeps the one before.
+                    DashboardResources.Error_Header_Network + "|" + DashboardResources.Error_Text_Network + "||False|True",
+                    // Not an error: the panel stays as it was.
+                    DashboardResources.Error_Header_Network + "|" + DashboardResources.Error_Text_Network + "||False|True",
+                    DashboardResources.Error_Header_WipePartial + "|Back at noon.|" + DashboardResources.Error_Action_RestartSync + "|True|True",
+                    DashboardResources.Error_Header_Unrecoverable + "|" + DashboardResources.Error_Text_Unrecoverable + "|" + DashboardResources.Error_Action_RestartSync + "|True|True"
+                };
+                Func<string> shown = () => UiThread.Invoke(() => string.Join("|", panel.ErrorHeadingText, panel.ErrorDetailText, panel.ErrorActionButtonText, panel.SignInVisible, panel.ShowAlertIcon));
+                for (var i = 0; i < statuses.Length; i++)
+                {
+                    events.Publish(new SyncSystemStatusChangeEvent { SystemStatus = statuses[i] });
+                    WaitFor(() => shown() == expected[i], statuses[i].GetType().Name);
+                    UiThread.Invoke(() => panel.ErrorActionCommand?.Execute(null));
+                }
+
+                WaitFor(() => published.Count == 6, "the actions' events");
+                Assert.Equal(new[]
+                {
+                    typeof(DisplayPreferencesEvent), typeof(DisplayPasswordResetEvent), typeof(DisplayPasswordResetEvent), typeof(DisplayPasswordResetEvent),
+                    typeof(RestartSyncClickedEvent), typeof(RestartSyncClickedEvent)
+                }, published.Select(e => e.GetType()));
             }
         }
     }
