@@ -24,8 +24,10 @@ using Obrotro.MeldaRix.GarsaVan.Status.System.Statuses;
 using Obrotro.MeldaRix.GarsaVan.Status.System.Statuses.Abstractions;
 using Obrotro.MeldaRix.GarsaVan.Status.System.Statuses.Errors;
 using Obrotro.MeldaRix.GarsaVan.Utils;
+using Obrotro.MeldaRixSync.Config.UI;
 using Obrotro.MeldaRixSync.Dashboard.ViewModels.Interfaces.Utilities;
 using Obrotro.MeldaRixSync.Dashboard.Views.Dialogs.Password;
+using Obrotro.MeldaRixSync.Dashboard.Views.Dialogs.Preferences;
 using Obrotro.MeldaRixSync.Monitor.Properties;
 using Obrotro.MeldaRixSync.Monitor.TaskbarItem;
 using Obrotro.MeldaRixSync.Monitor.Utils;
@@ -62,6 +64,8 @@ namespace Obrotro.MeldaRixSync.Monitor
         private readonly ToolStripMenuItem _pauseMenuItem;
         private readonly ShutdownBlocker _shutdownBlocker;
         private readonly Timer _sessionIdleTimer;
+        private IPreferencesForm _preferencesForm;
+        private readonly PasswordConfigurationForm _passwordConfigurationForm;
         private readonly IPasswordResetForm _passwordResetForm;
         private SystemStatus _systemStatus;
         private IBalloon _balloon;
@@ -76,6 +80,8 @@ namespace Obrotro.MeldaRixSync.Monitor
             _directApi = directApi;
             _eventService = eventService;
             _exceptionTranslator = new SyncEngineExceptionToStateEventTranslator(eventService);
+            // Made at once, as it follows the removal of a restricted zone's last job.
+            _passwordConfigurationForm = new PasswordConfigurationForm(eventService, directApi);
             _passwordResetForm = new PasswordResetForm(eventService);
 
             Text = Resources.ProductName;
@@ -116,6 +122,8 @@ namespace Obrotro.MeldaRixSync.Monitor
                 InvokerOnUiThread.WrapActionInCurrentContext<NpsSurveyAvailableEvent>(e => ShowBalloon(new SurveyAvailableBalloon(e.SurveyUrl))),
                 InvokerOnUiThread.WrapActionInCurrentContext<DisplayPreferencesEvent>(e => LaunchPreferences()),
                 InvokerOnUiThread.WrapActionInCurrentContext<DisplayPasswordResetEvent>(e => LaunchPasswordReset()),
+                // The engine reports so when a restricted zone's proxy refuses the request.
+                InvokerOnUiThread.WrapActionInCurrentContext<RestrictedZoneAuthenticationFailureEvent>(HandleRestrictedZoneAuthenticationFailure),
                 // The engine reports so when the account's token can no longer be refreshed.
                 InvokerOnUiThread.WrapActionInCurrentContext<MeldaRixUserAuthenticationFailureEvent>(e => LaunchPasswordReset())
             });
@@ -151,14 +159,22 @@ namespace Obrotro.MeldaRixSync.Monitor
         }
 
         /// <summary>
-        /// Opens the preferences through 004's PreferencesForm, which is not in the build yet;
-        /// until it is, this is only logged.
+        /// Opens the preferences window (WPF), or asks for the setup of an account that is not
+        /// configured. Where WPF is missing (Mono) the window cannot be loaded; that is logged.
         /// </summary>
         public void LaunchPreferences()
         {
-            var trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.General);
-            trace.Log("Preferences asked for (PreferencesForm)");
-            trace.Exit();
+            try
+            {
+                (_preferencesForm ?? (_preferencesForm = CreatePreferencesForm())).LaunchPreferences();
+            }
+            catch (Exception e)
+            {
+                var trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.General);
+                trace.Error("The preferences could not be opened");
+                trace.Except(e);
+                trace.Exit();
+            }
         }
 
         /// <summary>
@@ -228,6 +244,34 @@ namespace Obrotro.MeldaRixSync.Monitor
         private void LaunchPasswordReset()
         {
             _passwordResetForm.LaunchPasswordReset(_authService, _clientProvider, false);
+        }
+
+        /// <summary>
+        /// Made at the first use, in a method of its own: where WPF is missing, the form's class,
+        /// which holds the WPF window, does not load, and that is caught as the window's failure.
+        /// </summary>
+        private IPreferencesForm CreatePreferencesForm()
+        {
+            return new PreferencesForm(new ProgramCallback(), _authService, _eventService, _clientProvider, _directApi);
+        }
+
+        /// <summary>
+        /// Asks for the password of the zone whose proxy refused the request, once per zone.
+        /// </summary>
+        private void HandleRestrictedZoneAuthenticationFailure(RestrictedZoneAuthenticationFailureEvent e)
+        {
+            var trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.General);
+            try
+            {
+                _passwordConfigurationForm.HandleRZFailure(new Uri(e.SyncStateChangeDetails).Host);
+            }
+            catch (Exception exception)
+            {
+                trace.Error("Invalid Uri: {0}", e.SyncStateChangeDetails);
+                trace.Except(exception);
+            }
+
+            trace.Exit();
         }
 
         private void ShowSystemStatus(SystemStatus systemStatus)

@@ -89,10 +89,8 @@ namespace Obrotro.MeldaRixSync.Dashboard.ViewModels.Controls
             }
             set
             {
-                // Equals is called on the current value, which starts as an empty string and is
-                // never null unless a null is assigned; assigning null here makes the next set
-                // throw.
-                if (!_errorActionButtonText.Equals(value))
+                // A status that the converter does not know leaves the texts null.
+                if (!string.Equals(_errorActionButtonText, value))
                 {
                     _errorActionButtonText = value;
                     RaisePropertyChanged(null);
@@ -108,7 +106,7 @@ namespace Obrotro.MeldaRixSync.Dashboard.ViewModels.Controls
             }
             set
             {
-                if (!_errorHeadingText.Equals(value))
+                if (!string.Equals(_errorHeadingText, value))
                 {
                     _errorHeadingText = value;
                     RaisePropertyChanged(null);
@@ -124,7 +122,7 @@ namespace Obrotro.MeldaRixSync.Dashboard.ViewModels.Controls
             }
             set
             {
-                if (!_errorDetailText.Equals(value))
+                if (!string.Equals(_errorDetailText, value))
                 {
                     _errorDetailText = value;
                     RaisePropertyChanged(null);
