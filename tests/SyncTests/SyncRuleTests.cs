@@ -162,8 +162,11 @@ namespace SyncTests
                 File.WriteAllText(index, json.ToString());
                 ChangeOnBothSides(sync);
 
-                Assert.True(Eventually(() => sync.Local("plan - Conflict.txt") == "their edit"
+                Assert.True(Eventually(() => sync.CloudFile(null, "plan - Conflict.txt") != null
                     && string.Equals(sync.CloudFile(null, "plan.txt")?.Hash, Hash("my edit"), StringComparison.OrdinalIgnoreCase)));
+                // The renamed copy comes down with the next sync, here the user's "sync now".
+                sync.Engine.Api.SyncAllSyncJobs();
+                Assert.True(Eventually(() => sync.Local("plan - Conflict.txt") == "their edit"));
                 Assert.Equal("my edit", sync.Local("plan.txt"));
                 Assert.Equal(Hash("their edit"), sync.CloudFile(null, "plan - Conflict.txt").Hash, StringComparer.OrdinalIgnoreCase);
             }
@@ -194,8 +197,11 @@ namespace SyncTests
             Assert.True(Eventually(() => sync.Local("plan.txt") == "original"));
 
             sync.Engine.Api.PauseAllSyncJobs(true);
-            sync.Other.Upload(sync.Cloud.HomeFolderId, "plan.txt", "their edit");
             sync.WriteLocal("plan.txt", "my edit");
+            sync.Other.Upload(sync.Cloud.HomeFolderId, "plan.txt", "their edit");
+            // The file monitor's event of the local edit comes while paused (and is halted), so
+            // that the sync at the resume meets both changes at once.
+            Thread.Sleep(2000);
             sync.Engine.Api.ResumeAllSyncJobs(true);
         }
 
