@@ -95,6 +95,10 @@ namespace SyncTests
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, "the plan");
             WaitUntil(() => (int)shell.Ask("GetFileStates", file)["fileState"] == (int)SfFileState.Synced);
+            // The file monitor's events of the write come after the upload and sync the file once
+            // more.
+            Thread.Sleep(1000);
+            WaitUntil(() => (int)shell.Ask("GetFileStates", file)["fileState"] == (int)SfFileState.Synced);
             return file;
         }
 

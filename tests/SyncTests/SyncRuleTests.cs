@@ -10,7 +10,6 @@ using JalvaRa.SyncEngine;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Transfers;
 using MeldaRix.Api.Client.Transfers.Uploaders;
-using Newtonsoft.Json.Linq;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Actions;
 using Obrotro.MeldaRix.GarsaVan.Events.Utilities;
 using Obrotro.MeldaRix.Services;
@@ -156,17 +155,14 @@ namespace SyncTests
         {
             using (var sync = new SyncedHome())
             {
-                var index = Path.Combine(sync.Cloud.Home.Root, "cloud", "index.json");
-                var json = JObject.Parse(File.ReadAllText(index));
-                json["Account"]["FileVersioning"] = false;
-                File.WriteAllText(index, json.ToString());
+                sync.Cloud.Store.ChangeAccount(account => account.FileVersioning = false);
                 ChangeOnBothSides(sync);
-
-                Assert.True(Eventually(() => sync.CloudFile(null, "plan - Conflict.txt") != null
-                    && string.Equals(sync.CloudFile(null, "plan.txt")?.Hash, Hash("my edit"), StringComparison.OrdinalIgnoreCase)));
-                // The renamed copy comes down with the next sync, here the user's "sync now".
+                // The copy renamed in the cloud comes down with the next sync, here the user's
+                // "sync now", which runs after the sync that the resume started.
                 sync.Engine.Api.SyncAllSyncJobs();
-                Assert.True(Eventually(() => sync.Local("plan - Conflict.txt") == "their edit"));
+
+                Assert.True(Eventually(() => sync.Local("plan - Conflict.txt") == "their edit"
+                    && string.Equals(sync.CloudFile(null, "plan.txt")?.Hash, Hash("my edit"), StringComparison.OrdinalIgnoreCase)));
                 Assert.Equal("my edit", sync.Local("plan.txt"));
                 Assert.Equal(Hash("their edit"), sync.CloudFile(null, "plan - Conflict.txt").Hash, StringComparer.OrdinalIgnoreCase);
             }
