@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Data.SQLite;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -26,13 +24,7 @@ namespace SyncTests
     {
         private static bool Eventually(Func<bool> condition, int seconds = 20)
         {
-            var clock = Stopwatch.StartNew();
-            while (!condition() && clock.Elapsed < TimeSpan.FromSeconds(seconds))
-            {
-                Thread.Sleep(50);
-            }
-
-            return condition();
+            return Wait.Until(condition, seconds);
         }
 
         private static SyncJobModel AddHomeJob(RunningEngine engine)
@@ -164,16 +156,6 @@ namespace SyncTests
             }
         }
 
-        private static object Scalar(string database, string sql)
-        {
-            using (var connection = new SQLiteConnection("Data Source=" + database))
-            using (var command = new SQLiteCommand(sql, connection))
-            {
-                connection.Open();
-                return command.ExecuteScalar();
-            }
-        }
-
         /// <summary>
         /// The home folder's new name was found by an earlier run (the settings the migration
         /// checker writes); each start moves what still has the old name, phase by phase.
@@ -217,10 +199,10 @@ namespace SyncTests
                     Assert.Equal("notes", File.ReadAllText(Path.Combine(newPath, "notes.txt")));
                     Assert.Equal(newPath, Settings.Folders.Personal);
                     Assert.Equal(newPath, engine.Api.GetSyncJobs().Single().LocalFolderPath);
-                    Assert.Equal(newPath, Scalar(configDatabase, "select LocalFolderPath from SyncJobs"));
-                    Assert.Equal(newPath, Scalar(primeDatabase, "select FileName from PrimeFolders where ParentUniqueId is null"));
-                    Assert.Equal(Path.Combine(newPath, "notes.txt"), Scalar(primeDatabase, "select FilePath from Files"));
-                    Assert.Equal(Path.Combine(newPath, "notes.txt"), Scalar(primeDatabase, "select FilePath from CICO"));
+                    Assert.Equal(newPath, EngineTests.Scalar(configDatabase, "select LocalFolderPath from SyncJobs"));
+                    Assert.Equal(newPath, EngineTests.Scalar(primeDatabase, "select FileName from PrimeFolders where ParentUniqueId is null"));
+                    Assert.Equal(Path.Combine(newPath, "notes.txt"), EngineTests.Scalar(primeDatabase, "select FilePath from Files"));
+                    Assert.Equal(Path.Combine(newPath, "notes.txt"), EngineTests.Scalar(primeDatabase, "select FilePath from CICO"));
                 }
             }
         }

@@ -14,7 +14,7 @@ namespace SyncTests
             return Path.Combine(home.Root, "Library", "Application Support", "MeldaRix", "SyncEngine", "sfconfig.db");
         }
 
-        private static object Scalar(string database, string sql)
+        internal static object Scalar(string database, string sql)
         {
             using (var connection = new SQLiteConnection("Data Source=" + database))
             using (var command = new SQLiteCommand(sql, connection))

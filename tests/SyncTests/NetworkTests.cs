@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using MeldaRix.Api.Client.LocalCloud;
 using SyncCommon.Network;
 using Xunit;
@@ -12,13 +10,7 @@ namespace SyncTests
     {
         private static bool Eventually(Func<bool> condition)
         {
-            var clock = Stopwatch.StartNew();
-            while (!condition() && clock.Elapsed < TimeSpan.FromSeconds(10))
-            {
-                Thread.Sleep(50);
-            }
-
-            return condition();
+            return Wait.Until(condition, 10);
         }
 
         [Fact]

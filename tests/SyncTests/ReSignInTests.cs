@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Authentication;
@@ -66,16 +64,7 @@ namespace SyncTests
 
         private static bool WaitUntil(Func<bool> condition)
         {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.Elapsed > TimeSpan.FromSeconds(30))
-                {
-                    return false;
-                }
-                Thread.Sleep(100);
-            }
-            return true;
+            return Wait.Until(condition, 30);
         }
 
         [Fact]

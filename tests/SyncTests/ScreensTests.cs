@@ -83,13 +83,7 @@ namespace SyncTests
 
         private static void WaitFor(Func<bool> condition, string what)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(60);
-            while (!condition() && DateTime.UtcNow < deadline)
-            {
-                Thread.Sleep(200);
-            }
-
-            Assert.True(condition(), what);
+            Assert.True(Wait.Until(condition, 60), what);
         }
 
         [Fact]

@@ -76,12 +76,7 @@ namespace SyncTests
 
         private static void WaitUntil(Func<bool> condition)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(60);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "timed out");
-                Thread.Sleep(200);
-            }
+            Assert.True(Wait.Until(condition, 60), "timed out");
         }
 
         /// <summary>

@@ -334,18 +334,7 @@ namespace SyncTests
 
         private static bool Eventually(Func<bool> condition, int seconds = 30)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > deadline)
-                {
-                    return false;
-                }
-
-                Thread.Sleep(200);
-            }
-
-            return true;
+            return Wait.Until(condition, seconds);
         }
 
         /// <summary>
