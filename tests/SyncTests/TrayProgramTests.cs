@@ -18,51 +18,125 @@ namespace SyncTests
         {
             using (var cloud = new SignedInCloud())
             {
-                // The account with one job, as the README sets it up: the settings and the
-                // engine's job list, read by the program from the same files.
-                Settings.User.IsConfigured = true;
-                Settings.Folders.RootLocation = Directory.CreateDirectory(Path.Combine(cloud.Home.Root, "MeldaRix")).FullName;
-                var jobPath = Path.Combine(Settings.Folders.RootLocation, "My Files");
-                var engineFolder = Directory.CreateDirectory(Path.Combine(cloud.Home.Root, "Library", "Application Support", "MeldaRix", "SyncEngine"));
-                using (var db = new SQLiteDatabase(Path.Combine(engineFolder.FullName, "sfconfig.db")))
-                {
-                    db.ExecuteNonQuery("CREATE TABLE [SyncJobs] ([Id] INTEGER UNIQUE ON CONFLICT REPLACE, [FolderId] TEXT, [LocalFolderPath] TEXT, [JobState] INTEGER, [FileName] TEXT, [FolderType] TEXT, [ProgenyEditDate] INTEGER)");
-                    db.ExecuteNonQuery("INSERT INTO SyncJobs (Id, FolderId, LocalFolderPath, FolderType) VALUES (1, @folder, @path, 'Personal')",
-                        new DbParameter("folder", DbType.String, cloud.HomeFolderId), new DbParameter("path", DbType.String, jobPath));
-                }
-
+                var jobPath = SetUpJob(cloud.Home, cloud.HomeFolderId);
                 cloud.Wrapper().CreateFolderIfNecessary(cloud.HomeFolderId, "Reports");
 
-                var start = new ProcessStartInfo("mono", "\"" + TrayExe + "\"")
+                using (var tray = StartTray(cloud.Home))
                 {
-                    UseShellExecute = false,
-                    WorkingDirectory = Path.GetDirectoryName(TrayExe)
-                };
-                foreach (var variable in new[] { "HOME", "XDG_CONFIG_HOME", "MELDARIX_CLOUD" })
-                {
-                    start.EnvironmentVariables[variable] = Environment.GetEnvironmentVariable(variable);
-                }
-
-                start.EnvironmentVariables["TMPDIR"] = Path.Combine(cloud.Home.Root, "tmp");
-                start.EnvironmentVariables["MONO_IOMAP"] = "all";
-                using (var tray = Process.Start(start))
-                {
-                    var deadline = DateTime.UtcNow.AddSeconds(60);
-                    while (!Directory.Exists(Path.Combine(jobPath, "Reports")) && !tray.HasExited && DateTime.UtcNow < deadline)
-                    {
-                        Thread.Sleep(200);
-                    }
-
-                    var synced = Directory.Exists(Path.Combine(jobPath, "Reports"));
+                    var synced = Wait.Until(() => Directory.Exists(Path.Combine(jobPath, "Reports")) || tray.HasExited, 60)
+                        && Directory.Exists(Path.Combine(jobPath, "Reports"));
                     var exited = tray.HasExited;
-                    if (!exited)
-                    {
-                        tray.Kill();
-                    }
-
-                    tray.WaitForExit(10000);
+                    Stop(tray);
                     Assert.True(synced, exited ? "The tray program ended with code " + tray.ExitCode : "Not synced in time");
                 }
+            }
+        }
+
+        /// <summary>
+        /// Two devices of one user, each a tray program with its own HOME on one cloud store, both
+        /// starting with an expired token that they refresh at once. Each change needs both sign-ins.
+        /// </summary>
+        [Fact]
+        public void TwoDevicesOnOneStoreSeeEachOthersChangesAndStaySignedIn()
+        {
+            using (var cloud = new SignedInCloud())
+            using (var otherHome = new TestHome())
+            {
+                var jobB = SignIn(cloud.Home, cloud);
+                var jobA = SignIn(otherHome, cloud);
+                using (var deviceA = StartTray(otherHome))
+                using (var deviceB = StartTray(cloud.Home))
+                {
+                    try
+                    {
+                        Directory.CreateDirectory(Path.Combine(jobA, "Plans"));
+                        File.WriteAllText(Path.Combine(jobA, "Plans", "plan.txt"), "made on A");
+                        Assert.True(Wait.Until(() => Read(jobB, "Plans/plan.txt") == "made on A", 60), "A's file did not reach B");
+
+                        // B's monitor skips the writes of a download until it is done. B's upload
+                        // then reaches A by ENS, well before A's failsafe sync (two minutes).
+                        Thread.Sleep(2000);
+                        File.WriteAllText(Path.Combine(jobB, "Plans", "plan.txt"), "changed on B");
+                        Assert.True(Wait.Until(() => Read(jobA, "Plans/plan.txt") == "changed on B", 45), "B's change did not reach A");
+                        Assert.False(deviceA.HasExited || deviceB.HasExited);
+                    }
+                    finally
+                    {
+                        Stop(deviceA);
+                        Stop(deviceB);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The account signed in on the device of home, as the README sets it up: the settings with
+        /// an expired token, then one job of the home folder.
+        /// </summary>
+        private static string SignIn(TestHome home, SignedInCloud cloud)
+        {
+            Environment.SetEnvironmentVariable("HOME", home.Root);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home.AppData);
+            Settings.User.Subdomain = "acme";
+            Settings.User.Tld = "meldarix.test";
+            Settings.User.Token = SignedInCloud.TokenJson(cloud.Store.IssueToken("acme"), DateTimeOffset.FromUnixTimeSeconds(0));
+            return SetUpJob(home, cloud.HomeFolderId);
+        }
+
+        /// <summary>
+        /// The account with one job, as the README sets it up: the settings and the engine's job
+        /// list, read by the program from the same files.
+        /// </summary>
+        private static string SetUpJob(TestHome home, string folderId)
+        {
+            Settings.User.IsConfigured = true;
+            Settings.Folders.RootLocation = Directory.CreateDirectory(Path.Combine(home.Root, "MeldaRix")).FullName;
+            var jobPath = Path.Combine(Settings.Folders.RootLocation, "My Files");
+            var engineFolder = Directory.CreateDirectory(Path.Combine(home.Root, "Library", "Application Support", "MeldaRix", "SyncEngine"));
+            using (var db = new SQLiteDatabase(Path.Combine(engineFolder.FullName, "sfconfig.db")))
+            {
+                db.ExecuteNonQuery("CREATE TABLE [SyncJobs] ([Id] INTEGER UNIQUE ON CONFLICT REPLACE, [FolderId] TEXT, [LocalFolderPath] TEXT, [JobState] INTEGER, [FileName] TEXT, [FolderType] TEXT, [ProgenyEditDate] INTEGER)");
+                db.ExecuteNonQuery("INSERT INTO SyncJobs (Id, FolderId, LocalFolderPath, FolderType) VALUES (1, @folder, @path, 'Personal')",
+                    new DbParameter("folder", DbType.String, folderId), new DbParameter("path", DbType.String, jobPath));
+            }
+
+            return jobPath;
+        }
+
+        private static Process StartTray(TestHome home)
+        {
+            var start = new ProcessStartInfo("mono", "\"" + TrayExe + "\"")
+            {
+                UseShellExecute = false,
+                WorkingDirectory = Path.GetDirectoryName(TrayExe)
+            };
+            start.EnvironmentVariables["HOME"] = home.Root;
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = home.AppData;
+            start.EnvironmentVariables["MELDARIX_CLOUD"] = Environment.GetEnvironmentVariable("MELDARIX_CLOUD");
+            start.EnvironmentVariables["TMPDIR"] = Path.Combine(home.Root, "tmp");
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(start);
+        }
+
+        private static void Stop(Process tray)
+        {
+            if (!tray.HasExited)
+            {
+                tray.Kill();
+            }
+
+            tray.WaitForExit(10000);
+        }
+
+        private static string Read(string jobPath, string relative)
+        {
+            try
+            {
+                return File.ReadAllText(Path.Combine(jobPath, relative));
+            }
+            catch (IOException)
+            {
+                return null;
             }
         }
     }

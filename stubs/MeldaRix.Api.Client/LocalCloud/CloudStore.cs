@@ -1042,12 +1042,18 @@ namespace MeldaRix.Api.Client.LocalCloud
             var lockFile = Path.Combine(Folder, ".lock");
             for (var attempt = 0; ; attempt++)
             {
+                FileStream stream = null;
                 try
                 {
-                    return new FileStream(lockFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                    stream = new FileStream(lockFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                    // The share mode holds across processes on Windows only; the record lock holds
+                    // under Mono too (a POSIX lock), but not between threads of one process.
+                    stream.Lock(0, 1);
+                    return stream;
                 }
                 catch (IOException e) when (!(e is DirectoryNotFoundException) && attempt < 1500)
                 {
+                    stream?.Dispose();
                     Thread.Sleep(20);
                 }
             }
