@@ -111,6 +111,7 @@ namespace AppLimit.NetSparkle
                 client.DownloadFile(item.DownloadLink, path);
             }
 
+            Trace.TraceInformation("Sparkle: downloaded {0} to {1}", item.DownloadLink, path);
             return path;
         }
 
@@ -191,7 +192,9 @@ namespace AppLimit.NetSparkle
                 using (var dsa = new DSACryptoServiceProvider())
                 {
                     dsa.FromXmlString(File.ReadAllText(sparkle.PublicKeyPath));
-                    return dsa.VerifySignature(hash, Convert.FromBase64String(item.DSASignature));
+                    bool valid = dsa.VerifySignature(hash, Convert.FromBase64String(item.DSASignature));
+                    Trace.TraceInformation("Sparkle: DSA signature of {0} {1} the key in {2}", path, valid ? "matches" : "does not match", sparkle.PublicKeyPath);
+                    return valid;
                 }
             }
             catch (Exception e)

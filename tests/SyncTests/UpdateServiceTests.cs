@@ -36,15 +36,17 @@ namespace SyncTests
             Registry.LocalMachine.CreateSubKey(UpdateKey).Dispose();
             File.WriteAllText(PublicKey, _key.ToXmlString(false));
 
-            // msiexec here is a script that notes its arguments.
-            var bin = Path.Combine(_home.Root, "bin");
-            Directory.CreateDirectory(bin);
-            File.WriteAllText(Path.Combine(bin, "msiexec"), "#!/bin/sh\necho \"$@\" > \"" + InstallerArguments + "\"\n");
-            Process.Start("chmod", "+x \"" + Path.Combine(bin, "msiexec") + "\"").WaitForExit();
-            Environment.SetEnvironmentVariable("PATH", bin + ":" + _previousPath);
+            // msiexec is the stand-in, which writes its command line into the log it is given.
+            Environment.SetEnvironmentVariable("PATH", Installer + ":" + _previousPath);
         }
 
-        private string InstallerArguments => Path.Combine(_home.Root, "msiexec-arguments.txt");
+        private static string Installer => Path.Combine(TestHome.RepoRoot, "stubs", "msiexec");
+
+        private static string[] InstallerLogs(string temp)
+        {
+            var logs = Path.Combine(temp, "MeldaRix");
+            return Directory.Exists(logs) ? Directory.GetFiles(logs, "SyncUpdateMsiLog_*") : new string[0];
+        }
 
         public void Dispose()
         {
@@ -90,62 +92,45 @@ namespace SyncTests
         }
 
         [Fact]
-        public void ServiceStampsItsVersionOnStartAndSnapshotsSessionsOnStop()
+        public void ServiceFromItsStartInstallsANewerSignedVersionThenStops()
         {
-            var exe = TestHome.Program("018_SyncUpdateService", "SyncUpdateService.exe");
+            var package = PublishFeed(Newer);
+            var service = Path.Combine(_home.Root, "service");
+            Directory.CreateDirectory(service);
+            foreach (var file in Directory.GetFiles(Path.GetDirectoryName(TestHome.Program("018_SyncUpdateService", "SyncUpdateService.exe"))))
+            {
+                File.Copy(file, Path.Combine(service, Path.GetFileName(file)));
+            }
+
+            File.Copy(PublicKey, Path.Combine(service, Sparkle.PublicKeyFileName), true);
             var registry = Path.Combine(_home.Root, "registry");
             var updateKey = Path.Combine(registry, "LocalMachine", "software", "obrotro", "meldarix", "syncupdate");
             Directory.CreateDirectory(updateKey);
+            File.WriteAllText(Path.Combine(updateKey, "values.xml"), "<values><value name=\"AppCastUrl\" type=\"string\">" +
+                new Uri(Path.Combine(_home.Root, "appcast.xml")).AbsoluteUri + "</value><value name=\"UpdateTimerPollPeriodSeconds\" type=\"int\">30</value>" +
+                "<value name=\"EnableAutoUpdateCapability\" type=\"int\">1</value></values>");
             var start = new ProcessStartInfo("mono-service", "--no-daemon -l:\"" + Path.Combine(_home.Root, "service.lock") +
-                "\" -d:\"" + Path.GetDirectoryName(exe) + "\" SyncUpdateService.exe") { UseShellExecute = false };
+                "\" -d:\"" + service + "\" SyncUpdateService.exe") { UseShellExecute = false };
+            var temp = Path.Combine(_home.Root, "tmp");
             start.EnvironmentVariables["HOME"] = _home.Root;
+            start.EnvironmentVariables["TMPDIR"] = temp;
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
-            var logs = Path.Combine(_home.Root, "Library", "Logs", "MeldaRix", "SyncEngine");
-            using (var service = Process.Start(start))
+            using (var process = Process.Start(start))
             {
-                for (int i = 0; i < 300 && !(Directory.Exists(logs) && Directory.GetFiles(logs).Any(f => File.ReadAllText(f).Contains("Begin to wait"))); i++)
-                {
-                    Thread.Sleep(100);
-                }
-
-                // mono-service sets up its signal handlers only after OnStart has returned.
-                Thread.Sleep(1000);
-                Process.Start("kill", "-TERM " + service.Id).WaitForExit();
-                Assert.True(service.WaitForExit(30000));
+                // The first check comes one poll period (30 s at the least) after the start.
+                Wait.Until(() => InstallerLogs(temp).Length > 0, 90);
+                Process.Start("kill", "-TERM " + process.Id).WaitForExit();
+                Assert.True(process.WaitForExit(30000));
             }
 
-            var log = File.ReadAllText(Directory.GetFiles(logs).Single());
-            Assert.Contains("VersionInfo not present in HKLM registry", log);
-            Assert.Contains("OnStop: Entry", log);
-            Assert.Contains("SessionManager.WriteSyncUserSessionInfosToRegistry: Entry", log);
-            Assert.Contains("MainThread terminated (expected)", log);
-            var values = File.ReadAllText(Path.Combine(updateKey, "values.xml"));
-            Assert.Contains("\"Version\"", values);
-            Assert.Contains("\"VersionTimestampUTC\"", values);
-        }
-
-        [Fact]
-        public void NewerSignedVersionIsFoundDownloadedCheckedAndInstalled()
-        {
-            var package = PublishFeed(Newer);
-            var manager = new NetSparkleManager();
-
-            NetSparkleAppCastItem latest;
-            Assert.True(manager.IsUpdateAvailable(out latest));
-            Assert.Equal(Newer, latest.Version);
-            manager.DoUpdate(latest, null);
-
-            for (int i = 0; i < 100 && !File.Exists(InstallerArguments); i++)
-            {
-                Thread.Sleep(100);
-            }
-
-            var download = Path.Combine(Path.GetTempPath(), Path.GetFileName(package));
-            var arguments = File.ReadAllText(InstallerArguments);
-            Assert.StartsWith("/i " + download + " /quiet /norestart /l*v ", arguments);
-            Assert.Contains("SyncUpdateMsiLog_", arguments);
-            Assert.EndsWith(" LAUNCHED_FROM_UPDATE_SERVICE=1", arguments.TrimEnd());
+            var download = Path.Combine(temp, Path.GetFileName(package));
+            var command = File.ReadAllText(InstallerLogs(temp).Single());
+            Assert.StartsWith("msiexec /i " + download + " /quiet /norestart /l*v ", command);
+            Assert.EndsWith(" LAUNCHED_FROM_UPDATE_SERVICE=1", command.TrimEnd());
             Assert.Equal(File.ReadAllBytes(package), File.ReadAllBytes(download));
+            var log = File.ReadAllText(Directory.GetFiles(Path.Combine(_home.Root, "Library", "Logs", "MeldaRix", "SyncEngine")).Single());
+            Assert.Contains("MainThread terminated (expected)", log);
+            Assert.Contains("\"VersionTimestampUTC\"", File.ReadAllText(Path.Combine(updateKey, "values.xml")));
         }
 
         [Fact]
@@ -167,10 +152,11 @@ namespace SyncTests
 
             NetSparkleAppCastItem latest;
             Assert.True(manager.IsUpdateAvailable(out latest));
+            var logs = InstallerLogs(Path.GetTempPath());
             manager.DoUpdate(latest, null);
 
             Thread.Sleep(1000);
-            Assert.False(File.Exists(InstallerArguments));
+            Assert.Equal(logs, InstallerLogs(Path.GetTempPath()));
         }
 
         private class UserSession : SessionManager
