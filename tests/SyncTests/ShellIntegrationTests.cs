@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using JalvaRa.API;
@@ -152,6 +156,64 @@ namespace SyncTests
                 MoveItemEvent move;
                 Assert.True(moves.TryTake(out move, TimeSpan.FromSeconds(10)));
                 Assert.Equal(outside, move.FilePath);
+            }
+        }
+
+        [Fact]
+        public void AShellIntegrationGetsTheWebAddressOfASyncedFolderFromTheAccountsSite()
+        {
+            using (var cloud = new SignedInCloud())
+            using (var engine = new RunningEngine(cloud))
+            using (var shell = new ShellConnection())
+            using (var site = Process.Start(new ProcessStartInfo("mono", "\"" + TestHome.Program("stubs/WebSite", "WebSite.exe") + "\" 0 \"" + Path.Combine(cloud.Home.Root, "site") + "\"")
+                { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                var validation = ServicePointManager.ServerCertificateValidationCallback;
+                var proxy = Environment.GetEnvironmentVariable("http_proxy");
+                try
+                {
+                    // The stand-in prints its address and its certificate's file at its start.
+                    // The Mac branch keeps no proxy settings of its own, so the program takes
+                    // the system's proxy, which Mono reads from http_proxy.
+                    Environment.SetEnvironmentVariable("http_proxy", site.StandardOutput.ReadLine().Substring("Proxy: ".Length));
+                    var certificate = new X509Certificate2(site.StandardOutput.ReadLine().Split(new[] { ": " }, StringSplitOptions.None)[1]);
+                    // Mono fixes the folder of the user's certificate store at the process's first
+                    // use of it, and each test has a HOME of its own, so the test host does not see
+                    // a trust that cert-sync --user adds to this test's HOME: it trusts the
+                    // stand-in's certificate in this process alone.
+                    // The engine asks the site after it looks the folder up in the cloud, which
+                    // refuses an ended session too; so a session to end ends in between, as the
+                    // engine connects to the site.
+                    string ending = null;
+                    ServicePointManager.ServerCertificateValidationCallback = (sender, presented, chain, errors) =>
+                    {
+                        if (ending != null)
+                        {
+                            cloud.Store.EndSession(ending);
+                        }
+
+                        return errors == SslPolicyErrors.None || (errors == SslPolicyErrors.RemoteCertificateChainErrors && presented.GetCertHashString() == certificate.GetCertHashString());
+                    };
+                    SyncJobModel job;
+                    var docs = Path.GetDirectoryName(SyncedFile(engine, shell, out job));
+                    var docsId = cloud.Wrapper().GetItemInfo("/Personal Folders/Docs").ID;
+
+                    var answer = shell.Ask("GetFolderUrl", docs);
+                    Assert.Equal(SfResult.Success, Result(answer));
+                    var url = (string)answer["url"];
+                    Assert.StartsWith("https://acme.meldarix.test/login.aspx?username=ann%40acme.test&authid=", url);
+                    Assert.EndsWith("&cmd=f&id=" + docsId, url);
+
+                    ending = url.Split('&').Single(p => p.StartsWith("authid=")).Substring("authid=".Length);
+                    Assert.Equal(SfResult.LoginFail, Result(shell.Ask("GetFolderUrl", docs)));
+                }
+                finally
+                {
+                    ServicePointManager.ServerCertificateValidationCallback = validation;
+                    Environment.SetEnvironmentVariable("http_proxy", proxy);
+                    site.Kill();
+                    site.WaitForExit();
+                }
             }
         }
 

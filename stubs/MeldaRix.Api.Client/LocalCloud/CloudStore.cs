@@ -305,6 +305,27 @@ namespace MeldaRix.Api.Client.LocalCloud
             });
         }
 
+        /// <summary>
+        /// The user name of the session of authId, or null where no session has that AuthId (an
+        /// unknown or ended one).
+        /// </summary>
+        public string SessionUserName(string authId)
+        {
+            return Read(index =>
+            {
+                var session = index.Sessions.FirstOrDefault(s => s.AuthId == authId);
+                return session == null ? null : ToUser(index, session.UserId).Username;
+            });
+        }
+
+        /// <summary>
+        /// Ends the session of authId, as a sign-out on the web site does.
+        /// </summary>
+        public void EndSession(string authId)
+        {
+            Access(index => index.Sessions.RemoveAll(s => s.AuthId == authId));
+        }
+
         private static void CheckAccessToken(CloudIndex index, Request request)
         {
             var token = request.Client.AccessToken;
