@@ -25,6 +25,11 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using MeldaRix.Api.Client.LocalCloud;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 
 namespace MeldaRix.WebSite
 {
@@ -134,7 +139,7 @@ namespace MeldaRix.WebSite
 
         /// <summary>
         /// The certificate of host, with its key, from the folder: made and written there the
-        /// first time. It is made by hand, as CertificateRequest is not supported by Mono 6.8.
+        /// first time, with BouncyCastle, as CertificateRequest is not supported by Mono 6.8.
         /// </summary>
         private static X509Certificate2 CertificateFor(string host)
         {
@@ -145,21 +150,17 @@ namespace MeldaRix.WebSite
                 {
                     using (var key = new RSACryptoServiceProvider(2048))
                     {
-                        var parameters = key.ExportParameters(false);
-                        var signature = Der(0x30, CryptoConfig.EncodeOID("1.2.840.113549.1.1.11"), new byte[] { 5, 0 });
-                        var name = Der(0x30, Der(0x31, Der(0x30, CryptoConfig.EncodeOID("2.5.4.3"), Der(0x0C, Encoding.UTF8.GetBytes(host)))));
-                        var certificate = Der(0x30,
-                            Der(0xA0, Integer(new byte[] { 2 })),
-                            Integer(Guid.NewGuid().ToByteArray()),
-                            signature,
-                            name,
-                            Der(0x30, Time(DateTime.UtcNow.AddDays(-1)), Time(DateTime.UtcNow.AddYears(1))),
-                            name,
-                            Der(0x30, Der(0x30, CryptoConfig.EncodeOID("1.2.840.113549.1.1.1"), new byte[] { 5, 0 }),
-                                Der(0x03, new byte[] { 0 }, Der(0x30, Integer(parameters.Modulus), Integer(parameters.Exponent)))),
-                            Der(0xA3, Der(0x30, Der(0x30, CryptoConfig.EncodeOID("2.5.29.17"), Der(0x04, Der(0x30, Der(0x82, Encoding.ASCII.GetBytes(host))))))));
-                        certificate = Der(0x30, certificate, signature,
-                            Der(0x03, new byte[] { 0 }, key.SignData(certificate, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)));
+                        var keys = DotNetUtilities.GetRsaKeyPair(key);
+                        var name = new X509Name("CN=" + host);
+                        var generator = new X509V3CertificateGenerator();
+                        generator.SetSerialNumber(new BigInteger(1, Guid.NewGuid().ToByteArray()));
+                        generator.SetIssuerDN(name);
+                        generator.SetSubjectDN(name);
+                        generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+                        generator.SetNotAfter(DateTime.UtcNow.AddYears(1));
+                        generator.SetPublicKey(keys.Public);
+                        generator.AddExtension(X509Extensions.SubjectAlternativeName, false, new GeneralNames(new GeneralName(GeneralName.DnsName, host)));
+                        var certificate = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keys.Private)).GetEncoded();
                         File.WriteAllText(Path.Combine(_certificateFolder, host + ".pem"), "-----BEGIN CERTIFICATE-----\n"
                             + Convert.ToBase64String(certificate, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
                         using (var withKey = new X509Certificate2(certificate).CopyWithPrivateKey(key))
@@ -171,27 +172,6 @@ namespace MeldaRix.WebSite
 
                 return new X509Certificate2(pfx, PfxPassword);
             }
-        }
-
-        /// <summary>
-        /// A DER value: tag, length, then the parts.
-        /// </summary>
-        private static byte[] Der(byte tag, params byte[][] parts)
-        {
-            var content = parts.SelectMany(p => p).ToArray();
-            var n = content.Length;
-            var length = n < 0x80 ? new[] { (byte)n } : n < 0x100 ? new byte[] { 0x81, (byte)n } : new byte[] { 0x82, (byte)(n >> 8), (byte)n };
-            return new[] { tag }.Concat(length).Concat(content).ToArray();
-        }
-
-        private static byte[] Integer(byte[] unsignedBigEndian)
-        {
-            return Der(0x02, unsignedBigEndian[0] >= 0x80 ? new byte[] { 0 } : new byte[0], unsignedBigEndian);
-        }
-
-        private static byte[] Time(DateTime time)
-        {
-            return Der(0x17, Encoding.ASCII.GetBytes(time.ToString("yyMMddHHmmss") + "Z"));
         }
 
         /// <summary>
