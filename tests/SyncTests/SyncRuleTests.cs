@@ -413,14 +413,7 @@ namespace SyncTests
 
             public string Local(string relative)
             {
-                try
-                {
-                    return File.ReadAllText(LocalPath(relative));
-                }
-                catch (IOException)
-                {
-                    return null;
-                }
+                return TestHome.ReadText(LocalPath(relative));
             }
 
             public void WriteLocal(string relative, string content)

@@ -46,6 +46,21 @@ namespace SyncTests
             return Path.Combine(RepoRoot, project, "bin", configuration, exe);
         }
 
+        /// <summary>
+        /// The text of the file, or null while it cannot be read (not there yet, or being written).
+        /// </summary>
+        public static string ReadText(string path)
+        {
+            try
+            {
+                return File.ReadAllText(path);
+            }
+            catch (IOException)
+            {
+                return null;
+            }
+        }
+
         public string RegistryValuesFile(string keyPath)
         {
             return Path.Combine(new[] { Root, ".mono", "registry", "CurrentUser" }

@@ -51,13 +51,13 @@ namespace SyncTests
                     {
                         Directory.CreateDirectory(Path.Combine(jobA, "Plans"));
                         File.WriteAllText(Path.Combine(jobA, "Plans", "plan.txt"), "made on A");
-                        Assert.True(Wait.Until(() => Read(jobB, "Plans/plan.txt") == "made on A", 60), "A's file did not reach B");
+                        Assert.True(Wait.Until(() => TestHome.ReadText(Path.Combine(jobB, "Plans", "plan.txt")) == "made on A", 60), "A's file did not reach B");
 
                         // B's monitor skips the writes of a download until it is done. B's upload
                         // then reaches A by ENS, well before A's failsafe sync (two minutes).
                         Thread.Sleep(2000);
                         File.WriteAllText(Path.Combine(jobB, "Plans", "plan.txt"), "changed on B");
-                        Assert.True(Wait.Until(() => Read(jobA, "Plans/plan.txt") == "changed on B", 45), "B's change did not reach A");
+                        Assert.True(Wait.Until(() => TestHome.ReadText(Path.Combine(jobA, "Plans", "plan.txt")) == "changed on B", 45), "B's change did not reach A");
                         Assert.False(deviceA.HasExited || deviceB.HasExited);
                     }
                     finally
@@ -126,18 +126,6 @@ namespace SyncTests
             }
 
             tray.WaitForExit(10000);
-        }
-
-        private static string Read(string jobPath, string relative)
-        {
-            try
-            {
-                return File.ReadAllText(Path.Combine(jobPath, relative));
-            }
-            catch (IOException)
-            {
-                return null;
-            }
         }
     }
 }
