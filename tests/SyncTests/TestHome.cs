@@ -79,18 +79,27 @@ namespace SyncTests
             File.WriteAllText(file, "<values>\n" + string.Join("\n", lines) + "\n</values>\n");
         }
 
-        public int Run(string program, string arguments, out string output)
+        /// <summary>
+        /// The start of a program under Mono in this HOME, with its own TMPDIR.
+        /// </summary>
+        public ProcessStartInfo StartInfo(string program, string arguments)
         {
             var start = new ProcessStartInfo("mono", "\"" + program + "\" " + arguments)
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
                 WorkingDirectory = Path.GetDirectoryName(program)
             };
             start.EnvironmentVariables["HOME"] = Root;
             start.EnvironmentVariables["TMPDIR"] = Path.Combine(Root, "tmp");
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return start;
+        }
+
+        public int Run(string program, string arguments, out string output)
+        {
+            var start = StartInfo(program, arguments);
+            start.RedirectStandardOutput = true;
+            start.RedirectStandardError = true;
             using (var process = Process.Start(start))
             {
                 var error = process.StandardError.ReadToEndAsync();

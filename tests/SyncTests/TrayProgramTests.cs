@@ -105,16 +105,9 @@ namespace SyncTests
 
         private static Process StartTray(TestHome home)
         {
-            var start = new ProcessStartInfo("mono", "\"" + TrayExe + "\"")
-            {
-                UseShellExecute = false,
-                WorkingDirectory = Path.GetDirectoryName(TrayExe)
-            };
-            start.EnvironmentVariables["HOME"] = home.Root;
+            var start = home.StartInfo(TrayExe, string.Empty);
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = home.AppData;
             start.EnvironmentVariables["MELDARIX_CLOUD"] = Environment.GetEnvironmentVariable("MELDARIX_CLOUD");
-            start.EnvironmentVariables["TMPDIR"] = Path.Combine(home.Root, "tmp");
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
             return Process.Start(start);
         }
 
