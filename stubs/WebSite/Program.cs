@@ -41,6 +41,7 @@ namespace MeldaRix.WebSite
         private static readonly object CertificateLock = new object();
         private static string _certificateFolder;
         private static CloudStore _store;
+        private static string _siteHost;
 
         private static int Main(string[] args)
         {
@@ -53,24 +54,19 @@ namespace MeldaRix.WebSite
 
             _certificateFolder = Directory.CreateDirectory(args[1]).FullName;
             _store = CloudStore.Open();
-            var siteHost = SiteHost();
-            CertificateFor(siteHost);
+            var account = _store.Account;
+            _siteHost = account.Subdomain + "." + account.ControlPlane;
+            CertificateFor(_siteHost);
             var address = Dns.GetHostAddresses("localhost").First(a => a.AddressFamily == AddressFamily.InterNetwork);
             var listener = new TcpListener(address, port);
             listener.Start();
             Console.WriteLine("Proxy: http://localhost:{0}", ((IPEndPoint)listener.LocalEndpoint).Port);
-            Console.WriteLine("Certificate of {0}: {1}", siteHost, Path.Combine(_certificateFolder, siteHost + ".pem"));
+            Console.WriteLine("Certificate of {0}: {1}", _siteHost, Path.Combine(_certificateFolder, _siteHost + ".pem"));
             while (true)
             {
                 var client = listener.AcceptTcpClient();
                 Task.Run(() => Serve(client));
             }
-        }
-
-        private static string SiteHost()
-        {
-            var account = _store.Account;
-            return account.Subdomain + "." + account.ControlPlane;
         }
 
         /// <summary>
@@ -97,7 +93,7 @@ namespace MeldaRix.WebSite
                         tls.AuthenticateAsServer(CertificateFor(host), false, SslProtocols.Tls12, false);
                         var request = ReadHead(tls)[0].Split(' ');
                         string line;
-                        if (request[0] == "GET" && request.Length > 1 && string.Equals(host, SiteHost(), StringComparison.OrdinalIgnoreCase)
+                        if (request[0] == "GET" && request.Length > 1 && string.Equals(host, _siteHost, StringComparison.OrdinalIgnoreCase)
                             && TryLoginUrl(host, request[1], out line))
                         {
                             Respond(tls, "200 OK", line + "\r\n");
