@@ -252,10 +252,11 @@ namespace SyncTests
                 cloud.Store.ChangeAccount(account => account.NpsSurveyUrl = Survey);
                 var announced = new BlockingCollection<string>();
                 var withdrawn = new ManualResetEventSlim();
-                cloud.Events.Subscribe(new SyncEventHandler<NpsSurveyAvailableEvent>(e => announced.Add(e.SurveyUrl)));
-                cloud.Events.Subscribe(new SyncEventHandler<NpsSurveyNotAvailableEvent>(e => withdrawn.Set()));
                 using (var engine = new RunningEngine(cloud))
                 {
+                    // Subscribed once the engine is made and started, as the tray form does.
+                    cloud.Events.Subscribe(new SyncEventHandler<NpsSurveyAvailableEvent>(e => announced.Add(e.SurveyUrl)));
+                    cloud.Events.Subscribe(new SyncEventHandler<NpsSurveyNotAvailableEvent>(e => withdrawn.Set()));
                     string url;
                     Assert.True(announced.TryTake(out url, TimeSpan.FromSeconds(20)));
                     Assert.Equal(Survey, url);

@@ -145,7 +145,7 @@ namespace SyncTests
             Assert.Equal(FunctionTraceLevel.General, AppSettings.User.LogLevel);
             Assert.Equal(5000, AppSettings.Options.NetworkFailureRetryInterval);
             Assert.Equal(104857600L, AppSettings.Options.BulkDownloadMaxBatchSize);
-            Assert.Equal(TimeSpan.FromDays(1), AppSettings.Options.SurveyPollInterval);
+            Assert.Equal(TimeSpan.FromSeconds(3), AppSettings.Options.SurveyPollInterval);
             Assert.Contains("desktop.ini", AppSettings.Files.ExcludedFilenames);
             Assert.DoesNotContain("", AppSettings.Files.ExcludedExtensions);
         }
