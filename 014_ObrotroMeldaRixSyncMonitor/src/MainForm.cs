@@ -53,6 +53,10 @@ namespace Obrotro.MeldaRixSync.Monitor
         /// </summary>
         private const int SessionIdleUpdateIntervalMs = 60 * 1000;
         private const int BalloonTimeoutMs = 10 * 1000;
+        /// <summary>
+        /// A remote wipe whose stages failed is asked for again after a minute.
+        /// </summary>
+        private const int RemoteWipeRetryIntervalMs = 60 * 1000;
 
         private readonly SecureEventWaitHandle _syncCloseEvent;
         private readonly ISyncAuthenticationService _authService;
@@ -64,6 +68,7 @@ namespace Obrotro.MeldaRixSync.Monitor
         private readonly ToolStripMenuItem _pauseMenuItem;
         private readonly ShutdownBlocker _shutdownBlocker;
         private readonly Timer _sessionIdleTimer;
+        private readonly Timer _remoteWipeTimer;
         private IPreferencesForm _preferencesForm;
         private readonly PasswordConfigurationForm _passwordConfigurationForm;
         private readonly IPasswordResetForm _passwordResetForm;
@@ -113,6 +118,8 @@ namespace Obrotro.MeldaRixSync.Monitor
             _sessionIdleTimer = new Timer { Interval = SessionIdleUpdateIntervalMs };
             _sessionIdleTimer.Tick += (s, e) => SessionIdleHelper.Instance.UpdateSessionIdleEvent();
             _sessionIdleTimer.Start();
+            _remoteWipeTimer = new Timer { Interval = RemoteWipeRetryIntervalMs };
+            _remoteWipeTimer.Tick += (s, e) => FinishRemoteWipe();
 
             eventService.Subscribe(new List<ISyncEventHandler>
             {
@@ -234,6 +241,7 @@ namespace Obrotro.MeldaRixSync.Monitor
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             _sessionIdleTimer.Dispose();
+            _remoteWipeTimer.Dispose();
             _notifyIcon.Dispose();
             base.OnFormClosed(e);
         }
@@ -297,7 +305,30 @@ namespace Obrotro.MeldaRixSync.Monitor
             }
 
             _systemStatus = systemStatus;
+            // The engine has begun a remote wipe and waits for its host to finish it.
+            if (systemStatus is Wiping)
+            {
+                FinishRemoteWipe();
+            }
+
             trace.Exit();
+        }
+
+        /// <summary>
+        /// Deletes the sync folders, reports the wipe done and clears the user's settings, which
+        /// leaves sync not set up; while a stage fails, it is tried again a minute later.
+        /// </summary>
+        private void FinishRemoteWipe()
+        {
+            _remoteWipeTimer.Stop();
+            if (_directApi.FinishRemoteWipe())
+            {
+                _eventService.Publish(new SyncUnconfiguredEvent());
+            }
+            else
+            {
+                _remoteWipeTimer.Start();
+            }
         }
 
         private void ShowBalloon(IBalloon balloon)

@@ -43,6 +43,7 @@ namespace SyncTests
             Settings.User.Subdomain = "acme";
             Settings.User.Tld = "meldarix.test";
             Settings.User.UserId = Store.Account.UserId;
+            Settings.User.AccountId = Store.Account.Id;
             InitialToken = TokenJson(Store.IssueToken("acme"), DateTimeOffset.UtcNow.AddMinutes(tokenMinutesLeft));
             Settings.User.Token = InitialToken;
 

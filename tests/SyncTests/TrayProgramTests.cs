@@ -33,6 +33,36 @@ namespace SyncTests
         }
 
         /// <summary>
+        /// The device registers at the program's first start; the wipe asked for it then is found
+        /// at the next start, and the program finishes it through the engine.
+        /// </summary>
+        [Fact]
+        public void TheTrayProgramFinishesAWipeAskedForItsDevice()
+        {
+            using (var cloud = new SignedInCloud())
+            {
+                var jobPath = SetUpJob(cloud.Home, cloud.HomeFolderId);
+                using (var tray = StartTray(cloud.Home))
+                {
+                    var registered = Wait.Until(() => Settings.Device.IsRemoteWipeReady, 60);
+                    Stop(tray);
+                    Assert.True(registered, "The device was not registered");
+                }
+
+                var deviceId = Settings.Device.ID;
+                cloud.Store.RequestWipe(deviceId);
+                using (var tray = StartTray(cloud.Home))
+                {
+                    var wiped = Wait.Until(() => cloud.Store.Device(deviceId).WipeDone != null, 60);
+                    Stop(tray);
+                    Assert.True(wiped, "The cloud did not hear of the wipe");
+                    Assert.False(Directory.Exists(jobPath));
+                    Assert.False(Settings.User.IsConfigured);
+                }
+            }
+        }
+
+        /// <summary>
         /// Two devices of one user, each a tray program with its own HOME on one cloud store, both
         /// starting with an expired token that they refresh at once. Each change needs both sign-ins.
         /// </summary>
@@ -77,6 +107,8 @@ namespace SyncTests
         {
             Environment.SetEnvironmentVariable("HOME", home.Root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home.AppData);
+            Settings.User.UserId = cloud.Store.Account.UserId;
+            Settings.User.AccountId = cloud.Store.Account.Id;
             Settings.User.Subdomain = "acme";
             Settings.User.Tld = "meldarix.test";
             Settings.User.Token = SignedInCloud.TokenJson(cloud.Store.IssueToken("acme"), DateTimeOffset.FromUnixTimeSeconds(0));
