@@ -15,6 +15,7 @@ using Obrotro.MeldaRix.GarsaVan.Events.Models.Actions;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Nps;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Authentication;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Life;
+using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Life.Migration;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Status;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Upgrade;
 using Obrotro.MeldaRix.GarsaVan.Events.Services.Interfaces;
@@ -125,7 +126,11 @@ namespace Obrotro.MeldaRixSync.Monitor
                 // The engine reports so when a restricted zone's proxy refuses the request.
                 InvokerOnUiThread.WrapActionInCurrentContext<RestrictedZoneAuthenticationFailureEvent>(HandleRestrictedZoneAuthenticationFailure),
                 // The engine reports so when the account's token can no longer be refreshed.
-                InvokerOnUiThread.WrapActionInCurrentContext<MeldaRixUserAuthenticationFailureEvent>(e => LaunchPasswordReset())
+                InvokerOnUiThread.WrapActionInCurrentContext<MeldaRixUserAuthenticationFailureEvent>(e => LaunchPasswordReset()),
+                // The engine asks so when the cloud's top folders were renamed; the next start moves them.
+                InvokerOnUiThread.WrapActionInCurrentContext<SyncNeedForMigrationIdentifiedEvent>(e => Restart()),
+                // The error panel's Restart Sync button.
+                InvokerOnUiThread.WrapActionInCurrentContext<RestartSyncClickedEvent>(e => Restart())
             });
             // Subscribed first, so a change made meanwhile still arrives after this one.
             ShowSystemStatus(systemStatusTransitionManager.CurrentTopLevelSystemStatus);
@@ -244,6 +249,16 @@ namespace Obrotro.MeldaRixSync.Monitor
         private void LaunchPasswordReset()
         {
             _passwordResetForm.LaunchPasswordReset(_authService, _clientProvider, false);
+        }
+
+        /// <summary>
+        /// Starts this program again with this process's id, which the new instance waits for and
+        /// ends if need be, then closes as Exit does.
+        /// </summary>
+        private void Restart()
+        {
+            Process.Start(Application.ExecutablePath, string.Format("{0} {1}{2}", Program.RESTART_ARGUMENT, Program.PID_ARGUMENT, Process.GetCurrentProcess().Id));
+            _syncCloseEvent.Set();
         }
 
         /// <summary>

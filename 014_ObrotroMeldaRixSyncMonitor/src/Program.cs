@@ -39,8 +39,8 @@ namespace Obrotro.MeldaRixSync.Monitor
     /// </summary>
     class Program
     {
-        private const string RESTART_ARGUMENT = "/restart";
-        private const string PID_ARGUMENT = "pid=";
+        internal const string RESTART_ARGUMENT = "/restart";
+        internal const string PID_ARGUMENT = "pid=";
         private const int WAIT_FOR_OLD_PROCESS_TO_EXIT = 1000;
 
         private SyncEngine _syncEngine;
