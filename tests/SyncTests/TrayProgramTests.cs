@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using JalvaRa.SQLite;
 using SyncCommon.Settings;
@@ -64,6 +65,48 @@ namespace SyncTests
                     {
                         Stop(deviceA);
                         Stop(deviceB);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The job's folder is named otherwise than the cloud's home folder ("Personal Folders"): the
+        /// first sync finds it, the program starts itself again with its pid and ends, and the new
+        /// one moves the folder at its start and syncs the job there.
+        /// </summary>
+        [Fact]
+        public void TheTrayProgramStartsItselfAgainToMoveTheHomeFolderToItsNameInTheCloud()
+        {
+            using (var cloud = new SignedInCloud())
+            {
+                var oldPath = SetUpJob(cloud.Home, cloud.HomeFolderId);
+                Settings.Folders.Personal = oldPath;
+                var newPath = Path.Combine(Settings.Folders.RootLocation, "Personal Folders");
+                using (var tray = StartTray(cloud.Home))
+                {
+                    var ended = tray.WaitForExit(60000);
+                    Stop(tray);
+                    Assert.True(ended, "The first program did not end");
+                    // Under Mono every program's process is named mono: the new one is found by its command line.
+                    var commandLine = "\0" + TrayExe + "\0/restart\0pid=" + tray.Id + "\0";
+                    var id = Directory.EnumerateDirectories("/proc").Select(Path.GetFileName)
+                        .FirstOrDefault(pid => TestHome.ReadText(Path.Combine("/proc", pid, "cmdline"))?.EndsWith(commandLine) == true);
+                    Assert.True(id != null, "No program started with /restart pid=" + tray.Id);
+                    using (var restarted = Process.GetProcessById(int.Parse(id)))
+                    {
+                        try
+                        {
+                            Assert.True(Wait.Until(() => Directory.Exists(newPath) && !Directory.Exists(oldPath), 60), "The folder was not moved");
+                            File.WriteAllText(Path.Combine(newPath, "after.txt"), "made after the restart");
+                            Assert.True(Wait.Until(() => cloud.Wrapper().GetDirectory(cloud.HomeFolderId, false, false).Any(e => e.FileName == "after.txt"), 60), "Not uploaded");
+                        }
+                        finally
+                        {
+                            // Not the test's child: Mono does not wait for its end, so its folder in /proc is watched.
+                            restarted.Kill();
+                            Wait.Until(() => !Directory.Exists(Path.Combine("/proc", id)), 10);
+                        }
                     }
                 }
             }
