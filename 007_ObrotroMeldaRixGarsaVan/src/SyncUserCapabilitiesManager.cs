@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Obrotro.MeldaRix.ApiV3;
 using Obrotro.MeldaRix.ApiV3.ApiCalls;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.State;
+using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Account;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Life;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Network;
 using Obrotro.MeldaRix.GarsaVan.Events.Services.Interfaces;
@@ -233,6 +234,10 @@ namespace Obrotro.MeldaRix.GarsaVan
                     // On an error response the defaults from CreateSyncUserCapabilities stay in
                     // place with Fetched false, so nothing is written to the stored settings.
                     CopySyncUserCapabilities(syncUserCapabilities, response.Value, api);
+                    // Sync that an earlier fetch stored as disabled is enabled again: this leaves the
+                    // disabled status and its pause before the remote-wipe check below.
+                    if (syncUserCapabilities.Fetched && syncUserCapabilities.EnableSync && !Settings.SyncCapabilities.EnableSync)
+                        HandleSyncEnabledAgain();
                 }
                 else
                 {
@@ -472,6 +477,14 @@ namespace Obrotro.MeldaRix.GarsaVan
             _eventService.Publish(new MeldaRixUserDowngradedToClientEvent());
             _syncEngineService.InternalPause();
 
+            trace.Exit();
+        }
+
+        private void HandleSyncEnabledAgain()
+        {
+            var trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
+            _eventService.Publish(new SyncEnabledForMeldaRixAccountEvent());
+            _syncEngineService.InternalUnpause();
             trace.Exit();
         }
 

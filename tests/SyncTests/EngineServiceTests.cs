@@ -12,8 +12,8 @@ using Obrotro.MeldaRix.ExternGarsaVan;
 using Obrotro.MeldaRix.GarsaVan;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Nps;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Account;
-using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Life;
 using Obrotro.MeldaRix.GarsaVan.Events.Utilities;
+using Obrotro.MeldaRix.GarsaVan.Status.System.Statuses;
 using SyncCommon.Settings;
 using SyncEngineDirectAPI;
 using Xunit;
@@ -64,8 +64,9 @@ namespace SyncTests
                 cloud.Events.Subscribe(new SyncEventHandler<SyncDisabledForMeldaRixAccountEvent>(e => disabled.Set()));
                 using (var engine = new RunningEngine(cloud))
                 {
-                    // The first job configures sync, which makes the manager poll at once.
-                    var job = AddHomeJob(engine);
+                    // The first job configures sync, which makes the manager poll at once. Its folder
+                    // has the cloud's name, as a sign-in makes it.
+                    var job = engine.Api.AddSyncJob(new SyncJobModel { FolderId = cloud.HomeFolderId, FolderType = RootFolderType.Personal, LocalFolderPath = Path.Combine(engine.RootLocation, "Personal Folders") });
 
                     Assert.True(disabled.Wait(TimeSpan.FromSeconds(20)));
                     Assert.True(Eventually(() => Settings.SyncCapabilities.RemoteChangePollInterval == TimeSpan.FromSeconds(45 * 4)));
@@ -76,6 +77,17 @@ namespace SyncTests
                     Assert.Equal(2, TransferLimit(engine));
                     var stopped = Assert.Throws<SyncEngineException>(() => engine.Api.RunSyncJob((int)job.Id));
                     Assert.Equal((uint)SfResult.JobStopSyncingIsOn, stopped.Error);
+                }
+
+                // The account enables sync again; the next start begins with what the last run stored.
+                cloud.Store.ChangeAccount(account => account.EnableSync = true);
+                var enabled = new ManualResetEventSlim();
+                cloud.Events.Subscribe(new SyncEventHandler<SyncEnabledForMeldaRixAccountEvent>(e => enabled.Set()));
+                File.WriteAllText(Path.Combine(cloud.Home.Root, "MeldaRix", "Personal Folders", "notes.txt"), "notes");
+                using (var engine = new RunningEngine(cloud))
+                {
+                    Assert.True(enabled.Wait(TimeSpan.FromSeconds(20)));
+                    Assert.True(Eventually(() => cloud.Wrapper().GetDirectory(cloud.HomeFolderId, false, false).Any(e => e.FileName == "notes.txt"), 60));
                 }
             }
         }
@@ -131,13 +143,13 @@ namespace SyncTests
                     Assert.True(Eventually(() => Settings.Device.IsRemoteWipeReady));
                 }
 
+                // The last run found sync disabled; the account enables it again along with the wipe.
+                Settings.SyncCapabilities.EnableSync = false;
                 cloud.Store.RequestWipe(Settings.Device.ID);
-                var wiping = new ManualResetEventSlim();
-                cloud.Events.Subscribe(new SyncEventHandler<SyncRemoteWipingEvent>(e => wiping.Set()));
                 using (var engine = new RunningEngine(cloud))
                 {
                     // The restored job configures sync: the manager polls and checks for a wipe.
-                    Assert.True(wiping.Wait(TimeSpan.FromSeconds(20)));
+                    Assert.True(Eventually(() => engine.Status.CurrentTopLevelSystemStatus is Wiping));
 
                     Environment.SetEnvironmentVariable(CloudStore.FolderVariable, Path.Combine(cloud.Home.Root, "unreachable"));
                     Assert.False(engine.Api.FinishRemoteWipe());
