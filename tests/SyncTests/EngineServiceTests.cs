@@ -27,13 +27,13 @@ namespace SyncTests
             return Wait.Until(condition, seconds);
         }
 
-        private static SyncJobModel AddHomeJob(RunningEngine engine)
+        private static SyncJobModel AddHomeJob(RunningEngine engine, string folderName = "My Files")
         {
             return engine.Api.AddSyncJob(new SyncJobModel
             {
                 FolderId = engine.Cloud.HomeFolderId,
                 FolderType = RootFolderType.Personal,
-                LocalFolderPath = Path.Combine(engine.RootLocation, "My Files")
+                LocalFolderPath = Path.Combine(engine.RootLocation, folderName)
             });
         }
 
@@ -66,7 +66,7 @@ namespace SyncTests
                 {
                     // The first job configures sync, which makes the manager poll at once. Its folder
                     // has the cloud's name, as a sign-in makes it.
-                    var job = engine.Api.AddSyncJob(new SyncJobModel { FolderId = cloud.HomeFolderId, FolderType = RootFolderType.Personal, LocalFolderPath = Path.Combine(engine.RootLocation, "Personal Folders") });
+                    var job = AddHomeJob(engine, "Personal Folders");
 
                     Assert.True(disabled.Wait(TimeSpan.FromSeconds(20)));
                     Assert.True(Eventually(() => Settings.SyncCapabilities.RemoteChangePollInterval == TimeSpan.FromSeconds(45 * 4)));
