@@ -211,7 +211,13 @@ namespace Obrotro.MeldaRix.GarsaVan
         /// </summary>
         private void HandleSyncNotEnabledFailureRestV3()
         {
-            HandleSyncNotEnabledFailure();
+            // Checked again under the poll's lock: a poll that has enabled sync again since the
+            // caller's check must not be followed by this report.
+            lock (_userCapabilitiesManager.SyncEnabledLock)
+            {
+                if (IsSyncDisabled())
+                    HandleSyncNotEnabledFailure();
+            }
             // Track failure
             _apiWrapper.Success = false;
             _apiWrapper.ErrorCode = Enum.GetName(typeof(ApiErrorCode), ApiErrorCode.ServerBusy);

@@ -63,6 +63,12 @@ namespace Obrotro.MeldaRix.GarsaVan
         private int _skippedRemoteWipeChecks = -2;
         private bool ShouldFinish { get { return IsPaused() || _disposed; } }
 
+        /// <summary>
+        /// Held while a fetch says that sync is enabled again and while a helper reports it
+        /// disabled, so that a helper that read the old value cannot report it after the fetch.
+        /// </summary>
+        internal readonly object SyncEnabledLock = new object();
+
         public SyncUserCapabilitiesManager(IMeldaRixApiProvider sfApiProvider, SyncEngineService syncEngineService, ISyncEventService eventService)
         {
             _sfApiProvider = sfApiProvider;
@@ -236,8 +242,11 @@ namespace Obrotro.MeldaRix.GarsaVan
                     CopySyncUserCapabilities(syncUserCapabilities, response.Value, api);
                     // Sync that an earlier fetch stored as disabled is enabled again: this leaves the
                     // disabled status and its pause before the remote-wipe check below.
-                    if (syncUserCapabilities.Fetched && syncUserCapabilities.EnableSync && !Settings.SyncCapabilities.EnableSync)
-                        HandleSyncEnabledAgain();
+                    lock (SyncEnabledLock)
+                    {
+                        if (syncUserCapabilities.Fetched && syncUserCapabilities.EnableSync && !Settings.SyncCapabilities.EnableSync)
+                            HandleSyncEnabledAgain();
+                    }
                 }
                 else
                 {

@@ -12,8 +12,8 @@ using Obrotro.MeldaRix.ExternGarsaVan;
 using Obrotro.MeldaRix.GarsaVan;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.Nps;
 using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Account;
+using Obrotro.MeldaRix.GarsaVan.Events.Models.State.Life;
 using Obrotro.MeldaRix.GarsaVan.Events.Utilities;
-using Obrotro.MeldaRix.GarsaVan.Status.System.Statuses;
 using SyncCommon.Settings;
 using SyncEngineDirectAPI;
 using Xunit;
@@ -143,13 +143,13 @@ namespace SyncTests
                     Assert.True(Eventually(() => Settings.Device.IsRemoteWipeReady));
                 }
 
-                // The last run found sync disabled; the account enables it again along with the wipe.
-                Settings.SyncCapabilities.EnableSync = false;
                 cloud.Store.RequestWipe(Settings.Device.ID);
+                var wiping = new ManualResetEventSlim();
+                cloud.Events.Subscribe(new SyncEventHandler<SyncRemoteWipingEvent>(e => wiping.Set()));
                 using (var engine = new RunningEngine(cloud))
                 {
                     // The restored job configures sync: the manager polls and checks for a wipe.
-                    Assert.True(Eventually(() => engine.Status.CurrentTopLevelSystemStatus is Wiping));
+                    Assert.True(wiping.Wait(TimeSpan.FromSeconds(20)));
 
                     Environment.SetEnvironmentVariable(CloudStore.FolderVariable, Path.Combine(cloud.Home.Root, "unreachable"));
                     Assert.False(engine.Api.FinishRemoteWipe());

@@ -38,7 +38,7 @@ namespace SyncTests
             var authService = SyncAuthenticationService.Create(cloud.Events, clientProvider);
             var ensEventDetector = new SelfInducedEventDetector(apiCallHeaders.EnsReporter());
             var networkMonitor = new AvailabilityMonitor(new ApiTestUrl(cloud.Events));
-            Status = SystemStatusTransitionManagerFactory.Create(cloud.Events, networkMonitor);
+            SystemStatusTransitionManagerFactory.Create(cloud.Events, networkMonitor);
             Engine = new SyncEngine(networkMonitor, authService, clientProvider, cloud.Events, ensEventDetector);
             _engineThread = new Thread(() => Started = Engine.Start()) { IsBackground = true };
             _engineThread.Start();
@@ -53,7 +53,6 @@ namespace SyncTests
         public SignedInCloud Cloud { get; }
         public SyncEngine Engine { get; }
         public DirectAPI Api { get; }
-        public Obrotro.MeldaRix.GarsaVan.Status.System.Services.SystemStatusTransitionManager Status { get; }
         public bool Started { get; private set; }
         public string RootLocation => Settings.Folders.RootLocation;
 

@@ -50,13 +50,16 @@ namespace SyncTests
                     Assert.True(registered, "The device was not registered");
                 }
 
+                // The last run found sync disabled; the account enables it again along with the wipe.
+                Settings.SyncCapabilities.EnableSync = false;
                 var deviceId = Settings.Device.ID;
                 cloud.Store.RequestWipe(deviceId);
                 using (var tray = StartTray(cloud.Home))
                 {
-                    var wiped = Wait.Until(() => cloud.Store.Device(deviceId).WipeDone != null, 60);
+                    // The settings are cleared after the cloud hears of the wipe.
+                    var wiped = Wait.Until(() => cloud.Store.Device(deviceId).WipeDone != null && !Settings.User.IsConfigured, 60);
                     Stop(tray);
-                    Assert.True(wiped, "The cloud did not hear of the wipe");
+                    Assert.True(wiped, "The wipe was not finished");
                     Assert.False(Directory.Exists(jobPath));
                     Assert.False(Settings.User.IsConfigured);
                 }
