@@ -227,7 +227,7 @@ namespace Obrotro.MeldaRix.Sync.Authentication
                 }
                 else if (parseState == ParseCookieState.PropertyName && (setCookie[i] == ',' || i == setCookie.Length - 1))
                 {
-                    propertyName = setCookie.Substring(startToken, i - startToken).Trim();
+                    propertyName = setCookie.Substring(startToken, (setCookie[i] == ',' ? i : i + 1) - startToken).Trim();
                     properties.Add(propertyName, "");
                     parseState = ParseCookieState.CookieDone;
                     startToken = i + 1;
@@ -240,7 +240,7 @@ namespace Obrotro.MeldaRix.Sync.Authentication
                 }
                 else if (parseState == ParseCookieState.CookieValue && (setCookie[i] == ',' || i == setCookie.Length - 1))
                 {
-                    cookieValue = setCookie.Substring(startToken, i - startToken).Trim();
+                    cookieValue = setCookie.Substring(startToken, (setCookie[i] == ',' ? i : i + 1) - startToken).Trim();
                     parseState = ParseCookieState.CookieDone;
                     startToken = i + 1;
                 }
@@ -253,7 +253,7 @@ namespace Obrotro.MeldaRix.Sync.Authentication
                 }
                 else if (parseState == ParseCookieState.PropertyValue && (setCookie[i] == ',' && (propertyName.ToLower() != "expires" || (i - startToken) >= 4) || i == setCookie.Length - 1))
                 {
-                    propertyValue = setCookie.Substring(startToken, i - startToken).Trim();
+                    propertyValue = setCookie.Substring(startToken, (setCookie[i] == ',' ? i : i + 1) - startToken).Trim();
                     properties.Add(propertyName, propertyValue);
                     parseState = ParseCookieState.CookieDone;
                     startToken = i + 1;
