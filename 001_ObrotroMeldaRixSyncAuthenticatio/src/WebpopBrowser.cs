@@ -152,9 +152,9 @@ namespace Obrotro.MeldaRix.Sync.Authentication
         {
             // 1. “isinputkey” on the previewkeydown arg is settable to true
             // 2. in webpop, it’s hard to navigate username to password fields without isinputkey = true
-            if (e.KeyCode == System.Windows.Forms.Keys.Return)
+            if (e.KeyCode == System.Windows.Forms.Keys.Return || e.KeyCode == System.Windows.Forms.Keys.Tab)
             {
-                // Return is treated as an input key so the page receives it instead of the form.
+                // Return and Tab are treated as input keys so the page receives them instead of the form.
                 e.IsInputKey = true;
             }
         }
