@@ -35,6 +35,8 @@ namespace PreferencesUI
             if (!_model.ModelInitialised)
             {
                 BusyIndicatorOverlay.Visibility = System.Windows.Visibility.Visible;
+                try
+                {
                 await Task.Run(() =>
                 {
                     _model.LoadAndInitializeAllData();
@@ -47,6 +49,12 @@ namespace PreferencesUI
                         InitComplete?.Invoke(this, null);
                         });
                 });
+                }
+                catch (Exception ex)
+                {
+                    BusyIndicatorOverlay.Visibility = System.Windows.Visibility.Collapsed;
+                    System.Windows.MessageBox.Show(ex.Message, Properties.Resources.ProductName, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                }
             }
         }
 
