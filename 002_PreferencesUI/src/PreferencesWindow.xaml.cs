@@ -82,6 +82,13 @@ namespace PreferencesUI
             {
                 return;
             }
+            if (e.Error != null)
+            {
+                MessageBox.Show(e.Error.Message, Properties.Resources.ProductName, MessageBoxButton.OK, MessageBoxImage.Error);
+                _model.FoldersLoading = false;
+                _model.DialogBusy = false;
+                return;
+            }
             this.Dispatcher.Invoke(() => 
             {
                 CommonUI.InitializeRootTreeNodes(_model, TreeControl);
