@@ -108,6 +108,11 @@ namespace SyncTests
 
                 using (var engine = new RunningEngine(cloud))
                 {
+                    // A set-up account with no shared job and no saved shared root yet: the load fills it in.
+                    Settings.Folders.Shared = "";
+                    new PreferencesViewModel(new ProgramCallback(), cloud.Authentication, cloud.Events, cloud.ClientProvider, engine.Api, false).LoadAndInitializeAllData();
+                    Assert.False(string.IsNullOrEmpty(Settings.Folders.Shared));
+
                     // The account as set up before: its home folder without Photos, and the
                     // shared folder Old, which Bob has stopped sharing since.
                     var personal = Path.Combine(engine.RootLocation, "Personal Folders");

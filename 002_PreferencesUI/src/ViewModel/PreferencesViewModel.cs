@@ -471,7 +471,7 @@ namespace PreferencesUI.ViewModel
                     // The tree then shows it unchecked and uses the constructed path.
                     _HomeJobNotSyncing = !SetupMode && !string.IsNullOrEmpty(_homeFolderName) && string.IsNullOrEmpty(_personalFolderRootLocation);
                     
-                    var _rootSharedFolderLocation = (_sharedJobs != null && _sharedJobs.Count > 0) ? new DirectoryInfo(_sharedJobs[0].LocalFolderPath).Name : new DirectoryInfo(_SharedFolderRootFromRegistry).Name;
+                    var _rootSharedFolderLocation = (_sharedJobs != null && _sharedJobs.Count > 0) ? new DirectoryInfo(_sharedJobs[0].LocalFolderPath).Name : (string.IsNullOrEmpty(_SharedFolderRootFromRegistry) ? string.Empty : new DirectoryInfo(_SharedFolderRootFromRegistry).Name);
 
                     // This is true when the server's name for shared folders differs, ignoring
                     // case, from the local folder name of the first shared job or the saved shared
@@ -2653,17 +2653,23 @@ namespace PreferencesUI.ViewModel
                     // expected exceptions --- do not try other prarallel task if super pareent folder does not exist anymore ...
                     catch (EntityNotFoundException e)
                     {
+                        lock (exceptions)
+                        {
+                            exceptions.Add(e);
+                        }
                         notification.Invoke(null);
-                        exceptions.Add(e);
                     }
                     // unexpected exceptions - raise immediately to top level ...
                     catch (Exception e)
                     {
-                        notification.Invoke(null);
                         // Unexpected errors go to the front of the list and
                         // EntityNotFoundException goes to the back. The rethrow after the wait
                         // therefore prefers an unexpected error.
-                        exceptions.Insert(0, e);
+                        lock (exceptions)
+                        {
+                            exceptions.Insert(0, e);
+                        }
+                        notification.Invoke(null);
                     }
                 });
             }
@@ -2673,9 +2679,12 @@ namespace PreferencesUI.ViewModel
             // presence-only mode has found a match.
             subJobBarrier.WaitOne();//wait for all worker threads to finish or for cancellation signal
 
-            if (exceptions.Count > 0)
+            lock (exceptions)
             {
-                throw exceptions.First();
+                if (exceptions.Count > 0)
+                {
+                    throw exceptions.First();
+                }
             }
 
             trace.Exit();
