@@ -54,9 +54,11 @@ namespace MeldaRix.Ens.Client
                 case JsonToken.Null:  //  null to be considered as unknown value
                     break;
                 case JsonToken.Integer:
-                    // Json.NET usually reads integers as long, so this cast may give null and then
-                    // leave the instance unset.
-                    int? numValue = reader.Value as int?;
+                    // Json.NET usually reads integers as long, so a long within the int range is
+                    // narrowed here; other values leave the instance unset.
+                    int? numValue = reader.Value is long && (long)reader.Value >= int.MinValue && (long)reader.Value <= int.MaxValue
+                        ? (int?)(int)(long)reader.Value
+                        : reader.Value as int?;
                     if (numValue != null)
                     {
                         try
