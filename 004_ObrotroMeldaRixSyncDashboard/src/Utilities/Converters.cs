@@ -126,7 +126,8 @@ namespace Obrotro.MeldaRixSync.Dashboard.Utilities
             if (string.IsNullOrEmpty(resource))
             {
                 // Trim removes the space left when the time or date part is empty.
-                return string.Format(Properties.Resources.OnDateAtTime, formattedDate, formattedTime).Trim();
+                var formatted = string.Format(Properties.Resources.OnDateAtTime, formattedDate, formattedTime);
+                return (includeDate ? formatted : includeTime ? formatted.Substring(formatted.IndexOf(formattedDate) + formattedDate.Length) : string.Empty).Trim();
             }
 
             //if we need to include all, or none, then we are done
