@@ -120,6 +120,7 @@ namespace Obrotro.MeldaRixSync.Dashboard.Views.Dialogs.Password
             if (_passwordSettings != null && _passwordSettings.Visible)
             {
                 _passwordSettings.Focus();
+                return false;
             }
             else
             {
