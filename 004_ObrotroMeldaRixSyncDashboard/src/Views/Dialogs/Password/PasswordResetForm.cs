@@ -64,17 +64,20 @@ namespace Obrotro.MeldaRixSync.Dashboard.Views.Dialogs.Password
                     ft.Except(ex);
                 }
 
-                // Switching mode closes any visible form, so the one shown matches the requested
+                // Switching mode closes any existing form, so the one shown matches the requested
                 // mode.
                 if (_syncNotEnabledMode != syncNotEnabledMode)
                 {
                     _syncNotEnabledMode = syncNotEnabledMode;
-                    if (_passwordReset != null && _passwordReset.Visible)
+                    if (_passwordReset != null)
                     {
+                        _passwordReset.FormClosed -= PasswordReset_FormClosed;
                         _passwordReset.Close();
+                        _passwordReset.Dispose();
+                        _passwordReset = null;
                     }
                 }
-                // A hidden but not closed form is reused; only FormClosed clears the field.
+                // A hidden but not closed form is reused within the same mode.
                 if (_passwordReset == null)
                 {
                     if (_syncNotEnabledMode)
@@ -89,6 +92,11 @@ namespace Obrotro.MeldaRixSync.Dashboard.Views.Dialogs.Password
 
                     _passwordReset = new PasswordReset(authService, sfClientProvider, false);
                     _passwordReset.FormClosed += PasswordReset_FormClosed;
+                }
+                else if (_syncNotEnabledMode)
+                {
+                    _passwordReset.Show();
+                    return;
                 }
 
                 // Single sign-on and SAML types re-authenticate silently; other types get the
