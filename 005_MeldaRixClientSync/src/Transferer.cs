@@ -169,6 +169,10 @@ namespace MeldaRix.Client.Sync
 			// failure to read it, including a missing file, yields 0 and the download starts from
 			// the beginning.
 			var bytesAlreadyDownloaded = await this.GetBytesPreviouslyDownloaded(downloadSyncQueueItem);
+			if (!downloadSyncQueueItem.RemoteFile.SupportsRangeRequest())
+			{
+				bytesAlreadyDownloaded = 0;
+			}
 
 			// The remote file must also be a LocalFile, since it carries the local path and sync
 			// state that are updated below; anything else fails at once, before any transfer is
@@ -958,8 +962,8 @@ namespace MeldaRix.Client.Sync
 					.ConfigureAwait(AppConfig.ContinueOnCapturedContext);
 
 				// A non-temp file that has partial content shorter than the remote size is deleted
-				// and reopened, so this path always writes the file from the start.
-				if (fileStream.CanSeek && fileStream.Position > 0 && syncQueueItem.RemoteFile.FileSizeBytes > fileStream.Position)
+				// and reopened when no resume position is given, so the file is written from the start.
+				if (streamPosition == 0 && fileStream.CanSeek && fileStream.Position > 0 && syncQueueItem.RemoteFile.FileSizeBytes > fileStream.Position)
 				{
 					fileStream.Dispose();
 					await this.AppService.LocalStorageService.DeleteFileAsync(localFile, user).ConfigureAwait(AppConfig.ContinueOnCapturedContext);
