@@ -29,11 +29,11 @@ namespace MeldaRix.Client.Core.Services
 
             if (mode == DateTimeFormatterMode.DateTime)
             {
-                return date.ToString(culture.DateTimeFormat.ShortDatePattern + " " + culture.DateTimeFormat.ShortTimePattern);
+                return date.ToString(culture.DateTimeFormat.ShortDatePattern + " " + culture.DateTimeFormat.ShortTimePattern, culture);
             }
             else if (mode == DateTimeFormatterMode.Date)
             {
-                return date.ToString(culture.DateTimeFormat.ShortDatePattern);
+                return date.ToString(culture.DateTimeFormat.ShortDatePattern, culture);
             }
             else
             {
@@ -42,11 +42,11 @@ namespace MeldaRix.Client.Core.Services
                 // so a UTC date near midnight can land on the wrong day.
                 if (DateTime.Now.Date == date.Date || mode == DateTimeFormatterMode.Time)
                 {
-                    return date.ToString(culture.DateTimeFormat.ShortTimePattern);
+                    return date.ToString(culture.DateTimeFormat.ShortTimePattern, culture);
                 }
                 else
                 {
-                    return date.ToString(culture.DateTimeFormat.ShortDatePattern);
+                    return date.ToString(culture.DateTimeFormat.ShortDatePattern, culture);
                 }
             }
             
