@@ -46,6 +46,7 @@ namespace Obrotro.MeldaRix.GarsaVan
             // A prime hit counts only if the remote name still equals the local name, so a renamed
             // item falls through to the parent lookup.
             if (TryGetWithPrime(localPath, out remoteItem)
+                && remoteItem != null
                 && SameName(remoteItem, localName))
             {
                 parentID = remoteItem.ParentID;
@@ -116,7 +117,8 @@ namespace Obrotro.MeldaRix.GarsaVan
             // localPath must start with jobLocalPath. For example, jobLocalPath "C:\Sync" and
             // localPath "C:\Sync\Docs" give "Docs", and the remote path becomes jobSfPath +
             // "/Docs". The job root itself maps to jobSfPath.
-            string relLocalPath = localPath.Remove(0, jobLocalPath.Length).Trim(Path.DirectorySeparatorChar);
+            string relLocalPath = localPath.Remove(0, jobLocalPath.Length).Trim(Path.DirectorySeparatorChar)
+                .Replace(Path.DirectorySeparatorChar, SfPathSeparator);
             string sfPath = relLocalPath.Length > 0
                 ? $"{jobSfPath}{SfPathSeparator}{relLocalPath}"
                 : jobSfPath;
