@@ -96,21 +96,24 @@ namespace Obrotro.MeldaRix.GarsaVan
         public void FlushDashboardData()
         {
             // Does nothing while the data is not ready, including while DashboardData is null.
-            if (IsDashboardDataReady)
+            lock (_dashboardDataReadyLock)
             {
-                FunctionTrace entryTrace = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
-                try
+                if (_dashboardDataReady)
                 {
-                    DashboardData.FlushToDisk();
-                }
-                catch (Exception ex)
-                {
-                    entryTrace.Error("Exception caught while flushing dashboard data.");
-                    entryTrace.Except(ex);
-                }
-                finally
-                {
-                    entryTrace.Exit();
+                    FunctionTrace entryTrace = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
+                    try
+                    {
+                        DashboardData.FlushToDisk();
+                    }
+                    catch (Exception ex)
+                    {
+                        entryTrace.Error("Exception caught while flushing dashboard data.");
+                        entryTrace.Except(ex);
+                    }
+                    finally
+                    {
+                        entryTrace.Exit();
+                    }
                 }
             }
         }
@@ -118,15 +121,18 @@ namespace Obrotro.MeldaRix.GarsaVan
         public Task<DataModel> GetDataModelAsync()
         {
             TaskCompletionSource<DataModel> tsc = new TaskCompletionSource<DataModel>();
-            if (IsDashboardDataReady)
+            lock (_dashboardDataReadyLock)
             {
-                tsc.SetResult(DashboardData);
-            }
-            else
-            {
-                // The task completes at the next SetDashboardDataReady, which happens after a
-                // successful load.
-                _waitingForDashboardData.Add(tsc);
+                if (_dashboardDataReady)
+                {
+                    tsc.SetResult(DashboardData);
+                }
+                else
+                {
+                    // The task completes at the next SetDashboardDataReady, which happens after a
+                    // successful load.
+                    _waitingForDashboardData.Add(tsc);
+                }
             }
 
             return tsc.Task;
@@ -157,17 +163,21 @@ namespace Obrotro.MeldaRix.GarsaVan
         private void SetDashboardDataReady()
         {
             FunctionTrace entryTrace = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
+            List<TaskCompletionSource<DataModel>> waiting;
+            DataModel data;
             lock (_dashboardDataReadyLock)
             {
                 _dashboardDataReady = true;
+                data = DashboardData;
+                waiting = new List<TaskCompletionSource<DataModel>>(_waitingForDashboardData);
+                _waitingForDashboardData.Clear();
             }
             _syncEventService.Publish(new SyncDashboardDataReadyEvent());
-            foreach (TaskCompletionSource<DataModel> tsc in _waitingForDashboardData)
+            foreach (TaskCompletionSource<DataModel> tsc in waiting)
             {
-                tsc.SetResult(DashboardData);
+                tsc.SetResult(data);
             }
 
-            _waitingForDashboardData.Clear();
             entryTrace.Exit();
         }
 
