@@ -34,6 +34,7 @@ namespace Obrotro.MeldaRix.GarsaVan.FileTransfer.Collections
       MeldaRixParentFolderId = download.RemoteSourceFile.ParentID;
       LocalParentFolderPath = System.IO.Path.GetDirectoryName(download.LocalTargetFilePath);
       Downloads = new List<FileDownload>() { download };
+      batchSize = download.Size;
     }
 
     // Do not batch any transfer that has failed twice or more
@@ -49,9 +50,8 @@ namespace Obrotro.MeldaRix.GarsaVan.FileTransfer.Collections
       if (!GarsaVan.Utils.SFSUtils.MeldaRixIdsEqual(MeldaRixParentFolderId, download.RemoteSourceFile.ParentID)) return false;
       if (!GarsaVan.Utils.SFSUtils.LocalPathsEqual(LocalParentFolderPath, System.IO.Path.GetDirectoryName(download.LocalTargetFilePath))) return false;
       if (!GarsaVan.Utils.SFSUtils.IsAscii(download.FileName)) return false;
-      // The first download's size is never added to batchSize, so the limit covers only the files
-      // added after it; e.g. with a 10 MB limit, 9 MB already added and 2 MB offered, this is
-      // rejected.
+      // The limit covers every file in the batch, the first included; e.g. with a 10 MB limit,
+      // 9 MB already in the batch and 2 MB offered, this is rejected.
       if (batchSize + transfer.Size > maxBatchSize) return false;
       if ((Count + 1) > maxFilesPerBatch) return false;
 
