@@ -825,6 +825,15 @@ namespace Obrotro.MeldaRix.GarsaVan.FileTransfer
                 // signaler is disposed for each.
                 while (this.IsBusy())
                 {
+                    // A paused queue never starts its pending work, so only running transfers
+                    // are waited for.
+                    if (this.paused)
+                    {
+                        lock (queueLock)
+                        {
+                            if (!inProgress.Transfers.Any()) break;
+                        }
+                    }
                     Thread.Sleep(TransferQueue.DISPOSE_SPIN_TIMER);
                 }
 
