@@ -235,7 +235,7 @@ namespace Obrotro.MeldaRix.GarsaVan.FileTransfer.Transfers
                     trace.Error("{0} Failed to upload, skipping", this);
                     trace.Error("{0} API result {1}. {2}", this, apiHelper.ErrorCode,
                         apiHelper.ErrorMessage);
-                    return apiHelper.Result;
+                    return apiHelper.Result != SfResult.Success ? apiHelper.Result : SfResult.UploadVerificationFailed;
                 }
 
                 // A cancellation that arrives after the server accepted the file leaves an orphan
