@@ -192,6 +192,7 @@ namespace Obrotro.MeldaRix.GarsaVan
                 {
                     ft.Error("Failed to listen libSfIpc.dll. Result = {0}", hr);
                     _listenFailedEvent.Set();
+                    break;
                 }
 
                 ft.Log("Server started listening.");
@@ -226,10 +227,10 @@ namespace Obrotro.MeldaRix.GarsaVan
 
                     Thread clientThread = new Thread(new ThreadStart(clientWorker.ThreadMain));
                     clientThread.IsBackground = true;
-                    clientThread.Start();
                     lock (_clientThreadsLock)
                     {
                         _clientThreads.Add(connectionHandle, clientThread);
+                        clientThread.Start();
                     }
                 }
                 else
