@@ -30,19 +30,19 @@ namespace Obrotro.MeldaRix.GarsaVan.Merge
             //put all of the files with no source, or no remote counterpart at the top of their chain
             list.AddRange(
                 result.Folders.Where(f => f.NoLocalOrNoRemote()).ToList()
-                    .Select(f => FolderToStorageFile(parent.LocalFullPath, parent.MeldaRixDirEnt.ID, f)));
+                    .Select(f => FolderToStorageFile(parent.LocalFullPath, parent.MeldarixFileId, f)));
             // Order of the four ranges: folders missing locally or remotely, then paired folders,
             // then the same split for files. Items missing on one side come first so the sync step
             // sees them before paired items.
             list.AddRange(
                 result.Folders.Where(f => !f.NoLocalOrNoRemote()).ToList()
-                    .Select(f => FolderToStorageFile(parent.LocalFullPath, parent.MeldaRixDirEnt.ID, f)));
+                    .Select(f => FolderToStorageFile(parent.LocalFullPath, parent.MeldarixFileId, f)));
             list.AddRange(
                 result.Files.Where(f => f.NoLocalOrNoRemote()).ToList()
-                    .Select(f => FileToStorageFile(parent.LocalFullPath, parent.MeldaRixDirEnt.ID, f)));
+                    .Select(f => FileToStorageFile(parent.LocalFullPath, parent.MeldarixFileId, f)));
             list.AddRange(
                 result.Files.Where(f => !f.NoLocalOrNoRemote()).ToList()
-                    .Select(f => FileToStorageFile(parent.LocalFullPath, parent.MeldaRixDirEnt.ID, f)));
+                    .Select(f => FileToStorageFile(parent.LocalFullPath, parent.MeldarixFileId, f)));
 
             return list;
         }
