@@ -151,7 +151,18 @@ namespace Obrotro.MeldaRix.GarsaVan.Migration
             // The trailing separator is trimmed so GetDirectoryName returns the real parent:
             // "C:\A\B\" would otherwise give "C:\A\B".
             string parentPath = Path.GetDirectoryName(path.TrimEnd(Path.DirectorySeparatorChar));
-            if (IsDirectoryEmpty(path))
+            bool isEmpty;
+            try
+            {
+                isEmpty = IsDirectoryEmpty(path);
+            }
+            catch (Exception e)
+            {
+                trace.Error("Failed to list folder '{0}'.", path);
+                trace.Except(e);
+                return success;
+            }
+            if (isEmpty)
             {
                 try
                 {
