@@ -204,7 +204,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Migration
 
                 if (oldPath.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase))
                 {
-                    newPath = oldPath.Replace(jobRoot.LocalFolderPathOld, jobRoot.LocalFolderPathNew);
+                    newPath = jobRoot.LocalFolderPathNew + oldPath.Substring(jobRoot.LocalFolderPathOld.Length);
                     isChanged = true;
                     break;
                 }
