@@ -80,8 +80,8 @@ namespace Obrotro.MeldaRix.GarsaVan.Migration
 
                 if (oldLocalFolderPath.StartsWith(oldPathSearchPattern, StringComparison.OrdinalIgnoreCase))
                 {
-                    newLocalFolderPath = oldLocalFolderPath.Replace(jobRoot.LocalFolderPathOld,
-                                                             jobRoot.LocalFolderPathNew);
+                    newLocalFolderPath = jobRoot.LocalFolderPathNew +
+                                         oldLocalFolderPath.Substring(jobRoot.LocalFolderPathOld.Length);
                     SyncJob changedJob = job;
                     changedJob.LocalFolderPath = newLocalFolderPath;
                     syncConfigDB[job.Id] = changedJob;
