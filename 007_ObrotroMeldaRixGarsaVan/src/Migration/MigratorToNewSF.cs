@@ -175,6 +175,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Migration
                         // the phase at LocalFolders and is retried every five minutes.
                         if (migratorFolders.AbortMigration)
                         {
+                            DisposeRetryMigrationTimer();
                             AbortMigration();
                             return;
                         }
@@ -219,6 +220,12 @@ namespace Obrotro.MeldaRix.GarsaVan.Migration
                 {
                     CompleteMigration(); //Complete migration
                 }
+            }
+            catch (Exception e)
+            {
+                trace.Error("Migration phase failed: ");
+                trace.Except(e);
+                SetCompleteEvent();
             }
             finally
             {
