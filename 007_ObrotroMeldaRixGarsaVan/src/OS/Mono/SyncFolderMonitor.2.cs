@@ -166,7 +166,14 @@ namespace Obrotro.MeldaRix.GarsaVan.OS.Mono
             if (Renamed != null)
             {
                 trace.Log("Triggering rename event");
-                Renamed(this, syncFolderChange);
+                try
+                {
+                    Renamed(this, syncFolderChange);
+                }
+                catch (Exception ex)
+                {
+                    trace.Except(ex);
+                }
             }
             trace.Exit();
         }

@@ -150,6 +150,11 @@ namespace Obrotro.MeldaRix.GarsaVan.OS.Windows
             {
                 trace.Error("Rename received but the path is too long.");
             }
+            catch (Exception ex)
+            {
+                trace.Log($"Exception received: rename-{e.OldFullPath}, file-{e.FullPath}");
+                trace.Except(ex);
+            }
             trace.Exit();
         }
 
