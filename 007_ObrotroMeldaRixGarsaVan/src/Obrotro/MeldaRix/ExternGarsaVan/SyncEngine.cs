@@ -138,7 +138,7 @@ namespace Obrotro.MeldaRix.ExternGarsaVan
             // Create entry logger
             FunctionTrace entryTrace = null;
             // Start blocks until shutdown is requested. It returns false when a startup step fails
-            // and true after a normal shutdown. It also returns true after an exception is caught
+            // and true after a normal shutdown. It returns false after an exception is caught
             // below.
             try
             {
@@ -325,7 +325,7 @@ namespace Obrotro.MeldaRix.ExternGarsaVan
                     Obrotro.MeldaRix.GarsaVan.Interop.Mono.EmbeddedComm_Engine.NotifyEngineStopped();
                 }
             }
-            return true;
+            return false;
         }
 
         /// <summary>
