@@ -423,6 +423,12 @@ namespace Obrotro.MeldaRix.GarsaVan.Overlays
 
         public void Rename(string oldRelPath, string newChildName)
         {
+            if (oldRelPath.Length == 0)
+            {
+                SetAbsPath(Path.Combine(Path.GetDirectoryName(absPath), newChildName));
+                return;
+            }
+
             string childName, remainder;
             if (Segment(oldRelPath, out childName, out remainder))
             {
@@ -430,8 +436,11 @@ namespace Obrotro.MeldaRix.GarsaVan.Overlays
                 if (childOverlays.TryGetValue(childName, out overlay))
                 {
                     childOverlays.Remove(childName);
-                    // An existing entry under newChildName is overwritten. Counts are unchanged
-                    // because the overlay value moves with the entry.
+                    // An existing entry under newChildName is overwritten and its count dropped.
+                    // The moved overlay value keeps its count.
+                    Overlay replaced;
+                    if (childOverlays.TryGetValue(newChildName, out replaced) && (int)replaced < childOverlayCount.Length)
+                        --childOverlayCount[(int)replaced];
                     childOverlays[newChildName] = overlay;
                 }
 
@@ -440,8 +449,8 @@ namespace Obrotro.MeldaRix.GarsaVan.Overlays
                 {
                     childFolders.Remove(childName);
                     childFolders[newChildName] = folder;
-                    // Only the renamed folder's absPath is recomputed.
-                    folder.absPath = Path.Combine(absPath, newChildName);
+                    // The renamed folder's absPath and those of its descendants are recomputed.
+                    folder.SetAbsPath(Path.Combine(absPath, newChildName));
                 }
             }
             else
@@ -450,6 +459,13 @@ namespace Obrotro.MeldaRix.GarsaVan.Overlays
                 if (childFolders.TryGetValue(childName, out child))
                     child.Rename(remainder, newChildName);
             }
+        }
+
+        private void SetAbsPath(string newAbsPath)
+        {
+            absPath = newAbsPath;
+            foreach (var pair in childFolders)
+                pair.Value.SetAbsPath(Path.Combine(newAbsPath, pair.Key));
         }
     }
 }
