@@ -128,6 +128,7 @@ namespace Obrotro.MeldaRix.GarsaVan.PrimeStorage
             if (_primeEntries.TryGetValue(oldName, out var renamedFile))
             {
                 _primeEntries.Remove(oldName);
+                Remove(newName);
                 renamedFile.FileName = newName;
                 renamedFile.NeedsUpdate = true;
                 _primeEntries[newName] = renamedFile;
