@@ -1886,6 +1886,12 @@ namespace Obrotro.MeldaRix.GarsaVan
 					_syncEngineService.AddErrorToGlobalPrime(file, FileErrorCode.ConflictedFileError);
 					return result;
 				}
+				if (result != SfResult.Success)
+				{
+					trace.Error($"[Conflict]: Server rename failed for File {file.LocalFullPath} with result {result}; upload skipped");
+					trace.Exit();
+					return result;
+				}
 			}
 
 			catch (IOException)
@@ -3183,11 +3189,19 @@ namespace Obrotro.MeldaRix.GarsaVan
 								if (null != prime)
 								{
 									fileInfo.Add(fileInfo.LocalFullPath, fileInfo.MeldarixParentId, prime);
-									// The folder stack is replaced here, so this nested sync
-									// clears any stack from an outer caller.
+									// The outer folder stack is set aside for this nested sync
+									// and restored afterwards.
+									var outerFolderQueue = _folderQueue;
 									_folderQueue = new Stack<StorageFile>();
 									_folderQueue.Push(fileInfo);
-									result = RunSyncFromQueue();
+									try
+									{
+										result = RunSyncFromQueue();
+									}
+									finally
+									{
+										_folderQueue = outerFolderQueue;
+									}
 								}
 							}
 						}
