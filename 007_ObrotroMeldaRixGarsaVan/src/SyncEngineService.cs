@@ -2395,6 +2395,10 @@ namespace Obrotro.MeldaRix.GarsaVan
                         trace.Log("Remote Wipe: Only global database remain. Marking as wipe complete");
                         success = true;
                     }
+                    else
+                    {
+                        success = false;
+                    }
 
                     if (!success)
                     {
@@ -2691,7 +2695,7 @@ namespace Obrotro.MeldaRix.GarsaVan
             ServicePointManager.Expect100Continue = AppSettings.Options.Expect100Continue;
 
             // Use the older protocols
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             trace.Log("NetworkAvailability is initializing...");
             this._networkMonitor.NetworkAvailabilityChanged += this.NetworkAvailability_Changed;
@@ -3261,7 +3265,7 @@ namespace Obrotro.MeldaRix.GarsaVan
             {
                 // build a loader for prime db
                 PrimeDbPersistLoader loader = new PrimeDbPersistLoader(db);
-                foreach (SyncJob job in rc)
+                foreach (SyncJob job in rc.ToList())
                 {
                     var isSyncRootFolderNotFound = false;
 
@@ -3307,6 +3311,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 
                     if (isSyncRootFolderNotFound)
                     {
+                        rc.Remove(job);
                         RemoveSyncConfig(job.Id);
                     }
                     else
