@@ -34,6 +34,13 @@ namespace Obrotro.MeldaRix.GarsaVan
             ZkProxyUri = syncJob.ZkProxyUri.SafeStringCopy();
             Id = syncJob.Id;
             FolderId = syncJob.FolderId.SafeStringCopy();
+            FileName = syncJob.FileName.SafeStringCopy();
+            MeldaRixFolderPath = syncJob.MeldaRixFolderPath.SafeStringCopy();
+            FileCount = syncJob.FileCount;
+            SizeBytes = syncJob.SizeBytes;
+            Zone = syncJob.Zone;
+            CheckedJobZone = syncJob.CheckedJobZone;
+            ErrorResult = syncJob.ErrorResult;
             RootFolderType = syncJob.RootFolderType;
             // Trims the trailing separator itself, since this constructor writes the property and
             // the setter trims as well.
