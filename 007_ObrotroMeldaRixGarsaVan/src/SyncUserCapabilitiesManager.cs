@@ -448,9 +448,9 @@ namespace Obrotro.MeldaRix.GarsaVan
 
             if (!response.IsError)
             {
-                // Only a user of type Sync who still has jobs gets the downgrade event and an
+                // Only a user of type Client who still has jobs gets the downgrade event and an
                 // engine pause. This runs on every fetch.
-                if (response.Value.Type == UserType.Sync && jobs != null && jobs.Count > 0)
+                if (response.Value.Type == UserType.Client && jobs != null && jobs.Count > 0)
                     HandleDowngradedToClient(jobs);
             }
         }
