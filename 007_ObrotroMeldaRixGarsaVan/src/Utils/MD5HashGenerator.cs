@@ -24,11 +24,13 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
             {
                 _fileStreamWrapper.Open(filename);
                 long bytesLeft = _fileStreamWrapper.FileSize;
-                // Stops on the size read at open; if ReadBytes returns 0 before that many bytes
-                // are read, the loop never ends.
+                // Stops on the size read at open, or earlier if ReadBytes returns 0 before that
+                // many bytes are read.
                 while (bytesLeft > 0)
                 {
                     int actualRead = _fileStreamWrapper.ReadBytes(readBlock, 0, ReadBlockSize);
+                    if (actualRead <= 0)
+                        break;
                     md5.Append(readBlock, 0, actualRead);
                     bytesLeft -= actualRead;
                 }
