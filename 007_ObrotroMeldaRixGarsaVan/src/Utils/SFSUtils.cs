@@ -547,13 +547,20 @@ namespace Obrotro.MeldaRix.GarsaVan.Utils
             try
             {
                 var di = new DirectoryInfo(folderPath);
-                // Only top-level entries are enumerated. A subfolder that is not empty fails to
-                // delete, and that failure is swallowed like a locked file.
+                // Only top-level entries are enumerated; a subfolder is deleted with its contents,
+                // and a failure there is swallowed like a locked file.
                 foreach (var file in di.EnumerateFileSystemInfos())
                 {
                     try
                     {
-                        file.Delete();
+                        if (file is DirectoryInfo)
+                        {
+                            ((DirectoryInfo)file).Delete(true);
+                        }
+                        else
+                        {
+                            file.Delete();
+                        }
                     }
                     catch (Exception)
                     {
