@@ -54,8 +54,8 @@ namespace Obrotro.MeldaRixSync.UI.Utilities
                 else     // root + product + user + job
                 {
                     // Other job types sit two levels below the root; the path is taken from the
-                    // first job in the list, even if it is not the one with a valid type.
-                    rootFolder = Directory.GetParent(Directory.GetParent(allJobs[0].LocalFolderPath).FullName).FullName;
+                    // first job in the list that has a valid type.
+                    rootFolder = Directory.GetParent(Directory.GetParent(folderType.LocalFolderPath).FullName).FullName;
                 }
 
                 ft.Log($"Setting Sync RootLocation to '{rootFolder}'");
