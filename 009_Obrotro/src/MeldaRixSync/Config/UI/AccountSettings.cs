@@ -198,8 +198,14 @@ namespace Obrotro.MeldaRixSync.Config.UI
                 if (homeFolderJob != null)
                 {
                     // A HomeFolderJob element with no SyncJob child leaves syncJob null, and the
-                    // next line throws instead of returning false.
+                    // load returns false.
                     var syncJob = homeFolderJob.Element(_syncJobElementName);
+                    if (syncJob == null)
+                    {
+                        trace.Error("There was no sync job for HomeFolderJob, return false;");
+                        return false;
+                    }
+
                     var localFolder = syncJob.Element(_localFolderPathElementName);
                     var folderID = syncJob.Element(_folderIdElementName);
                     var excludedFolder = syncJob.Element(_excludedFolders);
