@@ -570,13 +570,21 @@ namespace Obrotro.Sync.Service.Authentication
 
     internal void UpdateOAuthService(OAuthToken oAuthToken)
     {
-      // Compares without regard to case. A token on the preconfigured plane keeps the existing
-      // OAuth service.
+      // Compares without regard to case. A token on the preconfigured plane gets an OAuth service
+      // for the preconfigured plane.
       var confAppCP = CreateAuthSettingsProvider(string.Empty).GetPreconfiguredAppControlPlane();
-      // Don't create new _oAuthService if controlplanes are the same
+      // Use the token's control plane when it differs from the preconfigured one
       if (!string.Equals(oAuthToken.ApplicationControlPlane, confAppCP, StringComparison.OrdinalIgnoreCase))
       {
         var sfClient = CreateAuthSettingsProvider(oAuthToken.ApplicationControlPlane).GetGlobalMeldaRixClient();
+        _oAuthService = new OAuthService(
+          sfClient,
+          _syncSettingsWrapper.GetSyncClientId(),
+          _syncSettingsWrapper.GetSyncClientSecret());
+      }
+      else
+      {
+        var sfClient = CreateAuthSettingsProvider(string.Empty).GetGlobalMeldaRixClient();
         _oAuthService = new OAuthService(
           sfClient,
           _syncSettingsWrapper.GetSyncClientId(),
