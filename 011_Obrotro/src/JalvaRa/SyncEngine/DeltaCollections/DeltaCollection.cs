@@ -124,7 +124,7 @@ namespace JalvaRa.SyncEngine.DeltaCollections
     #region DeltaDictionary
     public class DeltaDictionary<TKey, TValue> : DeltaCollection<Dictionary<TKey, TValue>, KeyValuePair<TKey, TValue>>, IDictionary<TKey, TValue>
     {
-        public DeltaDictionary() : base() { }
+        public DeltaDictionary() : base(new KeyValuePairComparer<TKey, TValue>(null)) { }
 
         /// <summary>
         /// The dirty set compares pairs by key only, so it holds at most one entry per key.
@@ -156,7 +156,9 @@ namespace JalvaRa.SyncEngine.DeltaCollections
                 lock (dirtyElements)
                 {
                     innerCollection[key] = value;
-                    dirtyElements.Add(new KeyValuePair<TKey, TValue>(key, innerCollection[key]));
+                    var pair = new KeyValuePair<TKey, TValue>(key, innerCollection[key]);
+                    dirtyElements.Remove(pair);
+                    dirtyElements.Add(pair);
                 }
             }
         }
