@@ -387,7 +387,7 @@ namespace JalvaRa.SyncEngine
 						global::System.String text = (row[0] is global::System.DBNull) ? "" : row[0].ToString();
 						global::System.Nullable<global::System.DateTime> value = (!(row[1] is global::System.DBNull)) ? new global::System.Nullable<global::System.DateTime>(new global::System.DateTime(global::System.Convert.ToInt64(row[1]), global::System.DateTimeKind.Utc)) : null;
 						global::System.Nullable<SFCheckedOutState> value2 = (!(row[2] is global::System.DBNull)) ? new global::System.Nullable<SFCheckedOutState>((SFCheckedOutState)global::System.Convert.ToInt32(row[2])) : null;
-						global::System.String text2 = (row[3] is global::System.DBNull) ? "" : row[3].ToString();
+						global::System.String text2 = (row.Table.Columns.Count < 4 || row[3] is global::System.DBNull) ? "" : row[3].ToString();
 						if (!global::System.String.IsNullOrEmpty(text) && value2.HasValue && value2 != SFCheckedOutState.NotCheckedOut && value != null)
 						{
 							var item = new CheckedOutFile(text, value.Value, value2 == SFCheckedOutState.CheckedoutBySelf, text2);
