@@ -154,7 +154,7 @@ namespace JalvaRa.SyncEngine
                 return new DbParameter[]
                 {
                     new DbParameter("@ITEM_ID", DbType.String, notif.MeldaRixItemId),
-                    new DbParameter("@VIEWED_TICKS", DbType.String, notif.ViewedAtUtc.HasValue ? notif.ViewedAtUtc.Value.Ticks.ToString() : "null"),
+                    new DbParameter("@VIEWED_TICKS", DbType.String, notif.ViewedAtUtc.HasValue ? (object)notif.ViewedAtUtc.Value.Ticks.ToString() : DBNull.Value),
                     new DbParameter("@ITEM_PATH", DbType.String, notif.LocalPath)
                 };
             });
