@@ -145,7 +145,10 @@ namespace JalvaRa.SyncEngine
                             }
                             else if (SFDB_VersionInDisk > SFDB_Version)
                             {
-                                ResetDatabase();
+                                _sqldb.Dispose();
+                                _sqldb = null;
+                                File.Delete(_databaseFilename);
+                                CreateEmptyDatabase();
                                 trace.Log(FunctionTraceLevel.Info, "Global Prime database is downgrading, resetting database");
                             }
                         }
