@@ -17,10 +17,10 @@ namespace JalvaRa.SyncEngine
             FileName = Path.GetFileName(FullFilePath);
             // NULL values in ticks, error code or CreatedBySelf become 0 or false through Convert,
             // while a NULL path or creator becomes an empty string.
-            ActionDateUtcTicks = Convert.ToInt64(row[2]);
-            ErrorCode = (FileErrorCode)Enum.ToObject(typeof(FileErrorCode), Convert.ToInt32(row[3]));
+            ActionDateUtcTicks = row.IsNull(2) ? 0L : Convert.ToInt64(row[2]);
+            ErrorCode = (FileErrorCode)Enum.ToObject(typeof(FileErrorCode), row.IsNull(3) ? 0 : Convert.ToInt32(row[3]));
             Creator = row[4].ToString();
-            CreatedBySelf = Convert.ToBoolean(row[5]);
+            CreatedBySelf = !row.IsNull(5) && Convert.ToBoolean(row[5]);
         }
 
         public string FullFilePath { get; private set; }
