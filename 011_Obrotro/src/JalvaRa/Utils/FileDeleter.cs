@@ -144,7 +144,7 @@ namespace JalvaRa.Utils
                             numRetry++;
                             if (numRetry > MAX_LOCKFILE_RETRY)
                             {
-                                return true;
+                                return false;
                             }
 
                             Thread.Sleep(20); ////give some more time and try again.
