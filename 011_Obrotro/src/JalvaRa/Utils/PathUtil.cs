@@ -21,7 +21,8 @@ namespace JalvaRa.Utils
         /// <returns>Normalized path.</returns>
         public static string NormalizePath(string path)
         {
-            return Path.GetFullPath(new Uri(path).LocalPath)
+            Uri uri;
+            return Path.GetFullPath(Uri.TryCreate(path, UriKind.Absolute, out uri) ? uri.LocalPath : path)
                 .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
                 .ToLowerInvariant();
         }
