@@ -255,9 +255,8 @@ namespace JalvaRa.Utils
 								// threre is no "ShellClassInfo" section, we need to insert it, then insert the icon index
 								contents = contents.Insert(0, key + "\r\n");
 								// The inserted header ends in "\r\n", so the entry must go after
-								// both characters; key.Length + 1 only skips the '\r', putting the
-								// entry between '\r' and '\n'.
-								startIndex = key.Length + 1;
+								// both characters.
+								startIndex = key.Length + 2;
 							}
 							// We're in the "ShellClassInfo" section, add the icon resource & index
 							if (IsWindows7)
