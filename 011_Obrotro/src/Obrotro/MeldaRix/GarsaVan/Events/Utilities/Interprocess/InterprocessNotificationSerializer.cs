@@ -131,7 +131,10 @@ namespace Obrotro.MeldaRix.GarsaVan.Events.Utilities.Interprocess
 
             // close the parent object
             _jsonWriter.WriteObjectEnd();
-            return _stringBuilder.ToString();
+            var json = _stringBuilder.ToString();
+            _stringBuilder.Length = 0;
+            _jsonWriter.Reset();
+            return json;
         }
     }
 }
