@@ -167,6 +167,8 @@ namespace SyncCommon.Settings.PersistStorage
         {
             try
             {
+                if (DoesExistFunctions.ContainsKey(typeof(T)) && !DoesExistFunctions[typeof(T)](storeKey.Name))
+                    return defaultValue;
                 return GetValue(storeKey);
             }
             catch (Exception)
