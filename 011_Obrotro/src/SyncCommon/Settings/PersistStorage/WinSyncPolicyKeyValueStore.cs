@@ -24,9 +24,8 @@ namespace SyncCommon.Settings.PersistStorage
             var type = typeof(T);
             if (type == typeof(int) || type == typeof(long))
             {
-                return
-                    (T)(object)
-                        RegistryHelper.GetIntFromRegistry(BaseKey, KeyPath, storeKey.Name, true);
+                var intValue = RegistryHelper.GetIntFromRegistry(BaseKey, KeyPath, storeKey.Name, true);
+                return type == typeof(long) ? (T)(object)(long)intValue : (T)(object)intValue;
             }
 
             if (type == typeof(bool))
