@@ -25,7 +25,8 @@ namespace Obrotro.MeldaRix.ApiV3.ApiCalls
                 .Select(item => item.Zone.Id)
                 .Select(item => item.Zone.Name)
                 .Select(item => item.Zone.ZoneType)
-                .Select(item => item.Zone.ZoneServices);
+                .Select(item => item.Zone.ZoneServices)
+                .Select(item => item.Zone.Version);
         }
 
         /// <summary>
