@@ -119,21 +119,24 @@ namespace Obrotro.MeldaRix.ApiV3
         /// <summary>
         /// Lookup order after the first call is memory, then registry (skipped on Mono), then
         /// server; a server failure falls back to the default domain for both values, and that
-        /// fallback is cached like a real answer.
+        /// fallback is not cached, so the server is asked again on the next lookup.
         /// </summary>
         private static void GetControlPlane(string subdomain, string defaultApiCP, out string appCp, out string apiCp)
         {
             if (_firstTimeRunning)
             {
-                // On the first call the server answer, or the fallback, overwrites both caches
-                // without reading them first.
+                // On the first call the server answer overwrites both caches without reading them
+                // first; if the server fails, the registry value is used before the default.
                 if (!QueryControlPlaneFromServer(subdomain, defaultApiCP, out appCp, out apiCp))
                 {
-                    appCp = defaultApiCP;
-                    apiCp = defaultApiCP;
+                    if (CommonUtils.IsMono || !ReadControlPlaneFromRegistry(subdomain, out appCp, out apiCp))
+                    {
+                        appCp = defaultApiCP;
+                        apiCp = defaultApiCP;
+                        return;
+                    }
                 }
-
-                if (!CommonUtils.IsMono)
+                else if (!CommonUtils.IsMono)
                 {
                     WriteControlPlaneToRegistry(subdomain, appCp, apiCp);
                 }
@@ -156,6 +159,7 @@ namespace Obrotro.MeldaRix.ApiV3
                     {
                         appCp = defaultApiCP;
                         apiCp = defaultApiCP;
+                        return;
                     }
 
                     if (!CommonUtils.IsMono)
