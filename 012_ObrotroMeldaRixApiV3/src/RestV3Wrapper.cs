@@ -81,7 +81,7 @@ namespace Obrotro.MeldaRix.ApiV3
             var providerCaps = GetCachedCapabilities(this, _zkProxyUriBase);
             // Concat builds a new sequence, so the extra capability reaches only this call and
             // never alters the cached set.
-            providerCaps = providerCaps.Concat(new[] { new Capability { Name = CapabilityName.DownloadZipSpecifyZkAddress }});
+            providerCaps = (providerCaps ?? Enumerable.Empty<Capability>()).Concat(new[] { new Capability { Name = CapabilityName.DownloadZipSpecifyZkAddress }});
 
             var call = new BulkDownloadCall
             {
