@@ -305,10 +305,10 @@ namespace JalvaRa.Diagnostics
                 if (localNumberOfCompRunners == 1)
                 {
                     string fileName = FileSearchPattern;
-                    // Takes the text before the first underscore as the name prefix, e.g.
-                    // "sync_*.log" gives "sync"; a base name with its own underscore is cut short
-                    // here.
-                    int wildCardFileName = FileSearchPattern.IndexOf('_');
+                    // Takes the text before the "_*" wildcard as the name prefix, e.g.
+                    // "sync_*.log" gives "sync"; a base name with its own underscore is kept
+                    // whole.
+                    int wildCardFileName = FileSearchPattern.LastIndexOf("_*", StringComparison.Ordinal);
                     if (wildCardFileName > 0)
                     {
                         fileName = FileSearchPattern.Substring(0, wildCardFileName);
