@@ -66,11 +66,13 @@ namespace JalvaRa.Interop.Mono.Mac.Keychain
             if (_pTags != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(_pTags);
+                _pTags = IntPtr.Zero;
             }
 
             if (_pFormats != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(_pFormats);
+                _pFormats = IntPtr.Zero;
             }
         }
 

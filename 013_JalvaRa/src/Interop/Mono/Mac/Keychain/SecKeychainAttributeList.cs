@@ -91,6 +91,7 @@ namespace JalvaRa.Interop.Mono.Mac.Keychain
              if(_attrs != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(_attrs);
+                _attrs = IntPtr.Zero;
             }
         }
 
