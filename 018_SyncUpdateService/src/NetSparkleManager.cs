@@ -342,19 +342,20 @@ namespace SyncUpdateService
 	        try
 	        {
 		        string copyPath;
-		        // Impersonation applies only while the path is resolved, so LocalApplicationData
-		        // points to the sync user's profile. The copy itself runs under the service
-		        // account.
+		        byte[] content = System.IO.File.ReadAllBytes(filePath);
+		        // Impersonation applies while the path is resolved and the file is written, so
+		        // LocalApplicationData points to the sync user's profile and the write runs with
+		        // that user's rights. The source is read under the service account.
 		        using (userSessionId.Impersonate())
 		        {
 			        copyPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
 				        @"Temp", 
 				        System.IO.Path.GetFileName(filePath));
-		        }
 		        
-		        Trace.TraceInformation($"Copying [{filePath}] -> [{copyPath}]");
-		        // An existing file with the same name is overwritten.
-		        System.IO.File.Copy(filePath, copyPath, true);
+			        Trace.TraceInformation($"Copying [{filePath}] -> [{copyPath}]");
+			        // An existing file with the same name is overwritten.
+			        System.IO.File.WriteAllBytes(copyPath, content);
+		        }
 
 				return copyPath;
 	        }
