@@ -1050,7 +1050,17 @@ namespace MeldaRix.Api.Client.LocalCloud
                     var result = operation(index);
                     if (save)
                     {
-                        System.IO.File.WriteAllText(IndexFile, JsonConvert.SerializeObject(index, Formatting.Indented));
+                        // Written beside it and renamed over it, so a writer killed midway leaves the old index.
+                        var written = IndexFile + ".new";
+                        System.IO.File.WriteAllText(written, JsonConvert.SerializeObject(index, Formatting.Indented));
+                        if (System.IO.File.Exists(IndexFile))
+                        {
+                            System.IO.File.Replace(written, IndexFile, null);
+                        }
+                        else
+                        {
+                            System.IO.File.Move(written, IndexFile);
+                        }
                     }
 
                     return result;
