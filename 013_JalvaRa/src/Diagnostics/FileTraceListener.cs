@@ -446,7 +446,7 @@ namespace JalvaRa.Diagnostics
                     var c = category[category.Length - 1];
                     if (char.IsDigit(c))
                     {
-                        level = (int)(c - '0');
+                        level = c - '0';
                     }
 
                     if (level <= _maxLevel)
@@ -500,7 +500,7 @@ namespace JalvaRa.Diagnostics
                     var c = category[category.Length - 1];
                     if (char.IsDigit(c))
                     {
-                        level = (int)(c - '0');
+                        level = c - '0';
                     }
 
                     if (level <= _maxLevel)
