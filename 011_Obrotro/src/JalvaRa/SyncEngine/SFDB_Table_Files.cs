@@ -26,16 +26,16 @@ namespace JalvaRa.SyncEngine
 			var list = new global::System.Collections.Generic.List<SFPrimeGlobalFile>();
 			// With no limit or where clause the string ends up with stray spaces only, which
 			// SQLite accepts.
-			global::System.String b = "SELECT FilePath, ID, ActionDateTicks, ErrorCode, Creator, CreatedBySelf FROM Files " + ((whereClause != null) ? ("WHERE " + whereClause) : "") + " ORDER BY ActionDateTicks DESC " + (limit.HasValue ? ("LIMIT " + limit) : "");
-			global::System.Data.DataSet dataSet = ExecuteQuery(b, new DbParameter[]
+			global::System.String sql = "SELECT FilePath, ID, ActionDateTicks, ErrorCode, Creator, CreatedBySelf FROM Files " + ((whereClause != null) ? ("WHERE " + whereClause) : "") + " ORDER BY ActionDateTicks DESC " + (limit.HasValue ? ("LIMIT " + limit) : "");
+			global::System.Data.DataSet dataSet = ExecuteQuery(sql, new DbParameter[]
 			{
 			});
 			// A query that returns no table yields an empty list, not an exception.
-			bool flag = dataSet.Tables.Count > 0;
-			if (flag)
+			bool hasTable = dataSet.Tables.Count > 0;
+			if (hasTable)
 			{
-				foreach (DataRow item_ in dataSet.Tables[0].Rows)
-					list.Add(new SFPrimeGlobalFile(item_));
+				foreach (DataRow row in dataSet.Tables[0].Rows)
+					list.Add(new SFPrimeGlobalFile(row));
 			}
 
 			return list;
@@ -50,16 +50,16 @@ namespace JalvaRa.SyncEngine
 			var list = new global::System.Collections.Generic.List<RecentFile>();
 			foreach (SFPrimeGlobalFile item in GetFiles(limit, null))
 			{
-				bool flag = item.ErrorCode == FileErrorCode.NoErrors;
-				if (flag)
+				bool noErrors = item.ErrorCode == FileErrorCode.NoErrors;
+				if (noErrors)
 				{
-					var item2 = new SyncedFile(item.FullFilePath, new global::System.DateTime(item.ActionDateUtcTicks, global::System.DateTimeKind.Utc), item.Creator, item.CreatedBySelf);
-					list.Add(item2);
+					var syncedFile = new SyncedFile(item.FullFilePath, new global::System.DateTime(item.ActionDateUtcTicks, global::System.DateTimeKind.Utc), item.Creator, item.CreatedBySelf);
+					list.Add(syncedFile);
 				}
 				else
 				{
-					var item3 = new ErroredFile(item.FullFilePath, item.ErrorCode);
-					list.Add(item3);
+					var erroredFile = new ErroredFile(item.FullFilePath, item.ErrorCode);
+					list.Add(erroredFile);
 				}
 			}
 
@@ -126,20 +126,20 @@ namespace JalvaRa.SyncEngine
 		/// </summary>
 		public void CleanFailedFiles()
 		{
-			bool flag = base.SqlDb == null;
-			if (flag)
+			bool noDatabase = base.SqlDb == null;
+			if (noDatabase)
 			{
 				throw new global::System.Exception("Failed to initialize SFPrimeGlobal database");
 			}
 
-			bool flag2 = base.SqlDb.Connection.State != ConnectionState.Open;
-			if (flag2)
+			bool notOpen = base.SqlDb.Connection.State != ConnectionState.Open;
+			if (notOpen)
 			{
 				base.OpenDatabase();
 			}
 
-			string text = "delete from Files where ErrorCode <> " + 0;
-			base.ExecuteNonQuery(text, null);
+			string sql = "delete from Files where ErrorCode <> " + 0;
+			base.ExecuteNonQuery(sql, null);
 		}
 		/// <summary>
 		/// When the table is missing it is created with the newest schema. Otherwise, during an
@@ -151,24 +151,24 @@ namespace JalvaRa.SyncEngine
 		{
 			global::JalvaRa.Diagnostics.FunctionTrace functionTrace = global::JalvaRa.Diagnostics.FunctionTrace.Enter(System.Reflection.MethodBase.GetCurrentMethod(), global::JalvaRa.Diagnostics.FunctionTraceLevel.Everything);
 			this.FileSystemCaseSensitive = fileSystemCaseSensitive;
-			bool flag = base.SqlDb != null && !base.SqlDb.TableExists("Files");
-			if (flag)
+			bool tableMissing = base.SqlDb != null && !base.SqlDb.TableExists("Files");
+			if (tableMissing)
 			{
 				this.CreateEmptyTable();
 			}
 			else
 			{
-				bool flag2 = this.isUpgradingDb;
-				if (flag2)
+				bool upgrading = this.isUpgradingDb;
+				if (upgrading)
 				{
 					// Version 1 stored check-out state inside FileAction, with 3 and 4 as its
 					// values. These rows move to CheckedOut 1 and 2 and FileAction is reset to 0.
 					// CheckedOut must exist before these updates run.
-					bool flag3 = this.SFDB_VersionInDisk == 1;
-					if (flag3)
+					bool fromVersion1 = this.SFDB_VersionInDisk == 1;
+					if (fromVersion1)
 					{
-						bool flag4 = !base.SqlDb.ColumnExists("Files", "CheckedOut");
-						if (flag4)
+						bool checkedOutMissing = !base.SqlDb.ColumnExists("Files", "CheckedOut");
+						if (checkedOutMissing)
 						{
 							base.SqlDb.ExecuteNonQuery("alter table [Files] add [CheckedOut] INTEGER", new DbParameter[]
 							{
@@ -181,12 +181,12 @@ namespace JalvaRa.SyncEngine
 							});
 						}
 
-						string text = "CREATE INDEX IF NOT EXISTS FileActionIndex ON Files (FileAction DESC)";
-						base.SqlDb.ExecuteNonQuery(text, new DbParameter[]
+						string fileActionIndexSql = "CREATE INDEX IF NOT EXISTS FileActionIndex ON Files (FileAction DESC)";
+						base.SqlDb.ExecuteNonQuery(fileActionIndexSql, new DbParameter[]
 						{
 						});
-						string text2 = "CREATE INDEX IF NOT EXISTS Error_Index ON Files (Error DESC)";
-						base.SqlDb.ExecuteNonQuery(text2, new DbParameter[]
+						string errorIndexSql = "CREATE INDEX IF NOT EXISTS Error_Index ON Files (Error DESC)";
+						base.SqlDb.ExecuteNonQuery(errorIndexSql, new DbParameter[]
 						{
 						});
 						base.SqlDb.ExecuteNonQuery(string.Concat(new object[]
@@ -215,11 +215,11 @@ namespace JalvaRa.SyncEngine
 
 					// Every existing row is marked error-free, because older schemas had no code
 					// to carry over.
-					bool flag5 = this.SFDB_VersionInDisk < 3;
-					if (flag5)
+					bool olderThan3 = this.SFDB_VersionInDisk < 3;
+					if (olderThan3)
 					{
-						bool flag6 = !base.SqlDb.ColumnExists("Files", "ErrorCode");
-						if (flag6)
+						bool errorCodeMissing = !base.SqlDb.ColumnExists("Files", "ErrorCode");
+						if (errorCodeMissing)
 						{
 							base.SqlDb.ExecuteNonQuery("alter table [Files] add [ErrorCode] INTEGER", new DbParameter[]
 							{
@@ -232,8 +232,8 @@ namespace JalvaRa.SyncEngine
 							});
 						}
 
-						string text3 = "CREATE INDEX IF NOT EXISTS ErrorCode_Index ON Files (ErrorCode DESC)";
-						base.SqlDb.ExecuteNonQuery(text3, new DbParameter[]
+						string errorCodeIndexSql = "CREATE INDEX IF NOT EXISTS ErrorCode_Index ON Files (ErrorCode DESC)";
+						base.SqlDb.ExecuteNonQuery(errorCodeIndexSql, new DbParameter[]
 						{
 						});
 						base.SqlDb.ExecuteNonQuery("update Files set ErrorCode = " + 0, new DbParameter[]
@@ -243,11 +243,11 @@ namespace JalvaRa.SyncEngine
 
 					// Rows with FileAction 1 are credited to the sync user ("Self"). The <5 step
 					// below relies on this value.
-					bool flag7 = this.SFDB_VersionInDisk < 4;
-					if (flag7)
+					bool olderThan4 = this.SFDB_VersionInDisk < 4;
+					if (olderThan4)
 					{
-						bool flag8 = !base.SqlDb.ColumnExists("Files", "Creator");
-						if (flag8)
+						bool creatorMissing = !base.SqlDb.ColumnExists("Files", "Creator");
+						if (creatorMissing)
 						{
 							base.SqlDb.ExecuteNonQuery("alter table [Files] add [Creator] TEXT", new DbParameter[]
 							{
@@ -264,8 +264,8 @@ namespace JalvaRa.SyncEngine
 						base.SqlDb.ExecuteNonQuery("update Files set Creator = 'Self' where FileAction = " + 1, new DbParameter[]
 						{
 						});
-						bool flag9 = !base.SqlDb.ColumnExists("Files", "COExpirationDateTicks");
-						if (flag9)
+						bool expirationMissing = !base.SqlDb.ColumnExists("Files", "COExpirationDateTicks");
+						if (expirationMissing)
 						{
 							base.SqlDb.ExecuteNonQuery("alter table [Files] add [COExpirationDateTicks] INTEGER", new DbParameter[]
 							{
@@ -280,11 +280,11 @@ namespace JalvaRa.SyncEngine
 					}
 					// FileAction 1 or Creator 'Self' gives CreatedBySelf 1. Any other row gets 0,
 					// including rows with a NULL Creator.
-					bool flag10 = this.SFDB_VersionInDisk < 5;
-					if (flag10)
+					bool olderThan5 = this.SFDB_VersionInDisk < 5;
+					if (olderThan5)
 					{
-						bool flag12 = !base.SqlDb.ColumnExists("Files", "CreatedBySelf");
-						if (flag12)
+						bool createdBySelfMissing = !base.SqlDb.ColumnExists("Files", "CreatedBySelf");
+						if (createdBySelfMissing)
 						{
 							base.SqlDb.ExecuteNonQuery("alter table [Files] add [CreatedBySelf] INTEGER", new DbParameter[]
 							{
@@ -316,8 +316,8 @@ namespace JalvaRa.SyncEngine
 
 					// Check-out data is copied to its own table last, after every column it reads
 					// (CheckedOut, COExpirationDateTicks) has been added by earlier steps.
-					bool flag11 = this.SFDB_VersionInDisk < 6;
-					if (flag11)
+					bool olderThan6 = this.SFDB_VersionInDisk < 6;
+					if (olderThan6)
 					{
 						this.MigrateCICO();
 					}
@@ -333,8 +333,8 @@ namespace JalvaRa.SyncEngine
 		/// </summary>
 		private void CreateEmptyTable()
 		{
-			bool flag = base.SqlDb != null;
-			if (flag)
+			bool hasDatabase = base.SqlDb != null;
+			if (hasDatabase)
 			{
 				string sql = "";
 				bool fileSystemCaseSensitive = this.FileSystemCaseSensitive;
@@ -350,16 +350,16 @@ namespace JalvaRa.SyncEngine
 				base.SqlDb.ExecuteNonQuery(sql, new DbParameter[]
 				{
 				});
-				string text = "CREATE INDEX IF NOT EXISTS FileActionIndex ON Files (FileAction DESC)";
-				string text2 = "CREATE INDEX IF NOT EXISTS Error_Index ON Files (Error DESC)";
-				string text3 = "CREATE INDEX IF NOT EXISTS ErrorCode_Index ON Files (ErrorCode DESC)";
-				base.SqlDb.ExecuteNonQuery(text, new DbParameter[]
+				string fileActionIndexSql = "CREATE INDEX IF NOT EXISTS FileActionIndex ON Files (FileAction DESC)";
+				string errorIndexSql = "CREATE INDEX IF NOT EXISTS Error_Index ON Files (Error DESC)";
+				string errorCodeIndexSql = "CREATE INDEX IF NOT EXISTS ErrorCode_Index ON Files (ErrorCode DESC)";
+				base.SqlDb.ExecuteNonQuery(fileActionIndexSql, new DbParameter[]
 				{
 				});
-				base.SqlDb.ExecuteNonQuery(text2, new DbParameter[]
+				base.SqlDb.ExecuteNonQuery(errorIndexSql, new DbParameter[]
 				{
 				});
-				base.SqlDb.ExecuteNonQuery(text3, new DbParameter[]
+				base.SqlDb.ExecuteNonQuery(errorCodeIndexSql, new DbParameter[]
 				{
 				});
 			}
@@ -375,8 +375,8 @@ namespace JalvaRa.SyncEngine
 			global::System.Data.DataSet dataSet = ExecuteQuery(SFDB_Table_Files.selectCICOQuery, new DbParameter[]
 			{
 			});
-			bool flag = dataSet.Tables.Count > 0;
-			if (flag)
+			bool hasTable = dataSet.Tables.Count > 0;
+			if (hasTable)
 			{
 				foreach (DataRow row in dataSet.Tables[0].Rows)
 				{
@@ -384,13 +384,13 @@ namespace JalvaRa.SyncEngine
 					{
 						// Column order follows selectCICOQuery: path, expiration ticks, state,
 						// then a fourth column.
-						global::System.String text = (row[0] is global::System.DBNull) ? "" : row[0].ToString();
-						global::System.Nullable<global::System.DateTime> value = (!(row[1] is global::System.DBNull)) ? new global::System.Nullable<global::System.DateTime>(new global::System.DateTime(global::System.Convert.ToInt64(row[1]), global::System.DateTimeKind.Utc)) : null;
-						global::System.Nullable<SFCheckedOutState> value2 = (!(row[2] is global::System.DBNull)) ? new global::System.Nullable<SFCheckedOutState>((SFCheckedOutState)global::System.Convert.ToInt32(row[2])) : null;
-						global::System.String text2 = (row.Table.Columns.Count < 4 || row[3] is global::System.DBNull) ? "" : row[3].ToString();
-						if (!global::System.String.IsNullOrEmpty(text) && value2.HasValue && value2 != SFCheckedOutState.NotCheckedOut && value != null)
+						global::System.String path = (row[0] is global::System.DBNull) ? "" : row[0].ToString();
+						global::System.Nullable<global::System.DateTime> expiration = (!(row[1] is global::System.DBNull)) ? new global::System.Nullable<global::System.DateTime>(new global::System.DateTime(global::System.Convert.ToInt64(row[1]), global::System.DateTimeKind.Utc)) : null;
+						global::System.Nullable<SFCheckedOutState> state = (!(row[2] is global::System.DBNull)) ? new global::System.Nullable<SFCheckedOutState>((SFCheckedOutState)global::System.Convert.ToInt32(row[2])) : null;
+						global::System.String lockId = (row.Table.Columns.Count < 4 || row[3] is global::System.DBNull) ? "" : row[3].ToString();
+						if (!global::System.String.IsNullOrEmpty(path) && state.HasValue && state != SFCheckedOutState.NotCheckedOut && expiration != null)
 						{
-							var item = new CheckedOutFile(text, value.Value, value2 == SFCheckedOutState.CheckedoutBySelf, text2);
+							var item = new CheckedOutFile(path, expiration.Value, state == SFCheckedOutState.CheckedoutBySelf, lockId);
 							list.Add(item);
 						}
 					}
