@@ -138,7 +138,7 @@ namespace JalvaRa.SyncEngine
 				base.OpenDatabase();
 			}
 
-			string sql = "delete from Files where ErrorCode <> " + 0;
+			string sql = "delete from Files where ErrorCode <> " + (int)FileErrorCode.NoErrors;
 			base.ExecuteNonQuery(sql, null);
 		}
 		/// <summary>
@@ -192,22 +192,22 @@ namespace JalvaRa.SyncEngine
 						base.SqlDb.ExecuteNonQuery(string.Concat(new object[]
 						{
 							"update Files set CheckedOut = ",
-							1,
+							(int)SFCheckedOutState.CheckedoutBySelf,
 							", FileAction = ",
-							0,
+							(int)SFFileAction.NoAction,
 							" where FileAction = ",
-							3
+							(int)SFFileAction.FileCheckedoutBySelf
 						}), new DbParameter[]
 						{
 						});
 						base.SqlDb.ExecuteNonQuery(string.Concat(new object[]
 						{
 							"update Files set CheckedOut = ",
-							2,
+							(int)SFCheckedOutState.CheckedoutByOthers,
 							", FileAction = ",
-							0,
+							(int)SFFileAction.NoAction,
 							" where FileAction = ",
-							4
+							(int)SFFileAction.FileCheckedoutByOthers
 						}), new DbParameter[]
 						{
 						});
@@ -236,7 +236,7 @@ namespace JalvaRa.SyncEngine
 						base.SqlDb.ExecuteNonQuery(errorCodeIndexSql, new DbParameter[]
 						{
 						});
-						base.SqlDb.ExecuteNonQuery("update Files set ErrorCode = " + 0, new DbParameter[]
+						base.SqlDb.ExecuteNonQuery("update Files set ErrorCode = " + (int)FileErrorCode.NoErrors, new DbParameter[]
 						{
 						});
 					}
@@ -261,7 +261,7 @@ namespace JalvaRa.SyncEngine
 						}
 
 						// The literal must match SyncUserFileCreator.
-						base.SqlDb.ExecuteNonQuery("update Files set Creator = 'Self' where FileAction = " + 1, new DbParameter[]
+						base.SqlDb.ExecuteNonQuery("update Files set Creator = 'Self' where FileAction = " + (int)SFFileAction.FileUploaded, new DbParameter[]
 						{
 						});
 						bool expirationMissing = !base.SqlDb.ColumnExists("Files", "COExpirationDateTicks");
@@ -301,7 +301,7 @@ namespace JalvaRa.SyncEngine
 						{
 							"UPDATE Files SET CreatedBySelf = CASE ",
 							" WHEN FileAction = ",
-							1,
+							(int)SFFileAction.FileUploaded,
 							" THEN ",
 							1,
 							" WHEN Creator = 'Self' THEN ",
@@ -417,7 +417,7 @@ namespace JalvaRa.SyncEngine
 						new DbParameter( "@oldPath",  DbType.String, oldPath)
 				});
 		}
-		private static string pruneQuery = "DELETE FROM Files WHERE FilePath NOT IN (SELECT FilePath FROM Files WHERE ErrorCode = " + 0 + " ORDER BY ActionDateTicks DESC LIMIT 100) AND ErrorCode = " + 0;
+		private static string pruneQuery = "DELETE FROM Files WHERE FilePath NOT IN (SELECT FilePath FROM Files WHERE ErrorCode = " + (int)FileErrorCode.NoErrors + " ORDER BY ActionDateTicks DESC LIMIT 100) AND ErrorCode = " + (int)FileErrorCode.NoErrors;
 		private static string addSyncedFileQuery = string.Concat(new string[]
 		{
 			"INSERT OR IGNORE INTO Files (",
@@ -427,7 +427,7 @@ namespace JalvaRa.SyncEngine
 			"CreatedBySelf, ",
 			"ErrorCode) ",
 			"VALUES ( ",
-			"@FILEPATH, @TICKS, @CREATOR, @CREATED_BY_SELF, " + 0 + ")"
+			"@FILEPATH, @TICKS, @CREATOR, @CREATED_BY_SELF, " + (int)FileErrorCode.NoErrors + ")"
 		});
 		private static string addErroredFileQuery = string.Concat(new string[]
 		{
@@ -440,7 +440,7 @@ namespace JalvaRa.SyncEngine
 			"VALUES ( ",
 			"@FILEPATH, 0, '', 1, @CODE)"
 		});
-		private static string removeSyncedFileQuery = "DELETE FROM Files WHERE FilePath = @FILEPATH AND ErrorCode = " + 0;
+		private static string removeSyncedFileQuery = "DELETE FROM Files WHERE FilePath = @FILEPATH AND ErrorCode = " + (int)FileErrorCode.NoErrors;
 		private static string selectCICOQuery = "SELECT FilePath, COExpirationDateTicks, CheckedOut FROM Files";
 	}
 }
