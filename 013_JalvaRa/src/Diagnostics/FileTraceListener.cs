@@ -262,8 +262,8 @@ namespace JalvaRa.Diagnostics
                 {
                     if (Directory.Exists(LogPath))
                     {
-                        var d = new DirectoryInfo(LogPath);
-                        FileInfo[] files = d.GetFiles(FileSearchPattern);
+                        var logDirectory = new DirectoryInfo(LogPath);
+                        FileInfo[] files = logDirectory.GetFiles(FileSearchPattern);
                         // Compression starts only once the count of uncompressed logs exceeds the
                         // retained limit; the list includes the file currently being written.
                         if (files.Length > _maxNumOfLogsRetained)
@@ -381,19 +381,19 @@ namespace JalvaRa.Diagnostics
 
                     try
                     {
-                        var d = new DirectoryInfo(LogPath);
-                        FileInfo[] files2 = d.GetFiles(FileSearchZipPattern);
-                        if (files2.Length > _numberMaxCompressed)
+                        var logDirectory = new DirectoryInfo(LogPath);
+                        FileInfo[] zipFiles = logDirectory.GetFiles(FileSearchZipPattern);
+                        if (zipFiles.Length > _numberMaxCompressed)
                         {
-                            Array.Sort(files2, delegate(FileInfo file1, FileInfo file2) { return file1.CreationTime.CompareTo(file2.CreationTime); });
+                            Array.Sort(zipFiles, delegate(FileInfo file1, FileInfo file2) { return file1.CreationTime.CompareTo(file2.CreationTime); });
                             try
                             {
                                 // Deletes the oldest archives so exactly _numberMaxCompressed
                                 // remain; with a limit of 0 all are removed.
-                                int count = files2.Length - (int)_numberMaxCompressed;
+                                int count = zipFiles.Length - (int)_numberMaxCompressed;
                                 for (int x = 0; x < count; x++)
                                 {
-                                    files2[x].Delete();
+                                    zipFiles[x].Delete();
                                 }
                             }
                             catch (Exception ex)

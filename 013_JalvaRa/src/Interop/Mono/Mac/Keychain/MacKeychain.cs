@@ -358,9 +358,9 @@ namespace JalvaRa.Interop.Mono.Mac.Keychain
                 byte[] passwordBuffer = System.Text.Encoding.UTF8.GetBytes(password);
 
                 //Store the data
-                IntPtr keyChain = Marshal.AllocHGlobal(passwordBuffer.Length);
+                IntPtr passwordData = Marshal.AllocHGlobal(passwordBuffer.Length);
                 // Unmanaged copy of the UTF-8 password bytes passed as the item data.
-                Marshal.Copy(passwordBuffer, 0, keyChain, passwordBuffer.Length);
+                Marshal.Copy(passwordBuffer, 0, passwordData, passwordBuffer.Length);
                 IntPtr item = IntPtr.Zero;
                 // A zero keychain reference stores the item in the default keychain. The access
                 // object restricts which applications can read it without a prompt.
@@ -368,7 +368,7 @@ namespace JalvaRa.Interop.Mono.Mac.Keychain
                     SecItemClass.kSecGenericPasswordItemClass.Value,
                     attrList,
                     (uint)passwordBuffer.Length,
-                    keyChain,
+                    passwordData,
                     IntPtr.Zero,
                     accessObj.Handle,
                     ref item);
@@ -379,9 +379,9 @@ namespace JalvaRa.Interop.Mono.Mac.Keychain
                     Marshal.FreeHGlobal(attrList);
                 }
 
-                if (keyChain != IntPtr.Zero)
+                if (passwordData != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(keyChain);
+                    Marshal.FreeHGlobal(passwordData);
                 }
 
                 // Success is judged by a non-zero item reference. result is only logged on
