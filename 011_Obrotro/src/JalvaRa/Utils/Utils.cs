@@ -614,15 +614,15 @@ namespace JalvaRa.Utils
 
 		public static string Base64EncryptString(string s) 
 		{
-			byte[] b = Encoding.Unicode.GetBytes(s);
+			byte[] textBytes = Encoding.Unicode.GetBytes(s);
 
 			//Protectdata adds 2 zero bytes to the encrypted string, which causes issues in deserializing the string.
-			byte[] b2 = new byte[b.Length + 2];
-			b.CopyTo(b2, 0);
+			byte[] paddedBytes = new byte[textBytes.Length + 2];
+			textBytes.CopyTo(paddedBytes, 0);
 
 			// The empty entropy array and CurrentUser scope mean only the same Windows user can
 			// unprotect this, and the reader must pass the same empty entropy.
-			return Convert.ToBase64String(ProtectedData.Protect(b2, new byte[0], DataProtectionScope.CurrentUser));
+			return Convert.ToBase64String(ProtectedData.Protect(paddedBytes, new byte[0], DataProtectionScope.CurrentUser));
 		}
 
 		public static IEnumerable<TimeSpan> BoundedBackoffIntervals(TimeSpan first, TimeSpan max, double factor)
