@@ -3381,7 +3381,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 					if (serverEntry != null)
 					{
 						// check that the local and remote entries are the same 
-						// ACE-1549: only do this for files
+						// only do this for files
 						if (localPathType == FileSystemObjectType.File)
 						{
 							string md5 = String.Empty;

@@ -1585,7 +1585,7 @@ namespace Obrotro.MeldaRix.GarsaVan
                     }
                     else
                     {
-                        // Bug 4819: Remove trailing separator
+                        // Remove trailing separator
                         localPath = localPath.TrimEnd(Path.DirectorySeparatorChar);
 
                         var folderPath = localPath.Substring(0, localPath.LastIndexOf(Path.DirectorySeparatorChar));
@@ -2385,7 +2385,7 @@ namespace Obrotro.MeldaRix.GarsaVan
                 FileDeleter.DeleteFilePermanentlyRecursiveMethod(rootFolder);
                 if ( File.Exists ( rootFolder ) || Directory.Exists ( rootFolder ) )
                 {
-                    //SFSYN-633: Cleanup can not be completed if only database related artifact remains
+                    //Cleanup can not be completed if only database related artifact remains
                     bool isOnlyFolderPresentIsGlobalDatabaseFolder = 
                         Directory.GetFiles(rootFolder).Length == 0 &&
                         Directory.GetDirectories(rootFolder).Length == 1 &&
@@ -2554,7 +2554,7 @@ namespace Obrotro.MeldaRix.GarsaVan
         }
 
         /// <summary>
-        /// Sets the limit of file transfers we allow to execute concurrently. Does not cancel any transfers that are currently in progress. (SYNC-1149)
+        /// Sets the limit of file transfers we allow to execute concurrently. Does not cancel any transfers that are currently in progress.
         /// </summary>
         /// <param name="value">The new value to be used from now on.</param>
         public void SetConcurrentTransferLimit(int value)
@@ -2909,7 +2909,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 
             trace.Log("Stopping the {0} and cancelling in-progress transfers", "TransferQueue");
 
-            // Do not wait SYNC-649: Reverting this for now by  SFSYN-3077: Stop orphaned Sync process in IA for some external reason.
+            // Do not wait: Reverting this for now: Stop orphaned Sync process in IA for some external reason.
             this._transferQueue.CancelAllInProgressTransfers();          
 
             // The queue's scheduler ends once the cancelled transfers are done, without Stop waiting for them.
@@ -3687,7 +3687,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 
         /// <summary>
         /// Add new jobs if any for GPO folders that do not have jobs associated (these can appear if
-        /// the GPO changes between launches (PICOSTRATUS-5525)
+        /// the GPO changes between launches)
         /// </summary>
         private void AddGpoJobs()
         {

@@ -40,7 +40,7 @@ namespace Obrotro.MeldaRix.GarsaVan.FileTransfer
 		}
 
 		/// <summary>
-		/// Quick Fix for TD35902: Attempt to delete a queued temp file or just 
+		/// Attempt to delete a queued temp file or just 
 		/// place it in the queue if a file is in use
 		/// </summary>
 		private void DeleteQueuedTempFile()
