@@ -298,16 +298,15 @@ namespace Obrotro.MeldaRix.GarsaVan.ENS
 
         private Dictionary<string, object> EnsClientConfig()
         {
-            var config = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 { "SubscriberCallbacks", EnsClientCallbacks() },
             };
-            return config;
         }
 
         private SubscriberCallbacks EnsClientCallbacks()
         {
-            SubscriberCallbacks callbacks = new SubscriberCallbacks
+            return new SubscriberCallbacks
             {
                 ConnectionStateChangedCallback = OnConnectionStateChanged,
                 EventNotificationCallback = OnEnsEventReceived,
@@ -319,8 +318,6 @@ namespace Obrotro.MeldaRix.GarsaVan.ENS
                 SubscriptionFailedCallback = OnSubscriptionFailed,
                 SubscriptionResetCallback = OnSubscriptionReset
             };
-
-            return callbacks;
         }
 
         /// <summary>

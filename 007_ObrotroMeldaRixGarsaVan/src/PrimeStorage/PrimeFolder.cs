@@ -72,8 +72,7 @@ namespace Obrotro.MeldaRix.GarsaVan.PrimeStorage
 
         public IList<SfPrimeFileSystemEntry> SelectAll()
         {
-            var primeEntries = _primeEntries.Values.ToList();
-            return primeEntries;
+            return _primeEntries.Values.ToList();
         }
         
         /// <summary>

@@ -215,14 +215,13 @@ namespace Obrotro.MeldaRix.GarsaVan.PrimeStorage
         /// <returns>Returns an instance of DirectoryEntry4 with the data from the data in the result set.</returns>
         private DirectoryEntry4 ConvertDataRowToFolder(DataRow folderRow)
         {
-            var folder = new DirectoryEntry4
+            return new DirectoryEntry4
             {
                 Type = "folder",
                 ID = folderRow["ID"] as string,
                 FileName = folderRow["FileName"] as string,
                 ProgenyEditDateUtcTicks = Convert.ToInt64(folderRow["ProgenyEditDate"])
             };
-            return folder;
         }
 
         /// <summary>

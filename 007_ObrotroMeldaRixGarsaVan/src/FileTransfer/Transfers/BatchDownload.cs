@@ -401,8 +401,7 @@ namespace Obrotro.MeldaRix.GarsaVan.FileTransfer.Transfers
                 {
                     // An unknown drive counts as unlimited space, so an unmatched path never
                     // blocks the download.
-                    var sufficient = (drive?.AvailableFreeSpace ?? long.MaxValue) > requiredSpace;
-                    return sufficient;
+                    return (drive?.AvailableFreeSpace ?? long.MaxValue) > requiredSpace;
                 });
                 return hasSpace(localDrive) && hasSpace(tempDrive);
             }

@@ -60,9 +60,7 @@ namespace Obrotro.MeldaRix.GarsaVan.Merge.Folders.Local
 
                 // If equiv folders have at least half the files matching ... consider them matching
                 var threshold = (localFiles.Count / 2);
-                var blah = result.Matched.Count >= threshold;
-
-                return blah;
+                return result.Matched.Count >= threshold;
 					}
 					catch (Exception e) when (e is DuplicateKeysException<Files.Local.History>)
 					{
