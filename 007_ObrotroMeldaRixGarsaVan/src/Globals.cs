@@ -38,7 +38,7 @@ namespace Obrotro.MeldaRix.GarsaVan
         internal static IEqualityComparer<string> FileSystemStringComparer =
             SyncCommon.Settings.AppSettings.Options.FileSystemCaseSensitive
                 ? StringComparer.Ordinal
-                : (IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase;
+                : StringComparer.OrdinalIgnoreCase;
                   
         internal const uint InvalidSyncJobId = 0;
 

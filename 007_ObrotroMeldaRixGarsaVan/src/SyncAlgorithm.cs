@@ -2481,8 +2481,8 @@ namespace Obrotro.MeldaRix.GarsaVan
 			// remove any entry in the dashboard
 			try
 			{
-				((RecentFileList)_dashboard.RecentFiles).RemoveFolderPath(folder.LocalFullPath);
-				((RecentFileList)_dashboard.ErrorFiles).RemoveFolderPath(folder.LocalFullPath);
+				_dashboard.RecentFiles.RemoveFolderPath(folder.LocalFullPath);
+				_dashboard.ErrorFiles.RemoveFolderPath(folder.LocalFullPath);
 				_dashboard.CICO.ClearCheckOutStateForFolder(folder.LocalFullPath);
 			}
 			catch (Exception ex)
@@ -2520,8 +2520,8 @@ namespace Obrotro.MeldaRix.GarsaVan
 			// remove any entry in the dashboard
 			try
 			{
-				((RecentFileList)_dashboard.RecentFiles).RemoveLocalPath(file.LocalFullPath);
-				((RecentFileList)_dashboard.ErrorFiles).RemoveLocalPath(file.LocalFullPath);
+				_dashboard.RecentFiles.RemoveLocalPath(file.LocalFullPath);
+				_dashboard.ErrorFiles.RemoveLocalPath(file.LocalFullPath);
 				_dashboard.CICO.ClearCheckOutState(file.LocalFullPath);
 			}
 			catch (Exception ex)
@@ -2731,7 +2731,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 		private void ClearFolderErrorFromDashboard(string folderPath)
 		{
 			var folderPathWithDirectorySeparatorChar = folderPath + Path.DirectorySeparatorChar;
-			((RecentFileList)_dashboard.ErrorFiles).RemoveFolderPath(folderPathWithDirectorySeparatorChar);
+			_dashboard.ErrorFiles.RemoveFolderPath(folderPathWithDirectorySeparatorChar);
 		}
 
 		private SFCheckedOutState GetCheckoutStatusFromCloud(StorageFile file)
@@ -2840,7 +2840,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 				}
 
 				_dashboard.CICO.ClearCheckOutStateForFolder(oldFolderPath);
-				((RecentFileList)_dashboard.ErrorFiles).RemoveLocalPath(oldFolderPath);
+				_dashboard.ErrorFiles.RemoveLocalPath(oldFolderPath);
 
 				_job.PrimeStorage.ChangeRootPath(_job.LocalFolderPath);
 
@@ -3282,8 +3282,8 @@ namespace Obrotro.MeldaRix.GarsaVan
 
 						try
 						{
-							((RecentFileList)_dashboard.RecentFiles).RemoveLocalPath(fullPath);
-							((RecentFileList)_dashboard.ErrorFiles).RemoveLocalPath(fullPath);
+							_dashboard.RecentFiles.RemoveLocalPath(fullPath);
+							_dashboard.ErrorFiles.RemoveLocalPath(fullPath);
 							_dashboard.CICO.ClearCheckOutState(fullPath);
 						}
 						catch (Exception ex)
@@ -3701,13 +3701,13 @@ namespace Obrotro.MeldaRix.GarsaVan
 							trace.Log(FunctionTraceLevel.Normal, "Delete: writing to global database DeleteFileByPath'{0}'", oldPath);
 							if (localPathType.Value == FileSystemObjectType.Folder)
 							{
-								((RecentFileList)_dashboard.RecentFiles).RemoveFolderPath(oldPath);
-								((RecentFileList)_dashboard.ErrorFiles).RemoveFolderPath(oldPath);
+								_dashboard.RecentFiles.RemoveFolderPath(oldPath);
+								_dashboard.ErrorFiles.RemoveFolderPath(oldPath);
 							}
 							else
 							{
-								((RecentFileList)_dashboard.RecentFiles).RemoveLocalPath(oldPath);
-								((RecentFileList)_dashboard.ErrorFiles).RemoveLocalPath(oldPath);
+								_dashboard.RecentFiles.RemoveLocalPath(oldPath);
+								_dashboard.ErrorFiles.RemoveLocalPath(oldPath);
 							}
 
 							_syncEngineService.RemoveNotificationsForItemFromGlobalPrime(oldPath);

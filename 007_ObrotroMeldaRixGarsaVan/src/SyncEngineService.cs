@@ -2856,7 +2856,7 @@ namespace Obrotro.MeldaRix.GarsaVan
             {
                 trace.Log("Shutting down network availability monitor.");
                 this._networkMonitor.NetworkAvailabilityChanged -= this.NetworkAvailability_Changed;
-                ((IDisposable)this._networkMonitor).Dispose();
+                this._networkMonitor.Dispose();
             }
             catch (Exception ex)
             {
