@@ -2177,7 +2177,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 
 					// A file name of 180 characters or more is skipped even if the full path fits;
 					// folders are limited only by path length.
-					if (!storageFile.IsFolder && storageFile.Name.Length >= 180)
+					if (!storageFile.IsFolder && storageFile.Name.Length >= Globals.MaxFileNameLength)
 					{
 						trace.Log($"Skipping item, file name length is too long ({storageFile.Name.Length}): {storageFile.Name}");
 						_syncEngineService.AddErrorToGlobalPrime(storageFile, FileErrorCode.TargetFileNameTooLong);
