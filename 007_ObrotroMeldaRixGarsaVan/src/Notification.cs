@@ -63,8 +63,8 @@ namespace Obrotro.MeldaRix.GarsaVan
 		public byte[] ToPayload()
 		{
 			// Each IPC message ends with a NUL character, as the handshake strings do.
-			var v2 = ResponseSerializer.FromNotication(this) + "\0";
-			return System.Text.Encoding.UTF8.GetBytes(v2);
+			var payload = ResponseSerializer.FromNotication(this) + "\0";
+			return System.Text.Encoding.UTF8.GetBytes(payload);
 		}
 	}
 }

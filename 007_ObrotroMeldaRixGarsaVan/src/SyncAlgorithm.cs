@@ -1896,8 +1896,8 @@ namespace Obrotro.MeldaRix.GarsaVan
 
 			catch (IOException)
 			{
-				string p = file.LocalFullPath.Remove(file.LocalFullPath.LastIndexOf(Path.DirectorySeparatorChar));
-				StorageFile conflictFile = StorageFile.ItemRemote(p + Path.DirectorySeparatorChar + outNewFilenameString, file.MeldaRixDirEnt);
+				string parentPath = file.LocalFullPath.Remove(file.LocalFullPath.LastIndexOf(Path.DirectorySeparatorChar));
+				StorageFile conflictFile = StorageFile.ItemRemote(parentPath + Path.DirectorySeparatorChar + outNewFilenameString, file.MeldaRixDirEnt);
 				if (_folderQueue != null)
 				{
 					trace.Log(FunctionTraceLevel.Normal, $"[Conflict]: Queueing renamed file '{conflictFile.LocalFullPath}'");
@@ -2432,7 +2432,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 		{
 			FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Special);
 
-			string p = fileOrFolder.LocalFullPath.Remove(fileOrFolder.LocalFullPath.LastIndexOf(Path.DirectorySeparatorChar));
+			string parentPath = fileOrFolder.LocalFullPath.Remove(fileOrFolder.LocalFullPath.LastIndexOf(Path.DirectorySeparatorChar));
 
 			try
 			{
@@ -2462,11 +2462,11 @@ namespace Obrotro.MeldaRix.GarsaVan
 		{
 			FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Special);
 
-			string p = folder.LocalFullPath.Remove(folder.LocalFullPath.LastIndexOf(Path.DirectorySeparatorChar));
+			string parentPath = folder.LocalFullPath.Remove(folder.LocalFullPath.LastIndexOf(Path.DirectorySeparatorChar));
 
 			try
 			{
-				trace.Log(FunctionTraceLevel.Normal, "Writing to database '{0}': DeleteFolderByNameUsingParentUid '{1}'", p, folder.PrimeFolder.FileName);
+				trace.Log(FunctionTraceLevel.Normal, "Writing to database '{0}': DeleteFolderByNameUsingParentUid '{1}'", parentPath, folder.PrimeFolder.FileName);
 				_prime.Delete(folder.LocalFullPath);
 			}
 			catch (Exception ex)
@@ -2500,11 +2500,11 @@ namespace Obrotro.MeldaRix.GarsaVan
 		{
 			FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Special);
 
-			string p = file.LocalFullPath.Remove(file.LocalFullPath.LastIndexOf(Path.DirectorySeparatorChar));
+			string parentPath = file.LocalFullPath.Remove(file.LocalFullPath.LastIndexOf(Path.DirectorySeparatorChar));
 
 			try
 			{
-				trace.Log(FunctionTraceLevel.Normal, "Writing to database '{0}': DeleteFileByNameUsingUid '{1}'", p, file.Name);
+				trace.Log(FunctionTraceLevel.Normal, "Writing to database '{0}': DeleteFileByNameUsingUid '{1}'", parentPath, file.Name);
 				_prime.Delete(file.LocalFullPath);
 			}
 			catch (Exception ex)

@@ -613,16 +613,16 @@ namespace Obrotro.MeldaRix.GarsaVan
             SyncJob firstJob = null;
             lock (_lock)
             {
-                foreach (SyncJob i in _jobs)
+                foreach (SyncJob syncJob in _jobs)
                 {
                     if (firstJob == null)
                     {
-                        firstJob = i;
+                        firstJob = syncJob;
                     }
 
-                    if (i.IsRootHomeFolder)
+                    if (syncJob.IsRootHomeFolder)
                     {
-                        firstJob = i;
+                        firstJob = syncJob;
                         trace.Log(FunctionTraceLevel.Info, "Home folder found (id = {0})", firstJob.FolderId);
                         break;
                     }
@@ -2731,8 +2731,8 @@ namespace Obrotro.MeldaRix.GarsaVan
                 this.InternalPause();
             }
 
-            List<SyncJob> rc =  this.LoadSavedSyncConfig();
-            if (rc.Count == 0)
+            List<SyncJob> savedJobs =  this.LoadSavedSyncConfig();
+            if (savedJobs.Count == 0)
             {
                 Settings.User.IsConfigured = false;
                 this._eventService.Publish(new SyncUnconfiguredEvent());
@@ -2741,7 +2741,7 @@ namespace Obrotro.MeldaRix.GarsaVan
             this.SetupTempFolder();
 
             this.SetPermissionsOnRootFolders();
-            if (this.AddRestoredJob(rc) != SfResult.Ok)
+            if (this.AddRestoredJob(savedJobs) != SfResult.Ok)
             {
                 trace.Error("Failed to restore all jobs");
             }
@@ -3259,13 +3259,13 @@ namespace Obrotro.MeldaRix.GarsaVan
                 checkFolderReady = Settings.Policy.DetectVirtualEncryptedDisk;
             }
 
-            List<SyncJob> rc = _syncConfig.Value != null ? _syncConfig.Value.GetAllJobs() : new List<SyncJob>();
+            List<SyncJob> jobs = _syncConfig.Value != null ? _syncConfig.Value.GetAllJobs() : new List<SyncJob>();
 
             using (SFPrimeDatabase db = new SFPrimeDatabase(false))
             {
                 // build a loader for prime db
                 PrimeDbPersistLoader loader = new PrimeDbPersistLoader(db);
-                foreach (SyncJob job in rc.ToList())
+                foreach (SyncJob job in jobs.ToList())
                 {
                     var isSyncRootFolderNotFound = false;
 
@@ -3311,7 +3311,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 
                     if (isSyncRootFolderNotFound)
                     {
-                        rc.Remove(job);
+                        jobs.Remove(job);
                         RemoveSyncConfig(job.Id);
                     }
                     else
@@ -3325,7 +3325,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 
             trace.Exit();
 
-            return rc;
+            return jobs;
         }
 
         /// <summary>

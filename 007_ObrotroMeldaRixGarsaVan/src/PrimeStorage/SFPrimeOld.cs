@@ -203,9 +203,9 @@ namespace Obrotro.MeldaRix.GarsaVan.PrimeStorage
 
             // LocalDate travels beside the entry as the tuple's second item. It is not stored on
             // DirectoryEntry4.
-            var l = Convert.ToInt64(fileRow["LocalDate"]);
+            var localDate = Convert.ToInt64(fileRow["LocalDate"]);
 
-            return Tuple.Create(file, l);
+            return Tuple.Create(file, localDate);
         }
 
         /// <summary>
@@ -265,18 +265,18 @@ namespace Obrotro.MeldaRix.GarsaVan.PrimeStorage
         {
             foreach (var item in source)
             {
-                List<T> l;
+                List<T> children;
                 // Entries without a parent id are skipped, so they can never be selected by
                 // parent.
                 if (item.ParentUniqueId.HasValue )
                 {
-                    if (!dest.TryGetValue(item.ParentUniqueId.Value, out l))
+                    if (!dest.TryGetValue(item.ParentUniqueId.Value, out children))
                     {
-                        l = new List<T>();
-                        dest.Add(item.ParentUniqueId.Value, l);
+                        children = new List<T>();
+                        dest.Add(item.ParentUniqueId.Value, children);
                     }
 
-                    l.Add(item);
+                    children.Add(item);
                 }
             }
         }
@@ -286,12 +286,12 @@ namespace Obrotro.MeldaRix.GarsaVan.PrimeStorage
         /// </summary>
         IList<T> Select<T>(ulong parentUID, Dictionary<ulong, List<T>> dict)
         {
-            List<T> j;
-            if (!dict.TryGetValue(parentUID, out j))
+            List<T> children;
+            if (!dict.TryGetValue(parentUID, out children))
             {
-                j = new List<T>();
+                children = new List<T>();
             }
-            return j;
+            return children;
         }
         public  IList<SFPrimeFile> SelectFiles(ulong parentUID)
         {
