@@ -1896,8 +1896,8 @@ namespace Obrotro.MeldaRix.GarsaVan
 
 			catch (IOException)
 			{
-				string p = file.LocalFullPath.Remove(file.LocalFullPath.LastIndexOf(Path.DirectorySeparatorChar));
-				StorageFile conflictFile = StorageFile.ItemRemote(p + Path.DirectorySeparatorChar + outNewFilenameString, file.MeldaRixDirEnt);
+				string parentPath = file.LocalFullPath.Remove(file.LocalFullPath.LastIndexOf(Path.DirectorySeparatorChar));
+				StorageFile conflictFile = StorageFile.ItemRemote(parentPath + Path.DirectorySeparatorChar + outNewFilenameString, file.MeldaRixDirEnt);
 				if (_folderQueue != null)
 				{
 					trace.Log(FunctionTraceLevel.Normal, $"[Conflict]: Queueing renamed file '{conflictFile.LocalFullPath}'");
@@ -2177,7 +2177,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 
 					// A file name of 180 characters or more is skipped even if the full path fits;
 					// folders are limited only by path length.
-					if (!storageFile.IsFolder && storageFile.Name.Length >= 180)
+					if (!storageFile.IsFolder && storageFile.Name.Length >= Globals.MaxFileNameLength)
 					{
 						trace.Log($"Skipping item, file name length is too long ({storageFile.Name.Length}): {storageFile.Name}");
 						_syncEngineService.AddErrorToGlobalPrime(storageFile, FileErrorCode.TargetFileNameTooLong);
@@ -2432,7 +2432,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 		{
 			FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Special);
 
-			string p = fileOrFolder.LocalFullPath.Remove(fileOrFolder.LocalFullPath.LastIndexOf(Path.DirectorySeparatorChar));
+			string parentPath = fileOrFolder.LocalFullPath.Remove(fileOrFolder.LocalFullPath.LastIndexOf(Path.DirectorySeparatorChar));
 
 			try
 			{
@@ -2462,11 +2462,11 @@ namespace Obrotro.MeldaRix.GarsaVan
 		{
 			FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Special);
 
-			string p = folder.LocalFullPath.Remove(folder.LocalFullPath.LastIndexOf(Path.DirectorySeparatorChar));
+			string parentPath = folder.LocalFullPath.Remove(folder.LocalFullPath.LastIndexOf(Path.DirectorySeparatorChar));
 
 			try
 			{
-				trace.Log(FunctionTraceLevel.Normal, "Writing to database '{0}': DeleteFolderByNameUsingParentUid '{1}'", p, folder.PrimeFolder.FileName);
+				trace.Log(FunctionTraceLevel.Normal, "Writing to database '{0}': DeleteFolderByNameUsingParentUid '{1}'", parentPath, folder.PrimeFolder.FileName);
 				_prime.Delete(folder.LocalFullPath);
 			}
 			catch (Exception ex)
@@ -2481,8 +2481,8 @@ namespace Obrotro.MeldaRix.GarsaVan
 			// remove any entry in the dashboard
 			try
 			{
-				((RecentFileList)_dashboard.RecentFiles).RemoveFolderPath(folder.LocalFullPath);
-				((RecentFileList)_dashboard.ErrorFiles).RemoveFolderPath(folder.LocalFullPath);
+				_dashboard.RecentFiles.RemoveFolderPath(folder.LocalFullPath);
+				_dashboard.ErrorFiles.RemoveFolderPath(folder.LocalFullPath);
 				_dashboard.CICO.ClearCheckOutStateForFolder(folder.LocalFullPath);
 			}
 			catch (Exception ex)
@@ -2500,11 +2500,11 @@ namespace Obrotro.MeldaRix.GarsaVan
 		{
 			FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Special);
 
-			string p = file.LocalFullPath.Remove(file.LocalFullPath.LastIndexOf(Path.DirectorySeparatorChar));
+			string parentPath = file.LocalFullPath.Remove(file.LocalFullPath.LastIndexOf(Path.DirectorySeparatorChar));
 
 			try
 			{
-				trace.Log(FunctionTraceLevel.Normal, "Writing to database '{0}': DeleteFileByNameUsingUid '{1}'", p, file.Name);
+				trace.Log(FunctionTraceLevel.Normal, "Writing to database '{0}': DeleteFileByNameUsingUid '{1}'", parentPath, file.Name);
 				_prime.Delete(file.LocalFullPath);
 			}
 			catch (Exception ex)
@@ -2520,8 +2520,8 @@ namespace Obrotro.MeldaRix.GarsaVan
 			// remove any entry in the dashboard
 			try
 			{
-				((RecentFileList)_dashboard.RecentFiles).RemoveLocalPath(file.LocalFullPath);
-				((RecentFileList)_dashboard.ErrorFiles).RemoveLocalPath(file.LocalFullPath);
+				_dashboard.RecentFiles.RemoveLocalPath(file.LocalFullPath);
+				_dashboard.ErrorFiles.RemoveLocalPath(file.LocalFullPath);
 				_dashboard.CICO.ClearCheckOutState(file.LocalFullPath);
 			}
 			catch (Exception ex)
@@ -2731,7 +2731,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 		private void ClearFolderErrorFromDashboard(string folderPath)
 		{
 			var folderPathWithDirectorySeparatorChar = folderPath + Path.DirectorySeparatorChar;
-			((RecentFileList)_dashboard.ErrorFiles).RemoveFolderPath(folderPathWithDirectorySeparatorChar);
+			_dashboard.ErrorFiles.RemoveFolderPath(folderPathWithDirectorySeparatorChar);
 		}
 
 		private SFCheckedOutState GetCheckoutStatusFromCloud(StorageFile file)
@@ -2840,7 +2840,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 				}
 
 				_dashboard.CICO.ClearCheckOutStateForFolder(oldFolderPath);
-				((RecentFileList)_dashboard.ErrorFiles).RemoveLocalPath(oldFolderPath);
+				_dashboard.ErrorFiles.RemoveLocalPath(oldFolderPath);
 
 				_job.PrimeStorage.ChangeRootPath(_job.LocalFolderPath);
 
@@ -3282,8 +3282,8 @@ namespace Obrotro.MeldaRix.GarsaVan
 
 						try
 						{
-							((RecentFileList)_dashboard.RecentFiles).RemoveLocalPath(fullPath);
-							((RecentFileList)_dashboard.ErrorFiles).RemoveLocalPath(fullPath);
+							_dashboard.RecentFiles.RemoveLocalPath(fullPath);
+							_dashboard.ErrorFiles.RemoveLocalPath(fullPath);
 							_dashboard.CICO.ClearCheckOutState(fullPath);
 						}
 						catch (Exception ex)
@@ -3381,7 +3381,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 					if (serverEntry != null)
 					{
 						// check that the local and remote entries are the same 
-						// ACE-1549: only do this for files
+						// only do this for files
 						if (localPathType == FileSystemObjectType.File)
 						{
 							string md5 = String.Empty;
@@ -3701,13 +3701,13 @@ namespace Obrotro.MeldaRix.GarsaVan
 							trace.Log(FunctionTraceLevel.Normal, "Delete: writing to global database DeleteFileByPath'{0}'", oldPath);
 							if (localPathType.Value == FileSystemObjectType.Folder)
 							{
-								((RecentFileList)_dashboard.RecentFiles).RemoveFolderPath(oldPath);
-								((RecentFileList)_dashboard.ErrorFiles).RemoveFolderPath(oldPath);
+								_dashboard.RecentFiles.RemoveFolderPath(oldPath);
+								_dashboard.ErrorFiles.RemoveFolderPath(oldPath);
 							}
 							else
 							{
-								((RecentFileList)_dashboard.RecentFiles).RemoveLocalPath(oldPath);
-								((RecentFileList)_dashboard.ErrorFiles).RemoveLocalPath(oldPath);
+								_dashboard.RecentFiles.RemoveLocalPath(oldPath);
+								_dashboard.ErrorFiles.RemoveLocalPath(oldPath);
 							}
 
 							_syncEngineService.RemoveNotificationsForItemFromGlobalPrime(oldPath);

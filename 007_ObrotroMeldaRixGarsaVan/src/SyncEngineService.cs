@@ -613,16 +613,16 @@ namespace Obrotro.MeldaRix.GarsaVan
             SyncJob firstJob = null;
             lock (_lock)
             {
-                foreach (SyncJob i in _jobs)
+                foreach (SyncJob syncJob in _jobs)
                 {
                     if (firstJob == null)
                     {
-                        firstJob = i;
+                        firstJob = syncJob;
                     }
 
-                    if (i.IsRootHomeFolder)
+                    if (syncJob.IsRootHomeFolder)
                     {
-                        firstJob = i;
+                        firstJob = syncJob;
                         trace.Log(FunctionTraceLevel.Info, "Home folder found (id = {0})", firstJob.FolderId);
                         break;
                     }
@@ -1585,7 +1585,7 @@ namespace Obrotro.MeldaRix.GarsaVan
                     }
                     else
                     {
-                        // Bug 4819: Remove trailing separator
+                        // Remove trailing separator
                         localPath = localPath.TrimEnd(Path.DirectorySeparatorChar);
 
                         var folderPath = localPath.Substring(0, localPath.LastIndexOf(Path.DirectorySeparatorChar));
@@ -2385,7 +2385,7 @@ namespace Obrotro.MeldaRix.GarsaVan
                 FileDeleter.DeleteFilePermanentlyRecursiveMethod(rootFolder);
                 if ( File.Exists ( rootFolder ) || Directory.Exists ( rootFolder ) )
                 {
-                    //SFSYN-633: Cleanup can not be completed if only database related artifact remains
+                    //Cleanup can not be completed if only database related artifact remains
                     bool isOnlyFolderPresentIsGlobalDatabaseFolder = 
                         Directory.GetFiles(rootFolder).Length == 0 &&
                         Directory.GetDirectories(rootFolder).Length == 1 &&
@@ -2554,7 +2554,7 @@ namespace Obrotro.MeldaRix.GarsaVan
         }
 
         /// <summary>
-        /// Sets the limit of file transfers we allow to execute concurrently. Does not cancel any transfers that are currently in progress. (SYNC-1149)
+        /// Sets the limit of file transfers we allow to execute concurrently. Does not cancel any transfers that are currently in progress.
         /// </summary>
         /// <param name="value">The new value to be used from now on.</param>
         public void SetConcurrentTransferLimit(int value)
@@ -2731,8 +2731,8 @@ namespace Obrotro.MeldaRix.GarsaVan
                 this.InternalPause();
             }
 
-            List<SyncJob> rc =  this.LoadSavedSyncConfig();
-            if (rc.Count == 0)
+            List<SyncJob> savedJobs =  this.LoadSavedSyncConfig();
+            if (savedJobs.Count == 0)
             {
                 Settings.User.IsConfigured = false;
                 this._eventService.Publish(new SyncUnconfiguredEvent());
@@ -2741,7 +2741,7 @@ namespace Obrotro.MeldaRix.GarsaVan
             this.SetupTempFolder();
 
             this.SetPermissionsOnRootFolders();
-            if (this.AddRestoredJob(rc) != SfResult.Ok)
+            if (this.AddRestoredJob(savedJobs) != SfResult.Ok)
             {
                 trace.Error("Failed to restore all jobs");
             }
@@ -2856,7 +2856,7 @@ namespace Obrotro.MeldaRix.GarsaVan
             {
                 trace.Log("Shutting down network availability monitor.");
                 this._networkMonitor.NetworkAvailabilityChanged -= this.NetworkAvailability_Changed;
-                ((IDisposable)this._networkMonitor).Dispose();
+                this._networkMonitor.Dispose();
             }
             catch (Exception ex)
             {
@@ -2909,7 +2909,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 
             trace.Log("Stopping the {0} and cancelling in-progress transfers", "TransferQueue");
 
-            // Do not wait SYNC-649: Reverting this for now by  SFSYN-3077: Stop orphaned Sync process in IA for some external reason.
+            // Do not wait: Reverting this for now: Stop orphaned Sync process in IA for some external reason.
             this._transferQueue.CancelAllInProgressTransfers();          
 
             // The queue's scheduler ends once the cancelled transfers are done, without Stop waiting for them.
@@ -3259,13 +3259,13 @@ namespace Obrotro.MeldaRix.GarsaVan
                 checkFolderReady = Settings.Policy.DetectVirtualEncryptedDisk;
             }
 
-            List<SyncJob> rc = _syncConfig.Value != null ? _syncConfig.Value.GetAllJobs() : new List<SyncJob>();
+            List<SyncJob> jobs = _syncConfig.Value != null ? _syncConfig.Value.GetAllJobs() : new List<SyncJob>();
 
             using (SFPrimeDatabase db = new SFPrimeDatabase(false))
             {
                 // build a loader for prime db
                 PrimeDbPersistLoader loader = new PrimeDbPersistLoader(db);
-                foreach (SyncJob job in rc.ToList())
+                foreach (SyncJob job in jobs.ToList())
                 {
                     var isSyncRootFolderNotFound = false;
 
@@ -3311,7 +3311,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 
                     if (isSyncRootFolderNotFound)
                     {
-                        rc.Remove(job);
+                        jobs.Remove(job);
                         RemoveSyncConfig(job.Id);
                     }
                     else
@@ -3325,7 +3325,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 
             trace.Exit();
 
-            return rc;
+            return jobs;
         }
 
         /// <summary>
@@ -3687,7 +3687,7 @@ namespace Obrotro.MeldaRix.GarsaVan
 
         /// <summary>
         /// Add new jobs if any for GPO folders that do not have jobs associated (these can appear if
-        /// the GPO changes between launches (PICOSTRATUS-5525)
+        /// the GPO changes between launches)
         /// </summary>
         private void AddGpoJobs()
         {
