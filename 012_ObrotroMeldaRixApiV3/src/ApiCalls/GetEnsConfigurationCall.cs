@@ -13,8 +13,7 @@ namespace Obrotro.MeldaRix.ApiV3.ApiCalls
     {
         public IQuery<EnsSubscriberConfiguration> Query(IInternalMeldaRixClient sfClient)
         {
-            var query = sfClient.Accounts.GetEnsSubscriberConfiguration();
-            return query;
+            return sfClient.Accounts.GetEnsSubscriberConfiguration();
         }
 
         public EnsConfigurationResponse Result(EnsSubscriberConfiguration apiModel)

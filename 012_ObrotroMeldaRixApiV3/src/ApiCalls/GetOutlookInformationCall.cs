@@ -14,8 +14,7 @@ namespace Obrotro.MeldaRix.ApiV3.ApiCalls
     {
         public IQuery<OutlookInformation> Query(IInternalMeldaRixClient api)
         {
-            var query = api.Accounts.GetOutlookInformation().Select(oi => oi.LinkExpiration);
-            return query;
+            return api.Accounts.GetOutlookInformation().Select(oi => oi.LinkExpiration);
         }
 
         public OutlookPluginAccountSettings Result(OutlookInformation result)

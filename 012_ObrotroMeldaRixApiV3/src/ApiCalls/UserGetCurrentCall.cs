@@ -53,7 +53,7 @@ namespace Obrotro.MeldaRix.ApiV3.ApiCalls
             }
 
             // With no matching role the type stays Unknown and no role feature is added.
-            var userGetCurrentResponse = new UserGetCurrentResponse
+            return new UserGetCurrentResponse
             {
                 AuthId = result.Id,
                 UserName = u.Username,
@@ -68,8 +68,6 @@ namespace Obrotro.MeldaRix.ApiV3.ApiCalls
                 PlanName = u.Account.PlanName,
                 PlanFeatures = CreateExpectedPlanFeatures(userType: userType, homeFolderId: u.HomeFolder != null ? u.HomeFolder.Id : string.Empty)
             };
-            
-            return userGetCurrentResponse;
         }
 
         /// <inheritdoc />
