@@ -19,7 +19,7 @@ namespace Obrotro.Sync.Service.Authentication
         private static InternalMeldaRixClient CreateDefaultMeldaRixClient(string subdomain, string apiCP)
         {
             var config = DefaultMeldaRixClientConfigBuilder.GetMeldaRixClientConfiguration();
-            return new InternalMeldaRixClient(string.Format("https://{0}.{1}/sf/v3", subdomain, apiCP),
+            return new InternalMeldaRixClient(string.Format(AuthenticationServiceConstants.BASE_URI_FORMAT, subdomain, apiCP),
                     config);
         }
 
@@ -85,7 +85,7 @@ namespace Obrotro.Sync.Service.Authentication
 
             if (retry)
             {
-                await Task.Delay(100);
+                await Task.Delay(AuthenticationServiceConstants.DELAY_BEFORE_RETRY);
                 authId = await RetryGetAuthIdWhile(previousAttempts + 1);
             }
             traceMethod.Exit();

@@ -207,7 +207,7 @@ namespace Obrotro.Sync.Service.Authentication
         public IMeldaRixClient GetGlobalMeldaRixClient()
         {
             var appControlPlane = GetPreconfiguredAppControlPlane();
-            var apiControlPlane = string.Format("https://{0}.{1}/sf/v3", "g", appControlPlane);
+            var apiControlPlane = string.Format(AuthenticationServiceConstants.BASE_URI_FORMAT, "g", appControlPlane);
             var config = DefaultMeldaRixClientConfigBuilder.GetMeldaRixClientConfiguration();
             return new MeldaRixClient(apiControlPlane, config);
         }

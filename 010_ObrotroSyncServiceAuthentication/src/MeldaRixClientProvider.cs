@@ -55,7 +55,7 @@ namespace Obrotro.Sync.Service.Authentication
 
             try
             {
-                sfClient = new SyncMeldaRixClient(string.Format("https://{0}.{1}/sf/v3", subdomain, apiControlPlane),
+                sfClient = new SyncMeldaRixClient(string.Format(AuthenticationServiceConstants.BASE_URI_FORMAT, subdomain, apiControlPlane),
                     _headers, Config);
                 // The session ID is attached as the SFAPI_AuthId cookie on the client's base
                 // address.

@@ -57,7 +57,7 @@ namespace Obrotro.Sync.Service.Authentication
 
             if (retry)
             {
-                await Task.Delay(100);
+                await Task.Delay(AuthenticationServiceConstants.DELAY_BEFORE_RETRY);
                 returnToken = await RetryRefreshWhile(oAuthService, oAuthToken, previousAttempts + 1);
             }
 
