@@ -207,9 +207,9 @@ namespace Obrotro.Sync.Service.Authentication
         public IMeldaRixClient GetGlobalMeldaRixClient()
         {
             var appControlPlane = GetPreconfiguredAppControlPlane();
-            var apiControlPlane = string.Format(AuthenticationServiceConstants.BASE_URI_FORMAT, "g", appControlPlane);
+            var globalBaseUri = string.Format(AuthenticationServiceConstants.BASE_URI_FORMAT, "g", appControlPlane);
             var config = DefaultMeldaRixClientConfigBuilder.GetMeldaRixClientConfiguration();
-            return new MeldaRixClient(apiControlPlane, config);
+            return new MeldaRixClient(globalBaseUri, config);
         }
 
         public Func<string, HttpWebRequest> GetWebRequestFactory()
