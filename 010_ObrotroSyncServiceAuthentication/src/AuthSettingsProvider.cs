@@ -100,15 +100,15 @@ namespace Obrotro.Sync.Service.Authentication
             return appControlPlane;
         }
 
-        /// <summary>
-        /// A SAML provider is returned only when the policy requires integrated SAML; otherwise the
-        /// result is empty.
-        /// </summary>
         public string GetPreconfiguredApiControlPlane()
         {
             return !string.IsNullOrEmpty(ApiControlPlaneOverride) ? ApiControlPlaneOverride : GetPreconfiguredAppControlPlane();
         }
 
+        /// <summary>
+        /// A SAML provider is returned only when the policy requires integrated SAML; otherwise the
+        /// result is empty.
+        /// </summary>
         public string GetPreconfiguredSamlProvider()
         {
             return _syncSettingsWrapper.GetAuthType() != PolicySettings.AuthType.SamlIntegrated
