@@ -252,16 +252,16 @@ namespace SyncUpdateService
 
         void HandleUpdate(Sparkle sparkle, NetSparkleAppCastItem update, WindowsIdentity syncUserSessionId)
         {
-	        MethodBase method2 = MethodBase.GetCurrentMethod();
+	        MethodBase currentMethod = MethodBase.GetCurrentMethod();
 
-	        Trace.TraceInformation($"Sparkle:{method2} Entry");
+	        Trace.TraceInformation($"Sparkle:{currentMethod} Entry");
 
 	        System.Security.Principal.WindowsImpersonationContext impersonated = null;
 	        // The download runs as the proxy user only when both a proxy and its user are set. The
 	        // impersonation is undone in the finally block.
 	        if (sparkle.Proxy != null && sparkle.ProxyUser != null)
 	        {
-                Trace.TraceInformation($"Sparkle:{method2} Impersonating user with Sid {sparkle.ProxyUser.User}");
+                Trace.TraceInformation($"Sparkle:{currentMethod} Impersonating user with Sid {sparkle.ProxyUser.User}");
 		        impersonated = sparkle.ProxyUser.Impersonate();
 	        }
 
@@ -314,7 +314,7 @@ namespace SyncUpdateService
             {
 	            impersonated?.Dispose();
 
-                Trace.TraceInformation($"Sparkle:{method2} Exit");
+                Trace.TraceInformation($"Sparkle:{currentMethod} Exit");
             }
         }
 

@@ -80,7 +80,7 @@ namespace SyncUpdateService
 
                             if (allRunningSyncUserProcessNamesBySessionId.ContainsKey((int)session.SessionId))
                             {
-                                string ss = "";
+                                string joinedProcessNames = "";
                                 List<string> userProcessNames = allRunningSyncUserProcessNamesBySessionId[(int)session.SessionId];
 
 
@@ -94,14 +94,14 @@ namespace SyncUpdateService
                                     }
                                     else
                                     {
-                                        ss += ",";
+                                        joinedProcessNames += ",";
                                     }
-                                    ss += name;
+                                    joinedProcessNames += name;
                                 }
 
                                 // Found SyncUserProcess running in this session
                                 trace.Log("Found SyncUserProcess(es) running for sessionId: {0} processes: [{1}]",
-                                    session.SessionId, ss);
+                                    session.SessionId, joinedProcessNames);
 
                                 _syncUserSessionIdToUserSid[(int)session.SessionId] = userSid;
                             }
@@ -541,9 +541,9 @@ namespace SyncUpdateService
                                 }
                                 else
                                 {
-                                    List<string> names2 = new List<string>();
-                                    names2.Add(fileName);
-                                    sessionIdToSyncUserProcessNames[process.SessionId] = names2;
+                                    List<string> sessionProcessNames = new List<string>();
+                                    sessionProcessNames.Add(fileName);
+                                    sessionIdToSyncUserProcessNames[process.SessionId] = sessionProcessNames;
                                 }
                             }
                         }
