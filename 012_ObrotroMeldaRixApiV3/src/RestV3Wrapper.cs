@@ -53,13 +53,13 @@ namespace Obrotro.MeldaRix.ApiV3
 
             if (!string.IsNullOrEmpty(zkProxyUri))
             {
-                var zkProxyUri1 = _zkProxyUri.TrimEnd('/');
-                int num = zkProxyUri1.LastIndexOf('/');
+                var trimmedZkProxyUri = _zkProxyUri.TrimEnd('/');
+                int lastSlashIndex = trimmedZkProxyUri.LastIndexOf('/');
                 // If the only slash is at index 0, or there is none, the base is not touched and
                 // keeps whatever value it held before.
-                if (num > 0)
+                if (lastSlashIndex > 0)
                 {
-                    _zkProxyUriBase = zkProxyUri1.Remove(num);
+                    _zkProxyUriBase = trimmedZkProxyUri.Remove(lastSlashIndex);
                 }
             }
         }
