@@ -268,14 +268,14 @@ namespace SyncUpdateService
 
                 try
                 {
-                    string userSid2 = UserSidFromSessionId(sessionId);
+                    string currentSessionUserSid = UserSidFromSessionId(sessionId);
 
                     // An empty stored SID matches a failed token query too, yet the token query
                     // below then fails and skips the session.
-                    if (userSid != userSid2)
+                    if (userSid != currentSessionUserSid)
                     {
                         trace.Log(FunctionTraceLevel.FunctionTraceVeryNotable, "Session user SID does not match stored session user SID => do not restart Sync User Processes sessionId: {0} UserSid: {1} Stored UserSid: {2}", 
-                            sessionId, userSid2, userSid);
+                            sessionId, currentSessionUserSid, userSid);
                     }
                     else
                     { 
