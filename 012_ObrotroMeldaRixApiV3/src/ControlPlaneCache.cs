@@ -187,7 +187,7 @@ namespace Obrotro.MeldaRix.ApiV3
             appCp = string.Empty;
             apiCp = string.Empty;
 
-            var api = new MeldaRixApi("g", defaultApiCP, ApiUsage.Other);
+            var api = new MeldaRixApi(MeldaRixApi.AnonymousSubdomain, defaultApiCP, ApiUsage.Other);
 
             var response = api.ExecuteCall(new GetSsoInfoCall { Subdomain = subdomain });
             if (!response.IsError)

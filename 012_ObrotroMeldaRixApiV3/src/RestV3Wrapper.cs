@@ -192,7 +192,7 @@ namespace Obrotro.MeldaRix.ApiV3
                 // With no subdomain configured, the check goes to the "g" subdomain and asks every
                 // control plane, because the user's zone is not known.
                 bool isWipeOnSameZone = !string.IsNullOrEmpty(Settings.User.Subdomain);
-                var sfSubdomain = isWipeOnSameZone ? Settings.User.Subdomain : "g";
+                var sfSubdomain = isWipeOnSameZone ? Settings.User.Subdomain : MeldaRixApi.AnonymousSubdomain;
 
                 // we need to create our own api object to ensure that we ignore the global
                 // settings defined in the SyncSettings.SetMeldaRixPlatformContext; ideally we won't
