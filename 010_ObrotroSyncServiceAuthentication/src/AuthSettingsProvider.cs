@@ -100,15 +100,15 @@ namespace Obrotro.Sync.Service.Authentication
             return appControlPlane;
         }
 
-        /// <summary>
-        /// A SAML provider is returned only when the policy requires integrated SAML; otherwise the
-        /// result is empty.
-        /// </summary>
         public string GetPreconfiguredApiControlPlane()
         {
             return !string.IsNullOrEmpty(ApiControlPlaneOverride) ? ApiControlPlaneOverride : GetPreconfiguredAppControlPlane();
         }
 
+        /// <summary>
+        /// A SAML provider is returned only when the policy requires integrated SAML; otherwise the
+        /// result is empty.
+        /// </summary>
         public string GetPreconfiguredSamlProvider()
         {
             return _syncSettingsWrapper.GetAuthType() != PolicySettings.AuthType.SamlIntegrated
@@ -207,9 +207,9 @@ namespace Obrotro.Sync.Service.Authentication
         public IMeldaRixClient GetGlobalMeldaRixClient()
         {
             var appControlPlane = GetPreconfiguredAppControlPlane();
-            var apiControlPlane = string.Format("https://{0}.{1}/sf/v3", "g", appControlPlane);
+            var globalBaseUri = string.Format(AuthenticationServiceConstants.BASE_URI_FORMAT, "g", appControlPlane);
             var config = DefaultMeldaRixClientConfigBuilder.GetMeldaRixClientConfiguration();
-            return new MeldaRixClient(apiControlPlane, config);
+            return new MeldaRixClient(globalBaseUri, config);
         }
 
         public Func<string, HttpWebRequest> GetWebRequestFactory()

@@ -80,7 +80,7 @@ namespace SyncUpdateService
 
                             if (allRunningSyncUserProcessNamesBySessionId.ContainsKey((int)session.SessionId))
                             {
-                                string ss = "";
+                                string joinedProcessNames = "";
                                 List<string> userProcessNames = allRunningSyncUserProcessNamesBySessionId[(int)session.SessionId];
 
 
@@ -94,14 +94,14 @@ namespace SyncUpdateService
                                     }
                                     else
                                     {
-                                        ss += ",";
+                                        joinedProcessNames += ",";
                                     }
-                                    ss += name;
+                                    joinedProcessNames += name;
                                 }
 
                                 // Found SyncUserProcess running in this session
                                 trace.Log("Found SyncUserProcess(es) running for sessionId: {0} processes: [{1}]",
-                                    session.SessionId, ss);
+                                    session.SessionId, joinedProcessNames);
 
                                 _syncUserSessionIdToUserSid[(int)session.SessionId] = userSid;
                             }
@@ -268,14 +268,14 @@ namespace SyncUpdateService
 
                 try
                 {
-                    string userSid2 = UserSidFromSessionId(sessionId);
+                    string currentSessionUserSid = UserSidFromSessionId(sessionId);
 
                     // An empty stored SID matches a failed token query too, yet the token query
                     // below then fails and skips the session.
-                    if (userSid != userSid2)
+                    if (userSid != currentSessionUserSid)
                     {
                         trace.Log(FunctionTraceLevel.FunctionTraceVeryNotable, "Session user SID does not match stored session user SID => do not restart Sync User Processes sessionId: {0} UserSid: {1} Stored UserSid: {2}", 
-                            sessionId, userSid2, userSid);
+                            sessionId, currentSessionUserSid, userSid);
                     }
                     else
                     { 
@@ -541,9 +541,9 @@ namespace SyncUpdateService
                                 }
                                 else
                                 {
-                                    List<string> names2 = new List<string>();
-                                    names2.Add(fileName);
-                                    sessionIdToSyncUserProcessNames[process.SessionId] = names2;
+                                    List<string> sessionProcessNames = new List<string>();
+                                    sessionProcessNames.Add(fileName);
+                                    sessionIdToSyncUserProcessNames[process.SessionId] = sessionProcessNames;
                                 }
                             }
                         }
