@@ -48,8 +48,7 @@ namespace Obrotro.MeldaRix.Sync.Authentication
         {
             var lastAuthenticatedSubdomain = appSettings.GetLastAuthenticatedSubdomain();
             var lastAuthenticatedAppControlPlane = appSettings.GetLastAuthenticatedAppControlPlane();
-            var useSaml = ShouldAttemptSamlIntegrated(lastAuthenticatedSubdomain, lastAuthenticatedAppControlPlane, out samlAuth);
-            return useSaml;
+            return ShouldAttemptSamlIntegrated(lastAuthenticatedSubdomain, lastAuthenticatedAppControlPlane, out samlAuth);
         }
 
         /// <summary>
@@ -118,8 +117,7 @@ namespace Obrotro.MeldaRix.Sync.Authentication
         {
             try
             {
-                var result = appSettings.GetGlobalMeldaRixClient().Accounts.RequireWebPop(subdomain, null, false).Execute().RequireWebPop;
-                return result;
+                return appSettings.GetGlobalMeldaRixClient().Accounts.RequireWebPop(subdomain, null, false).Execute().RequireWebPop;
             } 
             catch (Exception e) 
             { 

@@ -15,9 +15,7 @@ namespace MeldaRix.Ens.Client
             // Takes the 36 characters that end one character before the end of Instance, so at
             // least 37 characters are required; a shorter non-blank value throws
             // ArgumentOutOfRangeException.
-            var itemId = ensSubscriptionEvent.Instance.Substring(ensSubscriptionEvent.Instance.Length - 37, 36);
-
-            return itemId;
+            return ensSubscriptionEvent.Instance.Substring(ensSubscriptionEvent.Instance.Length - 37, 36);
         }
     }
 }

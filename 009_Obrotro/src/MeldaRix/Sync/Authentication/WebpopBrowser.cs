@@ -218,8 +218,7 @@ namespace Obrotro.MeldaRix.Sync.Authentication
         {
             // A null handle applies the option to the whole process, ending the session for every
             // browser control in it.
-            var success = InternetSetOption(IntPtr.Zero, INTERNET_OPTION_END_BROWSER_SESSION, IntPtr.Zero, 0);
-            return success;
+            return InternetSetOption(IntPtr.Zero, INTERNET_OPTION_END_BROWSER_SESSION, IntPtr.Zero, 0);
         }
        
     }
