@@ -96,8 +96,8 @@ namespace Obrotro.MeldaRixSync.Dashboard.Utilities.Status
                  {
                      representation.ErrorActionButtonText = Properties.Resources.Error_Action_RestartSync;
                      // This is the only case that shows text from the status itself instead of a
-                     // resource; the cast assumes this status is a SystemStatus.
-                     representation.ErrorDetailText = ((SystemStatus)systemStatus).StatusDetails;
+                     // resource.
+                     representation.ErrorDetailText = systemStatus.StatusDetails;
                      representation.ErrorHeadingText = Properties.Resources.Error_Header_WipePartial;
                      representation.SignInVisible = true;
                  })
