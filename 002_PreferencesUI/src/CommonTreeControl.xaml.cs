@@ -59,13 +59,13 @@ namespace PreferencesUI
         {
             FunctionTrace trace = FunctionTrace.Enter(System.Reflection.MethodBase.GetCurrentMethod());
             CheckBox cb = e.OriginalSource as CheckBox;
-            GridCellData d = cb.DataContext as GridCellData;
+            GridCellData cellData = cb.DataContext as GridCellData;
             // Read on the UI thread. The worker below uses this value for the sublevel job-folder
             // calls.
-            int level = d.RowData.Level;
-            if (d != null && d.RowData != null && d.RowData.Row != null)
+            int level = cellData.RowData.Level;
+            if (cellData != null && cellData.RowData != null && cellData.RowData.Row != null)
             {
-                var treenodemodel = d.RowData.Row as TreeViewItemViewModel;
+                var treenodemodel = cellData.RowData.Row as TreeViewItemViewModel;
                 if (treenodemodel != null)
                 {  
                     trace.Log("Item name clicked - {0}. Current treemodel state is {1} Checkbox Control state is {2}",

@@ -947,11 +947,11 @@ namespace MeldaRix.Client.Sync
 						tempFile = await this.AppService.LocalStorageService.CreateProtectedFileAsync(tempFolder, Path.GetFileName(tempName), CreationCollisionOption.OpenIfExists).ConfigureAwait(AppConfig.ContinueOnCapturedContext);
 					}
 
-					var fileSteam = await tempFile.OpenStreamForWriteAsync().ConfigureAwait(AppConfig.ContinueOnCapturedContext);
+					var tempFileStream = await tempFile.OpenStreamForWriteAsync().ConfigureAwait(AppConfig.ContinueOnCapturedContext);
 					// Seeking to the number of bytes already present makes the resumed range data
 					// land right after them.
-					fileSteam.Seek(streamPosition, SeekOrigin.Begin);
-					return fileSteam;
+					tempFileStream.Seek(streamPosition, SeekOrigin.Begin);
+					return tempFileStream;
 				}
 
 				var localFile = syncQueueItem.RemoteFile as LocalFile;

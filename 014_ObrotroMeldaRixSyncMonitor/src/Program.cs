@@ -141,11 +141,11 @@ namespace Obrotro.MeldaRixSync.Monitor
                         {
                             // Args are sent on a background thread because SendArgs blocks until
                             // the ready event is signalled, and that wait must not hold up the UI.
-                            Thread tr = new Thread(() => SendArgs(args))
+                            Thread sendArgsThread = new Thread(() => SendArgs(args))
                             {
                                 IsBackground = true
                             };
-                            tr.Start();
+                            sendArgsThread.Start();
 
                             SyncEventService syncEventService = SyncEventServiceFactory.Create();
                             var apiCallHeaders = new ApiCallHeaders();
@@ -176,8 +176,8 @@ namespace Obrotro.MeldaRixSync.Monitor
                             // Watches for a close request raised by another process through the
                             // global event. It is a background thread, so it does not keep the
                             // process alive.
-                            Thread tr2 = new Thread(() => WaitForCloseEvent(syncCloseEvent, form)) {IsBackground = true};
-                            tr2.Start();
+                            Thread closeEventThread = new Thread(() => WaitForCloseEvent(syncCloseEvent, form)) {IsBackground = true};
+                            closeEventThread.Start();
 
                             // The listener is disposed once the message loop ends, so no arguments
                             // are taken after the form closes.

@@ -151,10 +151,10 @@ namespace Obrotro.MeldaRixSync.Config.UI {
             var trace = FunctionTrace.Enter(System.Reflection.MethodBase.GetCurrentMethod());
             try {
                 directApi.RemoveSyncJob(job.Id);
-                var d = new DirectoryInfo(job.LocalFolderPath);
+                var jobFolder = new DirectoryInfo(job.LocalFolderPath);
                 // Clean up SfcPrime DBs
-                if (d.Exists) {
-                    CleanUpSfcPrime(d.FullName);
+                if (jobFolder.Exists) {
+                    CleanUpSfcPrime(jobFolder.FullName);
                 }
             } catch (Exception ex) {
                 trace.Error(string.Format(Resources.ErrorDeletingJob, job.LocalFolderPath, ex.Message));
