@@ -35,27 +35,27 @@ namespace Obrotro.MeldaRixSync.UI.Utilities
                 }
 
                 // Getting First Job with folder Type (CLASSIC, PERSONAL or CONNECTOR)
-                var folderType = allJobs.FirstOrDefault(job => job.FolderType != RootFolderType.INVALID);
+                var jobWithFolderType = allJobs.FirstOrDefault(job => job.FolderType != RootFolderType.INVALID);
 
                 // Exit if no job with FolderType is found
-                if (folderType == null)
+                if (jobWithFolderType == null)
                 {
                     ft.Log("Impossible to restore RootFolderLocationRegistry Key as no job with valid FolderType was found.");
                     return;
                 }
 
                 // Parsing and Storing RootFolder depending whether jobs are Personal or not.
-                if (folderType.FolderType == RootFolderType.PERSONAL) // folder = root + user
+                if (jobWithFolderType.FolderType == RootFolderType.PERSONAL) // folder = root + user
                 {
                     // A personal job folder sits directly under the root, so one parent step is
                     // enough, e.g. C:\Root\User gives C:\Root.
-                    rootFolder = Directory.GetParent(folderType.LocalFolderPath).FullName;
+                    rootFolder = Directory.GetParent(jobWithFolderType.LocalFolderPath).FullName;
                 }
                 else     // root + product + user + job
                 {
                     // Other job types sit two levels below the root; the path is taken from the
                     // first job in the list that has a valid type.
-                    rootFolder = Directory.GetParent(Directory.GetParent(folderType.LocalFolderPath).FullName).FullName;
+                    rootFolder = Directory.GetParent(Directory.GetParent(jobWithFolderType.LocalFolderPath).FullName).FullName;
                 }
 
                 ft.Log($"Setting Sync RootLocation to '{rootFolder}'");
