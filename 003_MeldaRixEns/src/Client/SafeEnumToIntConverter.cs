@@ -40,8 +40,7 @@ namespace MeldaRix.Ens.Client
                         {
                             // Parsing ignores case, so "deleted" and "Deleted" give the same
                             // member; an unknown name is kept as raw text in Value.
-                            object sfEnumObjTmp = Enum.Parse(enumType, strValue, true);
-                            instance.Object = sfEnumObjTmp;
+                            instance.Object = Enum.Parse(enumType, strValue, true);
                         }
                         catch
                         {
@@ -63,8 +62,7 @@ namespace MeldaRix.Ens.Client
                     {
                         try
                         {
-                            object sfEnumObjTmp = numValue.Value;
-                            instance.Object = sfEnumObjTmp;
+                            instance.Object = numValue.Value;
                         }
                         catch
                         {
@@ -103,8 +101,7 @@ namespace MeldaRix.Ens.Client
                 {
                     // Writes the parsed enum member, so an unrecognised Value ends up as JSON
                     // null.
-                    object sfEnumObjTmp = Enum.Parse(enumType, instance.Value, true);
-                    writer.WriteValue(sfEnumObjTmp);
+                    writer.WriteValue(Enum.Parse(enumType, instance.Value, true));
                 }
                 catch
                 {
