@@ -228,12 +228,12 @@ namespace SyncTests
 
                     Assert.Contains("zone.acme.test", shownFor);
                     var next = new List<ISyncEvent>();
-                    ISyncEvent e2;
-                    while (next.Count < 3 && published.TryTake(out e2, TimeSpan.FromSeconds(10)))
+                    ISyncEvent publishedEvent;
+                    while (next.Count < 3 && published.TryTake(out publishedEvent, TimeSpan.FromSeconds(10)))
                     {
-                        if (!(e2 is RestrictedZoneAuthenticationFailureEvent))
+                        if (!(publishedEvent is RestrictedZoneAuthenticationFailureEvent))
                         {
-                            next.Add(e2);
+                            next.Add(publishedEvent);
                         }
                     }
 
