@@ -12,7 +12,7 @@ namespace SyncTests
 {
     public class TrayProgramTests
     {
-        private static readonly string TrayExe = TestHome.Program("014_ObrotroMeldaRixSyncMonitor", "MeldaRixSync.exe");
+        private static readonly string TrayExe = TestHome.Program("MeldaRixSync", "MeldaRixSync.exe");
 
         [Fact]
         public void TheTrayProgramStartsItsEngineOnASignedInAccountAndSyncsTheJob()

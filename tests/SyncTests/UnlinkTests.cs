@@ -11,7 +11,7 @@ namespace SyncTests
     {
         private const string SyncKey = @"Software\Obrotro\MeldaRix\Sync";
 
-        private static readonly string UnlinkExe = TestHome.Program("017_ObrotroSyncUnlink", "SyncUnlink.exe");
+        private static readonly string UnlinkExe = TestHome.Program("SyncUnlink", "SyncUnlink.exe");
 
         private static string SetUpAccount(TestHome home)
         {

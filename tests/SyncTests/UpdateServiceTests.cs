@@ -97,7 +97,7 @@ namespace SyncTests
             var package = PublishFeed(Newer);
             var service = Path.Combine(_home.Root, "service");
             Directory.CreateDirectory(service);
-            foreach (var file in Directory.GetFiles(Path.GetDirectoryName(TestHome.Program("018_SyncUpdateService", "SyncUpdateService.exe"))))
+            foreach (var file in Directory.GetFiles(Path.GetDirectoryName(TestHome.Program("SyncUpdateService", "SyncUpdateService.exe"))))
             {
                 File.Copy(file, Path.Combine(service, Path.GetFileName(file)));
             }
