@@ -574,22 +574,14 @@ namespace Obrotro.Sync.Service.Authentication
       // for the preconfigured plane.
       var confAppCP = CreateAuthSettingsProvider(string.Empty).GetPreconfiguredAppControlPlane();
       // Use the token's control plane when it differs from the preconfigured one
-      if (!string.Equals(oAuthToken.ApplicationControlPlane, confAppCP, StringComparison.OrdinalIgnoreCase))
-      {
-        var sfClient = CreateAuthSettingsProvider(oAuthToken.ApplicationControlPlane).GetGlobalMeldaRixClient();
-        _oAuthService = new OAuthService(
-          sfClient,
-          _syncSettingsWrapper.GetSyncClientId(),
-          _syncSettingsWrapper.GetSyncClientSecret());
-      }
-      else
-      {
-        var sfClient = CreateAuthSettingsProvider(string.Empty).GetGlobalMeldaRixClient();
-        _oAuthService = new OAuthService(
-          sfClient,
-          _syncSettingsWrapper.GetSyncClientId(),
-          _syncSettingsWrapper.GetSyncClientSecret());
-      }
+      var appCP = string.Equals(oAuthToken.ApplicationControlPlane, confAppCP, StringComparison.OrdinalIgnoreCase)
+        ? string.Empty
+        : oAuthToken.ApplicationControlPlane;
+      var sfClient = CreateAuthSettingsProvider(appCP).GetGlobalMeldaRixClient();
+      _oAuthService = new OAuthService(
+        sfClient,
+        _syncSettingsWrapper.GetSyncClientId(),
+        _syncSettingsWrapper.GetSyncClientSecret());
     }
 
     /// <summary>
