@@ -37,6 +37,7 @@ namespace JalvaRa.Interop.Mono.Mac.Keychain
         public object Data { get; private set; }
 
         private IntPtr _pData = IntPtr.Zero;
+        private uint _length;
 
         /// <summary>
         /// The data buffer is built on the first call and kept until Dispose. Tags not handled
@@ -86,8 +87,10 @@ namespace JalvaRa.Interop.Mono.Mac.Keychain
                     _pData = Marshal.AllocHGlobal((int)ad.length);
                     Marshal.Copy(Encoding.UTF8.GetBytes(strData), 0, _pData, (int)ad.length);
                 }
+                _length = ad.length;
             }
             ad.tag = Tag.Value;
+            ad.length = _length;
             ad.data = _pData;
             return ad;
         }

@@ -26,6 +26,7 @@ namespace JalvaRa.Interop.Mono.Mac.Keychain
         public List<SecKeychainAttribute> List { get; private set; }
 
         private IntPtr _attrs = IntPtr.Zero;
+        private int _packedCount;
         public SecKeychainAttributeList()
         {
             List = new List<SecKeychainAttribute>();
@@ -37,13 +38,19 @@ namespace JalvaRa.Interop.Mono.Mac.Keychain
         }
          
         /// <summary>
-        /// Packs the native structs contiguously on the first call and reuses the array afterwards.
+        /// Packs the native structs contiguously on the first call and reuses the array afterwards,
+        /// until the list's count changes, which packs them again.
         /// On 64-bit a struct is 4+4+8 = 16 bytes, so two attributes take 32 bytes.
         /// </summary>
         public _secKeychainAttributeList GetNativeStructure()
         {
             
             _secKeychainAttributeList retValue = new _secKeychainAttributeList();
+            if (_attrs != IntPtr.Zero && _packedCount != List.Count)
+            {
+                Marshal.FreeHGlobal(_attrs);
+                _attrs = IntPtr.Zero;
+            }
             if (_attrs == IntPtr.Zero)
             {
                 var pnatives = new List<SecKeychainAttribute._secKeychainAttribute>();
@@ -59,6 +66,7 @@ namespace JalvaRa.Interop.Mono.Mac.Keychain
                     Marshal.StructureToPtr(pnatives[i], ptr,false);
                     ptr = new IntPtr(ptr.ToInt64() + Marshal.SizeOf(new SecKeychainAttribute._secKeychainAttribute()));
                 }
+                _packedCount = pnatives.Count;
             }
 
             retValue.count = (uint)List.Count;
